@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using StringTables;
+
+namespace Archives;
+
+internal class HeapReader
+{
+	private ushort heapSize;
+
+	private byte clientSignature;
+
+	private byte fillLevel;
+
+	private uint rootHid;
+
+	public ushort GetHeapSize()
+	{
+		return heapSize;
+	}
+
+	private void SetHeapSize(ushort value)
+	{
+		heapSize = value;
+	}
+
+	public byte GetClientSignature()
+	{
+		return clientSignature;
+	}
+
+	private void SetClientSignature(byte value)
+	{
+		clientSignature = value;
+	}
+
+	public byte GetFillLevel()
+	{
+		return fillLevel;
+	}
+
+	private void SetFillLevel(byte value)
+	{
+		fillLevel = value;
+	}
+
+	public uint GetRootHid()
+	{
+		return rootHid;
+	}
+
+	private void SetRootHid(uint value)
+	{
+		rootHid = value;
+	}
+
+	public HeapReader(byte[] page)
+		: this(new byte[1][] { page ?? throw new ArgumentNullException(StringTable.fhq()) })
+	{
+	}
+
+	private readonly List<byte[]> pages = new List<byte[]>();
+
+	private readonly List<List<ushort>> allocations = new List<List<ushort>>();
+
+	private readonly List<ushort> pageMapOffsets = new List<ushort>();
+
+	public HeapReader(IEnumerable<byte[]> pageData)
+	{
+		if (pageData == null)
+		{
+			throw new ArgumentNullException(StringTable.fhr());
+		}
+		pages.AddRange(pageData);
+		if (pages.Count == 0 || pages[0].Length < 12)
+		{
+			throw new InvalidDataException(StringTable.fhs());
+		}
+		ParsePages();
+	}
+
+	private void ParsePages()
+	{
+		byte[] header = pages[0];
+		SetHeapSize(BitConverter.ToUInt16(header, 0));
+		SetClientSignature(header[2]);
+		SetFillLevel(header[3]);
+		SetRootHid(BitConverter.ToUInt32(header, 4));
+		if (GetClientSignature() != 236)
+		{
+			throw new InvalidDataException($"Invalid page type signature 0x{GetClientSignature():X2}, expected 0x{(byte)236:X2}");
+		}
+		int i = 0;
+		for (int count = pages.Count; i < count; i++)
+		{
+			byte[] page = pages[i];
+			List<ushort> offsets = new List<ushort>();
+			ushort pageMapOffset = BitConverter.ToUInt16(page, 0);
+			pageMapOffsets.Add(pageMapOffset);
+			if (pageMapOffset > 0 && pageMapOffset + 4 <= page.Length)
+			{
+				ushort allocationCount = BitConverter.ToUInt16(page, pageMapOffset);
+				int j = pageMapOffset + 4;
+				int read = 0;
+				while (read < allocationCount && j + 2 <= page.Length)
+				{
+					offsets.Add(BitConverter.ToUInt16(page, j));
+					j += 2;
+					read++;
+				}
+			}
+			allocations.Add(offsets);
+		}
+	}
+
+	public byte[] ReadBlock(uint hid)
+	{
+		if (hid == 0)
+		{
+			return null;
+		}
+		int pageIndex = (int)(hid >> 16);
+		int blockIndex = (int)(hid & 0xFFFF) >> 5;
+		if (pageIndex < 0 || pageIndex >= pages.Count)
+		{
+			return null;
+		}
+		byte[] src = pages[pageIndex];
+		List<ushort> offsets = allocations[pageIndex];
+		ushort pageMapOffset = pageMapOffsets[pageIndex];
+		if (blockIndex <= 0 || blockIndex > offsets.Count)
+		{
+			return null;
+		}
+		int end;
+		int start;
+		if (blockIndex < offsets.Count)
+		{
+			end = offsets[blockIndex];
+			start = offsets[blockIndex - 1];
+		}
+		else
+		{
+			end = pageMapOffset;
+			start = offsets[blockIndex - 1];
+		}
+		int length = end - start;
+		if (start < 0 || length <= 0 || start + length > src.Length)
+		{
+			return null;
+		}
+		byte[] array = new byte[length];
+		Array.Copy(src, start, array, 0, length);
+		return array;
+	}
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Ixsazo.Mail.Common;
+using Ixsazo.Mail.MailApi;
+
+namespace Archives;
+
+internal static class PropertyContextSerializer
+{
+	private struct PropertyRecord : IEquatable<PropertyRecord>
+	{
+		private ushort id;
+
+		private ushort propertyType;
+
+		private uint value;
+
+		public PropertyRecord(ushort id, ushort propertyType, uint value)
+		{
+			this.id = id;
+			this.propertyType = propertyType;
+			this.value = value;
+		}
+
+		public readonly ushort GetId()
+		{
+			return id;
+		}
+
+		public void SetId(ushort newId)
+		{
+			id = newId;
+		}
+
+		public readonly ushort GetPropertyType()
+		{
+			return propertyType;
+		}
+
+		public void SetPropertyType(ushort newPropertyType)
+		{
+			propertyType = newPropertyType;
+		}
+
+		public readonly uint GetValue()
+		{
+			return value;
+		}
+
+		public void SetValue(uint newValue)
+		{
+			value = newValue;
+		}
+
+		public override readonly string ToString()
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("MailApiPropertyRecord");
+			stringBuilder.Append(" { ");
+			if (PrintMembers(stringBuilder))
+			{
+				stringBuilder.Append(' ');
+			}
+			stringBuilder.Append('}');
+			return stringBuilder.ToString();
+		}
+
+		private readonly bool PrintMembers(StringBuilder stringBuilderBeforePrint)
+		{
+			stringBuilderBeforePrint.Append("PropertyId");
+			stringBuilderBeforePrint.Append(" = ");
+			stringBuilderBeforePrint.Append(GetId().ToString());
+			stringBuilderBeforePrint.Append(", ");
+			stringBuilderBeforePrint.Append("PropertyType");
+			stringBuilderBeforePrint.Append(" = ");
+			stringBuilderBeforePrint.Append(GetPropertyType().ToString());
+			stringBuilderBeforePrint.Append(", ");
+			stringBuilderBeforePrint.Append("Value");
+			stringBuilderBeforePrint.Append(" = ");
+			stringBuilderBeforePrint.Append(GetValue().ToString());
+			return true;
+		}
+
+		public static bool operator !=(PropertyRecord left, PropertyRecord right)
+		{
+			return !(left == right);
+		}
+
+		public static bool operator ==(PropertyRecord left, PropertyRecord right)
+		{
+			return left.Equals(right);
+		}
+
+		public override readonly int GetHashCode()
+		{
+			return (((EqualityComparer<ushort>.Default.GetHashCode(id) * -1521134295) + EqualityComparer<ushort>.Default.GetHashCode(propertyType)) * -1521134295) + EqualityComparer<uint>.Default.GetHashCode(value);
+		}
+
+		public override readonly bool Equals(object obj)
+		{
+			if (obj is PropertyRecord other)
+			{
+				return Equals(other);
+			}
+			return false;
+		}
+
+		public readonly bool Equals(PropertyRecord other)
+		{
+			if (EqualityComparer<ushort>.Default.Equals(id, other.id) && EqualityComparer<ushort>.Default.Equals(propertyType, other.propertyType))
+			{
+				return EqualityComparer<uint>.Default.Equals(value, other.value);
+			}
+			return false;
+		}
+
+		public readonly void Deconstruct(out ushort recordId, out ushort recordPropertyType, out uint recordValue)
+		{
+			recordId = GetId();
+			recordPropertyType = GetPropertyType();
+			recordValue = GetValue();
+		}
+	}
+
+	public static byte[] SerializeProperties(IEnumerable<MailApiProperty> properties)
+	{
+		HeapWriter heapWriter = new HeapWriter();
+		List<PropertyRecord> list = new List<PropertyRecord>();
+		foreach (MailApiProperty item in from property in properties
+			orderby property.Id
+			select property)
+		{
+			ushort id = item.Id;
+			ushort type = (ushort)item.Type;
+			uint value = 0u;
+			if (item.Value == null)
+			{
+				continue;
+			}
+			switch (item.Type)
+			{
+			case MailApiPropertyType.Short:
+				value = (ushort)(short)item.GetInt32(0);
+				break;
+			case MailApiPropertyType.Long:
+			case MailApiPropertyType.Error:
+				value = (uint)item.GetInt32(0);
+				break;
+			case MailApiPropertyType.Boolean:
+				value = (item.GetBoolean(false) ? 1u : 0u);
+				break;
+			case MailApiPropertyType.String:
+			case MailApiPropertyType.Unicode:
+			{
+				string text = item.GetString() ?? string.Empty;
+				byte[] array = ((item.Type == MailApiPropertyType.Unicode) ? Encoding.Unicode.GetBytes(text) : Encoding.ASCII.GetBytes(text));
+				value = heapWriter.AddBlock(array);
+				break;
+			}
+			case MailApiPropertyType.Guid:
+			case MailApiPropertyType.Binary:
+			{
+				byte[] binary = item.GetBinary() ?? Array.Empty<byte>();
+				value = heapWriter.AddBlock(binary);
+				break;
+			}
+			case MailApiPropertyType.SysTime:
+			{
+				DateTime? dateTime = item.GetDateTime();
+				byte[] bytes = BitConverter.GetBytes(dateTime?.ToFileTimeUtc() ?? item.GetInt64(0L));
+				value = heapWriter.AddBlock(bytes);
+				break;
+			}
+			default:
+			{
+				string text2 = item.Value?.ToString() ?? "";
+				byte[] bytes2 = Encoding.Unicode.GetBytes(text2);
+				value = heapWriter.AddBlock(bytes2);
+				break;
+			}
+			}
+			list.Add(new PropertyRecord(id, type, value));
+		}
+		using MemoryStream memoryStream = new MemoryStream();
+		using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
+		{
+			foreach (PropertyRecord record in list)
+			{
+				binaryWriter.Write(record.GetId());
+				binaryWriter.Write(record.GetPropertyType());
+				binaryWriter.Write(record.GetValue());
+			}
+		}
+		uint recordsHid = heapWriter.AddBlock(memoryStream.ToArray());
+		using MemoryStream stream = new MemoryStream();
+		using BinaryWriter binaryWriter2 = new BinaryWriter(stream);
+		binaryWriter2.Write((byte)181);
+		binaryWriter2.Write((byte)2);
+		binaryWriter2.Write((byte)6);
+		binaryWriter2.Write((byte)0);
+		binaryWriter2.Write(recordsHid);
+		uint headerHid = heapWriter.AddBlock(stream.ToArray());
+		heapWriter.SetRoot(headerHid);
+		return heapWriter.Build();
+	}
+}

@@ -1,0 +1,120 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixsazo.Mail.Clients;
+using StringTables;
+
+namespace Ixsazo.Mail.Clients.Imap
+{
+	#region Imap Client
+	public partial class ImapClient : EmailClient, IImapClient, IDisposable
+	{
+		#region Public Methods and Operators
+
+		/// <summary>
+		/// 	<para>
+		/// 		Gets the list of capabilities supported by the server.
+		/// 	</para>
+		/// </summary>
+		/// <param name="cancellationToken">The cancellation token.</param>
+		/// <returns>The supported capabilities.</returns>
+		public async Task<string[]> GetCapabilitiesAsync(CancellationToken cancellationToken)
+		{
+			// Responses still waiting are read off first, so the tagged reply read below belongs
+			// to this command.
+			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+			string tag = NextTag();
+			await SendLineAsync(tag + StringTable.fyb()).ConfigureAwait(false);
+			var (lines, status) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
+			CheckTaggedStatus(status, StringTable.fyc(), tag);
+			// The cached set is cleared only after the status check passes, so a failed request
+			// leaves the earlier capabilities in place. Duplicate tokens collapse only if
+			// capabilitySet is a set type.
+			capabilitySet.Clear();
+			foreach (string line in lines)
+			{
+				if (line.StartsWith(StringTable.fyd(), StringComparison.OrdinalIgnoreCase))
+				{
+					// Skips the first 12 characters of the matching line, so the prefix checked
+					// above must be exactly 12 characters long. Tokens are split on single spaces,
+					// and empty entries are dropped.
+					string[] capabilities = line.Substring(12).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					foreach (string capability in capabilities)
+					{
+						capabilitySet.Add(capability.Trim());
+					}
+				}
+			}
+			return capabilitySet.ToArray();
+		}
+
+		/// <summary>
+		/// 	<para>
+		/// 		Permanently removes the messages marked as deleted, selecting the given folder first when needed.
+		/// 	</para>
+		/// </summary>
+		/// <param name="folderName">The folder name.</param>
+		/// <param name="cancellationToken">The cancellation token.</param>
+		public async Task CommitDeletesAsync(string folderName, CancellationToken cancellationToken = default(CancellationToken))
+		{
+			// A null or empty name runs the command on whatever folder is already selected. The
+			// name is compared ignoring case, so a folder differing only in case is not selected
+			// again.
+			if (!string.IsNullOrEmpty(folderName) && !string.Equals(CurrentFolder, folderName, StringComparison.OrdinalIgnoreCase))
+			{
+				await SelectFolderAsync(folderName, false, cancellationToken).ConfigureAwait(false);
+			}
+			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+			string tag = NextTag();
+			await SendLineAsync(tag + StringTable.gbm()).ConfigureAwait(false);
+			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.gbn(), tag);
+		}
+
+		/// <summary>
+		/// 	<para>
+		/// 		Creates a folder.
+		/// 	</para>
+		/// </summary>
+		/// <param name="folderName">The folder name.</param>
+		/// <param name="cancellationToken">The cancellation token.</param>
+		public override async Task CreateFolderAsync(string folderName, CancellationToken cancellationToken)
+		{
+			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+			string tag = NextTag();
+			string safeName = StripLineBreaks(folderName);
+			await SendLineAsync(tag + StringTable.fyy() + safeName + StringTable.fdw()).ConfigureAwait(false);
+			// The name with line breaks removed goes into the failure text, matching what was
+			// actually sent.
+			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.fyz() + safeName, tag);
+		}
+
+		/// <summary>
+		/// 	<para>
+		/// 		Deletes a folder.
+		/// 	</para>
+		/// </summary>
+		/// <param name="folderName">The folder name.</param>
+		/// <param name="cancellationToken">The cancellation token.</param>
+		public override async Task DeleteFolderAsync(string folderName, CancellationToken cancellationToken)
+		{
+			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+			string tag = NextTag();
+			string safeName = StripLineBreaks(folderName);
+			await SendLineAsync(tag + StringTable.fza() + safeName + StringTable.fdw()).ConfigureAwait(false);
+			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.fzb() + safeName, tag);
+		}
+		#endregion
+
+		/// <summary>
+		/// Removes CR and LF so a folder name cannot end the command line early and start a second
+		/// command. Null passes through as null.
+		/// </summary>
+		private static string StripLineBreaks(string value)
+		{
+			return value?.Replace("\r", string.Empty).Replace("\n", string.Empty);
+		}
+	}
+	#endregion
+}

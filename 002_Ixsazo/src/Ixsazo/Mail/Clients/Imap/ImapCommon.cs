@@ -1,0 +1,30 @@
+namespace Ixsazo.Mail.Clients.Imap;
+
+public delegate void ImapMonitoringEventHandler(object sender, ImapMonitoringEventArgs e);
+
+public delegate void ImapMonitoringErrorEventHandler(object sender, Exception ex);
+
+/// <summary>
+/// NotDefined is first and so equals 0, the value of an unset ImapStatusCode.
+/// </summary>
+public enum ImapStatusCode
+{
+    NotDefined,
+    Ok,
+    No,
+    Bad,
+    Preauth,
+    Bye,
+    Alert,
+    BadCharset,
+    Capability,
+    Parse,
+    PermanentFlags,
+    ReadOnly,
+    ReadWrite,
+    TryCreate,
+    UIDNext,
+    UIDValidity,
+    Unseen,
+    Unsolicited,
+}
