@@ -3,6 +3,9 @@ namespace Ixsazo.Mail.Common;
 /// <summary>Outlook file format versions.</summary>
 public enum FileFormatVersion
 {
+    /// <summary>The lowest version number of the unicode formats (Outlook 2003 and later).</summary>
+    Office2003 = 20,
+
     /// <summary>Outlook 2003-2010/365 unicode PST.</summary>
     Unicode = 0x17,
 

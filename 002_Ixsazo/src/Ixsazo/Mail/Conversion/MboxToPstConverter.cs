@@ -118,7 +118,7 @@ public static class MboxToPstConverter
 
             // The file is saved only after every message has been added. An exception partway
             // through skips the save.
-            pst.Save(null);
+            pst.Save();
 
             return count;
         }

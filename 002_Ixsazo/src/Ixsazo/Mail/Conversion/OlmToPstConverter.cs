@@ -87,7 +87,7 @@ public static class OlmToPstConverter
             }
 
             // 変更を保存
-            pst.Save(null);
+            pst.Save();
             return count;
         }
     }

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Archives;
-using Ixsazo.Mail.Calendar;
 using Ixsazo.Mail.Common;
-using Ixsazo.Mail.Contacts;
 using Ixsazo.Mail.Conversion;
-using Ixsazo.Mail.DataFile.Encoding;
-using Ixsazo.Mail.Formats.Msg;
 using Ixsazo.Mail.MailApi;
 using Ixsazo.Mail.Operations;
 using Ixsazo.Mail.Query;
-using Ixsazo.Mail.Structures;
 
 namespace Ixsazo.Mail.DataFile;
 

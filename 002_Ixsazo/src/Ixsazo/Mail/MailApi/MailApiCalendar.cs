@@ -9,7 +9,6 @@ using System.Text;
 
 using Ixsazo.Mail.Calendar;
 using Ixsazo.Mail.Common;
-using Ixsazo.Mail.Outlook;
 
 namespace Ixsazo.Mail.MailApi
 {
@@ -190,7 +189,7 @@ namespace Ixsazo.Mail.MailApi
         /// </summary>
         public MailApiCalendar()
         {
-            this.MessageClass = MessageClass.IPM_APPOINTMENT;
+            this.MessageClass = Constants.IPM_APPOINTMENT;
         }
 
 
@@ -239,7 +238,7 @@ namespace Ixsazo.Mail.MailApi
         /// Builds the item from a stored message. Body fields and the class are copied first, then
         /// appointment values are read tag by tag.
         /// </summary>
-        public MailApiCalendar(Ixsazo.Mail.Outlook.OutlookMessage message) : this()
+        public MailApiCalendar(OutlookMessage message) : this()
         {
             if (message == null) throw new ArgumentNullException(nameof(message));
 
@@ -249,7 +248,7 @@ namespace Ixsazo.Mail.MailApi
             this.BodyHtml = message.BodyHtml;
             this.BodyRtf = message.BodyRtf;
             // A blank or whitespace message class falls back to the appointment class.
-            this.MessageClass = string.IsNullOrWhiteSpace(message.MessageClass) ? MessageClass.IPM_APPOINTMENT : message.MessageClass;
+            this.MessageClass = string.IsNullOrWhiteSpace(message.MessageClass) ? Constants.IPM_APPOINTMENT : message.MessageClass;
             this.ItemId = message.EntryId;
 
             // 2. Map Appointment properties from raw props

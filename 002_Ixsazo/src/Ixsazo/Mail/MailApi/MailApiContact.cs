@@ -1,5 +1,4 @@
 using Ixsazo.Mail.MailApi;
-using Ixsazo.Mail.Outlook;
 using StringTables;
 using System;
 using System.IO;

@@ -4,7 +4,6 @@ using System.Net.Security;
 
 namespace Ixsazo.Mail.Clients.Imap;
 
-using static Strings;
 
 /// <summary>
 /// Awaited within the monitor loop, so the next line is not read until the handler finishes.

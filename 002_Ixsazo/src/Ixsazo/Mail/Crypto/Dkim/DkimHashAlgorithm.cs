@@ -8,10 +8,10 @@ public enum DkimHashAlgorithm
     /// <summary>
     /// RSA with SHA-256 (recommended).
     /// </summary>
-    RsaSha256,
+    Sha256,
 
     /// <summary>
     /// RSA with SHA-1 (legacy, not recommended for new deployments).
     /// </summary>
-    RsaSha1
+    Sha1
 }
