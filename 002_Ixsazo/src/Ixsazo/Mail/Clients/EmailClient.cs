@@ -4,32 +4,6 @@ using System.Net.Sockets;
 namespace Ixsazo.Mail.Clients;
 
 /// <summary>
-/// Security mode for email connections
-/// </summary>
-public enum SecurityOptions
-{
-    /// <summary>
-    /// No encryption
-    /// </summary>
-    None,
-
-    /// <summary>
-    /// Start with plain connection, then upgrade to TLS with STARTTLS
-    /// </summary>
-    StartTLS,
-
-    /// <summary>
-    /// Implicit SSL/TLS connection (connection starts encrypted)
-    /// </summary>
-    SSLImplicit,
-
-    /// <summary>
-    /// Automatically select security mode based on port
-    /// </summary>
-    Auto
-}
-
-/// <summary>
 /// Abstract base class for email clients with shared connection logic
 /// </summary>
 public abstract class EmailClient : IDisposable
@@ -173,7 +147,7 @@ public abstract class EmailClient : IDisposable
             // same stream; CRLF line endings are what the mail protocols expect, and AutoFlush
             // sends each command at once.
             _reader = new StreamReader(_stream, System.Text.Encoding.UTF8, true, -1, true);
-            _writer = new StreamWriter(_stream, System.Text.Encoding.UTF8, -1, true) { NewLine = "\r\n", AutoFlush = true };
+            _writer = new StreamWriter(_stream, new System.Text.UTF8Encoding(false), -1, true) { NewLine = "\r\n", AutoFlush = true };
         }
     }
 
@@ -206,7 +180,7 @@ public abstract class EmailClient : IDisposable
         else
         {
             _reader = new StreamReader(_stream, System.Text.Encoding.UTF8, true, -1, true);
-            _writer = new StreamWriter(_stream, System.Text.Encoding.UTF8, -1, true) { NewLine = "\r\n", AutoFlush = true };
+            _writer = new StreamWriter(_stream, new System.Text.UTF8Encoding(false), -1, true) { NewLine = "\r\n", AutoFlush = true };
         }
     }
 
@@ -227,7 +201,7 @@ public abstract class EmailClient : IDisposable
         // after the server's STARTTLS reply has been fully read.
         _stream = sslStream;
         _reader = new StreamReader(_stream, System.Text.Encoding.UTF8, true, -1, true);
-        _writer = new StreamWriter(_stream, System.Text.Encoding.UTF8, -1, true) { NewLine = "\r\n", AutoFlush = true };
+        _writer = new StreamWriter(_stream, new System.Text.UTF8Encoding(false), -1, true) { NewLine = "\r\n", AutoFlush = true };
     }
 
     /// <summary>
@@ -243,7 +217,7 @@ public abstract class EmailClient : IDisposable
         await sslStream.AuthenticateAsClientAsync(Host).ConfigureAwait(false);
         _stream = sslStream;
         _reader = new StreamReader(_stream, System.Text.Encoding.UTF8, true, -1, true);
-        _writer = new StreamWriter(_stream, System.Text.Encoding.UTF8, -1, true) { NewLine = "\r\n", AutoFlush = true };
+        _writer = new StreamWriter(_stream, new System.Text.UTF8Encoding(false), -1, true) { NewLine = "\r\n", AutoFlush = true };
     }
 
     /// <summary>
