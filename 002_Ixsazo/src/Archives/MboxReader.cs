@@ -200,7 +200,23 @@ internal class MboxReader : IDisposable
                 // WriteLine appends the writer's line terminator. The byte count uses the fixed
                 // separator instead, so file sizes can drift slightly from the count.
                 writer.WriteLine(fromLine);
-                writer.WriteLine(content);
+                using (var lines = new StringReader(content))
+                {
+                    // Body lines that the read unescaped get the writer's prefix back, so they are
+                    // not taken for markers when the chunk is read.
+                    bool inBody = false;
+                    string? line;
+                    while ((line = lines.ReadLine()) != null)
+                    {
+                        if (inBody && options.UnescapeFromMarker
+                            && (line.StartsWith(StringTable.evh(), StringComparison.Ordinal)
+                                || line.StartsWith(StringTable.fhd(), StringComparison.Ordinal)))
+                            line = StringTable.fdg() + line;
+                        inBody |= string.IsNullOrWhiteSpace(line);
+                        writer.WriteLine(line);
+                    }
+                }
+                writer.WriteLine();
                 written += bytes.Length;
             }
         }

@@ -56,7 +56,7 @@ public static class PstToMboxConverter
             var outputDir = targetPath;
             Directory.CreateDirectory(outputDir);
 
-            foreach (var folder in pst.RootFolder.EnumerateFolders(true))
+            foreach (var folder in pst.RootFolder.EnumerateFolders(true).Prepend(pst.RootFolder))
             {
                 // Empty folders are skipped, so they produce no mbox file.
                 if (folder.ContentCount == 0)
@@ -91,7 +91,7 @@ public static class PstToMboxConverter
 
             using (var writer = new Ixsazo.Mail.Mbox.MboxStorageWriter(targetPath, null))
             {
-                foreach (var folder in pst.RootFolder.EnumerateFolders(true))
+                foreach (var folder in pst.RootFolder.EnumerateFolders(true).Prepend(pst.RootFolder))
                 {
                     foreach (var msg in folder.GetMessages())
                     {

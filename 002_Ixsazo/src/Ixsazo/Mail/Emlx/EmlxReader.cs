@@ -212,9 +212,9 @@ namespace Ixsazo.Mail.Emlx
                 if (dictStart < 0 || dictEnd <= dictStart)
                     return metadata;
 
-                // The 7 is the length of "</dict>", so the closing tag is included in the
-                // substring.
-                string dictContent = plistXml.Substring(dictStart, dictEnd - dictStart + 7);
+                // Only the text between the outer "<dict>" (6 characters) and "</dict>" is kept,
+                // so the pattern below matches its elements rather than the whole dict.
+                string dictContent = plistXml.Substring(dictStart + 6, dictEnd - dictStart - 6);
 
                 // Parse key-value pairs using a regular expression
                 var matches = System.Text.RegularExpressions.Regex.Matches(
@@ -222,10 +222,18 @@ namespace Ixsazo.Mail.Emlx
                     @"<(key|string|integer|real|true|false|data|date|array|dict)(?:\s[^>]*)?>(.*?)</\1>|<(true|false)\s*/>",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
 
+                // A <key> element names the value element that follows it.
+                string? key = null;
                 foreach (System.Text.RegularExpressions.Match match in matches)
                 {
-                    string key = match.Groups[1].Value.Trim();
-                    string value = match.Groups[3].Value.Trim();
+                    if (match.Groups[1].Value.Equals("key", StringComparison.OrdinalIgnoreCase))
+                    {
+                        key = match.Groups[2].Value.Trim();
+                        continue;
+                    }
+                    if (key == null) continue;
+
+                    string value = (match.Groups[3].Success ? match.Groups[3].Value : match.Groups[2].Value).Trim();
 
                     switch (key.ToLowerInvariant())
                     {
@@ -260,6 +268,7 @@ namespace Ixsazo.Mail.Emlx
                             metadata.CustomProperties[key] = value;
                             break;
                     }
+                    key = null;
                 }
             }
             catch

@@ -758,14 +758,14 @@ public class ThunderbirdMailbox : IDisposable
         }
 
         using var pst = DataFile.OutlookDataFile.Create(outputPstPath, Common.FileFormatVersion.Unicode, Common.FileFormat.Pst);
-        var pstRoot = pst.RootFolder.AddSubFolder(rootFolderName, DataFile.DataFileFolderKind.Inbox);
+        var pstRoot = pst.RootFolder.AddSubFolder(rootFolderName, DataFile.KnownContainerClasses.Note);
 
         // A flat source, or a request not to preserve hierarchy, puts every message into a single
         // Inbox folder under the new root folder.
         if (_isFlatMode || !preserveHierarchy)
         {
             // Flat structure into root
-            var subTarget = pstRoot.AddSubFolder(ThunderbirdConstants.InboxFolderName, DataFile.DataFileFolderKind.Inbox);
+            var subTarget = pstRoot.AddSubFolder(ThunderbirdConstants.InboxFolderName, DataFile.KnownContainerClasses.Note);
             foreach (var message in EnumerateMessages())
             {
                 subTarget.AddMessage(message);
@@ -804,7 +804,7 @@ public class ThunderbirdMailbox : IDisposable
             currentPath = string.IsNullOrEmpty(currentPath) ? part : currentPath + "/" + part;
             if (!mapping.TryGetValue(currentPath, out var sub))
             {
-                sub = current.AddSubFolder(part, DataFile.DataFileFolderKind.Inbox);
+                sub = current.AddSubFolder(part, DataFile.KnownContainerClasses.Note);
                 mapping[currentPath] = sub;
             }
             current = sub;

@@ -93,9 +93,9 @@ namespace Ixsazo.Mail.Tools
                 // Check for PST signature
                 if (HasSignature(buffer, 0, PstSignature))
                 {
-                    // The two bytes at offset 10 are read in platform byte order. A short read
-                    // counts as 0, which gives Pst.
-                    var enterpriseIndicator = bytesRead >= 12 ? BitConverter.ToUInt16(buffer, 10) : (ushort)0;
+                    // The two bytes at offset 8 (the client marker PstHeader writes) are read in
+                    // platform byte order. A short read counts as 0, which gives Pst.
+                    var enterpriseIndicator = bytesRead >= 10 ? BitConverter.ToUInt16(buffer, 8) : (ushort)0;
                     return enterpriseIndicator == 0x4F53
                         ? new FileFormatInfo(FileFormatType.Ost)
                         : new FileFormatInfo(FileFormatType.Pst);
@@ -117,6 +117,12 @@ namespace Ixsazo.Mail.Tools
                 // Check for Lotus Notes
                 if (buffer[0] == 0x1A && (buffer[1] == '\x00' || buffer[1] == '\x01'))
                     return new FileFormatInfo(FileFormatType.Nsf);
+
+                // Check for EMLX (a first line with the byte count of the message that follows)
+                var firstLineEnd = Array.IndexOf(buffer, (byte)'\n', 0, bytesRead);
+                if (firstLineEnd > 0 && char.IsAsciiDigit((char)buffer[0]) &&
+                    buffer.Take(firstLineEnd).All(b => char.IsAsciiDigit((char)b) || b == '\r'))
+                    return new FileFormatInfo(FileFormatType.Emlx);
 
                 // Check for text-based formats
                 var textContent = Encoding.UTF8.GetString(buffer, 0, bytesRead);
