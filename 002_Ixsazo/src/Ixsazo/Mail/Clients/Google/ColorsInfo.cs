@@ -4,8 +4,6 @@ using System.Text.Json.Serialization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Security;
-using Ixsazo.Net.Security.Authentication;
-using Ixsazo.Mail.Transport;
 using Ixsazo.Mail.Mime;
 
 namespace Ixsazo.Mail.Clients.Google

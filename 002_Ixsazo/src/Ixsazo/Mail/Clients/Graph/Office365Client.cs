@@ -249,7 +249,7 @@ namespace Ixsazo.Mail.Clients.Graph
             return ListMessagesAsync(folderId, new GraphQueryOptions { Top = top }, token);
         }
         public async Task<List<GraphMessageInfo>> ListMessagesAsync(string folderId,
-            GraphQueryOptions options = null, CancellationToken token = default)
+            GraphQueryOptions options, CancellationToken token = default)
         {
             options ??= GraphQueryOptions.Default;
             var queryParams = new List<string>();
@@ -729,48 +729,6 @@ namespace Ixsazo.Mail.Clients.Graph
         {
             return CreateContactAsync(contact).GetAwaiter().GetResult();
         }
-        public async Task<GraphContactInfo> CreateContactAsync(MailApiContact contact,
-            CancellationToken token = default)
-        {
-            if (contact == null)
-                throw new ArgumentNullException("contact");
-            var body = new Dictionary<string, object>();
-            if (!string.IsNullOrEmpty(contact.GivenName))
-                body["givenName"] = contact.GivenName;
-            if (!string.IsNullOrEmpty(contact.Surname))
-                body["surname"] = contact.Surname;
-            if (!string.IsNullOrEmpty(contact.DisplayName))
-                body["displayName"] = contact.DisplayName;
-            if (contact.EmailAddresses != null && contact.EmailAddresses.Count > 0)
-            {
-                var emails = new List<Dictionary<string, object>>();
-                foreach (var email in contact.EmailAddresses)
-                {
-                    emails.Add(new Dictionary<string, object>
-                    {
-                        ["address"] = email.Address,
-                        ["name"] = email.DisplayName ?? email.Address
-                    });
-                }
-
-                body["emailAddresses"] = emails;
-            }
-
-            if (!string.IsNullOrEmpty(contact.CompanyName))
-                body["companyName"] = contact.CompanyName;
-            if (!string.IsNullOrEmpty(contact.JobTitle))
-                body["jobTitle"] = contact.JobTitle;
-            if (contact.HomePhones != null && contact.HomePhones.Count > 0)
-                body["homePhones"] = new List<string>(contact.HomePhones);
-            if (contact.BusinessPhones != null && contact.BusinessPhones.Count > 0)
-                body["businessPhones"] = new List<string>(contact.BusinessPhones);
-            if (!string.IsNullOrEmpty(contact.MobilePhone1))
-                body["mobilePhone"] = contact.MobilePhone1;
-            string url = BaseUserPath + "/contacts";
-            string json = JsonSerializer.Serialize(body);
-            using var doc = await PostJsonAsync(url, json, token).ConfigureAwait(false);
-            return ParseContactInfo(doc.RootElement);
-        }
         public void DeleteContact(string contactId)
         {
             DeleteContactAsync(contactId).GetAwaiter().GetResult();
@@ -804,56 +762,6 @@ namespace Ixsazo.Mail.Clients.Graph
         public GraphEventInfo CreateEvent(MailApiCalendar calendarEvent)
         {
             return CreateEventAsync(calendarEvent).GetAwaiter().GetResult();
-        }
-        public async Task<GraphEventInfo> CreateEventAsync(MailApiCalendar calendarEvent,
-            CancellationToken token = default)
-        {
-            if (calendarEvent == null)
-                throw new ArgumentNullException("calendarEvent");
-            var body = new Dictionary<string, object>();
-            if (!string.IsNullOrEmpty(calendarEvent.Subject))
-                body["subject"] = calendarEvent.Subject;
-            if (!string.IsNullOrEmpty(calendarEvent.BodyHtml))
-                body["body"] = new Dictionary<string, string>
-                {
-                    ["contentType"] = "html", ["content"] = calendarEvent.BodyHtml
-                };
-            if (!string.IsNullOrEmpty(calendarEvent.BodyPlainText))
-                body["bodyPreview"] = calendarEvent.BodyPlainText;
-            // Times are converted to UTC and labelled "UTC", so a local DateTime is shifted by the
-            // machine's offset first.
-            if (calendarEvent.StartTime.HasValue)
-                body["start"] = new Dictionary<string, object>
-                {
-                    ["dateTime"] = calendarEvent.StartTime.Value.ToUniversalTime()
-                        .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
-                    ["timeZone"] = "UTC"
-                };
-            if (calendarEvent.EndTime.HasValue)
-                body["end"] = new Dictionary<string, object>
-                {
-                    ["dateTime"] = calendarEvent.EndTime.Value.ToUniversalTime()
-                        .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
-                    ["timeZone"] = "UTC"
-                };
-            if (!string.IsNullOrEmpty(calendarEvent.Location))
-                body["location"] = new Dictionary<string, string> { ["displayName"] = calendarEvent.Location };
-            if (!string.IsNullOrEmpty(calendarEvent.Recurrence))
-                body["recurrence"] = new Dictionary<string, object>
-                {
-                    ["pattern"] = new Dictionary<string, object> { ["type"] = "rrule" },
-                    ["range"] = new Dictionary<string, object>
-                    {
-                        ["type"] = "endDate",
-                        ["startDate"] = DateTime.Now.ToString("yyyy-MM-dd"),
-                        ["endDate"] = DateTime.Now.AddDays(365).ToString("yyyy-MM-dd")
-                    },
-                    ["recurrence"] = calendarEvent.Recurrence
-                };
-            string url = BaseUserPath + "/events";
-            string json = JsonSerializer.Serialize(body);
-            using var doc = await PostJsonAsync(url, json, token).ConfigureAwait(false);
-            return ParseEventInfo(doc.RootElement);
         }
         public void DeleteEvent(string eventId)
         {
@@ -918,25 +826,23 @@ namespace Ixsazo.Mail.Clients.Graph
                         .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                     ["timeZone"] = "UTC"
                 };
-            if (task.StartDateTime.HasValue)
+            if (task.StartDate.HasValue)
                 body["startDateTime"] = new Dictionary<string, object>
                 {
-                    ["dateTime"] = task.StartDateTime.Value.ToUniversalTime()
+                    ["dateTime"] = task.StartDate.Value.ToUniversalTime()
                         .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                     ["timeZone"] = "UTC"
                 };
-            if (task.CompletedDate.HasValue)
+            if (task.DateCompleted.HasValue)
                 body["completedDateTime"] = new Dictionary<string, object>
                 {
-                    ["dateTime"] = task.CompletedDate.Value.ToUniversalTime()
+                    ["dateTime"] = task.DateCompleted.Value.ToUniversalTime()
                         .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
                     ["timeZone"] = "UTC"
                 };
-            if (task.Importance != null)
-                body["importance"] = task.Importance;
+            body["importance"] = task.Importance.ToString().ToLowerInvariant();
             // Sensitivity is lowercased before sending, for example "Private" becomes "private".
-            if (!string.IsNullOrEmpty(task.Sensitivity))
-                body["sensitivity"] = task.Sensitivity.ToLowerInvariant();
+            body["sensitivity"] = task.Sensitivity.ToString().ToLowerInvariant();
             if (task.Categories != null && task.Categories.Count > 0)
                 body["categories"] = new List<string>(task.Categories);
             string url;
@@ -987,7 +893,10 @@ namespace Ixsazo.Mail.Clients.Graph
                 var root = doc.RootElement;
                 if (root.TryGetProperty("value", out var arr))
                     foreach (var item in arr.EnumerateArray())
-                        allMessages.Add(ParseMessageInfo(item));
+                        if (item.TryGetProperty("@removed", out _))
+                            deltaResult.DeletedMessageIds.Add(item.GetProperty("id").GetString());
+                        else
+                            allMessages.Add(ParseMessageInfo(item));
                 // nextLink and deltaLink are never on the same page. While nextLink is present,
                 // paging continues. The deltaLink appears only on the last page and is kept for
                 // the next call.
@@ -1008,9 +917,9 @@ namespace Ixsazo.Mail.Clients.Graph
                 }
             }
 
-            // Every message returned by the delta pages ends up in Added, whether it is new or
-            // changed.
-            deltaResult.Added = allMessages;
+            // Every message returned by the delta pages, and not removed, ends up in
+            // NewOrUpdatedMessages, whether it is new or changed.
+            deltaResult.NewOrUpdatedMessages = allMessages;
             return deltaResult;
         }
     }

@@ -55,13 +55,13 @@ public static class ExchangeDataSynchronizer
                 report.MessagesAdded++;
             }
 
-            // Changed items are fetched in full and added like new ones; they count toward
+            // Changed items are fetched in full and replace their local copy; they count toward
             // MessagesUpdated instead of MessagesAdded.
             foreach (ExchangeMessageSummary item in ewsResult.ChangedItems)
             {
                 OutlookMessage mapiMsg = await ewsClient.FetchItemAsync(item.UniqueUri, token).ConfigureAwait(false);
-                localFolder.AddMessage(mapiMsg);
-                report.MessagesUpdated++;
+                if (AddOrUpdate(localFolder, mapiMsg)) report.MessagesUpdated++;
+                else report.MessagesAdded++;
             }
 
             // Deletions are only counted in the report, and only when MirrorDeletions is set; the
@@ -126,13 +126,13 @@ public static class ExchangeDataSynchronizer
             // decides how to treat a first run.
             GraphDeltaResult delta = await graphClient.SyncFolderAsync(graphFolderId, options.SavedSyncState, token).ConfigureAwait(false);
 
-            // Graph reports new and changed messages together, so every one of them counts as
-            // added.
+            // Graph reports new and changed messages together; one that already has a local copy
+            // replaces it and counts as updated, the others count as added.
             foreach (GraphMessageInfo msg in delta.NewOrUpdatedMessages)
             {
                 OutlookMessage mapiMsg = await graphClient.FetchMapiMessageAsync(msg.Id, token).ConfigureAwait(false);
-                localFolder.AddMessage(mapiMsg);
-                report.MessagesAdded++;
+                if (AddOrUpdate(localFolder, mapiMsg)) report.MessagesUpdated++;
+                else report.MessagesAdded++;
             }
 
             if (options.MirrorDeletions && delta.DeletedMessageIds.Count > 0)
@@ -173,7 +173,7 @@ public static class ExchangeDataSynchronizer
     {
         // With create set to true, an empty predefined folder is made when it is missing, and the
         // upload then returns 0.
-        DataFolder? pstFolder = pst.GetPredefinedFolder(sourcePstFolder, create: true);
+        DataFolder? pstFolder = pst.GetPredefinedFolder(sourcePstFolder, createIfNotExist: true);
         if (pstFolder == null) return 0;
 
         int uploaded = 0;
@@ -197,7 +197,7 @@ public static class ExchangeDataSynchronizer
         string targetGraphFolderId = "inbox",
         CancellationToken token = default)
     {
-        DataFolder? pstFolder = pst.GetPredefinedFolder(sourcePstFolder, create: true);
+        DataFolder? pstFolder = pst.GetPredefinedFolder(sourcePstFolder, createIfNotExist: true);
         if (pstFolder == null) return 0;
 
         int uploaded = 0;
@@ -207,6 +207,23 @@ public static class ExchangeDataSynchronizer
             uploaded++;
         }
         return uploaded;
+    }
+
+    /// <summary>
+    /// Replaces the local copy of a message (found by its Internet message id) and returns true,
+    /// or adds the message when it has none and returns false.
+    /// </summary>
+    private static bool AddOrUpdate(DataFolder folder, OutlookMessage message)
+    {
+        OutlookMessage? local = string.IsNullOrEmpty(message.InternetMessageId) ? null
+            : folder.GetMessages().FirstOrDefault(m => m.InternetMessageId == message.InternetMessageId);
+        if (local == null)
+        {
+            folder.AddMessage(message);
+            return false;
+        }
+        message.EntryId = local.EntryId;
+        return folder.UpdateMessage(message);
     }
 
     /// <summary>

@@ -1,0 +1,17 @@
+namespace Ixsazo.Mail.Clients.Graph;
+
+/// <summary>Metadata of a contact.</summary>
+public class GraphContactInfo
+{
+	/// <summary>Gets or sets the contact id.</summary>
+	public string Id { get; set; } = string.Empty;
+
+	/// <summary>Gets or sets the display name.</summary>
+	public string DisplayName { get; set; } = string.Empty;
+
+	/// <summary>Gets or sets the first e-mail address.</summary>
+	public string? EmailAddress { get; set; }
+
+	/// <summary>Gets or sets the company name.</summary>
+	public string? CompanyName { get; set; }
+}
