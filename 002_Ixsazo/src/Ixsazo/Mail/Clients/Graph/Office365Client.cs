@@ -658,8 +658,8 @@ namespace Ixsazo.Mail.Clients.Graph
                 // (11,534,336-byte) file it reads "bytes 5242880-10485759/11534336".
                 long end = offset + totalRead - 1;
                 using var req = new HttpRequestMessage(HttpMethod.Put, uploadUrl);
-                req.Headers.Add("Content-Range", "bytes " + offset + "-" + end + "/" + fileSize);
                 req.Content = new ByteArrayContent(buffer, 0, totalRead);
+                req.Content.Headers.Add("Content-Range", "bytes " + offset + "-" + end + "/" + fileSize);
                 req.Content.Headers.ContentType =
                     new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
                 HttpResponseMessage resp;
