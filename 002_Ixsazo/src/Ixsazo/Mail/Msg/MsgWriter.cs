@@ -1,6 +1,7 @@
 using Ixsazo.Mail.MailApi;
 using Archives;
 using Ixsazo.Mail.Mime;
+using StringTables;
 
 namespace Ixsazo.Mail.Msg;
 
@@ -193,14 +194,15 @@ public static class MsgWriter
             currentOffset += 16;
         }
 
-        storage.AddStream("__properties_version1.0", topHeader);
+        // The property stream and storage names are the ones MsgReader looks for.
+        storage.AddStream(StringTable.fds(), topHeader);
 
         for (int i = 0; i < message.Recipients.Count; i++)
         {
             var r = message.Recipients[i];
-            // Substorage names use the zero-based index as eight hex digits. Example: index 10
-            // gives __recip_version1.0_#0000000A.
-            string rName = $"__recip_version1.0_#{i:X8}";
+            // Substorage names end in the zero-based index as eight hex digits. Example: index 10
+            // ends in 0000000A.
+            string rName = $"{StringTable.fdt()}{i:X8}";
             storage.AddStorage(rName);
 
             var rFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -218,13 +220,13 @@ public static class MsgWriter
             // Recipient and attachment property streams use the shorter 8-byte header built by
             // CreateMapiHeader.
             byte[] rHeader = CreateMapiHeader(rFixed, rVar);
-            storage.AddStream(rName + "/__properties_version1.0", rHeader);
+            storage.AddStream(rName + "/" + StringTable.fds(), rHeader);
         }
 
         for (int i = 0; i < message.Attachments.Count; i++)
         {
             var att = message.Attachments[i];
-            string aName = $"__attach_version1.0_#{i:X8}";
+            string aName = $"{StringTable.fdv()}{i:X8}";
             storage.AddStorage(aName);
 
             var aFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -254,7 +256,7 @@ public static class MsgWriter
             AddVarProp(storage, aName, aVar, PR_DISPLAY_NAME_W, displayName);
 
             byte[] aHeader = CreateMapiHeader(aFixed, aVar);
-            storage.AddStream(aName + "/__properties_version1.0", aHeader);
+            storage.AddStream(aName + "/" + StringTable.fds(), aHeader);
         }
 
         storage.Save(stream);
