@@ -155,13 +155,9 @@ internal class CompoundFileReader : IDisposable
 		for (int i = 0; i < totalEntries; i++)
 		{
 			int entryOffset = i * CompoundFileConstants.DirectoryEntrySize;
-			// Slots with object type 0 are unused and are dropped, so list indices only match
-			// directory stream ids when no earlier slot is empty.
-			if (directoryBytes[entryOffset + 66] != CompoundFileConstants.UnknownObjectType) // Not empty
-			{
-				DirectoryEntry entry = DirectoryEntry.FromBytes(directoryBytes, entryOffset);
-				this.directoryEntries.Add(entry);
-			}
+			// Unused slots (object type 0) are kept too, so list indices stay the directory stream
+			// ids that sibling and child links point at.
+			this.directoryEntries.Add(DirectoryEntry.FromBytes(directoryBytes, entryOffset));
 		}
 
 		// Build mini FAT and read the mini stream (root entry's data)

@@ -9,7 +9,7 @@ namespace Archives;
 /// <summary>
 /// Writes an OLE compound file (version 3, 512-byte sectors): storages and streams addressed by
 /// "storage/stream" paths, streams under the cutoff in the mini stream, and a directory whose
-/// siblings form a balanced tree (all black).
+/// siblings form a balanced red-black tree (only the nodes of an incomplete last level red).
 /// </summary>
 internal class CompoundFileWriter
 {
@@ -98,10 +98,11 @@ internal class CompoundFileWriter
 			node.Entry.SetLeftSiblingId(CompoundFileConstants.NoStreamId);
 			node.Entry.SetRightSiblingId(CompoundFileConstants.NoStreamId);
 			node.Entry.SetChildId(CompoundFileConstants.NoStreamId);
-			node.Entry.SetStartSectorId(CompoundFileConstants.EndOfChainId);
+			// A storage has no sectors: its start sector is zero.
+			node.Entry.SetStartSectorId(node.Type == CompoundFileConstants.StorageObjectType ? 0 : CompoundFileConstants.EndOfChainId);
 		}
 		foreach (Node node in nodes.Where(n => n.Children.Count > 0))
-			node.Entry.SetChildId((uint)LinkSiblings(node.Children, 0, node.Children.Count - 1));
+			node.Entry.SetChildId((uint)LinkSiblings(node.Children, 0, node.Children.Count - 1, 0, System.Numerics.BitOperations.Log2((uint)node.Children.Count)));
 
 		var fat = new List<uint>();
 		var sectors = new List<byte[]>();
@@ -203,14 +204,17 @@ internal class CompoundFileWriter
 	}
 
 	/// <summary>
-	/// Makes a balanced tree of the sorted siblings and gives the id of its root.
+	/// Makes a balanced tree of the sorted siblings and gives the id of its root. Every level above
+	/// the deepest one is full, so the tree keeps the red-black rules when the nodes of the deepest
+	/// level (below the root) are red and all others black.
 	/// </summary>
-	private static int LinkSiblings(List<Node> siblings, int low, int high)
+	private static int LinkSiblings(List<Node> siblings, int low, int high, int depth, int deepest)
 	{
 		int mid = (low + high) / 2;
 		Node node = siblings[mid];
-		if (mid > low) node.Entry.SetLeftSiblingId((uint)LinkSiblings(siblings, low, mid - 1));
-		if (mid < high) node.Entry.SetRightSiblingId((uint)LinkSiblings(siblings, mid + 1, high));
+		if (depth == deepest && depth > 0) node.Entry.SetColorFlag(CompoundFileConstants.RedColor);
+		if (mid > low) node.Entry.SetLeftSiblingId((uint)LinkSiblings(siblings, low, mid - 1, depth + 1, deepest));
+		if (mid < high) node.Entry.SetRightSiblingId((uint)LinkSiblings(siblings, mid + 1, high, depth + 1, deepest));
 		return node.Id;
 	}
 
@@ -243,6 +247,7 @@ internal class CompoundFileWriter
 	private static DirectoryEntry UnusedEntry()
 	{
 		var entry = new DirectoryEntry(string.Empty, CompoundFileConstants.UnknownObjectType);
+		entry.SetColorFlag(CompoundFileConstants.RedColor);
 		entry.SetLeftSiblingId(CompoundFileConstants.NoStreamId);
 		entry.SetRightSiblingId(CompoundFileConstants.NoStreamId);
 		entry.SetChildId(CompoundFileConstants.NoStreamId);

@@ -324,15 +324,15 @@ public static class MsgReader
                 if (propEntry != null)
                 {
                     byte[] data = cfb.ReadStream(propEntry);
-                    // Strip trailing UTF-16 NUL (0x0000) or single ASCII NUL.
+                    // Strip trailing UTF-16 NUL (0x0000) or single 8-bit NUL.
                     int len = data.Length;
-                    // Unicode values lose a two-byte terminator, while ASCII values lose a single
-                    // zero byte.
+                    // Unicode values lose a two-byte terminator, while 8-bit values (read as UTF-8,
+                    // as MsgWriter writes them) lose a single zero byte.
                     if (propType == 0x001F && len >= 2 && data[len - 1] == 0 && data[len - 2] == 0) len -= 2;
                     else if (propType == 0x001E && len >= 1 && data[len - 1] == 0) len -= 1;
                     string value = propType == 0x001F
                         ? System.Text.Encoding.Unicode.GetString(data, 0, Math.Max(0, len))
-                        : System.Text.Encoding.ASCII.GetString(data, 0, Math.Max(0, len));
+                        : System.Text.Encoding.UTF8.GetString(data, 0, Math.Max(0, len));
                     properties[key] = new MailApiProperty(key, value);
                 }
             }

@@ -94,8 +94,9 @@ public static class MsgWriter
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
             if (typeTag == 0x0003 || typeTag == 0x0002 || typeTag == 0x000B)
             {
-                // Any of the three types is read with GetInt32 and stored as 4 bytes.
-                if (!fixedPropList.Any(x => x.tag == prop.Tag)) AddFixedProp(fixedPropList, prop.Tag, prop.GetInt32(0));
+                // Each is stored as 4 bytes; a boolean as 1 or 0.
+                int value = typeTag == 0x000B ? (prop.GetBoolean() ? 1 : 0) : prop.GetInt32(0);
+                if (!fixedPropList.Any(x => x.tag == prop.Tag)) AddFixedProp(fixedPropList, prop.Tag, value);
             }
         }
 
@@ -138,14 +139,16 @@ public static class MsgWriter
         foreach (var prop in message.Properties.Values)
         {
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
-            // Both 8-bit and Unicode string tags are written through the UTF-16 overload while
-            // keeping their original tag.
+            // Unicode strings are written as UTF-16, 8-bit strings as UTF-8 with a one-byte
+            // terminator, the way MsgReader reads them back.
             if (typeTag == 0x001F || typeTag == 0x001E) // String
             {
                 if (!varPropList.Any(x => x.tag == prop.Tag))
                 {
                     string? strVal = prop.GetString();
-                    if (!string.IsNullOrEmpty(strVal))
+                    if (!string.IsNullOrEmpty(strVal) && typeTag == 0x001E)
+                        AddVarProp(storage, string.Empty, varPropList, prop.Tag, System.Text.Encoding.UTF8.GetBytes(strVal + "\0"));
+                    else if (!string.IsNullOrEmpty(strVal))
                         AddVarProp(storage, string.Empty, varPropList, prop.Tag, strVal);
                 }
             }
