@@ -320,9 +320,8 @@ namespace Ixsazo.Mail.MailApi
             // The NoReply address is used only when Organizer or its address is null. An empty
             // address is kept as it is.
             var sender = this.Organizer?.EmailAddress ?? EmailAddressValues.NoReply;
-            // The object initializer runs after the constructor, so the MessageClass set in it
-            // replaces the class string passed as the second argument.
-            var msg = new OutlookMessage(sender, "IPM.Appointment", this.Subject, this.Body)
+            // No recipient text is passed: the attendees become the recipients below.
+            var msg = new OutlookMessage(sender, null, this.Subject, this.Body)
             {
                 MessageClass = this.MessageClass,
                 EntryId = this.ItemId,
@@ -556,8 +555,8 @@ namespace Ixsazo.Mail.MailApi
 
         /// <summary>
         /// This is a line-based reader. Lines that match none of the prefixes are skipped, and each
-        /// match overwrites the earlier value. The last SUMMARY, DESCRIPTION or UID line wins,
-        /// including one inside a nested component such as VALARM.
+        /// match overwrites the earlier value. The last SUMMARY, DESCRIPTION or UID line wins; the
+        /// lines of a VALARM, whose DESCRIPTION is the reminder text, are skipped.
         /// </summary>
         public static MailApiCalendar FromICalendarString(string icsContent)
         {
@@ -567,10 +566,14 @@ namespace Ixsazo.Mail.MailApi
             using (var reader = new StringReader(icsContent))
             {
                 string? line;
+                bool inAlarm = false;
                 while ((line = reader.ReadLine()) != null)
                 {
                     // Trimming lets the prefix checks match lines that start with whitespace.
                     line = line.Trim();
+                    if (line.StartsWith("BEGIN:VALARM", StringComparison.OrdinalIgnoreCase)) inAlarm = true;
+                    else if (line.StartsWith("END:VALARM", StringComparison.OrdinalIgnoreCase)) inAlarm = false;
+                    if (inAlarm) continue;
                     if (line.StartsWith("SUMMARY:", StringComparison.OrdinalIgnoreCase))
                     {
                         // 8 is the length of "SUMMARY:". The value is kept as written, without

@@ -143,9 +143,10 @@ namespace Ixsazo.Mail.MailApi
                 Photo = new MailApiContactPhoto(photoAttachment.Data, MailApiContactPhotoImageFormat.Jpeg);
             }
 
+            // The photo attachment is kept as Photo only; GetUnderlyingMessage adds it back once.
             foreach (var attach in message.Attachments)
             {
-                Attachments.Add(attach);
+                if (Photo == null || attach != photoAttachment) Attachments.Add(attach);
             }
 
             foreach (var recip in message.Recipients)

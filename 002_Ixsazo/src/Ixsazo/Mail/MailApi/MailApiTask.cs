@@ -105,7 +105,8 @@ namespace Ixsazo.Mail.MailApi
             var priority = message.GetNullableInt32Property(PR_TASK_PRIORITY_MSG);
             if (priority.HasValue)
             {
-                Priority = (MailApiTaskPriority)priority.Value;
+                // The MAPI priority runs -1, 0, 1 for Low, Normal, High.
+                Priority = (MailApiTaskPriority)(priority.Value + 1);
             }
 
             var actualEffort = message.GetNullableInt32Property(PR_TASK_ACTUAL_EFFORT);
@@ -248,7 +249,7 @@ namespace Ixsazo.Mail.MailApi
             message.SetProperty(new MailApiProperty(PR_TASK_STATUS, (int)Status));
             // A double is passed, matching the Double branch the reader checks first.
             message.SetProperty(new MailApiProperty(PR_TASK_COMPLETE, PercentComplete));
-            message.SetProperty(new MailApiProperty(PR_TASK_PRIORITY_MSG, (int)Priority));
+            message.SetProperty(new MailApiProperty(PR_TASK_PRIORITY_MSG, (int)Priority - 1));
 
             // Zero or negative effort is not written. On read the property is absent, so the value
             // comes back as 0, not as the negative number.

@@ -1305,6 +1305,15 @@ namespace Ixsazo.Mail.MailApi
             if (stream == null)
                 throw new ArgumentNullException(StringTable.etq());
 
+            // The format probes below rewind the stream, so one that cannot seek is read into memory first.
+            if (!stream.CanSeek)
+            {
+                var buffered = new MemoryStream();
+                stream.CopyTo(buffered);
+                buffered.Position = 0;
+                stream = buffered;
+            }
+
             if (IsMsgFormat(stream))
             {
                 return Ixsazo.Mail.Msg.MsgReader.FromStream(stream);

@@ -365,6 +365,9 @@ public static class MsgReader
                     case 0x0014: // 64-bit integer
                         properties[key] = new MailApiProperty(key, BitConverter.ToInt64(valueBytes, 0));
                         break;
+                    case 0x0005: // double
+                        properties[key] = new MailApiProperty(key, BitConverter.ToDouble(valueBytes, 0));
+                        break;
                     case 0x000B: // boolean
                         properties[key] = new MailApiProperty(key, BitConverter.ToUInt32(valueBytes, 0) != 0);
                         break;

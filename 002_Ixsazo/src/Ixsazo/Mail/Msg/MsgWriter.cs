@@ -87,16 +87,25 @@ public static class MsgWriter
         if (message.CreationTime.HasValue) AddFixedProp(fixedPropList, PR_CREATION_TIME, message.CreationTime.Value);
         if (message.LastModificationTime.HasValue) AddFixedProp(fixedPropList, PR_LAST_MODIFICATION_TIME, message.LastModificationTime.Value);
 
-        // Only 32-bit, 16-bit and boolean custom properties go into the fixed list. A tag already
-        // written from a typed field above wins, and the custom value is dropped.
+        // 32-bit, 16-bit, boolean, double and time custom properties go into the fixed list. A tag
+        // already written from a typed field above wins, and the custom value is dropped.
         foreach (var prop in message.Properties.Values)
         {
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
+            if (fixedPropList.Any(x => x.tag == prop.Tag)) continue;
             if (typeTag == 0x0003 || typeTag == 0x0002 || typeTag == 0x000B)
             {
                 // Each is stored as 4 bytes; a boolean as 1 or 0.
                 int value = typeTag == 0x000B ? (prop.GetBoolean() ? 1 : 0) : prop.GetInt32(0);
-                if (!fixedPropList.Any(x => x.tag == prop.Tag)) AddFixedProp(fixedPropList, prop.Tag, value);
+                AddFixedProp(fixedPropList, prop.Tag, value);
+            }
+            else if (typeTag == 0x0040 && prop.GetDateTime() is DateTime time)
+            {
+                AddFixedProp(fixedPropList, prop.Tag, time);
+            }
+            else if (typeTag == 0x0005)
+            {
+                fixedPropList.Add((prop.Tag, 0x00000006u, BitConverter.GetBytes(prop.GetDouble())));
             }
         }
 

@@ -31,7 +31,7 @@ namespace Ixsazo.Mail.Tnef
         /// </summary>
         public static TnefAttribute? Read(BinaryReader reader)
         {
-            int level = reader.BaseStream.CanSeek && reader.BaseStream.Position >= reader.BaseStream.Length ? -1 : reader.Read();
+            int level = reader.BaseStream.ReadByte();
             if (level < 0) return null;
             uint tag = reader.ReadUInt32();
             int length = reader.ReadInt32();

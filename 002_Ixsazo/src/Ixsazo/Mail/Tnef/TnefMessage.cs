@@ -101,6 +101,12 @@ namespace Ixsazo.Mail.Tnef
                 return false;
             }
 
+            // A stream that cannot seek cannot be put back after the probe, so it is not read.
+            if (!stream.CanSeek)
+            {
+                return false;
+            }
+
             var initialPos = stream.Position;
             try
             {
@@ -584,11 +590,11 @@ namespace Ixsazo.Mail.Tnef
         /// </summary>
         public OutlookMessage ToOutlookMessage()
         {
-            // OutlookMessage requires a sender and a recipient text, so placeholder values are
-            // supplied when none are available. A round trip through this method therefore does
-            // not keep an empty sender address.
+            // A placeholder sender is supplied when none is available, so a round trip through this
+            // method does not keep an empty sender address. The recipients come from Recipients
+            // alone.
             var senderEmail = string.IsNullOrEmpty(SenderEmailAddress) ? "no-reply@example.com" : SenderEmailAddress;
-            var msg = new OutlookMessage(senderEmail, "To Recipient", Subject, Body)
+            var msg = new OutlookMessage(senderEmail, null, Subject, Body)
             {
                 MessageClass = MessageClass,
                 Importance = Importance,
