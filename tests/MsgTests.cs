@@ -1,0 +1,267 @@
+using Archives;
+using Ixsazo.Mail.Common;
+using Ixsazo.Mail.MailApi;
+using Ixsazo.Mail.Msg;
+using Ixsazo.Mail.Tnef;
+using StringTables;
+using Xunit;
+
+namespace Tests;
+
+public class MsgTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("msgtests").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private static OutlookMessage Sample(byte[] data)
+    {
+        var message = new OutlookMessage("alice@example.com", "bob@example.com", "Quarterly ü", "Body line");
+        message.AddRecipient("carol@example.com", "Carol", MailApiRecipientType.Cc);
+        message.AddAttachment("report.bin", data, "application/octet-stream");
+        return message;
+    }
+
+    private static byte[] Bytes(int length, int seed = 1)
+    {
+        var data = new byte[length];
+        new Random(seed).NextBytes(data);
+        return data;
+    }
+
+    private static void AssertSample(OutlookMessage back, byte[] data)
+    {
+        Assert.Equal("Quarterly ü", back.Subject);
+        Assert.Equal("Body line", back.Body);
+        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, back.Recipients.Select(r => r.EmailAddress));
+        Assert.Equal(MailApiRecipientType.Cc, back.Recipients[1].RecipientType);
+        var attachment = Assert.Single(back.Attachments);
+        Assert.Equal("report.bin", attachment.FileName);
+        Assert.Equal(data, attachment.Data);
+    }
+
+    [Fact]
+    public void M1_MsgRoundTripKeepsFieldsRecipientsAndAttachment()
+    {
+        byte[] data = Bytes(5000);
+        var message = Sample(data);
+        message.SetProperty(new MailApiProperty(0x6601000Bu, true));
+        message.SetProperty(new MailApiProperty(0x6602001Eu, "eight bit é"));
+        string path = Path.Combine(dir, "x.msg");
+        message.Save(path);
+
+        var back = OutlookMessage.FromFile(path);
+        AssertSample(back, data);
+        Assert.True(back.GetBooleanProperty(0x6601000Bu));
+        Assert.Equal("eight bit é", back.GetStringProperty(0x6602001Eu));
+        AssertSample(MsgReader.FromStream(new MemoryStream(File.ReadAllBytes(path))), data);
+
+        using var cfb = new CompoundFileReader(File.OpenRead(path));
+        Assert.NotEqual(CompoundFileConstants.EndOfChainId, cfb.GetRootEntry().GetStartSectorId());
+        Assert.True(cfb.GetRootEntry().GetStreamSize() > 0);
+    }
+
+    [Fact]
+    public void CompoundFile_MiniStreamCutoffLongChainsAndDifat()
+    {
+        byte[] below = Bytes(4095, 2), at = Bytes(4096, 3), tiny = Bytes(1, 4), large = Bytes(7_500_000, 5);
+        var writer = new CompoundFileWriter();
+        writer.AddStream("below", below);
+        writer.AddStream("a/b/at", at);
+        writer.AddStream("a/tiny", tiny);
+        writer.AddStream("a/empty", Array.Empty<byte>());
+        writer.AddStream("large", large);
+        var output = new MemoryStream();
+        writer.Save(output);
+
+        byte[] file = output.ToArray();
+        Assert.True(BitConverter.ToUInt32(file, 44) > 109);
+        Assert.Equal(1u, BitConverter.ToUInt32(file, 72));
+
+        using var reader = new CompoundFileReader(new MemoryStream(file));
+        // Only the streams under 4096 bytes fill the mini stream, each in whole 64-byte mini sectors.
+        Assert.Equal(4096ul + 64, reader.GetRootEntry().GetStreamSize());
+        Assert.Equal(below, reader.ReadStream(reader.FindEntry("below")));
+        Assert.Equal(at, reader.ReadStream(reader.FindEntry("at")));
+        Assert.Equal(tiny, reader.ReadStream(reader.FindEntry("tiny")));
+        Assert.Empty(reader.ReadStream(reader.FindEntry("empty")));
+        Assert.Equal(large, reader.ReadStream(reader.FindEntry("large")));
+
+        var root = reader.EnumerateChildren(reader.GetRootEntry()).Select(e => e.GetName()).OrderBy(n => n);
+        Assert.Equal(new[] { "a", "below", "large" }, root);
+        var a = reader.FindEntry("a");
+        Assert.Equal(new[] { "b", "empty", "tiny" }, reader.EnumerateChildren(a).Select(e => e.GetName()).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void CompoundFileReader_UnusedDirectorySlotKeepsStreamIds()
+    {
+        var writer = new CompoundFileWriter();
+        writer.AddStream("only", new byte[] { 1, 2, 3 });
+        var output = new MemoryStream();
+        writer.Save(output);
+        byte[] file = output.ToArray();
+
+        // Move the stream's entry from slot 1 to the unused slot 2 and point the root at it.
+        int directory = (BitConverter.ToInt32(file, 48) + 1) * 512;
+        Array.Copy(file, directory + 128, file, directory + 256, 128);
+        file[directory + 128 + 66] = CompoundFileConstants.UnknownObjectType;
+        BitConverter.GetBytes(2u).CopyTo(file, directory + 76);
+
+        using var reader = new CompoundFileReader(new MemoryStream(file));
+        var entry = Assert.Single(reader.EnumerateChildren(reader.GetRootEntry()));
+        Assert.Equal("only", entry.GetName());
+        Assert.Equal(new byte[] { 1, 2, 3 }, reader.ReadStream(entry));
+    }
+
+    private sealed class OneWayStream(byte[] data) : MemoryStream(data)
+    {
+        public override bool CanSeek => false;
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override long Length => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void M3_TnefRoundTripThroughFileBytesAndUnseekableStream()
+    {
+        byte[] data = Bytes(3000, 6);
+        var message = Sample(data);
+        string path = Path.Combine(dir, "winmail.dat");
+        message.SaveAsTnef(path);
+
+        Assert.True(OutlookMessage.IsTnef(path));
+        AssertSample(OutlookMessage.LoadFromTnef(path), data);
+        AssertSample(OutlookMessage.FromStream(new OneWayStream(File.ReadAllBytes(path))), data);
+
+        var tnef = TnefMessage.FromBytes(TnefMessage.FromOutlookMessage(message).ToBytes(), new TnefLoadOptions());
+        AssertSample(tnef.ToOutlookMessage(), data);
+    }
+
+    [Fact]
+    public void TnefAttribute_ChecksumIsByteSumAndIsVerified()
+    {
+        var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
+            TnefAttribute.CreateString(TnefLevel.Message, 0x00018004u, "ÿÿ", System.Text.Encoding.Latin1).Write(writer);
+        byte[] bytes = stream.ToArray();
+        Assert.Equal(new byte[] { 1, 0x04, 0x80, 0x01, 0x00, 3, 0, 0, 0, 0xFF, 0xFF, 0 }, bytes[..12]);
+        Assert.Equal(0x01FEu, BitConverter.ToUInt16(bytes, 12));
+
+        var reader = new BinaryReader(new MemoryStream(bytes));
+        Assert.Equal(0x00018004u, TnefAttribute.Read(reader).Tag);
+        Assert.Null(TnefAttribute.Read(reader));
+
+        bytes[9] ^= 1;
+        Assert.Throws<InvalidDataException>(() => TnefAttribute.Read(new BinaryReader(new MemoryStream(bytes))));
+    }
+
+    [Fact]
+    public void M5_ContactToVCardAndThroughMsg()
+    {
+        var contact = new MailApiContact("Ann Lee", "ann@example.com", "Acme", "Engineer") { Body = "Met at a fair" };
+        string vcf = Path.Combine(dir, "ann.vcf");
+        contact.Save(vcf, ContactSaveFormat.VCard);
+
+        // The vCard text comes from hidden strings: the stand-in's tokens stand before each value.
+        string text = File.ReadAllText(vcf);
+        Assert.Contains(StringTable.VCard_FN() + "Ann Lee", text);
+        Assert.Contains(StringTable.VCard_Email() + "ann@example.com", text);
+        Assert.EndsWith("Ann Lee", MailApiContact.FromVCard(vcf).NameInfo.DisplayName);
+
+        string msg = Path.Combine(dir, "ann.msg");
+        contact.Save(msg, ContactSaveFormat.Msg);
+        var back = OutlookMessage.FromFile(msg).ToContact();
+        Assert.Equal("Ann Lee", back.NameInfo.DisplayName);
+        Assert.Equal("ann@example.com", back.ElectronicAddresses.Email1.EmailAddress);
+        Assert.Equal("Acme", back.ProfessionalInfo.CompanyName);
+        Assert.Equal("Engineer", back.ProfessionalInfo.Title);
+        Assert.Equal("Met at a fair", back.Body);
+    }
+
+    [Fact]
+    public void Contact_PhotoAttachmentIsNotDuplicated()
+    {
+        var message = new OutlookMessage { Subject = "Ann" };
+        message.AddAttachment(StringTable.ContactPhotoFileNameMarker(), new byte[] { 9, 8, 7 }, "image/jpeg");
+
+        var again = message.ToContact().GetUnderlyingMessage().ToContact().GetUnderlyingMessage();
+
+        Assert.Equal(new byte[] { 9, 8, 7 }, Assert.Single(again.Attachments).Data);
+    }
+
+    [Fact]
+    public void M5_AppointmentToICalendarAndThroughMsg()
+    {
+        var start = new DateTime(2025, 1, 2, 9, 30, 0, DateTimeKind.Utc);
+        var appointment = new MailApiCalendar("Room 1", "Planning", "Agenda", start, start.AddHours(1), "org@example.com",
+            new[] { new MailApiRecipient("x@example.com", "X", MailApiRecipientType.To) });
+        string ics = Path.Combine(dir, "p.ics");
+        appointment.Save(ics, AppointmentSaveFormat.Ics);
+
+        var back = MailApiCalendar.FromICalendar(ics);
+        Assert.Equal(("Planning", "Room 1", "Agenda"), (back.Subject, back.Location, back.Body));
+        Assert.Equal((start, start.AddHours(1)), (back.StartDate, back.EndDate));
+        Assert.Equal("org@example.com", back.Organizer.EmailAddress);
+        Assert.Equal(appointment.Uid, back.Uid);
+
+        Assert.Equal("x@example.com", Assert.Single(appointment.GetUnderlyingMessage().Recipients).EmailAddress);
+        string msg = Path.Combine(dir, "p.msg");
+        appointment.Save(msg, AppointmentSaveFormat.Msg);
+        var fromMsg = OutlookMessage.FromFile(msg).ToCalendar();
+        Assert.Equal(("Planning", "Room 1", start), (fromMsg.Subject, fromMsg.Location, fromMsg.StartDate));
+        Assert.Equal("x@example.com", Assert.Single(fromMsg.Attendees).EmailAddress);
+
+        string both = new MailApiCalendarCollection(new[] { appointment, back }).ToICalendar();
+        Assert.Equal(2, both.Split('\n').Count(l => l.Trim() == "BEGIN:VEVENT"));
+        Assert.Equal(1, both.Split('\n').Count(l => l.Trim() == "END:VCALENDAR"));
+    }
+
+    [Fact]
+    public void M5_TaskNoteAndDistributionListThroughMsg()
+    {
+        var task = new MailApiTask("Do it", "now", DateTime.UtcNow.Date, DateTime.UtcNow.Date.AddDays(3))
+        { Priority = MailApiTaskPriority.High, Status = MailApiTaskStatus.InProgress, PercentComplete = 0.5 };
+        Assert.Equal(1, task.GetUnderlyingMessage().Priority);
+        Assert.Equal(MailApiTaskPriority.Low, new OutlookMessage { Priority = -1 }.ToTask().Priority);
+        string path = Path.Combine(dir, "t.msg");
+        task.Save(path);
+        var taskBack = OutlookMessage.FromFile(path).ToTask();
+        Assert.Equal((MailApiTaskPriority.High, MailApiTaskStatus.InProgress, 0.5), (taskBack.Priority, taskBack.Status, taskBack.PercentComplete));
+        Assert.Equal(task.DueDate, taskBack.DueDate);
+
+        new MailApiNote("Sticky", "text", NoteColor.Blue).Save(path);
+        var note = OutlookMessage.FromFile(path).ToNote();
+        Assert.Equal(("Sticky", NoteColor.Blue), (note.Subject, note.Color));
+
+        var list = new MailApiDistributionList("Team", "body");
+        list.AddMember("A", "a@example.com");
+        list.AddMember("B", "b@example.com");
+        list.Save(path);
+        var listBack = OutlookMessage.FromFile(path).ToDistributionList();
+        Assert.Equal("Team", listBack.DisplayName);
+        Assert.Contains(listBack.Members, m => m.EmailAddress == "a@example.com" && m.DisplayName == "A");
+        Assert.Contains(listBack.Members, m => m.EmailAddress == "b@example.com");
+    }
+
+    [Fact]
+    public void M6_EntryIdRoundTripsAndRejectsMalformedIds()
+    {
+        Guid store = MailApiEntryId.GenerateStoreGuid();
+        byte[] id = MailApiEntryId.Create(0x200024u, store);
+        Assert.Equal(MailApiEntryId.StandardEntryIdSize, id.Length);
+
+        Assert.True(MailApiEntryId.TryParse(id, out uint nid, out Guid guid));
+        Assert.Equal((0x200024u, store), (nid, guid));
+        foreach (string text in new[] { MailApiEntryId.CreateString(7u, store), MailApiEntryId.CreateHexString(7u, store) })
+        {
+            Assert.True(MailApiEntryId.TryParseString(text, out nid, out guid));
+            Assert.Equal((7u, store), (nid, guid));
+        }
+        Assert.Equal(id, MailApiEntryId.FromBase64String(MailApiEntryId.ToBase64String(id)));
+        Assert.Equal(id, MailApiEntryId.FromHexString(MailApiEntryId.ToHexString(id)));
+
+        Assert.False(MailApiEntryId.TryParse(new byte[23], out _, out _));
+        Assert.False(MailApiEntryId.TryParseString("not an id", out _, out _));
+        Assert.False(MailApiEntryId.TryParseString(Convert.ToBase64String(new byte[12]), out _, out _));
+    }
+}
