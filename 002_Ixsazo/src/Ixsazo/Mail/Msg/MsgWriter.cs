@@ -1,6 +1,7 @@
 using Ixsazo.Mail.MailApi;
 using Archives;
 using Ixsazo.Mail.Mime;
+using StringTables;
 
 namespace Ixsazo.Mail.Msg;
 
@@ -86,15 +87,25 @@ public static class MsgWriter
         if (message.CreationTime.HasValue) AddFixedProp(fixedPropList, PR_CREATION_TIME, message.CreationTime.Value);
         if (message.LastModificationTime.HasValue) AddFixedProp(fixedPropList, PR_LAST_MODIFICATION_TIME, message.LastModificationTime.Value);
 
-        // Only 32-bit, 16-bit and boolean custom properties go into the fixed list. A tag already
-        // written from a typed field above wins, and the custom value is dropped.
+        // 32-bit, 16-bit, boolean, double and time custom properties go into the fixed list. A tag
+        // already written from a typed field above wins, and the custom value is dropped.
         foreach (var prop in message.Properties.Values)
         {
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
+            if (fixedPropList.Any(x => x.tag == prop.Tag)) continue;
             if (typeTag == 0x0003 || typeTag == 0x0002 || typeTag == 0x000B)
             {
-                // Any of the three types is read with GetInt32 and stored as 4 bytes.
-                if (!fixedPropList.Any(x => x.tag == prop.Tag)) AddFixedProp(fixedPropList, prop.Tag, prop.GetInt32(0));
+                // Each is stored as 4 bytes; a boolean as 1 or 0.
+                int value = typeTag == 0x000B ? (prop.GetBoolean() ? 1 : 0) : prop.GetInt32(0);
+                AddFixedProp(fixedPropList, prop.Tag, value);
+            }
+            else if (typeTag == 0x0040 && prop.GetDateTime() is DateTime time)
+            {
+                AddFixedProp(fixedPropList, prop.Tag, time);
+            }
+            else if (typeTag == 0x0005)
+            {
+                fixedPropList.Add((prop.Tag, 0x00000006u, BitConverter.GetBytes(prop.GetDouble())));
             }
         }
 
@@ -137,14 +148,16 @@ public static class MsgWriter
         foreach (var prop in message.Properties.Values)
         {
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
-            // Both 8-bit and Unicode string tags are written through the UTF-16 overload while
-            // keeping their original tag.
+            // Unicode strings are written as UTF-16, 8-bit strings as UTF-8 with a one-byte
+            // terminator, the way MsgReader reads them back.
             if (typeTag == 0x001F || typeTag == 0x001E) // String
             {
                 if (!varPropList.Any(x => x.tag == prop.Tag))
                 {
                     string? strVal = prop.GetString();
-                    if (!string.IsNullOrEmpty(strVal))
+                    if (!string.IsNullOrEmpty(strVal) && typeTag == 0x001E)
+                        AddVarProp(storage, string.Empty, varPropList, prop.Tag, System.Text.Encoding.UTF8.GetBytes(strVal + "\0"));
+                    else if (!string.IsNullOrEmpty(strVal))
                         AddVarProp(storage, string.Empty, varPropList, prop.Tag, strVal);
                 }
             }
@@ -193,14 +206,15 @@ public static class MsgWriter
             currentOffset += 16;
         }
 
-        storage.AddStream("__properties_version1.0", topHeader);
+        // The property stream and storage names are the ones MsgReader looks for.
+        storage.AddStream(StringTable.fds(), topHeader);
 
         for (int i = 0; i < message.Recipients.Count; i++)
         {
             var r = message.Recipients[i];
-            // Substorage names use the zero-based index as eight hex digits. Example: index 10
-            // gives __recip_version1.0_#0000000A.
-            string rName = $"__recip_version1.0_#{i:X8}";
+            // Substorage names end in the zero-based index as eight hex digits. Example: index 10
+            // ends in 0000000A.
+            string rName = $"{StringTable.fdt()}{i:X8}";
             storage.AddStorage(rName);
 
             var rFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -218,13 +232,13 @@ public static class MsgWriter
             // Recipient and attachment property streams use the shorter 8-byte header built by
             // CreateMapiHeader.
             byte[] rHeader = CreateMapiHeader(rFixed, rVar);
-            storage.AddStream(rName + "/__properties_version1.0", rHeader);
+            storage.AddStream(rName + "/" + StringTable.fds(), rHeader);
         }
 
         for (int i = 0; i < message.Attachments.Count; i++)
         {
             var att = message.Attachments[i];
-            string aName = $"__attach_version1.0_#{i:X8}";
+            string aName = $"{StringTable.fdv()}{i:X8}";
             storage.AddStorage(aName);
 
             var aFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -254,7 +268,7 @@ public static class MsgWriter
             AddVarProp(storage, aName, aVar, PR_DISPLAY_NAME_W, displayName);
 
             byte[] aHeader = CreateMapiHeader(aFixed, aVar);
-            storage.AddStream(aName + "/__properties_version1.0", aHeader);
+            storage.AddStream(aName + "/" + StringTable.fds(), aHeader);
         }
 
         storage.Save(stream);
