@@ -111,7 +111,7 @@ internal static class MsgWriter
         foreach (var r in context.Recipients)
         {
             var storage = new StorageEntry();
-            storage.SetName($"__recip_version1.0_{recipId:X8}");
+            storage.SetName($"__recip_version1.0_#{recipId:X8}");
             storage.SetEntryType(1);
             var recipient = new RecipientState { Storage = storage, Properties = new() };
 
@@ -121,7 +121,7 @@ internal static class MsgWriter
             AddPropStr(0x39FE, r.EmailAddress, ref recipient); // PR_SMTP_ADDRESS
             AddPropStr(0x3002, "SMTP", ref recipient);
 
-            int headerSize = 24;
+            int headerSize = 8;
             var buf = new byte[headerSize + (recipient.Properties.Count * 16)];
             
             for (int i = 0; i < recipient.Properties.Count; i++)
@@ -148,7 +148,7 @@ internal static class MsgWriter
         foreach (var att in item.Attachments)
         {
             var storage = new StorageEntry();
-            storage.SetName($"__attach_version1.0_{attachId:X8}");
+            storage.SetName($"__attach_version1.0_#{attachId:X8}");
             storage.SetEntryType(1);
             var attachment = new AttachmentState { Storage = storage, Properties = new() };
 
@@ -162,7 +162,7 @@ internal static class MsgWriter
 
             byte[] attData = att.Data ?? Array.Empty<byte>();
             var dataSr = new StorageEntry();
-            dataSr.SetName("");
+            dataSr.SetName("__substg1.0_37010102");
             dataSr.SetEntryType(2);
             dataSr.Data = attData;
             dataSr.SetSize((ulong)attData.Length);
@@ -172,7 +172,7 @@ internal static class MsgWriter
             BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)attData.Length);
             attachment.Properties.Add(((ushort)0x0102, (ushort)0x3701, 2u, sizeData)); // Attachment data, binary
 
-            int headerSize = 24;
+            int headerSize = 8;
             var buf = new byte[headerSize + (attachment.Properties.Count * 16)];
 
             for (int i = 0; i < attachment.Properties.Count; i++)

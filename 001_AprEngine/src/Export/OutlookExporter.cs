@@ -136,7 +136,7 @@ namespace Export
         private async Task WriteEmlAsync(OutlookItem item, string destPath, CancellationToken ct)
         {
             var mail = item as MailItem;
-            string bodyHtml = mail?.BodyHtml ?? $"<p>{item.Subject}</p>";
+            string bodyHtml = mail?.BodyHtml ?? $"<p>{WebUtility.HtmlEncode(mail?.BodyText ?? item.Subject)}</p>";
             string boundary = $"====_Outlook_Boundary_{Guid.NewGuid():N}_====";
 
             var sb = new StringBuilder();
@@ -205,7 +205,7 @@ namespace Export
                 sb.AppendLine($"--{boundary}--");
             }
 
-            await File.WriteAllTextAsync(destPath, sb.ToString(), Encoding.UTF8, ct);
+            await File.WriteAllTextAsync(destPath, sb.ToString(), new UTF8Encoding(false), ct);
         }
 
         private async Task WriteHtmlAsync(OutlookItem item, string destPath, CancellationToken ct)
@@ -364,7 +364,7 @@ namespace Export
             sb.AppendLine(mail?.BodyText ?? item.Subject);
             sb.AppendLine();
 
-            await File.AppendAllTextAsync(destPath, sb.ToString(), Encoding.UTF8, ct);
+            await File.AppendAllTextAsync(destPath, sb.ToString(), new UTF8Encoding(false), ct);
         }
 
         private async Task RepackRepairedPstAsync(

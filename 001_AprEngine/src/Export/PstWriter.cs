@@ -81,12 +81,9 @@ internal static class PstWriter
             // the table offsets and the end-of-file position.
             bw.Write(header);
 
-            // Reserved 4096-byte block
+            // Reserved 4096-byte block; the header's tail (sentinel, encryption, next block id) is
+            // written into its start. Content blocks start at offset 4608.
             var dataReserve = new byte[4096];
-            // The reserved block keeps these two leading 0xFF bytes. Content blocks therefore
-            // start at offset 4608.
-            dataReserve[0] = 0xFF;
-            dataReserve[1] = 0xFF;
             bw.Write(dataReserve);
 
             // Emit content blocks helper: payload, padding and 16-byte trailer as one 64-byte aligned block, registered in BBT
@@ -165,7 +162,7 @@ internal static class PstWriter
 
             // If no scanned folder supplied a root, one is added at the front of the node list so
             // that the root precedes the other entries.
-            if (!folderMap.ContainsKey("Root Entry"))
+            if (!nbt.Exists(n => n.NodeId == nidRootEntry))
             {
                 var title = EmitContentBlock(CreateUnicodeStringPayload("Root Entry"));
                 nbt.Insert(0, new NodeEntry { NodeId = nidRootEntry, DataOffset = title.bid, SubnodeOffset = 0UL, ParentId = 0u });
@@ -191,10 +188,10 @@ internal static class PstWriter
                 var content = EmitContentBlock(ipm);
                 var dataBid = content.bid;
 
-                // Item node ids count up from 0x200004 in steps of 4, separate from the folder id
-                // range.
+                // Item node ids count up from 0x200004 in steps of 0x20, so the low five bits keep
+                // the message node type; separate from the folder id range.
                 var itemNid = nextNid; // allocate item NID
-                nextNid += 4UL;
+                nextNid += 0x20UL;
 
                 nbt.Add(new NodeEntry
                 {
@@ -212,18 +209,12 @@ internal static class PstWriter
                     { Percentage = (int)((double)(i + 1) / Math.Max(1, itemCount) * 90), ExportedItemsCount = i + 1, TotalItemsCount = itemCount, CurrentStatus = $"Packing genuine PST item: {item.Subject}", CurrentFilePath = filePath });
             }
 
-            // Emit BBT and NBT pages
-            var bbtStart = fs.Position;
-            // Each table page reserves its own block id from the same counter before it is
-            // written, so the header can reference both.
-            ulong bbtBidCounter = nextBid;
-            nextBid += 4UL; // reserve
-            EmitBbt(bw, bbt, bbtBidCounter, bbtStart);
-
-            var nbtStart = fs.Position;
-            ulong nbtBidCounter = nextBid;
-            nextBid += 4UL; // reserve
-            EmitNbt(bw, nbt, nbtBidCounter, nbtStart);
+            // Emit BBT and NBT pages, 512-byte aligned. Each page reserves its own block id from the
+            // same counter, so the header can reference both roots.
+            bw.Write(new byte[(512 - fs.Position % 512) % 512]);
+            var (bbtBidCounter, bbtStart) = EmitTree(bw, bbt, 20, e => e.Key, EmitBbt, 0x80, ref nextBid);
+            nbt.Sort((a, b) => a.NodeId.CompareTo(b.NodeId));
+            var (nbtBidCounter, nbtStart) = EmitTree(bw, nbt, 15, e => e.NodeId, EmitNbt, 0x81, ref nextBid);
             long eof = fs.Position;
 
             // Seal headers: seek to 0 and write full 512-byte header
@@ -238,107 +229,89 @@ internal static class PstWriter
 
     private static byte[] CreateUnicodeStringPayload(string text)
     {
-        using var ms = new MemoryStream();
-        using var bwr = new BinaryWriter(ms);
-        // Strings are UTF-16LE with an explicit two-byte terminator.
-        var textBytes = Encoding.Unicode.GetBytes(text + "\0");
-        bwr.Write((ushort)64);
-        bwr.Write((byte)0xEC);
-        bwr.Write((byte)0xBC);
-        bwr.Write(0x20u);
-        bwr.Write(0UL);
-        bwr.Write(0UL);
-        bwr.Write(0UL);
-        bwr.Write((byte)0);
-        bwr.Write((byte)0x02);
-        bwr.Write((byte)0x06);
-        bwr.Write((byte)0);
-        bwr.Write(0x30u);
-        bwr.Write(0UL);
-        bwr.Write((ushort)0x3001); // PidTagDisplayName
-        bwr.Write((ushort)0x001F); // PT_UNICODE
-        bwr.Write(0x50u); // value offset
-        bwr.Write(0UL);
-        bwr.Write((ushort)0x0002);
-        bwr.Write((ushort)0x0000);
-        bwr.Write((ushort)0x0020); // cbEnt = 32
-        bwr.Write((ushort)0x0030); // bIdxOffset = 48
-        bwr.Write((ushort)0x0050); // bVals = 80
-        bwr.Write(textBytes);
-        // The payload is padded to a multiple of 64 bytes.
-        var rem = (int)(ms.Length % 64);
-        if (rem != 0) bwr.Write(new byte[64 - rem]);
-        return ms.ToArray();
+        // A folder's property context: its display name (PidTagDisplayName, PT_UNICODE).
+        return CreatePropertyContext(new List<(ushort, ushort, byte[])> { (0x3001, 0x001F, UnicodeValue(text)) });
     }
 
     private static byte[] CreateMessagePayload(OutlookItem item)
     {
-        using var ms = new MemoryStream();
-        using var bw = new BinaryWriter(ms);
-
         var mailItem = item as MailItem;
         var subject = item.Subject ?? string.Empty;
         var from = mailItem?.From ?? "Outlook Recovery";
         var body = mailItem?.BodyText ?? subject;
+        // The class follows the item's kind, as Export/MsgWriter.cs names it.
+        var messageClass = item switch
+        {
+            CalendarItem => "IPM.Appointment", ContactItem => "IPM.Contact", TaskItem => "IPM.Task",
+            JournalItem => "IPM.Activity", NoteItem => "IPM.StickyNote", _ => "IPM.Note"
+        };
 
-        var subjBytes = Encoding.Unicode.GetBytes(subject + "\0");
-        var fromBytes = Encoding.Unicode.GetBytes(from + "\0");
-        var bodyBytes = Encoding.Unicode.GetBytes(body + "\0");
+        // Properties in ascending id order, as a property context's B-tree keeps them.
+        var props = new List<(ushort, ushort, byte[])>
+        {
+            (0x001A, 0x001F, UnicodeValue(messageClass)), // PidTagMessageClass
+            (0x0037, 0x001F, UnicodeValue(subject)), // PidTagSubject
+            (0x0C1F, 0x001F, UnicodeValue(from)), // PidTagSenderEmailAddress
+            (0x0E04, 0x001F, UnicodeValue(mailItem?.To ?? string.Empty)), // PidTagDisplayTo
+            (0x0E06, 0x0040, BitConverter.GetBytes(item.DateTimeStamp.ToFileTimeUtc())), // PidTagMessageDeliveryTime, PT_SYSTIME
+            (0x1000, 0x001F, UnicodeValue(body)) // PidTagBody
+        };
+        return CreatePropertyContext(props);
+    }
 
-        bw.Write((ushort)128);
+    // Strings are UTF-16LE with an explicit two-byte terminator.
+    private static byte[] UnicodeValue(string text) => Encoding.Unicode.GetBytes(text + "\0");
+
+    /// <summary>
+    /// Lays out a heap-on-node holding a property context: the 12-byte heap header, each value as
+    /// one allocation, the B-tree header, the property records, then the page map. An allocation's
+    /// heap id is its 1-based index shifted left by 5; the last one ends where the page map starts.
+    /// </summary>
+    private static byte[] CreatePropertyContext(List<(ushort Id, ushort Type, byte[] Value)> props)
+    {
+        using var ms = new MemoryStream();
+        using var bw = new BinaryWriter(ms);
+        bw.Write(new byte[12]);
+        var allocations = new List<ushort>();
+        foreach (var prop in props)
+        {
+            allocations.Add((ushort)ms.Length);
+            bw.Write(prop.Value);
+        }
+
+        // B-tree header: type 0xB5, key size 2, entry size 6, no index levels, records' heap id.
+        var recordsHid = (uint)(props.Count + 2) << 5;
+        allocations.Add((ushort)ms.Length);
+        bw.Write((byte)0xB5);
+        bw.Write((byte)2);
+        bw.Write((byte)6);
+        bw.Write((byte)0);
+        bw.Write(recordsHid);
+
+        // Records: property id, type, and the value's heap id (values of 4 bytes or less would
+        // stand inline; every value here is a heap allocation).
+        allocations.Add((ushort)ms.Length);
+        for (var i = 0; i < props.Count; i++)
+        {
+            bw.Write(props[i].Id);
+            bw.Write(props[i].Type);
+            bw.Write((uint)(i + 1) << 5);
+        }
+
+        // Page map: allocation count, free count, then every allocation's start and the end.
+        var pageMap = (ushort)ms.Length;
+        bw.Write((ushort)allocations.Count);
+        bw.Write((ushort)0);
+        foreach (var offset in allocations) bw.Write(offset);
+        bw.Write(pageMap);
+
+        // Heap header: page map offset, signature 0xEC, client signature 0xBC (property
+        // context), and the user root: the B-tree header's heap id.
+        ms.Position = 0;
+        bw.Write(pageMap);
         bw.Write((byte)0xEC);
         bw.Write((byte)0xBC);
-        bw.Write(0x20u);
-        bw.Write(0UL);
-        bw.Write(0UL);
-        bw.Write(0UL);
-        bw.Write((byte)0);
-        bw.Write((byte)0x02);
-        bw.Write((byte)0x06);
-        bw.Write((byte)0);
-        bw.Write(0x30u);
-        bw.Write(0UL);
-
-        // Property list at offset 48 (4 entries of 8 bytes)
-        bw.Write((ushort)0x001A); // PidTagMessageClass
-        bw.Write((ushort)0x001F); // PT_UNICODE
-        bw.Write(144u); // value offset
-        bw.Write((ushort)0x0037); // PidTagSubject
-        bw.Write((ushort)0x001F); // PT_UNICODE
-        bw.Write(176u); // value offset
-        bw.Write((ushort)0x0C1F); // PidTagSenderEmailAddress
-        bw.Write((ushort)0x001F); // PT_UNICODE
-        // Values are packed back to back from offset 176. For subject "Hi", "Hi\0" is 6 bytes, so
-        // the sender value starts at 182 and the body follows the sender's bytes.
-        bw.Write((uint)(176 + subjBytes.Length)); // value offset
-        bw.Write((ushort)0x1000); // PidTagBody
-        bw.Write((ushort)0x001F); // PT_UNICODE
-        bw.Write((uint)(176 + subjBytes.Length + fromBytes.Length)); // value offset
-
-        // Pad to offset 128
-        while (ms.Length < 128)
-            bw.Write((byte)0);
-
-        bw.Write((ushort)0x0003);
-        bw.Write((ushort)0x0000);
-        bw.Write((ushort)32); // cbEnt = 32
-        bw.Write((ushort)48); // bIdxOffset = 48
-        bw.Write((ushort)144);
-        bw.Write((ushort)176);
-
-        // The message class is 18 bytes at offset 144, ending at 162. Zero fill then brings the
-        // subject to its fixed offset of 176.
-        bw.Write(Encoding.Unicode.GetBytes("IPM.Note\0"));
-        while (ms.Length < 176)
-            bw.Write((byte)0);
-
-        bw.Write(subjBytes);
-        bw.Write(fromBytes);
-        bw.Write(bodyBytes);
-
-        var rem = (int)(ms.Length % 64);
-        if (rem != 0) bw.Write(new byte[64 - rem]);
-
+        bw.Write((uint)(props.Count + 1) << 5);
         return ms.ToArray();
     }
 
@@ -360,23 +333,7 @@ internal static class PstWriter
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 20, 4), 0);
         }
 
-        payload[488] = (byte)count;
-        payload[489] = 0x14;
-        payload[490] = 0x18;
-        payload[491] = 0x00;
-        payload[496] = 0x80;
-        payload[497] = 0x80; // page type BBT
-
-        var sig = unchecked((ushort)((startOffset ^ (long)bidCounter) & 0xFFFF));
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(498, 2), sig);
-
-        // The CRC spans bytes 0 to 495, so it does not cover the signature at 498 or the id at
-        // 504.
-        var crc = ComputeCrc32(payload.AsSpan(0, 496));
-        BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(500, 4), crc);
-        BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(504, 8), bidCounter);
-
-        bw.Write(payload);
+        SealPage(bw, payload, (byte)count, 0x14, 0x18, 0, 0x80, bidCounter, startOffset); // page type BBT
     }
 
     private static void EmitNbt(BinaryWriter bw, List<NodeEntry> entries, ulong bidCounter, long startOffset)
@@ -397,34 +354,84 @@ internal static class PstWriter
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 28, 4), 0);
         }
 
-        payload[488] = (byte)count;
-        payload[489] = 0x0F;
-        payload[490] = 0x20;
-        payload[491] = 0x00;
-        payload[496] = 0x81;
-        payload[497] = 0x81; // page type NBT
+        SealPage(bw, payload, (byte)count, 0x0F, 0x20, 0, 0x81, bidCounter, startOffset); // page type NBT
+    }
 
-        var sig = unchecked((ushort)((startOffset ^ (long)bidCounter) & 0xFFFF));
+    /// <summary>
+    /// Writes one B-tree: leaf pages of at most perPage entries, then index pages (20 entries of
+    /// first key, page id and page offset) a level up until one page, the root, is left.
+    /// </summary>
+    private static (ulong Bid, long Offset) EmitTree<T>(BinaryWriter bw, List<T> entries, int perPage, Func<T, ulong> key,
+        Action<BinaryWriter, List<T>, ulong, long> emitLeaf, byte pageType, ref ulong nextBid)
+    {
+        var level = new List<(ulong Key, ulong Bid, long Offset)>();
+        for (var i = 0; i == 0 || i < entries.Count; i += perPage)
+        {
+            var slice = entries.GetRange(i, Math.Min(perPage, entries.Count - i));
+            level.Add((slice.Count > 0 ? key(slice[0]) : 0UL, nextBid, bw.BaseStream.Position));
+            emitLeaf(bw, slice, nextBid, bw.BaseStream.Position);
+            nextBid += 4UL;
+        }
+
+        for (byte depth = 1; level.Count > 1; depth++)
+        {
+            var upper = new List<(ulong Key, ulong Bid, long Offset)>();
+            for (var i = 0; i < level.Count; i += 20)
+            {
+                var slice = level.GetRange(i, Math.Min(20, level.Count - i));
+                var payload = new byte[512];
+                for (var j = 0; j < slice.Count; j++)
+                {
+                    BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(j * 24, 8), slice[j].Key);
+                    BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(j * 24 + 8, 8), slice[j].Bid);
+                    BinaryPrimitives.WriteInt64LittleEndian(payload.AsSpan(j * 24 + 16, 8), slice[j].Offset);
+                }
+                upper.Add((slice[0].Key, nextBid, bw.BaseStream.Position));
+                SealPage(bw, payload, (byte)slice.Count, 0x14, 0x18, depth, pageType, nextBid, bw.BaseStream.Position);
+                nextBid += 4UL;
+            }
+            level = upper;
+        }
+        return (level[0].Bid, level[0].Offset);
+    }
+
+    /// <summary>
+    /// Fills a page's trailer (entry count, maximum, entry size, level, page type twice,
+    /// signature, CRC, page id) and writes the page.
+    /// </summary>
+    private static void SealPage(BinaryWriter bw, byte[] payload, byte count, byte max, byte size, byte level, byte pageType, ulong bid, long startOffset)
+    {
+        payload[488] = count;
+        payload[489] = max;
+        payload[490] = size;
+        payload[491] = level;
+        payload[496] = pageType;
+        payload[497] = pageType;
+
+        var sig = unchecked((ushort)((startOffset ^ (long)bid) & 0xFFFF));
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(498, 2), sig);
 
+        // The CRC spans bytes 0 to 495, so it does not cover the signature at 498 or the id at
+        // 504.
         var crc = ComputeCrc32(payload.AsSpan(0, 496));
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(500, 4), crc);
-        BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(504, 8), bidCounter);
+        BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(504, 8), bid);
 
         bw.Write(payload);
     }
 
     private static byte[] PackHeader(long eof, ulong nbtBid, long nbtOffset, ulong bbtBid, long bbtOffset, ulong nextBid, ulong nextNid)
     {
-        var buf = new byte[512];
+        // The Unicode header is 564 bytes; its tail overlays the start of the reserved block.
+        var buf = new byte[564];
         // dwMagic
         buf[0] = 0x21;
         buf[1] = 0x42;
         buf[2] = 0x44;
         buf[3] = 0x4E;
 
-        // wMagicClient
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), (ushort)0x534D);
+        // wMagicClient ("SM")
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), (ushort)0x4D53);
 
         // wVer = 23 (0x0017)
         BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(10, 2), (ushort)0x0017);
@@ -442,29 +449,25 @@ internal static class PstWriter
         // dwUnique
         BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(40, 4), (uint)DateTime.UtcNow.Ticks);
 
-        // file end and data start offsets
-        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(176, 8), eof);
-        // Data starts right after the 512-byte header.
-        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(184, 8), 512L);
+        // Root: file end, then the NBT and BBT root pages (block id and offset each)
+        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(184, 8), eof);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(216, 8), nbtBid);
+        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(224, 8), nbtOffset);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(232, 8), bbtBid);
+        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(240, 8), bbtOffset);
 
-        // NBT and BBT references
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(200, 8), nbtBid);
-        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(208, 8), nbtOffset);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(216, 8), bbtBid);
-        BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(224, 8), bbtOffset);
+        // bSentinel, bCryptMethod (none: blocks are written plain) and bidNextB
+        buf[512] = 0x80;
+        buf[513] = 0x00;
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(516, 8), nextBid);
 
-        buf[232] = 0x01;
-        buf[472] = 0x80;
-        buf[473] = 0x00;
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(476, 8), nextBid);
+        // dwCRCPartial over the 471 bytes from wMagicClient
+        var crcPartial = ComputeCrc32(buf.AsSpan(8, 471));
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(4, 4), crcPartial);
 
-        // dwCRCPartial
-        var crcPartial = ComputeCrc32(buf.AsSpan(8, 484));
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(484, 4), crcPartial);
-
-        // dwCRCFull
-        var crcFull = ComputeCrc32(buf.AsSpan(8, 504));
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(4, 4), crcFull);
+        // dwCRCFull over the 516 bytes from wMagicClient
+        var crcFull = ComputeCrc32(buf.AsSpan(8, 516));
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(524, 4), crcFull);
 
         return buf;
     }

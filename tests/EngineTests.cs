@@ -1,0 +1,262 @@
+using System.Text;
+using AprEngine.Core;
+using AprEngine.Models;
+using AprEngine.Services;
+using Ixsazo.Mail.Common;
+using Ixsazo.Mail.DataFile;
+using Ixsazo.Mail.MailApi;
+using Xunit;
+
+namespace Tests;
+
+public sealed class EngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("engine-tests-").FullName;
+    private readonly AprRecoveryEngine _engine = new();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Progress that records each report at once (Progress&lt;T&gt; posts them later).</summary>
+    private sealed class Recorder<T> : IProgress<T>
+    {
+        public List<T> Reports { get; } = new();
+        public void Report(T value) { lock (Reports) Reports.Add(value); }
+    }
+
+    /// <summary>Inbox: two mails (one with an attachment) and an appointment; Deleted Items: one mail.</summary>
+    private string CreatePst(int extraInboxMails = 0)
+    {
+        string path = Path.Combine(_dir, "mailbox.pst");
+        using var pst = OutlookDataFile.Create(path);
+        var inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
+        inbox.AddMessage(new OutlookMessage("alice@example.com", "bob@example.com", "Welcome", "Hello Bob"));
+        var report = new OutlookMessage("carol@example.com", "bob@example.com", "Report", "See attachment");
+        report.AddAttachment("data.bin", new byte[] { 1, 2, 3, 4 }, "application/octet-stream");
+        inbox.AddMessage(report);
+        inbox.AddMessage(new OutlookMessage("dave@example.com", "bob@example.com", "Meeting", "Room 4") { MessageClass = "IPM.Appointment" });
+        for (int i = 0; i < extraInboxMails; i++)
+            inbox.AddMessage(new OutlookMessage("list@example.com", "bob@example.com", $"Digest {i}", "news"));
+        pst.GetPredefinedFolder(StandardFolder.DeletedItems).AddMessage(new OutlookMessage("spam@example.net", "bob@example.com", "Old offer", "gone"));
+        pst.Save();
+        return path;
+    }
+
+    private static MailItem Mail(string subject, string from, DateTime date, string folder = "Inbox", bool deleted = false) =>
+        new() { Subject = subject, From = from, To = "bob@example.com", DateTimeStamp = date, FolderName = folder, IsDeleted = deleted, BodyText = $"Body of {subject}" };
+
+    private static ScanResult Scan(params OutlookItem[] items)
+    {
+        var result = new ScanResult { SourceFilePath = "/data/source.pst" };
+        foreach (var group in items.GroupBy(i => i.FolderName))
+            result.AllFolders.Add(new FolderItem { Name = group.Key, Items = group.ToList() });
+        return result;
+    }
+
+    private async Task<List<string>> Export(ScanResult scan, ExportFormat format, Action<ExportOptions>? configure = null)
+    {
+        string target = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N"));
+        var options = new ExportOptions { Format = format, OutputDirectory = target };
+        configure?.Invoke(options);
+        await _engine.ExportAsync(scan, options);
+        return Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories)
+            .Select(f => Path.GetRelativePath(target, f).Replace('\\', '/')).Order(StringComparer.Ordinal).ToList();
+    }
+
+    [Fact]
+    public async Task A1_ScanReportsFoldersKindsDeletedItemsAndProgress()
+    {
+        string path = CreatePst();
+        var progress = new Recorder<ScanProgressReport>();
+
+        var scan = await _engine.ScanAsync(path, ScanMode.ExtensiveScan, progress);
+
+        Assert.False(scan.IsCorrupted);
+        Assert.Equal(4, scan.TotalItemsCount);
+        Assert.Equal(1, scan.TotalDeletedItemsCount);
+        var inbox = scan.AllFolders.Single(f => f.Name == "Inbox");
+        Assert.Equal(new[] { "Welcome", "Report", "Meeting" }, inbox.Items.Select(i => i.Subject));
+        Assert.IsType<CalendarItem>(inbox.Items[2]);
+        var report = Assert.IsType<MailItem>(inbox.Items[1]);
+        Assert.Equal("carol@example.com", report.From);
+        Assert.Equal("See attachment", report.BodyText);
+        Assert.Equal("data.bin", Assert.Single(report.Attachments).FileName);
+        var deleted = Assert.Single(scan.AllFolders.SelectMany(f => f.Items), i => i.IsDeleted);
+        Assert.Equal(("Old offer", "Deleted Items"), (deleted.Subject, deleted.FolderName));
+        Assert.Equal(new FileInfo(path).Length, scan.FileSizeBytes);
+        Assert.True(scan.IsEvaluationMode);
+        Assert.Contains("10", scan.LicenseNotice);
+        Assert.Contains(progress.Reports, r => r.CurrentFolder == "Inbox" && r.CurrentItemSubject == "Report");
+        Assert.Equal(100, progress.Reports[^1].Percentage);
+    }
+
+    [Fact]
+    public async Task A2_CarvingRecoversItemsOfAFileWithADamagedHeader()
+    {
+        string path = CreatePst();
+        using (var fs = new FileStream(path, FileMode.Open, FileAccess.Write))
+            fs.Write(new byte[512]);
+
+        var carved = await _engine.CarveForensicDirectAsync(path);
+        Assert.Equal(new[] { "Meeting", "Old offer", "Report", "Welcome" }, carved.Items.Select(i => i.Subject).Order());
+        Assert.Equal("Hello Bob", carved.Items.OfType<MailItem>().Single(i => i.Subject == "Welcome").BodyText);
+
+        var scan = await _engine.ScanAsync(path, ScanMode.FastScan);
+        Assert.True(scan.IsCorrupted);
+        Assert.Equal(4, scan.TotalItemsCount);
+    }
+
+    [Fact]
+    public async Task A3_SearchFindsPstAndOstFilesOnly()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "sub"));
+        foreach (var name in new[] { "a.pst", "sub/b.OST", "c.txt", "sub/d.pst.bak" })
+            File.WriteAllText(Path.Combine(_dir, name), "x");
+
+#pragma warning disable CA1416 // the file walk runs on every platform
+        var all = await _engine.SearchFilesAsync(_dir);
+        var top = await _engine.SearchFilesAsync(_dir, searchSubdirectories: false);
+#pragma warning restore CA1416
+
+        Assert.Equal(new[] { ("a.pst", false), ("b.OST", true) }, all.Select(f => (f.FileName, f.IsOst)).Order());
+        Assert.Equal("a.pst", Assert.Single(top).FileName);
+    }
+
+    [Fact]
+    public async Task A5_RepairedPstScansAgainAndCompactSavesAttachments()
+    {
+        var scan = await _engine.ScanAsync(CreatePst(extraInboxMails: 12), ScanMode.FastScan);
+        string target = Path.Combine(_dir, "repaired");
+
+        int written = await _engine.ExportAsync(scan, new ExportOptions { Format = ExportFormat.PST, OutputDirectory = target, PstOption = PstSaveOption.CompactAndSave });
+
+        Assert.Equal(11, written); // ten from the Inbox (evaluation cap), one from Deleted Items
+        var rescan = await _engine.ScanAsync(Path.Combine(target, "mailbox_Repaired.pst"), ScanMode.FastScan);
+        Assert.False(rescan.IsCorrupted);
+        var expected = scan.AllFolders.SelectMany(f => f.Items.Take(10)).Select(i => (i.FolderName, i.Subject, i.GetType())).Order();
+        Assert.Equal(expected, rescan.AllFolders.SelectMany(f => f.Items).Select(i => (i.FolderName, i.Subject, i.GetType())).Order());
+        Assert.True(rescan.AllFolders.Single(f => f.Name == "Deleted Items").Items.Single().IsDeleted);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(target, "mailbox_Repaired_Attachments", "data.bin")));
+    }
+
+    [Theory]
+    [InlineData(ExportFormat.MSG, ".msg")]
+    [InlineData(ExportFormat.EML, ".eml")]
+    [InlineData(ExportFormat.HTML, ".html")]
+    [InlineData(ExportFormat.RTF, ".rtf")]
+    [InlineData(ExportFormat.PDF, ".pdf")]
+    [InlineData(ExportFormat.MBOX, ".mbox")]
+    public async Task A6_EachFormatWritesOneFilePerItemInItsFolder(ExportFormat format, string extension)
+    {
+        var date = new DateTime(2024, 3, 5, 9, 30, 0, DateTimeKind.Utc);
+        var scan = Scan(Mail("Hello", "alice@example.com", date), Mail("Old", "bob@example.com", date, "Deleted Items", true));
+
+        var files = await Export(scan, format);
+
+        Assert.Equal(new[] { $"Deleted Items/Old_05-03-2024{extension}", $"Inbox/Hello_05-03-2024{extension}" }, files);
+    }
+
+    /// <summary>
+    /// The library's MsgReader finds its streams by hidden-string names (stand-in tokens here), so
+    /// the MSG is read with the library's plain compound-file reader under the format's names.
+    /// </summary>
+    [Fact]
+    public async Task A6_MsgHoldsSubjectRecipientsAndAttachmentBytes()
+    {
+        var mail = Mail("Invoice", "alice@example.com", DateTime.UtcNow);
+        mail.To = "bob@example.com; carol@example.com";
+        mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray() });
+        string target = Path.Combine(_dir, "msg");
+        await _engine.ExportAsync(Scan(mail), new ExportOptions { Format = ExportFormat.MSG, OutputDirectory = target });
+
+        using var cfb = new Archives.CompoundFileReader(File.OpenRead(Directory.GetFiles(Path.Combine(target, "Inbox")).Single()));
+        var children = cfb.EnumerateChildren(cfb.GetRootEntry()).ToDictionary(e => e.GetName());
+        string Text(Archives.DirectoryEntry storage, string name) =>
+            Encoding.Unicode.GetString(cfb.ReadStream(cfb.EnumerateChildren(storage).Single(e => e.GetName() == name))).TrimEnd('\0');
+
+        Assert.Equal("Invoice", Text(cfb.GetRootEntry(), "__substg1.0_0037001F"));
+        Assert.Equal("Body of Invoice", Text(cfb.GetRootEntry(), "__substg1.0_1000001F"));
+        Assert.Equal("carol@example.com", Text(children["__recip_version1.0_#00000001"], "__substg1.0_3003001F"));
+        var recipientProps = cfb.EnumerateChildren(children["__recip_version1.0_#00000000"]).Single(e => e.GetName() == "__properties_version1.0");
+        Assert.Equal(8 + 16 * 5, cfb.ReadStream(recipientProps).Length); // 8-byte header, five properties
+        var attachment = children["__attach_version1.0_#00000000"];
+        Assert.Equal("invoice.pdf", Text(attachment, "__substg1.0_3707001F"));
+        Assert.Equal(mail.Attachments[0].Data, cfb.ReadStream(cfb.EnumerateChildren(attachment).Single(e => e.GetName() == "__substg1.0_37010102")));
+    }
+
+    [Fact]
+    public async Task A6_EmlAndMboxAreUtf8WithoutBomAndKeepThePlainBody()
+    {
+        var scan = Scan(Mail("Plain", "alice@example.com", DateTime.UtcNow));
+        foreach (var (format, start) in new[] { (ExportFormat.EML, "MIME-Version"), (ExportFormat.MBOX, "From ") })
+        {
+            string target = Path.Combine(_dir, format.ToString());
+            await _engine.ExportAsync(scan, new ExportOptions { Format = format, OutputDirectory = target });
+            byte[] bytes = File.ReadAllBytes(Directory.GetFiles(Path.Combine(target, "Inbox")).Single());
+            string text = Encoding.UTF8.GetString(bytes);
+            Assert.StartsWith(start, text, StringComparison.Ordinal); // no BOM before it
+            Assert.Contains("Body of Plain", text);
+        }
+    }
+
+    [Theory]
+    [InlineData("Subject", "Report")]
+    [InlineData("Date(YYYY-MM-DD) + Subject", "2024-03-05_Report")]
+    [InlineData("From + Subject + Date(YYYY-MM-DD)", "alice@example.com_Report_2024-03-05")]
+    [InlineData("Date(MM-DD-YYYY) + Subject + From", "03-05-2024_Report_alice@example.com")]
+    [InlineData("unknown", "Report_05-03-2024")]
+    public async Task NamingConventionsBuildTheFileName(string convention, string expected)
+    {
+        var scan = Scan(Mail("Report", "alice@example.com", new DateTime(2024, 3, 5)));
+        var files = await Export(scan, ExportFormat.EML, o => o.NamingConvention = convention);
+        Assert.Equal($"Inbox/{expected}.eml", Assert.Single(files));
+    }
+
+    [Fact]
+    public async Task SameNamesGetANumberedSuffix()
+    {
+        var date = new DateTime(2024, 3, 5);
+        var files = await Export(Scan(Mail("Same", "a@x.com", date), Mail("Same", "b@x.com", date)), ExportFormat.EML);
+        Assert.Equal(new[] { "Inbox/Same_05-03-2024.eml", "Inbox/Same_05-03-2024_1.eml" }, files);
+    }
+
+    [Fact]
+    public async Task FiltersDropJunkExcludedSendersDatesAndDeletedItems()
+    {
+        var scan = Scan(
+            Mail("Keep", "alice@example.com", new DateTime(2024, 3, 5)),
+            Mail("Early", "alice@example.com", new DateTime(2023, 1, 1)),
+            Mail("Blocked", "promo@SPAM.example", new DateTime(2024, 3, 5)),
+            Mail("Junk", "alice@example.com", new DateTime(2024, 3, 5), "Junk Email"),
+            Mail("Removed", "alice@example.com", new DateTime(2024, 3, 5), "Deleted Items", true));
+
+        var filtered = await Export(scan, ExportFormat.EML, o =>
+        {
+            o.Filter = new FilterOptions { EnableDateRange = true, FromDate = new DateTime(2024, 1, 1), ExcludeJunkMail = true, ExcludedSenders = { " ", "spam.example" } };
+            o.RecoverDeletedItems = false;
+        });
+        Assert.Equal(new[] { "Inbox/Keep_05-03-2024.eml" }, filtered);
+
+        var unfiltered = await Export(scan, ExportFormat.EML);
+        Assert.Equal(5, unfiltered.Count);
+    }
+
+    [Fact]
+    public async Task EvaluationCapsEachFolderAtTenItems()
+    {
+        var items = Enumerable.Range(0, 12).Select(i => Mail($"Mail {i:D2}", "a@x.com", new DateTime(2024, 3, 5)))
+            .Append(Mail("Other", "a@x.com", new DateTime(2024, 3, 5), "Sent Items")).ToArray();
+
+        var files = await Export(Scan(items), ExportFormat.EML);
+
+        Assert.False(LicenseManager.IsActivated());
+        Assert.Equal(10, files.Count(f => f.StartsWith("Inbox/")));
+        Assert.Contains("Sent Items/Other_05-03-2024.eml", files);
+    }
+
+    [Fact]
+    public async Task AnEmptyOutputDirectoryIsRefused()
+    {
+        var options = new ExportOptions { Format = ExportFormat.EML, OutputDirectory = " " };
+        await Assert.ThrowsAsync<ArgumentException>(() => _engine.ExportAsync(Scan(Mail("A", "a@x.com", DateTime.UtcNow)), options));
+    }
+}
