@@ -217,7 +217,7 @@ internal static class PstWriter
             var (nbtBidCounter, nbtStart) = EmitTree(bw, nbt, 15, e => e.NodeId, EmitNbt, 0x81, ref nextBid);
             long eof = fs.Position;
 
-            // Seal headers: seek to 0 and write full 512-byte header
+            // Seal headers: seek to 0 and write the full 564-byte header
             fs.Position = 0;
             var buf = PackHeader(eof, nbtBidCounter, nbtStart, bbtBidCounter, bbtStart, nextBid, nextNid);
             bw.Write(buf);
@@ -253,9 +253,11 @@ internal static class PstWriter
             (0x0037, 0x001F, UnicodeValue(subject)), // PidTagSubject
             (0x0C1F, 0x001F, UnicodeValue(from)), // PidTagSenderEmailAddress
             (0x0E04, 0x001F, UnicodeValue(mailItem?.To ?? string.Empty)), // PidTagDisplayTo
-            (0x0E06, 0x0040, BitConverter.GetBytes(item.DateTimeStamp.ToFileTimeUtc())), // PidTagMessageDeliveryTime, PT_SYSTIME
             (0x1000, 0x001F, UnicodeValue(body)) // PidTagBody
         };
+        // PidTagMessageDeliveryTime (PT_SYSTIME), when the item has a date a FILETIME can hold
+        if (item.DateTimeStamp.Year > 1601)
+            props.Insert(4, (0x0E06, 0x0040, BitConverter.GetBytes(item.DateTimeStamp.ToFileTimeUtc())));
         return CreatePropertyContext(props);
     }
 
