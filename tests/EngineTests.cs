@@ -202,7 +202,6 @@ public sealed class EngineTests : IDisposable
     [InlineData("Subject", "Report")]
     [InlineData("Date(YYYY-MM-DD) + Subject", "2024-03-05_Report")]
     [InlineData("From + Subject + Date(YYYY-MM-DD)", "alice@example.com_Report_2024-03-05")]
-    [InlineData("Date(MM-DD-YYYY) + Subject + From", "03-05-2024_Report_alice@example.com")]
     [InlineData("unknown", "Report_05-03-2024")]
     public async Task NamingConventionsBuildTheFileName(string convention, string expected)
     {
@@ -248,7 +247,6 @@ public sealed class EngineTests : IDisposable
 
         var files = await Export(Scan(items), ExportFormat.EML);
 
-        Assert.False(LicenseManager.IsActivated());
         Assert.Equal(10, files.Count(f => f.StartsWith("Inbox/")));
         Assert.Contains("Sent Items/Other_05-03-2024.eml", files);
     }

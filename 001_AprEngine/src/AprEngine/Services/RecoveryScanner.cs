@@ -32,7 +32,8 @@ namespace AprEngine.Services
                 FileSizeBytes = new FileInfo(filePath).Length,
                 Mode = mode,
                 IsEvaluationMode = !LicenseManager.IsActivated(),
-                LicenseNotice = LicenseManager.GetLicenseNotice()
+                LicenseNotice = LicenseManager.IsActivated() ? string.Empty
+                    : $"Evaluation mode: exports keep at most {LicenseManager.GetMaxItemsPerFolder()} items per folder."
             };
 
             bool treeRead = await Task.Run(() => WalkTree(result, progress, ct), ct);
