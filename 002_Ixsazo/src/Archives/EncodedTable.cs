@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Archives
 {
@@ -7,7 +8,7 @@ namespace Archives
     /// </summary>
     internal class EncodedTable
     {
-        private byte[] _encodedBytes = Array.Empty<byte>();
+        private List<byte[]> _encodedBytes = new List<byte[]>();
         /// <summary>
         /// Row bytes kept out of the heap when the writer was given a parent node id; null
         /// otherwise.
@@ -19,9 +20,22 @@ namespace Archives
         /// </summary>
         private uint _mapOffset;
 
-        public byte[] GetEncodedBytes() => _encodedBytes;
+        /// <summary>
+        /// Heap pages of the table, one data block each.
+        /// </summary>
+        public List<byte[]> GetEncodedBytes() => _encodedBytes;
 
-        public void SetEncodedBytes(byte[] encodedBytes) => _encodedBytes = encodedBytes;
+        public void SetEncodedBytes(List<byte[]> encodedBytes) => _encodedBytes = encodedBytes;
+
+        /// <summary>
+        /// Bytes of one row; a payload split over blocks keeps whole rows in each.
+        /// </summary>
+        public int RowSize { get; set; }
+
+        /// <summary>
+        /// Cell values too large for the heap, keyed by the subnode id the row holds for them.
+        /// </summary>
+        public List<KeyValuePair<uint, byte[]>> LargeValues { get; } = new List<KeyValuePair<uint, byte[]>>();
 
         public byte[]? Payload
         {

@@ -66,6 +66,8 @@ internal class HeapReader
 
 	private readonly List<ushort> pageMapOffsets = new List<ushort>();
 
+	private readonly List<int> allocationCounts = new List<int>();
+
 	public HeapReader(IEnumerable<byte[]> pageData)
 	{
 		if (pageData == null)
@@ -101,14 +103,19 @@ internal class HeapReader
 			if (pageMapOffset > 0 && pageMapOffset + 4 <= page.Length)
 			{
 				ushort allocationCount = BitConverter.ToUInt16(page, pageMapOffset);
+				allocationCounts.Add(allocationCount);
 				int j = pageMapOffset + 4;
 				int read = 0;
-				while (read < allocationCount && j + 2 <= page.Length)
+				while (read <= allocationCount && j + 2 <= page.Length)
 				{
 					offsets.Add(BitConverter.ToUInt16(page, j));
 					j += 2;
 					read++;
 				}
+			}
+			else
+			{
+				allocationCounts.Add(0);
 			}
 			allocations.Add(offsets);
 		}
@@ -116,7 +123,8 @@ internal class HeapReader
 
 	public byte[] ReadBlock(uint hid)
 	{
-		if (hid == 0)
+		// A reference whose low five bits are not zero is a subnode id, not a heap id.
+		if (hid == 0 || (hid & 0x1F) != 0)
 		{
 			return null;
 		}
@@ -129,24 +137,15 @@ internal class HeapReader
 		byte[] src = pages[pageIndex];
 		List<ushort> offsets = allocations[pageIndex];
 		ushort pageMapOffset = pageMapOffsets[pageIndex];
-		if (blockIndex <= 0 || blockIndex > offsets.Count)
+		if (blockIndex <= 0 || blockIndex > offsets.Count || blockIndex > allocationCounts[pageIndex])
 		{
 			return null;
 		}
-		int end;
-		int start;
-		if (blockIndex < offsets.Count)
-		{
-			end = offsets[blockIndex];
-			start = offsets[blockIndex - 1];
-		}
-		else
-		{
-			end = pageMapOffset;
-			start = offsets[blockIndex - 1];
-		}
+		// The map holds one offset more than the allocation count: the end of the last one.
+		int start = offsets[blockIndex - 1];
+		int end = blockIndex < offsets.Count ? offsets[blockIndex] : pageMapOffset;
 		int length = end - start;
-		if (start < 0 || length <= 0 || start + length > src.Length)
+		if (start < 0 || length < 0 || start + length > src.Length)
 		{
 			return null;
 		}

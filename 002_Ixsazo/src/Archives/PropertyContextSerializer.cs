@@ -125,10 +125,25 @@ internal static class PropertyContextSerializer
 		}
 	}
 
-	public static byte[] SerializeProperties(IEnumerable<MailApiProperty> properties)
+	/// <summary>
+	/// Builds the heap pages of a property context. A value larger than the heap allows is
+	/// added to largeValues under a new subnode id (low five bits 0x1F), which the record then
+	/// holds in place of a heap id; the caller stores those values as the node's subnodes.
+	/// </summary>
+	public static List<byte[]> SerializeProperties(IEnumerable<MailApiProperty> properties, List<KeyValuePair<uint, byte[]>> largeValues = null)
 	{
 		HeapWriter heapWriter = new HeapWriter();
 		List<PropertyRecord> list = new List<PropertyRecord>();
+		uint AddValue(byte[] data)
+		{
+			if (data.Length <= HeapWriter.MaxAllocation || largeValues == null)
+			{
+				return heapWriter.AddBlock(data);
+			}
+			uint nid = (uint)(largeValues.Count + 1) << 5 | 0x1F;
+			largeValues.Add(new KeyValuePair<uint, byte[]>(nid, data));
+			return nid;
+		}
 		foreach (MailApiProperty item in from property in properties
 			orderby property.Id
 			select property)
@@ -157,14 +172,14 @@ internal static class PropertyContextSerializer
 			{
 				string text = item.GetString() ?? string.Empty;
 				byte[] array = ((item.Type == MailApiPropertyType.Unicode) ? Encoding.Unicode.GetBytes(text) : Encoding.ASCII.GetBytes(text));
-				value = heapWriter.AddBlock(array);
+				value = AddValue(array);
 				break;
 			}
 			case MailApiPropertyType.Guid:
 			case MailApiPropertyType.Binary:
 			{
 				byte[] binary = item.GetBinary() ?? Array.Empty<byte>();
-				value = heapWriter.AddBlock(binary);
+				value = AddValue(binary);
 				break;
 			}
 			case MailApiPropertyType.SysTime:
@@ -178,32 +193,22 @@ internal static class PropertyContextSerializer
 			{
 				string text2 = item.Value?.ToString() ?? "";
 				byte[] bytes2 = Encoding.Unicode.GetBytes(text2);
-				value = heapWriter.AddBlock(bytes2);
+				value = AddValue(bytes2);
 				break;
 			}
 			}
 			list.Add(new PropertyRecord(id, type, value));
 		}
-		using MemoryStream memoryStream = new MemoryStream();
-		using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
+		List<byte[]> records = new List<byte[]>();
+		foreach (PropertyRecord record in list)
 		{
-			foreach (PropertyRecord record in list)
-			{
-				binaryWriter.Write(record.GetId());
-				binaryWriter.Write(record.GetPropertyType());
-				binaryWriter.Write(record.GetValue());
-			}
+			byte[] bytes = new byte[8];
+			BitConverter.GetBytes(record.GetId()).CopyTo(bytes, 0);
+			BitConverter.GetBytes(record.GetPropertyType()).CopyTo(bytes, 2);
+			BitConverter.GetBytes(record.GetValue()).CopyTo(bytes, 4);
+			records.Add(bytes);
 		}
-		uint recordsHid = heapWriter.AddBlock(memoryStream.ToArray());
-		using MemoryStream stream = new MemoryStream();
-		using BinaryWriter binaryWriter2 = new BinaryWriter(stream);
-		binaryWriter2.Write((byte)181);
-		binaryWriter2.Write((byte)2);
-		binaryWriter2.Write((byte)6);
-		binaryWriter2.Write((byte)0);
-		binaryWriter2.Write(recordsHid);
-		uint headerHid = heapWriter.AddBlock(stream.ToArray());
-		heapWriter.SetRoot(headerHid);
+		heapWriter.SetRoot(heapWriter.AddBTree(records, 2, 6));
 		return heapWriter.Build();
 	}
 }

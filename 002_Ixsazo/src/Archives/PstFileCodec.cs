@@ -25,6 +25,8 @@ namespace Archives
         private const int PageSize = 512;
         private const int AllocationMapOffset = 17408;  // 0x4400
         private const int DataStartOffset = 18432;  // 0x4800
+        // Largest payload of one data block: 8192 bytes less the 16-byte block trailer.
+        private const int MaxBlockData = 8176;
 
         #endregion;
 
@@ -35,6 +37,8 @@ namespace Archives
         private PstEncryptionType _encryptionType = PstEncryptionType.Permute;
         private Guid _storeGuid = MailApiEntryId.GenerateStoreGuid();
         private Dictionary<uint, MailApiProperty> _properties = new Dictionary<uint, MailApiProperty>();
+        // Message NIDs taken during the current WriteFile call.
+        private readonly HashSet<uint> _writtenMessageNids = new HashSet<uint>();
 
         private static readonly PropertyColumn[] HierarchyColumns = new PropertyColumn[]
         {
@@ -281,6 +285,7 @@ namespace Archives
             PadTo(stream, 18432L);
 
             // 收集所有节点和数据块
+            _writtenMessageNids.Clear();
             var dataBlocks = new List<BlockIndexEntry>();
             var nodeEntries = new List<NodeIndexEntry>();
 
@@ -307,7 +312,7 @@ namespace Archives
             }
 
             // 1. Message Store (NID 33 = 0x21)
-            byte[] storeData = PropertyContextSerializer.SerializeProperties(
+            WritePropertyNode(stream, 33u, 0u,
                 new List<MailApiProperty>
                 {
                     new MailApiProperty(0x0FF90102, StoreGuid.ToByteArray()),
@@ -317,15 +322,10 @@ namespace Archives
                     new MailApiProperty(0x35E70102, MailApiEntryId.Create(32834u, StoreGuid)),
                     new MailApiProperty(0x35DF0003, 63),
                     new MailApiProperty(0x67FF0003, 0)
-                });
-
-            ulong storeDataBid = bidIndex;
-            bidIndex += 4;
-            WriteBlock(stream, storeData, storeDataBid, dataBlocks, false);
+                }, ref bidIndex, nodeEntries, dataBlocks);
             // NID 33 is the message store. Its property block carries the entry IDs for the root
             // (32802), the wastebasket and the search root (32834), all built from StoreGuid.
             // Changing StoreGuid after this point would leave those entry IDs stale.
-            nodeEntries.Add(new NodeIndexEntry(33u, storeDataBid, 0, 0));
 
             // 2. Name-to-ID Map (NID 97 = 0x61)
             byte[] nameMapStream = PstTables.LoadTableTwo();
@@ -348,7 +348,7 @@ namespace Archives
             nodeEntries.Add(new NodeIndexEntry(97u, nameMapBid, nameMapSubnodeBid, 0));
 
             // 3. 创建根文件夹 (NID 290)
-            byte[] rootFolderData = PropertyContextSerializer.SerializeProperties(
+            WritePropertyNode(stream, 290u, 290u,
                 new List<MailApiProperty>
                 {
                     new MailApiProperty(0x3001001F, string.Empty),
@@ -356,13 +356,9 @@ namespace Archives
                     new MailApiProperty(0x36030003, 0),
                     new MailApiProperty(0x360A000B, true),
                     new MailApiProperty(0x0FFF0102, MailApiEntryId.Create(290u, StoreGuid))
-                });
-            ulong rootFolderBid = bidIndex;
-            bidIndex += 4;
-            WriteBlock(stream, rootFolderData, rootFolderBid, dataBlocks, false);
+                }, ref bidIndex, nodeEntries, dataBlocks);
             // Folder 290 is its own parent. ReadFolders skips 290 when it searches for a root by
             // name and uses it only as the last fallback.
-            nodeEntries.Add(new NodeIndexEntry(290u, rootFolderBid, 0, 290u));
 
             var rootHierarchyRows = new List<Dictionary<uint, object>>
             {
@@ -401,7 +397,7 @@ namespace Archives
             WriteTable(stream, 303u, ContentsColumns, new List<Dictionary<uint, object>>(), ref bidIndex, nodeEntries, dataBlocks);
 
             // 4. 搜索根文件夹 (NID 32834)
-            byte[] searchRootData = PropertyContextSerializer.SerializeProperties(
+            WritePropertyNode(stream, 32834u, 290u,
                 new List<MailApiProperty>
                 {
                     new MailApiProperty(0x3001001F, StringTable.fll()),
@@ -410,11 +406,7 @@ namespace Archives
                     new MailApiProperty(0x36030003, 0),
                     new MailApiProperty(0x360A000B, false),
                     new MailApiProperty(0x0FFF0102, MailApiEntryId.Create(32834u, StoreGuid))
-                });
-            ulong searchRootBid = bidIndex;
-            bidIndex += 4;
-            WriteBlock(stream, searchRootData, searchRootBid, dataBlocks, false);
-            nodeEntries.Add(new NodeIndexEntry(32834u, searchRootBid, 0, 290u));
+                }, ref bidIndex, nodeEntries, dataBlocks);
 
             // The search root's tables follow the same scheme. 32834 = 1026 << 5 | 2, and 1026 <<
             // 5 ORed with 13, 14 and 15 gives 32845, 32846 and 32847.
@@ -540,7 +532,7 @@ namespace Archives
                 // The block is permuted on a clone, so the caller's array, which may be shared,
                 // keeps its plain bytes.
                 encoded = (byte[])data.Clone();
-                Permuter.bta(encoded, 0, encoded.Length, EncryptionType, false);
+                Permuter.bta(encoded, 0, encoded.Length, EncryptionType, false, bid);
             }
             else
             {
@@ -589,30 +581,134 @@ namespace Archives
             // A table whose row data does not fit the main block comes back with a separate
             // Payload. That payload gets its own block and a one-entry subnode list that points to
             // it.
-            EncodedTable table = TableWriter.BuildTable(columns, rows, nid);
-            ulong tableBid = bidIndex;
-            bidIndex += 4;
-            WriteBlock(stream, table.GetEncodedBytes(), tableBid, dataBlocks, false);
-
-            ulong subnodeBid = 0;
-            if (table.Payload != null && table.Payload.Length != 0)
-            {
-                ulong payloadBid = bidIndex;
-                bidIndex += 4;
-                WriteBlock(stream, table.Payload, payloadBid, dataBlocks, false);
-                byte[] subnodeData = SubnodeListWriter.Serialize(
-                    new List<SubnodeEntry> { new SubnodeEntry(table.GetMapOffset(), payloadBid, 0) }, IsUnicode);
-                // Subnode list BIDs carry bit 1 (BID | 2). This keeps WriteBlock from permuting
-                // them and sets them apart from data BIDs, which step by 4 and so always have both
-                // low bits clear.
-                subnodeBid = bidIndex | 2;
-                bidIndex += 4;
-                WriteBlock(stream, subnodeData, subnodeBid, dataBlocks, true);
-            }
+            var (tableBid, subnodeBid) = WriteTableNode(stream, TableWriter.BuildTable(columns, rows, nid), ref bidIndex, dataBlocks);
 
             // A subnode BID of 0 means the table has no payload. Table nodes record parent 0,
             // unlike folder and message nodes.
             nodeEntries.Add(new NodeIndexEntry(nid, tableBid, subnodeBid, 0u));
+        }
+
+        /// <summary>
+        /// Writes a table's heap, with its row matrix and any cell values too large for the heap
+        /// as subnodes, and returns the data and subnode-list BIDs.
+        /// </summary>
+        private (ulong Bid, ulong SubBid) WriteTableNode(Stream stream, EncodedTable table, ref ulong bidIndex, List<BlockIndexEntry> dataBlocks)
+        {
+            var subnodes = new List<SubnodeEntry>();
+            if (table.Payload != null && table.Payload.Length != 0)
+            {
+                // Each block holds whole rows, so the blocks read back end to end as the matrix.
+                int rowsPerBlock = Math.Max(1, MaxBlockData / Math.Max(1, table.RowSize));
+                ulong payloadBid = WritePages(stream, Chunk(table.Payload, rowsPerBlock * Math.Max(1, table.RowSize)), ref bidIndex, dataBlocks);
+                subnodes.Add(new SubnodeEntry(table.GetMapOffset(), payloadBid, 0));
+            }
+            foreach (var value in table.LargeValues)
+            {
+                subnodes.Add(new SubnodeEntry(value.Key, WritePages(stream, Chunk(value.Value, MaxBlockData), ref bidIndex, dataBlocks), 0));
+            }
+            ulong tableBid = WritePages(stream, table.GetEncodedBytes(), ref bidIndex, dataBlocks);
+            return (tableBid, WriteSubnodes(stream, subnodes, ref bidIndex, dataBlocks));
+        }
+
+        /// <summary>
+        /// Writes a property context node: its heap, and values too large for the heap as
+        /// subnodes of the node.
+        /// </summary>
+        private void WritePropertyNode(Stream stream, uint nid, uint parentNid, IEnumerable<MailApiProperty> properties,
+            ref ulong bidIndex, List<NodeIndexEntry> nodeEntries, List<BlockIndexEntry> dataBlocks)
+        {
+            var subnodes = new List<SubnodeEntry>();
+            ulong bid = WriteProperties(stream, properties, subnodes, ref bidIndex, dataBlocks);
+            nodeEntries.Add(new NodeIndexEntry(nid, bid, WriteSubnodes(stream, subnodes, ref bidIndex, dataBlocks), parentNid));
+        }
+
+        /// <summary>
+        /// Writes a property context's heap and returns its BID. Values too large for the heap
+        /// are written on their own and added to subnodes under the ids the heap refers to.
+        /// </summary>
+        private ulong WriteProperties(Stream stream, IEnumerable<MailApiProperty> properties, List<SubnodeEntry> subnodes,
+            ref ulong bidIndex, List<BlockIndexEntry> dataBlocks)
+        {
+            var largeValues = new List<KeyValuePair<uint, byte[]>>();
+            List<byte[]> pages = PropertyContextSerializer.SerializeProperties(properties, largeValues);
+            foreach (var value in largeValues)
+            {
+                subnodes.Add(new SubnodeEntry(value.Key, WritePages(stream, Chunk(value.Value, MaxBlockData), ref bidIndex, dataBlocks), 0));
+            }
+            return WritePages(stream, pages, ref bidIndex, dataBlocks);
+        }
+
+        /// <summary>
+        /// Writes a subnode list, sorted by subnode id, and returns its BID; 0 when it is empty.
+        /// Subnode list BIDs carry bit 1 (BID | 2), the internal-block bit, which also keeps
+        /// WriteBlock from encoding them.
+        /// </summary>
+        private ulong WriteSubnodes(Stream stream, List<SubnodeEntry> subnodes, ref ulong bidIndex, List<BlockIndexEntry> dataBlocks)
+        {
+            if (subnodes.Count == 0)
+            {
+                return 0;
+            }
+            ulong bid = bidIndex | 2;
+            bidIndex += 4;
+            WriteBlock(stream, SubnodeListWriter.Serialize(subnodes.OrderBy(s => s.Nid).ToList(), IsUnicode), bid, dataBlocks, true);
+            return bid;
+        }
+
+        /// <summary>
+        /// Writes data pieces as data blocks and returns the BID that stands for all of them: the
+        /// block itself for one piece, else an internal data-block list (level 1) of their BIDs,
+        /// under a list of lists (level 2) when one list cannot hold them all.
+        /// </summary>
+        private ulong WritePages(Stream stream, IReadOnlyList<byte[]> pages, ref ulong bidIndex, List<BlockIndexEntry> dataBlocks)
+        {
+            var level = new List<(ulong Bid, long Size)>();
+            foreach (byte[] page in pages)
+            {
+                ulong bid = bidIndex;
+                bidIndex += 4;
+                WriteBlock(stream, page, bid, dataBlocks, false);
+                level.Add((bid, page.Length));
+            }
+            int bidSize = IsUnicode ? 8 : 4;
+            int perList = (MaxBlockData - 8) / bidSize;
+            for (byte depth = 1; level.Count > 1; depth++)
+            {
+                var lists = new List<(ulong Bid, long Size)>();
+                for (int i = 0; i < level.Count; i += perList)
+                {
+                    var group = level.GetRange(i, Math.Min(perList, level.Count - i));
+                    long total = group.Sum(g => g.Size);
+                    byte[] list = new byte[8 + group.Count * bidSize];
+                    list[0] = 1;
+                    list[1] = depth;
+                    BitConverter.GetBytes((ushort)group.Count).CopyTo(list, 2);
+                    BitConverter.GetBytes((uint)total).CopyTo(list, 4);
+                    for (int j = 0; j < group.Count; j++)
+                    {
+                        Array.Copy(BitConverter.GetBytes(group[j].Bid), 0, list, 8 + j * bidSize, bidSize);
+                    }
+                    ulong listBid = bidIndex | 2;
+                    bidIndex += 4;
+                    WriteBlock(stream, list, listBid, dataBlocks, true);
+                    lists.Add((listBid, total));
+                }
+                level = lists;
+            }
+            return level[0].Bid;
+        }
+
+        /// <summary>
+        /// Cuts data into pieces of at most size bytes; empty data gives one empty piece.
+        /// </summary>
+        private static List<byte[]> Chunk(byte[] data, int size)
+        {
+            var pieces = new List<byte[]>();
+            for (int offset = 0; offset < data.Length || pieces.Count == 0; offset += size)
+            {
+                pieces.Add(data.AsSpan(offset, Math.Min(size, data.Length - offset)).ToArray());
+            }
+            return pieces;
         }
 
         #region WriteFolderRecursive
@@ -653,46 +749,42 @@ namespace Archives
             uint associatedNid = (folderIndex << 5) | 15u;
 
             // 写入文件夹数据块
-            byte[] folderData = SerializeFolderProperties(folder);
-            ulong folderBid = bidIndex;
-            bidIndex += 4;
-            WriteBlock(stream, folderData, folderBid, dataBlocks, false);
-
             // Folder nodes record their parent NID. ReadFolderContents and the orphan pass in
             // ReadFolders rely on this link when a hierarchy row is absent.
-            nodeEntries.Add(new NodeIndexEntry(folderNid, folderBid, 0, parentNid));
+            WritePropertyNode(stream, folderNid, parentNid, SerializeFolderProperties(folder), ref bidIndex, nodeEntries, dataBlocks);
 
             // 写入消息及消息列表（contentsTable）
             var messageRows = new List<Dictionary<uint, object>>();
             foreach (OutlookMessage message in folder.GetMessages())
             {
                 uint messageNid;
-                // An existing entry ID is kept only if it parses and its NID has message type 4.
-                // Otherwise a new message NID is drawn, so a folder or attachment NID is never
-                // reused for a message.
+                // An existing entry ID is kept only if it parses, its NID has message type 4 and no
+                // message written before took it (a clone keeps its original's ID). Otherwise a
+                // new, unused message NID is drawn, so a folder or attachment NID is never reused
+                // for a message and no message replaces another.
                 if (!string.IsNullOrEmpty(message.EntryId) &&
                     MailApiEntryId.TryParseString(message.EntryId, out uint parsedMessageNid, out Guid _) &&
-                    (parsedMessageNid & 0x1F) == 4)
+                    (parsedMessageNid & 0x1F) == 4 && _writtenMessageNids.Add(parsedMessageNid))
                 {
                     messageNid = parsedMessageNid;
                 }
                 else
                 {
-                    messageNid = PstConstants.MakeMessageNid(messageCounter++);
+                    do
+                    {
+                        messageNid = PstConstants.MakeMessageNid(messageCounter++);
+                    }
+                    while (!_writtenMessageNids.Add(messageNid));
                 }
                 // The message's entry ID is rewritten to this store's GUID even when the NID was
                 // kept.
                 message.EntryId = MailApiEntryId.CreateString(messageNid, StoreGuid);
 
-                byte[] messageData = SerializeMessageProperties(message, messageNid);
-                ulong messageBid = bidIndex;
-                bidIndex += 4;
-                WriteBlock(stream, messageData, messageBid, dataBlocks, false);
-
-                // Collects this message's private subnodes: the recipient table, attachment
-                // objects and the attachment table. All are written into one list block at the
-                // end.
+                // Collects this message's private subnodes: values too large for its heap, the
+                // recipient table, attachment objects and the attachment table. All are written
+                // into one list block at the end.
                 var subnodes = new List<SubnodeEntry>();
+                ulong messageBid = WriteProperties(stream, SerializeMessageProperties(message, messageNid), subnodes, ref bidIndex, dataBlocks);
 
                 // 收件人表 (NID 1682)
                 var recipientRows = new List<Dictionary<uint, object>>();
@@ -718,22 +810,7 @@ namespace Archives
 
                 // 1682 is the fixed recipient table NID. The table is always written, even with no
                 // recipients, and ReadMessage looks it up by this NID.
-                EncodedTable recipientTable = TableWriter.BuildTable(RecipientColumns, recipientRows, 1682u);
-                ulong recipientTableBid = bidIndex;
-                bidIndex += 4;
-                WriteBlock(stream, recipientTable.GetEncodedBytes(), recipientTableBid, dataBlocks, false);
-                ulong recipientSubnodeBid = 0;
-                if (recipientTable.Payload != null && recipientTable.Payload.Length != 0)
-                {
-                    ulong payloadBid = bidIndex;
-                    bidIndex += 4;
-                    WriteBlock(stream, recipientTable.Payload, payloadBid, dataBlocks, false);
-                    byte[] payloadSubnodes = SubnodeListWriter.Serialize(
-                        new List<SubnodeEntry> { new SubnodeEntry(recipientTable.GetMapOffset(), payloadBid, 0) }, IsUnicode);
-                    recipientSubnodeBid = bidIndex | 2;
-                    bidIndex += 4;
-                    WriteBlock(stream, payloadSubnodes, recipientSubnodeBid, dataBlocks, true);
-                }
+                var (recipientTableBid, recipientSubnodeBid) = WriteTableNode(stream, TableWriter.BuildTable(RecipientColumns, recipientRows, 1682u), ref bidIndex, dataBlocks);
                 subnodes.Add(new SubnodeEntry(1682u, recipientTableBid, recipientSubnodeBid));
 
                 // 附件对象及附件表 (NID 1649)
@@ -792,14 +869,14 @@ namespace Archives
                             }
                         }
 
-                        byte[] attachmentData = PropertyContextSerializer.SerializeProperties(attachmentProps);
-                        ulong attachmentBid = bidIndex;
-                        bidIndex += 4;
-                        WriteBlock(stream, attachmentData, attachmentBid, dataBlocks, false);
+                        // The attachment data, over the heap limit, goes to a subnode of the
+                        // attachment object.
+                        var attachmentSubnodes = new List<SubnodeEntry>();
+                        ulong attachmentBid = WriteProperties(stream, attachmentProps, attachmentSubnodes, ref bidIndex, dataBlocks);
                         // The attachment object is listed in the message's subnodes before the
                         // table that indexes it. ReadMessage matches table rows to these entries
                         // by NID.
-                        subnodes.Add(new SubnodeEntry(attachmentNid, attachmentBid, 0));
+                        subnodes.Add(new SubnodeEntry(attachmentNid, attachmentBid, WriteSubnodes(stream, attachmentSubnodes, ref bidIndex, dataBlocks)));
 
                         attachmentRows.Add(new Dictionary<uint, object>
                         {
@@ -819,31 +896,13 @@ namespace Archives
 
                     // 1649 is the fixed attachment table NID. Unlike the recipient table, it is
                     // written only when there is at least one attachment.
-                    EncodedTable attachmentTable = TableWriter.BuildTable(AttachmentColumns, attachmentRows, 1649u);
-                    ulong attachmentTableBid = bidIndex;
-                    bidIndex += 4;
-                    WriteBlock(stream, attachmentTable.GetEncodedBytes(), attachmentTableBid, dataBlocks, false);
-                    ulong attachmentSubnodeBid = 0;
-                    if (attachmentTable.Payload != null && attachmentTable.Payload.Length != 0)
-                    {
-                        ulong payloadBid = bidIndex;
-                        bidIndex += 4;
-                        WriteBlock(stream, attachmentTable.Payload, payloadBid, dataBlocks, false);
-                        byte[] payloadSubnodes = SubnodeListWriter.Serialize(
-                            new List<SubnodeEntry> { new SubnodeEntry(attachmentTable.GetMapOffset(), payloadBid, 0) }, IsUnicode);
-                        attachmentSubnodeBid = bidIndex | 2;
-                        bidIndex += 4;
-                        WriteBlock(stream, payloadSubnodes, attachmentSubnodeBid, dataBlocks, true);
-                    }
+                    var (attachmentTableBid, attachmentSubnodeBid) = WriteTableNode(stream, TableWriter.BuildTable(AttachmentColumns, attachmentRows, 1649u), ref bidIndex, dataBlocks);
                     subnodes.Add(new SubnodeEntry(1649u, attachmentTableBid, attachmentSubnodeBid));
                 }
 
                 // This list is always written, even when it holds only the recipient table. Each
                 // message node therefore always has a non-zero subnode BID.
-                byte[] subnodeData = SubnodeListWriter.Serialize(subnodes, IsUnicode);
-                ulong messageSubnodeBid = bidIndex | 2;
-                bidIndex += 4;
-                WriteBlock(stream, subnodeData, messageSubnodeBid, dataBlocks, true);
+                ulong messageSubnodeBid = WriteSubnodes(stream, subnodes, ref bidIndex, dataBlocks);
                 // The node links the property block, the subnode list and the owning folder NID.
                 // The folder link is what lets the reader recover messages missing from a contents
                 // table.
@@ -946,7 +1005,7 @@ namespace Archives
         /// Builds the folder property block. Its entry ID uses folder.NodeId, so the NID must
         /// already be final when this runs.
         /// </summary>
-        private byte[] SerializeFolderProperties(DataFolder folder)
+        private List<MailApiProperty> SerializeFolderProperties(DataFolder folder)
         {
             var props = new List<MailApiProperty>
             {
@@ -972,7 +1031,7 @@ namespace Archives
                 }
             }
 
-            return PropertyContextSerializer.SerializeProperties(props);
+            return props;
         }
 
         /// <summary>
@@ -980,7 +1039,7 @@ namespace Archives
         /// binary blobs. ReadMessage falls back to these blobs when the table-based reading yields
         /// nothing.
         /// </summary>
-        private byte[] SerializeMessageProperties(OutlookMessage message, uint messageNid)
+        private List<MailApiProperty> SerializeMessageProperties(OutlookMessage message, uint messageNid)
         {
             var flags = message.Flags;
             if (message.Attachments.Count > 0)
@@ -1013,9 +1072,11 @@ namespace Archives
                 props.Add(new MailApiProperty(0x0E060040, message.DeliveryTime.Value));
             }
 
+            // The recipient and attachment blobs are built below from the current lists, never
+            // carried over from an earlier read.
             foreach (var kvp in message.Properties)
             {
-                if (!props.Any(p => p.Tag == kvp.Key))
+                if (kvp.Key != 0x0E120102 && kvp.Key != 0x0E130102 && !props.Any(p => p.Tag == kvp.Key))
                 {
                     props.Add(kvp.Value);
                 }
@@ -1061,7 +1122,7 @@ namespace Archives
                 props.Add(new MailApiProperty(0x0E130102, bos.ToArray()));
             }
 
-            return PropertyContextSerializer.SerializeProperties(props);
+            return props;
         }
 
         /// <summary>
@@ -1238,6 +1299,14 @@ namespace Archives
                     }
 
                     uint nidType = node.Nid & 0x1F;
+                    // The store's own root folder (its own parent) and the folders directly under
+                    // it, such as the search root, lie outside the tree read from the root above;
+                    // attaching them would make the store root its own child.
+                    if (nidType == 2 && (node.ParentNid == node.Nid ||
+                        (context.nodesByNid.TryGetValue(node.ParentNid, out NodeIndexEntry parentNode) && parentNode.ParentNid == parentNode.Nid)))
+                    {
+                        continue;
+                    }
                     // A folder node not yet read is attached under its recorded parent if that
                     // parent is already loaded. Otherwise it goes under the root, unless it is the
                     // root itself. Its contents are then read, which may pull in further nodes.
@@ -1808,9 +1877,9 @@ namespace Archives
             }
 
             /// <summary>
-            /// Resolves a BID into one or more plain byte arrays. A data block whose first byte is
-            /// 1 and that is at least 8 bytes long is treated as a list of child BIDs, starting at
-            /// byte 8.
+            /// Resolves a BID into one or more plain byte arrays. An internal block (BID bit 1 set)
+            /// whose first byte is 1 and that is at least 8 bytes long is a list of child BIDs,
+            /// starting at byte 8.
             /// </summary>
             private List<byte[]> ReadBlockData(ulong bid, HashSet<ulong> visitedBids)
             {
@@ -1826,7 +1895,7 @@ namespace Archives
                 byte[] data = new byte[entry.Size];
                 stream.ReadExactly(data, 0, entry.Size);
 
-                if (data.Length >= 8 && data[0] == 1)
+                if ((bid & 2) != 0 && data.Length >= 8 && data[0] == 1)
                 {
                     byte level = data[1];
                     ushort count = BitConverter.ToUInt16(data, 2);
@@ -1845,7 +1914,7 @@ namespace Archives
                                 stream.Position = (long)child.Offset;
                                 byte[] childData = new byte[child.Size];
                                 stream.ReadExactly(childData, 0, child.Size);
-                                Permuter.bta(childData, 0, childData.Length, header.EncryptionType, true);
+                                Permuter.bta(childData, 0, childData.Length, header.EncryptionType, true, childBid);
                                 result.Add(childData);
                             }
                         }
@@ -1866,8 +1935,12 @@ namespace Archives
                 }
 
                 // Any other block, including one that starts with 1 but has another level, is
-                // un-permuted with the file's encryption type and returned as one piece.
-                Permuter.bta(data, 0, data.Length, header.EncryptionType, true);
+                // un-permuted with the file's encryption type and returned as one piece. Internal
+                // blocks are never encoded.
+                if ((bid & 2) == 0)
+                {
+                    Permuter.bta(data, 0, data.Length, header.EncryptionType, true, bid);
+                }
                 result.Add(data);
                 return result;
             }
@@ -1951,6 +2024,13 @@ namespace Archives
                 if (!nodesByNid.TryGetValue(nid, out NodeIndexEntry node) || node.Bid == 0)
                 {
                     return new Dictionary<uint, MailApiProperty>();
+                }
+                // Without a resolver, values stored outside the heap come from the node's own
+                // subnodes.
+                if (resolveSubnode == null && node.SubBid != 0)
+                {
+                    List<SubnodeEntry> subnodes = ReadSubnodes(node.SubBid);
+                    resolveSubnode = subNid => FindExactSubnodeBytes(subnodes, subNid);
                 }
                 return PropertyContextReader.ReadProperties(ReadBlockData(node.Bid), resolveSubnode);
             }
@@ -2198,10 +2278,14 @@ namespace Archives
                 }
 
                 // All stored properties are copied onto the message after the fields above are
-                // set.
+                // set, except the private recipient and attachment blobs: the lists read below
+                // stand for them, so a recipient or attachment removed later stays removed.
                 foreach (var prop in props)
                 {
-                    message.SetProperty(prop.Value);
+                    if (prop.Key != 0x0E120102 && prop.Key != 0x0E130102)
+                    {
+                        message.SetProperty(prop.Value);
+                    }
                 }
 
                 // 扫描消息的子节点：收件人表、附件表和附件对象
@@ -2212,7 +2296,9 @@ namespace Archives
                     // becomes a recipient, and a missing type defaults to 1.
                     if (subEntry.Nid == 1682u || (subEntry.Nid & 0x1F) == 18)
                     {
-                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockBytes(subEntry.BidData), (byte[])null))
+                        // The rows live in the table's own subnodes, as the writer stores them.
+                        List<SubnodeEntry> tableSubnodes = ReadSubnodes(subEntry.BidSub);
+                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockData(subEntry.BidData), (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                         {
                             string email = GetStringProperty(row, 0x3003001F, StringTable.etx());
                             string name = GetStringProperty(row, 0x3001001F, StringTable.etx());
@@ -2228,9 +2314,9 @@ namespace Archives
                     // position among the type-5 subnodes.
                     if (subEntry.Nid == 1649u || (subEntry.Nid & 0x1F) == 17)
                     {
-                        byte[] tableData = ReadBlockBytes(subEntry.BidData);
+                        List<byte[]> tableData = ReadBlockData(subEntry.BidData);
                         List<SubnodeEntry> tableSubnodes = subEntry.BidSub != 0 ? ReadSubnodes(subEntry.BidSub) : new List<SubnodeEntry>();
-                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(new[] { tableData }, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
+                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
                         List<SubnodeEntry> attachmentSubnodes = subnodes.Where(s => (s.Nid & 0x1F) == 5).ToList();
 
                         for (int i = 0; i < rows.Count; i++)
@@ -2283,9 +2369,9 @@ namespace Archives
                             if (data.Length == 0 && subnodeIndex >= 0)
                             {
                                 SubnodeEntry attachmentNode = subnodes[subnodeIndex];
-                                byte[] attachmentData = ReadBlockBytes(attachmentNode.BidData);
+                                List<byte[]> attachmentData = ReadBlockData(attachmentNode.BidData);
                                 List<SubnodeEntry> attachmentChildren = attachmentNode.BidSub != 0 ? ReadSubnodes(attachmentNode.BidSub) : new List<SubnodeEntry>();
-                                Dictionary<uint, MailApiProperty> attachmentProps = PropertyContextReader.ReadProperties(new[] { attachmentData }, childNid => FindExactSubnodeBytes(attachmentChildren, childNid));
+                                Dictionary<uint, MailApiProperty> attachmentProps = PropertyContextReader.ReadProperties(attachmentData, childNid => FindExactSubnodeBytes(attachmentChildren, childNid));
 
                                 if (data.Length == 0 && attachmentProps.TryGetValue(0x37010102, out MailApiProperty dataProp))
                                 {
@@ -2335,9 +2421,9 @@ namespace Archives
                             handledNids.Add(subEntry.Nid);
                             handledNids.Add(subEntry.Nid & 0xFFFFFFE0U);
 
-                            byte[] attachmentData = ReadBlockBytes(subEntry.BidData);
+                            List<byte[]> attachmentData = ReadBlockData(subEntry.BidData);
                             List<SubnodeEntry> attachmentChildren = subEntry.BidSub != 0 ? ReadSubnodes(subEntry.BidSub) : new List<SubnodeEntry>();
-                            Dictionary<uint, MailApiProperty> attachmentProps = PropertyContextReader.ReadProperties(new[] { attachmentData }, childNid => FindExactSubnodeBytes(attachmentChildren, childNid));
+                            Dictionary<uint, MailApiProperty> attachmentProps = PropertyContextReader.ReadProperties(attachmentData, childNid => FindExactSubnodeBytes(attachmentChildren, childNid));
 
                             string displayName = GetStringProperty(attachmentProps, 0x3001001F, StringTable.etx());
                             string longFileName = GetStringProperty(attachmentProps, 0x3707001F, StringTable.etx());

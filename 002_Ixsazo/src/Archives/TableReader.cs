@@ -165,16 +165,15 @@ namespace Archives
                     }
                 }
 
-                // A row matrix passed in wins over the one the table references; the resolver is
-                // tried only when the heap has no block for that id.
+                // A reference with type bits (low five bits not zero) names a subnode and goes to
+                // the resolver; any other is a heap id.
+                byte[]? ReadValue(uint reference) => (reference & 0x1F) != 0 ? subnodeResolver?.Invoke(reference) : heap.ReadBlock(reference);
+
+                // A row matrix passed in wins over the one the table references.
                 byte[]? matrix = externalRowMatrix;
                 if (matrix == null && rowMatrixHid != 0)
                 {
-                    matrix = heap.ReadBlock(rowMatrixHid);
-                    if (matrix == null && subnodeResolver != null)
-                    {
-                        matrix = subnodeResolver(rowMatrixHid);
-                    }
+                    matrix = ReadValue(rowMatrixHid);
                 }
 
                 // Derived from the column count, unlike the writer, which uses the highest bit
@@ -264,7 +263,7 @@ namespace Archives
                             {
                                 case 0x001F:
                                 {
-                                    byte[] data = heap.ReadBlock(BitConverter.ToUInt32(matrix, valueOffset));
+                                    byte[] data = ReadValue(BitConverter.ToUInt32(matrix, valueOffset));
                                     if (data != null)
                                     {
                                         row[column.GetTag()] = CharsetDetector.DecodeUnicode(data);
@@ -273,7 +272,7 @@ namespace Archives
                                 }
                                 case 0x001E:
                                 {
-                                    byte[] data = heap.ReadBlock(BitConverter.ToUInt32(matrix, valueOffset));
+                                    byte[] data = ReadValue(BitConverter.ToUInt32(matrix, valueOffset));
                                     if (data != null)
                                     {
                                         row[column.GetTag()] = CharsetDetector.DecodeString8(data, null);
@@ -282,7 +281,7 @@ namespace Archives
                                 }
                                 case 0x0102:
                                 {
-                                    byte[] data = heap.ReadBlock(BitConverter.ToUInt32(matrix, valueOffset));
+                                    byte[] data = ReadValue(BitConverter.ToUInt32(matrix, valueOffset));
                                     if (data != null)
                                     {
                                         row[column.GetTag()] = data;

@@ -14,7 +14,7 @@ namespace Archives
         private const uint EntryIdTag = 0x0FFF0102;
         private const uint LtpRowIdTag = 0x67F20003;
 
-        public static byte[] BuildTable(IEnumerable<PropertyColumn> columns, IEnumerable<Dictionary<uint, object>> rows)
+        public static List<byte[]> BuildTable(IEnumerable<PropertyColumn> columns, IEnumerable<Dictionary<uint, object>> rows)
         {
             return BuildTable(columns, rows, 0u).GetEncodedBytes();
         }
@@ -34,6 +34,35 @@ namespace Archives
             // (9+8)/8 = 2 bytes.
             byte bitmapSize = (byte)Math.Max(1, (maxBitIndex + 8) / 8);
             ushort rowSize = (ushort)(dataEnd + bitmapSize);
+
+            var result = new EncodedTable { RowSize = rowSize };
+            uint mapOffset = 0;
+            if (parentNodeId != 0)
+            {
+                // Rounds the parent id down to a multiple of 32 and sets the low five bits;
+                // 0x45 gives 0x5F, and 0x5F itself moves on to 0x7F so the two never match.
+                mapOffset = (parentNodeId >> 5) << 5 | 31u;
+                if (mapOffset == parentNodeId)
+                {
+                    mapOffset += 32;
+                }
+            }
+            // Values over the heap limit go to subnodes of the table, numbered past the row
+            // matrix's id.
+            uint AddValue(byte[] data)
+            {
+                if (data.Length <= HeapWriter.MaxAllocation || parentNodeId == 0)
+                {
+                    return heap.AddBlock(data);
+                }
+                uint nid = (uint)(result.LargeValues.Count + 1) << 5 | 31u;
+                if (nid >= mapOffset)
+                {
+                    nid += 32;
+                }
+                result.LargeValues.Add(new KeyValuePair<uint, byte[]>(nid, data));
+                return nid;
+            }
 
             using var rowStream = new MemoryStream();
             using var rowWriter = new BinaryWriter(rowStream);
@@ -97,10 +126,10 @@ namespace Archives
                         case string text:
                             // Strings are stored as UTF-16 in the heap; the row holds only the
                             // 4-byte heap id.
-                            BitConverter.GetBytes(heap.AddBlock(Encoding.Unicode.GetBytes(text))).CopyTo(rowData, offset);
+                            BitConverter.GetBytes(AddValue(Encoding.Unicode.GetBytes(text))).CopyTo(rowData, offset);
                             break;
                         case byte[] bytes:
-                            BitConverter.GetBytes(heap.AddBlock(bytes)).CopyTo(rowData, offset);
+                            BitConverter.GetBytes(AddValue(bytes)).CopyTo(rowData, offset);
                             break;
                         case DateTime time:
                             BitConverter.GetBytes(time.ToFileTimeUtc()).CopyTo(rowData, offset);
@@ -127,18 +156,10 @@ namespace Archives
 
             uint rowMatrixRef = 0;
             byte[]? payload = null;
-            uint mapOffset = 0;
             if (rowList.Count > 0)
             {
                 if (parentNodeId != 0)
                 {
-                    // Rounds the parent id down to a multiple of 32 and sets the low five bits;
-                    // 0x45 gives 0x5F, and 0x5F itself moves on to 0x7F so the two never match.
-                    mapOffset = (parentNodeId >> 5) << 5 | 31u;
-                    if (mapOffset == parentNodeId)
-                    {
-                        mapOffset += 32;
-                    }
                     rowMatrixRef = mapOffset;
                     payload = rowStream.ToArray();
                 }
@@ -148,27 +169,14 @@ namespace Archives
                 }
             }
 
-            using var indexStream = new MemoryStream();
-            using var indexWriter = new BinaryWriter(indexStream);
             // Index records are sorted by row id, each pairing the id with its position in the row
-            // stream.
+            // stream; the index is a B-tree of 4-byte keys and 4-byte values.
+            var indexRecords = new List<byte[]>();
             foreach (var entry in rowIndex.OrderBy(entry => entry.Id))
             {
-                indexWriter.Write(entry.Id);
-                indexWriter.Write(entry.Index);
+                indexRecords.Add(BitConverter.GetBytes(entry.Id).Concat(BitConverter.GetBytes(entry.Index)).ToArray());
             }
-            uint indexRecordsHid = heap.AddBlock(indexStream.ToArray());
-
-            using var bthStream = new MemoryStream();
-            using var bthWriter = new BinaryWriter(bthStream);
-            // Index header: 0xB5, 4-byte keys, 4-byte values, zero levels, then the heap id of the
-            // flat record list, matching what the reader takes as a level 0 index.
-            bthWriter.Write((byte)0xB5);
-            bthWriter.Write((byte)4);
-            bthWriter.Write((byte)4);
-            bthWriter.Write((byte)0);
-            bthWriter.Write(indexRecordsHid);
-            uint bthHid = heap.AddBlock(bthStream.ToArray());
+            uint bthHid = heap.AddBTree(indexRecords, 4, 4);
 
             using var infoStream = new MemoryStream();
             using var infoWriter = new BinaryWriter(infoStream);
@@ -197,7 +205,6 @@ namespace Archives
             // The info block is the heap root; the reader starts there.
             heap.SetRoot(infoHid);
 
-            var result = new EncodedTable();
             result.SetEncodedBytes(heap.Build());
             result.Payload = payload;
             result.SetMapOffset(mapOffset);

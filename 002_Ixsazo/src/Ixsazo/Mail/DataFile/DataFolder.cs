@@ -47,7 +47,24 @@ public class DataFolder
     public uint NodeId
     {
         get => _nodeId;
-        internal set => _nodeId = value;
+        internal set
+        {
+            _nodeId = value;
+            // An id read from a file moves the counter past it, so a folder made later never
+            // takes the same id.
+            AdvanceSequence(ref _nextFolderSequence, value >> NID_TYPE_BITS);
+        }
+    }
+
+    /// <summary>
+    /// Raises a sequence counter to at least the given value.
+    /// </summary>
+    private static void AdvanceSequence(ref uint counter, uint seen)
+    {
+        uint current;
+        while ((current = Volatile.Read(ref counter)) < seen && Interlocked.CompareExchange(ref counter, seen, current) != current)
+        {
+        }
     }
 
     /// <summary>
@@ -313,6 +330,12 @@ public class DataFolder
             uint seq = Interlocked.Increment(ref _nextMessageSequence);
             uint nid = MakeMessageNid(seq);
             message.EntryId = MailApiEntryId.CreateString(nid, Guid.Empty);
+        }
+        else if ((message.NodeId & 0x1F) == NID_TYPE_NORMAL_MESSAGE)
+        {
+            // A message id read from a file moves the counter past it, so a message added later
+            // never takes the same id.
+            AdvanceSequence(ref _nextMessageSequence, message.NodeId >> NID_TYPE_BITS);
         }
 
         _messages.Add( message );
@@ -638,8 +661,8 @@ public class DataFolder
             return false;
         }
 
-        // Check messages
-        var msg = _messages.FirstOrDefault(m => string.Equals(m.EntryId, entryId, StringComparison.OrdinalIgnoreCase));
+        // Check messages; the id may be given in any form GetMessage accepts (Base64, hex, node id)
+        var msg = GetMessage(entryId);
         if (msg != null)
         {
             // List.Remove uses the message's equality, which could in principle remove a different
@@ -650,7 +673,7 @@ public class DataFolder
         }
 
         // Check subfolders
-        var folder = _subfolders.FirstOrDefault(f => string.Equals(f.EntryId, entryId, StringComparison.OrdinalIgnoreCase));
+        var folder = GetSubFolderById(entryId);
         if (folder != null)
         {
             _subfolders.Remove(folder);

@@ -21,6 +21,7 @@ public class OutlookDataFile : IDisposable
     private readonly PstFileCodec codec = new();
     private Stream dataStream;
     private string filePath;
+    private bool writable = true;
     bool disposed;
 
     /// <summary>Gets the physical file path, if opened from a file.</summary>
@@ -33,7 +34,7 @@ public class OutlookDataFile : IDisposable
     public FileFormatVersion Version => codec.FormatVersion;
 
     /// <summary>Gets a value indicating whether the underlying stream can be written to.</summary>
-    public bool CanWrite => dataStream?.CanWrite ?? false;
+    public bool CanWrite => writable && (dataStream?.CanWrite ?? false);
 
     /// <summary>Gets a value indicating whether the file is a unicode file.</summary>
     public bool IsUnicode => Version is not FileFormatVersion.Ansi and not FileFormatVersion.AnsiOst and >= FileFormatVersion.Office2003;
@@ -179,7 +180,7 @@ public class OutlookDataFile : IDisposable
             throw new ArgumentNullException(nameof(stream));
         }
 
-        var file = new OutlookDataFile(stream);
+        var file = new OutlookDataFile(stream) { writable = writable };
         file.LoadFromStream();
         return file;
     }
@@ -864,7 +865,7 @@ public class OutlookDataFile : IDisposable
         }
         else
         {
-            if (dataStream == null || !dataStream.CanWrite)
+            if (!CanWrite)
             {
                 throw new InvalidOperationException("No writable stream or destination path available.");
             }
@@ -1020,7 +1021,7 @@ public class OutlookDataFile : IDisposable
         // therefore silent here; call Save explicitly to observe errors.
         try
         {
-            if (dataStream != null && dataStream.CanWrite)
+            if (CanWrite)
             {
                 Save();
             }

@@ -43,7 +43,8 @@ public static class PstMerger
             if (!File.Exists(path)) throw new FileNotFoundException("Source PST file not found.", path);
             // Each source is disposed at the end of its own iteration, after its content has been
             // cloned into the target.
-            using var sourcePst = OutlookDataFile.FromFile(path, true);
+            // Sources are opened read-only, so disposing them never rewrites them.
+            using var sourcePst = OutlookDataFile.FromFile(path, false);
             MergeStorage(sourcePst, targetPst);
         }
         // Saves once after all sources are merged, not once per source.
@@ -75,7 +76,7 @@ public static class PstMerger
             // Null or unreadable streams are skipped silently, unlike missing paths, which throw.
             if (stream == null || !stream.CanRead) continue;
             // The stream is disposed through sourcePst at the end of each iteration.
-            using var sourcePst = OutlookDataFile.FromStream(stream, true);
+            using var sourcePst = OutlookDataFile.FromStream(stream, false);
             MergeStorage(sourcePst, targetPst);
         }
         targetPst.Save();
