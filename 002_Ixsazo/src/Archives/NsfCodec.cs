@@ -102,7 +102,7 @@ internal static class NsfCodec
         writer.Write(HeaderKind);
         writer.Write((byte)0);
         writer.Write(32);
-        writer.Write(Encoding.ASCII.GetBytes("IXSAZO NSF1"));
+        writer.Write(Encoding.ASCII.GetBytes("IXSAZO NSF1".PadRight(32, '\0')));
 
         foreach (NsfNote note in notes)
         {

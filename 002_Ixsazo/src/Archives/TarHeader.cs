@@ -55,7 +55,8 @@ namespace Archives
                 {
                     // Size is stored as octal text, e.g. "00000001750" parses to 1000; a malformed
                     // field is swallowed and leaves the size at zero.
-                    size = Convert.ToInt64(sizeStr, 8);
+                    // Only the leading octal digits count; the terminator may be any byte.
+                    size = Convert.ToInt64(new string(sizeStr.TakeWhile(c => c >= '0' && c <= '7').ToArray()), 8);
                 }
                 catch { }
             }
@@ -103,7 +104,7 @@ namespace Archives
 
             // Magic
             var magic = System.Text.Encoding.ASCII.GetBytes(StringTables.StringTable.etm());
-            Buffer.BlockCopy(magic, 0, buffer, 257, 8);
+            Buffer.BlockCopy(magic, 0, buffer, 257, Math.Min(magic.Length, 8));
 
             // Checksum - calculate after writing everything else
             for (int i = 148; i < 156; i++)

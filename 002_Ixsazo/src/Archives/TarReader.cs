@@ -143,7 +143,8 @@ namespace Archives
             }
             try
             {
-                return Convert.ToInt64(text.Trim(), 8);
+                // Only the leading octal digits count; the terminator may be any byte.
+                return Convert.ToInt64(new string(text.Trim().TakeWhile(c => c >= '0' && c <= '7').ToArray()), 8);
             }
             catch
             {

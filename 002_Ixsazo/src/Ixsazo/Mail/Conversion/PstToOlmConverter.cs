@@ -50,8 +50,8 @@ public static class PstToOlmConverter
         {
             int count = 0;
 
-            // PST 内の全フォルダを再帰的に取得
-            foreach (var folder in pst.RootFolder.EnumerateFolders(true))
+            // PST 内の全フォルダを再帰的に取得 (the root's own messages included)
+            foreach (var folder in new[] { pst.RootFolder }.Concat(pst.RootFolder.EnumerateFolders(true)))
             {
                 // The path is computed once per folder and shared by all of that folder's
                 // messages.

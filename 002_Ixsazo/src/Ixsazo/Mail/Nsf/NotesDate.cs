@@ -34,9 +34,7 @@ public static class NotesDate
         // ── Julian Day Number → Gregorian (Fliegel/Van Flandern) ──
         try
         {
-            // The extra 1 shifts the day number before the standard conversion; ToBytes applies no
-            // matching offset.
-            int J = julian + 68569 + 1;
+            int J = julian + 68569;
             int N = 4 * J / 146097;
             J = J - (146097 * N + 3) / 4;
             int I = 4000 * (J + 1) / 1461001;

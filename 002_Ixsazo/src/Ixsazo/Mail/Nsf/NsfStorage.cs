@@ -136,21 +136,25 @@ public class NsfStorage : IDisposable
         int chunkIndex = 1;
         string currentPath = Path.Combine(outputDirectory, $"{prefix}{chunkIndex:D4}.nsf");
         NsfWriter writer = new NsfWriter(currentPath, $"{DatabaseTitle} - Part {chunkIndex}");
+        // NsfWriter writes only on Dispose, so the part's size is estimated from what was added.
+        long chunkBytes = 0;
 
         try
         {
             foreach (var msg in EnumerateMessages())
             {
-                bool exceedsLimit = File.Exists(currentPath) && new FileInfo(currentPath).Length >= maxBytesPerChunk;
+                bool exceedsLimit = writer.MessageCount > 0 && chunkBytes >= maxBytesPerChunk;
                 if (exceedsLimit)
                 {
                     writer.Dispose();
                     paths.Add(currentPath);
                     chunkIndex++;
+                    chunkBytes = 0;
                     currentPath = Path.Combine(outputDirectory, $"{prefix}{chunkIndex:D4}.nsf");
                     writer = new NsfWriter(currentPath, $"{DatabaseTitle} - Part {chunkIndex}");
                 }
                 writer.AddMessage(msg);
+                chunkBytes += 256 + Encoding.UTF8.GetByteCount(msg.Body ?? string.Empty) + msg.Attachments.Sum(a => a.Size);
             }
             writer.Dispose();
             if (File.Exists(currentPath) && !paths.Contains(currentPath))

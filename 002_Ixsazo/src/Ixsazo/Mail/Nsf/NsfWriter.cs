@@ -227,8 +227,8 @@ public class NsfWriter : IDisposable
 
         if (message.Recipients.Count > 0)
         {
-            // Recipients without an address are dropped, and the rest are joined with ';' into a
-            // single text item.
+            // Recipients without an address are dropped, and the rest are joined with ',' into a
+            // single text item, as NsfStorage splits them.
             List<string> recs = [];
             foreach (MailApiRecipient r in message.Recipients)
             {
@@ -240,7 +240,7 @@ public class NsfWriter : IDisposable
 
             if (recs.Count > 0)
             {
-                WriteTextItem(StringTable.fda(), string.Join(";", recs));
+                WriteTextItem(StringTable.fda(), string.Join(",", recs));
             }
         }
 

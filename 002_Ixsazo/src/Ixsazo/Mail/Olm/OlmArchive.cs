@@ -17,6 +17,7 @@ public sealed class OlmArchive : IDisposable
 
     private readonly ZipArchive _zip;
     private readonly List<OlmFolder> _roots = new();
+    private readonly List<OlmItemCategory> _categories = new();
 
     private OlmArchive(Stream stream)
     {
@@ -24,6 +25,13 @@ public sealed class OlmArchive : IDisposable
         int index = 0;
         foreach (var entry in _zip.Entries)
         {
+            if (entry.FullName.Equals("Local/Categories.xml", StringComparison.OrdinalIgnoreCase))
+            {
+                using var categories = entry.Open();
+                foreach (var c in XDocument.Load(categories).Root?.Elements("userCategory") ?? Enumerable.Empty<XElement>())
+                    _categories.Add(new OlmItemCategory((string?)c.Attribute("name") ?? string.Empty, (string?)c.Attribute("color") ?? string.Empty));
+                continue;
+            }
             string[] parts = entry.FullName.Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length <= FolderPathStart + 1 || !parts[0].Equals("Accounts", StringComparison.OrdinalIgnoreCase)
                 || !entry.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
@@ -54,6 +62,11 @@ public sealed class OlmArchive : IDisposable
     /// The top-level folders; each holds its sub-folders.
     /// </summary>
     public IEnumerable<OlmFolder> FolderHierarchy => _roots;
+
+    /// <summary>
+    /// The categories of "Local/Categories.xml".
+    /// </summary>
+    public IReadOnlyList<OlmItemCategory> Categories => _categories;
 
     /// <summary>
     /// Loads the full message of a summary; null when its entry is missing or unreadable.

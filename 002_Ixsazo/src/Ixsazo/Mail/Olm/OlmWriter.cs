@@ -121,7 +121,7 @@ public class OlmWriter : IDisposable
                 attachmentsEl.Add(new XElement("attachment",
                     new XElement("fileName", attName),
                     new XElement("mimeType", a.MimeTag),
-                    new XElement("data",     Convert.ToBase64String(a.Data))
+                    new XElement("data",     Convert.ToBase64String(a.Data ?? Array.Empty<byte>()))
                 ));
             }
             messageEl.Add(attachmentsEl);

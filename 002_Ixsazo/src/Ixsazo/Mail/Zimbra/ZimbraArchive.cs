@@ -100,7 +100,12 @@ public class ZimbraArchive : IDisposable
     /// Only processes items detected as mail messages (excludes contacts and calendars).
     /// </summary>
     /// <returns>An enumerable sequence of decoded OutlookMessages.</returns>
-    public IEnumerable<OutlookMessage> EnumerateMessages()
+    public IEnumerable<OutlookMessage> EnumerateMessages() => EnumerateMessageItems().Select(pair => pair.Message);
+
+    /// <summary>
+    /// The mail messages with the items they were decoded from.
+    /// </summary>
+    internal IEnumerable<(ZimbraItemInfo Item, OutlookMessage Message)> EnumerateMessageItems()
     {
         foreach (var item in _items)
         {
@@ -112,7 +117,7 @@ public class ZimbraArchive : IDisposable
             var message = ParseAndDecodeItem(item);
             if (message != null)
             {
-                yield return message;
+                yield return (item, message);
             }
         }
     }
@@ -311,9 +316,11 @@ public class ZimbraArchive : IDisposable
                 {
                     foreach (var info in archive._items)
                     {
-                        string uniqueKey = string.IsNullOrEmpty(info.MessageId)
-                            ? $"{info.Subject}_{info.SenderAddress}_{info.Date?.Ticks}"
-                            : info.MessageId;
+                        // An entry with none of these to compare (a contact, a calendar) is keyed by its path.
+                        string uniqueKey = !string.IsNullOrEmpty(info.MessageId) ? info.MessageId
+                            : info.Date.HasValue || info.Subject.Length > 0 || info.SenderAddress.Length > 0
+                                ? $"{info.Subject}_{info.SenderAddress}_{info.Date?.Ticks}"
+                                : info.EntryPath;
 
                         if (!deduplicate || uniqueKeys.Add(uniqueKey))
                         {
@@ -498,8 +505,8 @@ public class ZimbraArchive : IDisposable
                 var header = TarHeader.Read(tarStream);
                 if (header == null) break;
 
-                string entryPath = header.Name().Replace('\\', '/').Trim('/');
-                long size = header.Size();
+                string entryPath = header.Name.Replace('\\', '/').Trim('/');
+                long size = header.Size;
 
                 byte[] content = new byte[size];
                 int read = 0;
@@ -524,7 +531,7 @@ public class ZimbraArchive : IDisposable
                     }
                 }
 
-                if (header.TypeFlag() != '0' && header.TypeFlag() != 0) continue; // Skip directories or symlinks
+                if (header.TypeFlag != '0' && header.TypeFlag != 0) continue; // Skip directories or symlinks
 
                 _itemData[entryPath] = content;
 
