@@ -561,8 +561,8 @@ namespace Archives
                 }
                 else
                 {
-                    writer.Write(crc);
                     writer.Write((uint)bid);
+                    writer.Write(crc);
                 }
             }
 
@@ -1484,10 +1484,10 @@ namespace Archives
                 page[501] = 128;
                 uint signatureSeed = (uint)pageOffset ^ (uint)bid;
                 BitConverter.GetBytes((ushort)(signatureSeed ^ (signatureSeed >> 16))).CopyTo(page, 502);
-                // In ANSI pages the trailer moves up by 4 bytes, so the CRC covers 0–499 and sits
-                // at 504.
-                BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 504);
-                BitConverter.GetBytes((uint)bid).CopyTo(page, 508);
+                // In ANSI pages the trailer moves up by 4 bytes, so the CRC covers 0–499; the
+                // 4-byte BID comes before the CRC, at 504 and 508.
+                BitConverter.GetBytes((uint)bid).CopyTo(page, 504);
+                BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
             stream.Write(page, 0, 512);
@@ -1594,8 +1594,8 @@ namespace Archives
                     page[501] = pageType;
                     uint signatureSeed = (uint)pageOffset ^ (uint)pageBid;
                     BitConverter.GetBytes((ushort)(signatureSeed ^ (signatureSeed >> 16))).CopyTo(page, 502);
-                    BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 504);
-                    BitConverter.GetBytes((uint)pageBid).CopyTo(page, 508);
+                    BitConverter.GetBytes((uint)pageBid).CopyTo(page, 504);
+                    BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
                 }
 
                 stream.Write(page, 0, 512);
@@ -1663,8 +1663,8 @@ namespace Archives
                 page[501] = 129;
                 uint signatureSeed = (uint)pageOffset ^ (uint)bid;
                 BitConverter.GetBytes((ushort)(signatureSeed ^ (signatureSeed >> 16))).CopyTo(page, 502);
-                BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 504);
-                BitConverter.GetBytes((uint)bid).CopyTo(page, 508);
+                BitConverter.GetBytes((uint)bid).CopyTo(page, 504);
+                BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
             stream.Write(page, 0, 512);

@@ -101,15 +101,17 @@ namespace Archives
             }
             else
             {
-                header.NodeBTreeRoot = BitConverter.ToUInt32(buffer, 184);
-                header.BlockBTreeRoot = BitConverter.ToUInt32(buffer, 188);
-                header.FreeMapOffset = BitConverter.ToUInt32(buffer, 192);
-                header.FreeMapSize = BitConverter.ToUInt32(buffer, 196);
-                header.PageMapOffset = BitConverter.ToUInt32(buffer, 200);
-                header.PageMapSize = BitConverter.ToUInt32(buffer, 204);
-                header.UnusedMapOffset = BitConverter.ToUInt32(buffer, 208);
-                header.UnusedMapSize = BitConverter.ToUInt32(buffer, 212);
-                header.IndexDepth = buffer[216];
+                // The ANSI root structure starts at 164: the same fields as the Unicode one at
+                // 180, four bytes each.
+                header.NodeBTreeRoot = BitConverter.ToUInt32(buffer, 168);
+                header.BlockBTreeRoot = BitConverter.ToUInt32(buffer, 172);
+                header.FreeMapOffset = BitConverter.ToUInt32(buffer, 176);
+                header.FreeMapSize = BitConverter.ToUInt32(buffer, 180);
+                header.PageMapOffset = BitConverter.ToUInt32(buffer, 184);
+                header.PageMapSize = BitConverter.ToUInt32(buffer, 188);
+                header.UnusedMapOffset = BitConverter.ToUInt32(buffer, 192);
+                header.UnusedMapSize = BitConverter.ToUInt32(buffer, 196);
+                header.IndexDepth = buffer[200];
                 header.EncryptionType = (Ixsazo.Mail.Common.PstEncryptionType)buffer[461];
             }
 
@@ -161,16 +163,16 @@ namespace Archives
             }
             else
             {
-                BitConverter.GetBytes((uint)NodeBTreeRoot).CopyTo(writeHeader, 184);
-                BitConverter.GetBytes((uint)BlockBTreeRoot).CopyTo(writeHeader, 188);
-                BitConverter.GetBytes((uint)FreeMapOffset).CopyTo(writeHeader, 192);
-                BitConverter.GetBytes((uint)FreeMapSize).CopyTo(writeHeader, 196);
-                BitConverter.GetBytes((uint)PageMapOffset).CopyTo(writeHeader, 200);
-                BitConverter.GetBytes((uint)PageMapSize).CopyTo(writeHeader, 204);
-                BitConverter.GetBytes((uint)UnusedMapOffset).CopyTo(writeHeader, 208);
-                BitConverter.GetBytes((uint)UnusedMapSize).CopyTo(writeHeader, 212);
+                BitConverter.GetBytes((uint)NodeBTreeRoot).CopyTo(writeHeader, 168);
+                BitConverter.GetBytes((uint)BlockBTreeRoot).CopyTo(writeHeader, 172);
+                BitConverter.GetBytes((uint)FreeMapOffset).CopyTo(writeHeader, 176);
+                BitConverter.GetBytes((uint)FreeMapSize).CopyTo(writeHeader, 180);
+                BitConverter.GetBytes((uint)PageMapOffset).CopyTo(writeHeader, 184);
+                BitConverter.GetBytes((uint)PageMapSize).CopyTo(writeHeader, 188);
+                BitConverter.GetBytes((uint)UnusedMapOffset).CopyTo(writeHeader, 192);
+                BitConverter.GetBytes((uint)UnusedMapSize).CopyTo(writeHeader, 196);
 
-                writeHeader[216] = IndexDepth;
+                writeHeader[200] = IndexDepth;
                 writeHeader[461] = (byte)EncryptionType;
 
                 Checksum = Crc32.ComputeCrc32(writeHeader, 8, 471, 0);

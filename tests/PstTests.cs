@@ -1,0 +1,312 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
+using Archives;
+using Ixsazo.Mail.Common;
+using Ixsazo.Mail.DataFile;
+using Ixsazo.Mail.MailApi;
+using Ixsazo.Mail.Query;
+using Xunit;
+
+namespace Tests;
+
+public sealed class PstTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("psttests").FullName;
+    private static readonly byte[] OddBytes = { 1, 2, 3 };
+    private static readonly byte[] BigBytes = RandomNumberGenerator.GetBytes(200 * 1024);
+    private static readonly string LongBody = string.Concat(Enumerable.Range(0, 4000).Select(i => $"line {i:D4}\n"));
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    /// <summary>
+    /// Two mail folders, a mail with two recipients and a 3-byte attachment, a mail with a long
+    /// body and a 200 KB attachment, a contact and an appointment.
+    /// </summary>
+    private string BuildSample(string name = "sample.pst", PstEncryptionType encryption = PstEncryptionType.Permute, FileFormatVersion version = FileFormatVersion.Unicode)
+    {
+        string path = Path.Combine(dir, name);
+        using var pst = OutlookDataFile.Create(path, version);
+        pst.Encryption = encryption;
+        DataFolder inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
+        DataFolder projects = inbox.AddSubFolder("Projects");
+
+        var hello = new OutlookMessage("alice@example.com", "bob@example.com", "Hello", "Short body") { MessageClass = "IPM.Note" };
+        hello.Recipients.Add(new MailApiRecipient("carol@example.com", "Carol", MailApiRecipientType.Cc));
+        hello.Attachments.Add(new MailApiAttachment("odd.bin", OddBytes, "application/octet-stream"));
+        hello.Flags = MailApiMessageFlags.Read;
+        inbox.AddMessage(hello);
+
+        var big = new OutlookMessage("dave@example.com", "bob@example.com", "Big report", LongBody) { MessageClass = "IPM.Note" };
+        big.Attachments.Add(new MailApiAttachment("big.bin", BigBytes, "application/octet-stream"));
+        big.Importance = MailApiImportance.High;
+        projects.AddMessage(big);
+
+        pst.GetPredefinedFolder(StandardFolder.Contacts).AddMapiMessageItem(new MailApiContact("Erin Example", "erin@example.com"));
+        var start = new DateTime(2024, 5, 6, 9, 0, 0, DateTimeKind.Utc);
+        pst.GetPredefinedFolder(StandardFolder.Calendar).AddMapiMessageItem(new MailApiCalendar("Room 1", "Standup", "Daily", start, start.AddMinutes(15)));
+        pst.Save();
+        return path;
+    }
+
+    private static OutlookMessage Find(OutlookDataFile pst, string subject) =>
+        pst.GetAllFolders().SelectMany(f => f.GetMessages()).Single(m => m.Subject == subject);
+
+    // Messages read back also carry a recipient built from the hidden-string stand-in token, so
+    // only real addresses are compared.
+    private static string[] Addresses(IEnumerable<MailApiRecipient> recipients) =>
+        recipients.Where(r => r.EmailAddress.Contains('@')).Select(r => $"{r.RecipientType}:{r.EmailAddress}").ToArray();
+
+    private static string[] Subjects(string path)
+    {
+        using var pst = OutlookDataFile.FromFile(path, false);
+        return pst.EnumerateMessages().Select(s => s.Subject).OrderBy(s => s).ToArray();
+    }
+
+    [Fact]
+    public void P1_CreatedFileReopensWithFoldersRecipientsAndAttachments()
+    {
+        string path = BuildSample();
+
+        using var pst = OutlookDataFile.FromFile(path, false);
+        Assert.False(pst.CanWrite);
+        Assert.Null(pst.RootFolder.Parent);
+        DataFolder inbox = pst.RootFolder.GetSubFolder("Inbox");
+        Assert.Equal("Projects", Assert.Single(inbox.GetSubFolders()).DisplayName);
+        Assert.Equal(new[] { "Big report", "Erin Example", "Hello", "Standup" }, pst.EnumerateMessages().Select(m => m.Subject).OrderBy(s => s));
+
+        string helloId = inbox.GetMessages().Single().EntryId;
+        Assert.Equal(new[] { "To:bob@example.com", "Cc:carol@example.com" }, Addresses(pst.ExtractRecipients(helloId)));
+        Assert.Equal(OddBytes, Assert.Single(pst.ExtractAttachments(helloId)).Data);
+        Assert.True(pst.ExtractMessage(helloId).Flags.HasFlag(MailApiMessageFlags.Read));
+
+        OutlookMessage big = Find(pst, "Big report");
+        Assert.Equal(LongBody, big.Body);
+        Assert.Equal(MailApiImportance.High, big.Importance);
+        Assert.Equal(BigBytes, Assert.Single(big.Attachments).Data);
+    }
+
+    [Fact]
+    public void P1_OstInAStreamReopensAsOst()
+    {
+        var stream = new MemoryStream();
+        var ost = OutlookDataFile.CreateOst(stream);
+        ost.GetPredefinedFolder(StandardFolder.Drafts).AddMessage(new OutlookMessage("a@example.com", "b@example.com", "Draft", "text"));
+        ost.Save();
+
+        var back = OutlookDataFile.FromStream(stream, false);
+        Assert.Equal(FileFormat.Ost, back.Format);
+        Assert.Equal("Draft", back.RootFolder.GetSubFolder("Drafts").GetMessages().Single().Subject);
+        Assert.Throws<InvalidOperationException>(() => back.Save());
+    }
+
+    [Fact]
+    public void P2_EditsSurviveSaveAndReopen()
+    {
+        string path = BuildSample();
+        using (var pst = OutlookDataFile.FromFile(path))
+        {
+            DataFolder inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
+            DataFolder projects = inbox.GetSubFolder("Projects");
+            OutlookMessage hello = inbox.GetMessages().Single();
+            OutlookMessage big = projects.GetMessages().Single();
+
+            Assert.True(pst.MoveItem(big.EntryId, inbox.EntryId));
+            inbox.CopyMessage(hello, projects);
+            Assert.True(pst.ChangeMessage(hello.EntryId, new MailApiProperty(0x0037001F, "Hello again")));
+            inbox.SetReadStatus(false);
+            hello.Recipients.RemoveAt(hello.Recipients.Count - 1);
+            hello.Attachments.Clear();
+            projects.ChangeDisplayName("Archive");
+            pst.RootFolder.GetSubFolder("Drafts").MoveSubfolders(inbox);
+            Assert.True(pst.RootFolder.DeleteChildFolder("Outbox"));
+            pst.Save();
+        }
+
+        using var back = OutlookDataFile.FromFile(path, false);
+        DataFolder backInbox = back.RootFolder.GetSubFolder("Inbox");
+        Assert.Null(back.RootFolder.GetSubFolder("Outbox"));
+        Assert.Equal(new[] { "Big report", "Hello again" }, backInbox.GetMessages().Select(m => m.Subject).OrderBy(s => s));
+        Assert.All(backInbox.GetMessages(), m => Assert.False(m.Flags.HasFlag(MailApiMessageFlags.Read)));
+        OutlookMessage edited = backInbox.GetMessages().Single(m => m.Subject == "Hello again");
+        Assert.Equal(new[] { "To:bob@example.com" }, Addresses(edited.Recipients));
+        Assert.Empty(edited.Attachments);
+        OutlookMessage copy = backInbox.GetSubFolder("Archive").GetMessages().Single();
+        Assert.Equal(OddBytes, Assert.Single(copy.Attachments).Data);
+    }
+
+    [Fact]
+    public void DeletedMessageStaysDeletedAndAddedMessageSurvivesAfterReopen()
+    {
+        // Each step starts with fresh id counters, as a new process would.
+        DataFolder.ResetSequenceCounters();
+        string path = BuildSample();
+        DataFolder.ResetSequenceCounters();
+        using (var pst = OutlookDataFile.FromFile(path))
+        {
+            OutlookMessage hello = Find(pst, "Hello");
+            Assert.True(pst.DeleteItem(MailApiEntryId.ToHexString(hello.EntryIdBytes)));
+            pst.GetPredefinedFolder(StandardFolder.SentItems).AddMessage(new OutlookMessage("a@example.com", "b@example.com", "Added", "new"));
+            pst.GetPredefinedFolder(StandardFolder.Inbox).AddSubFolder("Added folder");
+        }
+
+        DataFolder.ResetSequenceCounters();
+        using (var pst = OutlookDataFile.FromFile(path))
+        {
+            pst.GetPredefinedFolder(StandardFolder.Drafts).AddMessage(new OutlookMessage("a@example.com", "b@example.com", "Added later", "new"));
+        }
+
+        Assert.Equal(new[] { "Added", "Added later", "Big report", "Erin Example", "Standup" }, Subjects(path));
+        using var back = OutlookDataFile.FromFile(path, false);
+        Assert.NotNull(back.RootFolder.GetSubFolder("Inbox").GetSubFolder("Added folder"));
+    }
+
+    [Fact]
+    public void P3_QueriesCombineWithAndOrNot()
+    {
+        using var pst = OutlookDataFile.FromFile(BuildSample(), false);
+        var q = new OutlookDataFileQueryBuilder();
+
+        MailQuery bigFromDave = q.Sender.Contains("dave@") & q.HasAttachments;
+        Assert.Equal("Big report", Assert.Single(pst.FindMessages(bigFromDave)).Subject);
+
+        MailQuery helloOrStandup = q.Subject.StartsWith("hello") | q.Subject.Equals("Standup");
+        Assert.Equal(new[] { "Hello", "Standup" }, pst.FindMessages(helloOrStandup).Select(m => m.Subject).OrderBy(s => s));
+
+        MailQuery notRead = !q.ReadOnly & q.MessageClass.Equals("IPM.Note");
+        Assert.Equal("Big report", Assert.Single(pst.FindMessages(notRead)).Subject);
+
+        DataFolder inbox = pst.RootFolder.GetSubFolder("Inbox");
+        Assert.Empty(inbox.GetContents(q.Importance.Equals(MailApiImportance.High)));
+        Assert.Single(inbox.GetSubFolder("Projects").GetContents(q.Importance.Equals(MailApiImportance.High)));
+    }
+
+    [Fact]
+    public void P4_SplitCoversEveryMessageAndMergeLeavesSourcesUnchanged()
+    {
+        string path = Path.Combine(dir, "many.pst");
+        using (var pst = OutlookDataFile.Create(path))
+        {
+            DataFolder inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
+            for (int i = 0; i < 8; i++)
+            {
+                var m = new OutlookMessage("a@example.com", "b@example.com", $"Part {i}", "text");
+                m.Attachments.Add(new MailApiAttachment($"a{i}.bin", BigBytes, "application/octet-stream"));
+                inbox.AddMessage(m);
+            }
+        }
+
+        List<string> parts;
+        using (var pst = OutlookDataFile.FromFile(path, false))
+        {
+            parts = pst.SplitInto(1, Path.Combine(dir, "parts"));
+        }
+        Assert.True(parts.Count > 1);
+        Assert.Equal(Subjects(path), parts.SelectMany(Subjects).OrderBy(s => s));
+
+        byte[][] before = parts.Select(File.ReadAllBytes).ToArray();
+        string merged = Path.Combine(dir, "merged.pst");
+        using (var target = OutlookDataFile.Create(merged))
+        {
+            target.MergeWith(parts);
+        }
+        Assert.Equal(before, parts.Select(File.ReadAllBytes));
+        Assert.Equal(Subjects(path), Subjects(merged));
+    }
+
+    [Fact]
+    public void P5_ContactsCalendarAndMessagesExport()
+    {
+        using var pst = OutlookDataFile.FromFile(BuildSample(), false);
+        Assert.Equal("Erin Example", Assert.Single(pst.GetContactItems()).Subject);
+        Assert.Equal("Standup", Assert.Single(pst.GetCalendarItems()).Subject);
+
+        var vcf = new MemoryStream();
+        pst.SaveAsVcf(vcf);
+        Assert.Contains("erin@example.com", Encoding.UTF8.GetString(vcf.ToArray()));
+        var ics = new MemoryStream();
+        pst.SaveAsIcs(ics);
+        Assert.Contains("Standup", Encoding.UTF8.GetString(ics.ToArray()));
+
+        // The MSG and EML writers themselves are the message jobs' (M1, M2): here the message is
+        // found by its id and written in the asked format.
+        var msg = new MemoryStream();
+        pst.SaveMessageToStream(Find(pst, "Hello").EntryId, msg);
+        Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, msg.ToArray()[..4]);
+        var eml = new MemoryStream();
+        pst.SaveMessageToStream(MailApiEntryId.ToHexString(Find(pst, "Standup").EntryIdBytes), eml, MessageFormat.Eml);
+        Assert.Contains("Standup", Encoding.UTF8.GetString(eml.ToArray()));
+        Assert.Contains("Daily", Encoding.UTF8.GetString(eml.ToArray()));
+    }
+
+    [Fact]
+    public void FolderTableOverOneBlockReadsBackEveryRow()
+    {
+        // 300 rows overrun one block of the contents table and one page of its heap.
+        string path = Path.Combine(dir, "rows.pst");
+        using (var pst = OutlookDataFile.Create(path))
+        {
+            DataFolder inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
+            for (int i = 0; i < 300; i++)
+            {
+                inbox.AddMessage(new OutlookMessage($"sender{i}@example.com", "b@example.com", $"Row {i:D3}", "text"));
+            }
+        }
+        Assert.Equal(Enumerable.Range(0, 300).Select(i => $"Row {i:D3}"), Subjects(path));
+    }
+
+    [Theory]
+    [InlineData(PstEncryptionType.Permute)]
+    [InlineData(PstEncryptionType.Cyclic)]
+    public void BlockEncodingsRoundTrip(PstEncryptionType type)
+    {
+        byte[] plain = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        byte[] data = (byte[])plain.Clone();
+        Permuter.bta(data, 0, data.Length, type, false, 0x1234);
+        Assert.NotEqual(plain, data);
+        Permuter.bta(data, 0, data.Length, type, true, 0x1234);
+        Assert.Equal(plain, data);
+
+
+        using var pst = OutlookDataFile.FromFile(BuildSample($"enc-{type}.pst", type), false);
+        Assert.Equal(type, pst.Encryption);
+        Assert.Equal(BigBytes, Assert.Single(Find(pst, "Big report").Attachments).Data);
+    }
+
+    [Fact]
+    public void DataBlockThatStartsLikeABlockListReadsBack()
+    {
+        // Without encoding, these bytes begin as a data-block list does; only the block id
+        // tells them apart.
+        byte[] data = Enumerable.Repeat((byte)1, 5000).ToArray();
+        string path = Path.Combine(dir, "plain.pst");
+        using (var pst = OutlookDataFile.Create(path))
+        {
+            pst.Encryption = PstEncryptionType.None;
+            var m = new OutlookMessage("a@example.com", "b@example.com", "Ones", "text");
+            m.Attachments.Add(new MailApiAttachment("ones.bin", data, "application/octet-stream"));
+            pst.GetPredefinedFolder(StandardFolder.Inbox).AddMessage(m);
+        }
+        using var back = OutlookDataFile.FromFile(path, false);
+        Assert.Equal(data, Assert.Single(Find(back, "Ones").Attachments).Data);
+    }
+
+    [Theory]
+    [InlineData(PstEncryptionType.None, FileFormatVersion.Unicode)]
+    [InlineData(PstEncryptionType.Cyclic, FileFormatVersion.Unicode)]
+    [InlineData(PstEncryptionType.Permute, FileFormatVersion.Ansi)]
+    public void WrittenFileOpensWithReadpst(PstEncryptionType type, FileFormatVersion version)
+    {
+        string path = BuildSample($"readpst-{type}.pst", type, version);
+        string output = Directory.CreateDirectory(Path.Combine(dir, $"readpst-{type}")).FullName;
+        using var process = Process.Start(new ProcessStartInfo("readpst", $"-S -D -o \"{output}\" \"{path}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+
+        string[] files = Directory.GetFiles(output, "*", SearchOption.AllDirectories);
+        Assert.Equal(BigBytes, File.ReadAllBytes(Assert.Single(files, f => f.EndsWith("-big.bin"))));
+        Assert.Equal(OddBytes, File.ReadAllBytes(Assert.Single(files, f => f.EndsWith("-odd.bin"))));
+        Assert.Contains(files, f => File.ReadAllText(f).Contains(LongBody));
+    }
+}
