@@ -1,6 +1,7 @@
 using System.Text;
 using Archives;
 using Ixsazo.Mail.Common;
+using Ixsazo.Mail.Conversion;
 using Ixsazo.Mail.DataFile;
 using Ixsazo.Mail.DataFile.Zimbra;
 using Ixsazo.Mail.MailApi;
@@ -59,10 +60,10 @@ public sealed class ArchiveTests : IDisposable
             Assert.Empty(back.Attachments[1].Data);
         }
 
-        // OLM -> PST -> OLM on one open data file; a message in the PST's root goes along too.
-        using var pst = OutlookDataFile.FromOlm(P("a.olm"), P("a.pst"));
-        pst.RootFolder.AddMessage(Message("At root"));
-        Assert.Equal(3, pst.ExportToOlm(P("b.olm")));
+        // OLM -> PST -> OLM; a message in the PST's root goes along too.
+        using (var pst = OutlookDataFile.FromOlm(P("a.olm"), P("a.pst")))
+            pst.RootFolder.AddMessage(Message("At root"));
+        Assert.Equal(3, PstToOlmConverter.Convert(P("a.pst"), P("b.olm")));
         using var again = OlmArchive.FromFile(P("b.olm"));
         var root = Assert.Single(again.FolderHierarchy);
         Assert.Equal("At root", Assert.Single(root.Messages).Subject);
