@@ -18,38 +18,38 @@ public partial class ImapClient : EmailClient, IImapClient
 
 	public void RemoveMessageFlags(int sequenceNumber, ImapMessageFlags flags)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
 		// .SILENT stops the server from sending back FETCH updates, so only the tagged line is
 		// expected.
-		SendLine($"{tag} STORE {sequenceNumber} -FLAGS.SILENT ({flags})");
+		SendLine($"{tag} STORE {sequenceNumber} -FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"RemoveMessageFlags {sequenceNumber} {flags}", tag);
 	}
 
 	public void RemoveMessageFlags(string uniqueId, ImapMessageFlags flags)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
-		SendLine($"{tag} UID STORE {uniqueId} -FLAGS.SILENT ({flags})");
+		SendLine($"{tag} UID STORE {uniqueId} -FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"RemoveMessageFlags UID {uniqueId} {flags}", tag);
 	}
 
 	public void SetMessageFlags(int sequenceNumber, ImapMessageFlags flags)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
-		SendLine($"{tag} STORE {sequenceNumber} +FLAGS.SILENT ({flags})");
+		SendLine($"{tag} STORE {sequenceNumber} FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"SetMessageFlags {sequenceNumber} {flags}", tag);
 	}
 
 	public void SetMessageFlags(string uniqueId, ImapMessageFlags flags)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
-		SendLine($"{tag} UID STORE {uniqueId} +FLAGS.SILENT ({flags})");
+		SendLine($"{tag} UID STORE {uniqueId} FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"SetMessageFlags UID {uniqueId} {flags}", tag);
 	}
@@ -58,7 +58,7 @@ public partial class ImapClient : EmailClient, IImapClient
 
 	public void CopyMessage(int sequenceNumber, string destinationFolder)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
 		SendLine($"{tag} COPY {sequenceNumber} \"{destinationFolder}\"");
 		string status = ReadTaggedResponse(tag).Status;
@@ -67,7 +67,7 @@ public partial class ImapClient : EmailClient, IImapClient
 
 	public void CopyMessage(string uniqueId, string destinationFolder)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
 		SendLine($"{tag} UID COPY {uniqueId} \"{destinationFolder}\"");
 		string status = ReadTaggedResponse(tag).Status;
@@ -76,7 +76,7 @@ public partial class ImapClient : EmailClient, IImapClient
 
 	public void MoveMessage(int sequenceNumber, string destinationFolder)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 
 		// Use MOVE if server supports it (RFC 6851), otherwise COPY + DELETE
 		if (capabilitySet.Contains("MOVE"))
@@ -92,14 +92,14 @@ public partial class ImapClient : EmailClient, IImapClient
 			CopyMessage(sequenceNumber, destinationFolder);
 			// EXPUNGE is not limited to this message. Every message already marked \Deleted in the
 			// selected folder is removed as well.
-			AddMessageFlags(sequenceNumber, ImapMessageFlags.Deleted);
+			SetMessageFlags(sequenceNumber, ImapMessageFlags.Deleted);
 			CommitDeletes();
 		}
 	}
 
 	public void MoveMessage(string uniqueId, string destinationFolder)
 	{
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 
 		if (capabilitySet.Contains("MOVE"))
 		{
@@ -111,7 +111,7 @@ public partial class ImapClient : EmailClient, IImapClient
 		else
 		{
 			CopyMessage(uniqueId, destinationFolder);
-			AddMessageFlags(uniqueId, ImapMessageFlags.Deleted);
+			SetMessageFlags(uniqueId, ImapMessageFlags.Deleted);
 			CommitDeletes();
 		}
 	}
@@ -130,7 +130,7 @@ public partial class ImapClient : EmailClient, IImapClient
 		if (message == null)
 			throw new ArgumentNullException(nameof(message));
 
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 
 		// Convert message to EML format
 		string emlContent = message.ToEml();
@@ -157,52 +157,6 @@ public partial class ImapClient : EmailClient, IImapClient
 		SendLine(emlContent); // Send the actual message data
 
 		string status = ReadTaggedResponse(tag).Status;
-		CheckTaggedStatus(status, $"AppendMessage to {folderName}", tag);
-
-		// Try to extract UID from APPENDUID response
-		Match match = Regex.Match(status, @"APPENDUID \d+ (\d+)", RegexOptions.IgnoreCase);
-		if (match.Success)
-		{
-			return match.Groups[1].Value;
-		}
-
-		return string.Empty;
-	}
-
-	/// <summary>
-	/// Asynchronously appends an OutlookMessage to the specified folder
-	/// </summary>
-	/// <param name="message">Message to append</param>
-	/// <param name="folderName">Target folder name</param>
-	/// <param name="flags">Optional flags (e.g., \Seen, \Flagged)</param>
-	/// <param name="token">Cancellation token</param>
-	/// <returns>UID of the appended message, or empty string if not available</returns>
-	public async Task<string> AppendMessageAsync(OutlookMessage message, string folderName = "INBOX", ImapMessageFlags? flags = null, CancellationToken token = default)
-	{
-		if (message == null)
-			throw new ArgumentNullException(nameof(message));
-
-		EnsureAuthenticated();
-
-		// Convert message to EML format
-		string emlContent = message.ToEml();
-		byte[] bytes = Encoding.UTF8.GetBytes(emlContent);
-
-		string flagStr = flags != null ? flags.ToString() : "()";
-
-		string tag = NextTag();
-		await SendLineAsync($"{tag} APPEND \"{folderName}\" {flagStr} {{{bytes.Length}}}").ConfigureAwait(false);
-
-		// Wait for continuation response
-		string cont = await ReadLineAsync().ConfigureAwait(false);
-		if (!cont.StartsWith("+", StringComparison.Ordinal))
-		{
-			throw new ImapException($"Server didn't accept literal: {cont}", ImapStatusCode.Bad, tag);
-		}
-
-		await SendLineAsync(emlContent).ConfigureAwait(false); // Send the actual message data
-
-		string status = (await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Status;
 		CheckTaggedStatus(status, $"AppendMessage to {folderName}", tag);
 
 		// Try to extract UID from APPENDUID response
@@ -243,47 +197,17 @@ public partial class ImapClient : EmailClient, IImapClient
 		return result;
 	}
 
-	/// <summary>
-	/// Asynchronously appends multiple OutlookMessages to the specified folder
-	/// </summary>
-	/// <param name="messages">Collection of messages to append</param>
-	/// <param name="folderName">Target folder name</param>
-	/// <param name="token">Cancellation token</param>
-	/// <returns>Append results containing successful and failed appends</returns>
-	public async Task<AppendMessagesResult> AppendMessagesAsync(IEnumerable<OutlookMessage> messages, string folderName = "INBOX", CancellationToken token = default)
-	{
-		AppendMessagesResult result = new();
-
-		foreach (OutlookMessage msg in messages)
-		{
-			try
-			{
-				// Cancellation is caught below like any other error, so each remaining message is
-				// recorded as Failed rather than stopping the loop.
-				token.ThrowIfCancellationRequested();
-				string uid = await AppendMessageAsync(msg, folderName, null, token).ConfigureAwait(false);
-				result.Succeeded[msg] = uid;
-			}
-			catch (Exception ex)
-			{
-				result.Failed[msg] = ex;
-			}
-		}
-
-		return result;
-	}
-
 	// ==================== Delete Operations ====================
 
 	public void DeleteMessage(int sequenceNumber)
 	{
 		// This only marks the message. Nothing is removed until CommitDeletes runs EXPUNGE.
-		AddMessageFlags(sequenceNumber, ImapMessageFlags.Deleted);
+		SetMessageFlags(sequenceNumber, ImapMessageFlags.Deleted);
 	}
 
 	public void DeleteMessage(string uniqueId)
 	{
-		AddMessageFlags(uniqueId, ImapMessageFlags.Deleted);
+		SetMessageFlags(uniqueId, ImapMessageFlags.Deleted);
 	}
 
 	public void UndeleteMessage(int sequenceNumber)
@@ -305,9 +229,9 @@ public partial class ImapClient : EmailClient, IImapClient
 		// Selects the folder only when a name is given and it differs, ignoring case, from
 		// CurrentFolder. Otherwise EXPUNGE acts on the folder already selected.
 		if (!string.IsNullOrEmpty(folderName) && !string.Equals(CurrentFolder, folderName, StringComparison.OrdinalIgnoreCase))
-			SelectFolder(folderName);
+			SelectFolderAsync(folderName).GetAwaiter().GetResult();
 
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 
 		string tag = NextTag();
 		SendLine(tag + " EXPUNGE");
@@ -323,9 +247,9 @@ public partial class ImapClient : EmailClient, IImapClient
 	public async Task CommitDeletesAsync(string? folderName = null, CancellationToken token = default)
 	{
 		if (!string.IsNullOrEmpty(folderName) && !string.Equals(CurrentFolder, folderName, StringComparison.OrdinalIgnoreCase))
-			SelectFolder(folderName);
+			await SelectFolderAsync(folderName, false, token).ConfigureAwait(false);
 
-		EnsureAuthenticated();
+		await ConnectAndAuthenticateAsync(token).ConfigureAwait(false);
 
 		token.ThrowIfCancellationRequested();
 
@@ -338,6 +262,14 @@ public partial class ImapClient : EmailClient, IImapClient
 	// ==================== Monitor New Messages ====================
 
 	/// <summary>
+	/// Gets or sets the time between two polls of the monitored folder; over 7 minutes the
+	/// connection idles (IMAP IDLE) between polls.
+	/// </summary>
+	public TimeSpan PollingInterval { get; set; } = TimeSpan.FromSeconds(30);
+
+	private void SendCommand(string command) => SendLine(command);
+
+	/// <summary>
 	/// Starts monitoring a folder for new messages
 	/// </summary>
 	/// <param name="folderName">Folder to monitor</param>
@@ -348,10 +280,10 @@ public partial class ImapClient : EmailClient, IImapClient
 		if (callback is null)
 			throw new ArgumentNullException("Callback is null!");
 
-		EnsureAuthenticated();
+		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 
 		// Select the folder to monitor
-		SelectFolder(folderName);
+		SelectFolderAsync(folderName).GetAwaiter().GetResult();
 
 		// Calling this again replaces the previous source without cancelling it.
 		cancelSource = new CancellationTokenSource();
@@ -572,7 +504,7 @@ public partial class ImapClient : EmailClient, IImapClient
 					// then makes the Task.Delay in the retry throw, which stops the backup.
 					token.ThrowIfCancellationRequested();
 					// Fetch the full message
-					OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, true, true, true, token).ConfigureAwait(false);
+					OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 					pstFolder.AddMessage(msg);
 				} catch {
 					if (settings.RestoreConnection)
@@ -582,7 +514,7 @@ public partial class ImapClient : EmailClient, IImapClient
 						{
 							await Task.Delay(settings.TimeoutBetweenAttempts, token).ConfigureAwait(false);
 							try {
-								OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, true, true, true, token).ConfigureAwait(false);
+								OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 								pstFolder.AddMessage(msg);
 								break;
 							} catch {

@@ -1,4 +1,5 @@
 using Ixsazo.Mail.MailApi;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -77,7 +78,7 @@ public partial class ImapClient
 			if (!inLiteral)
 			{
 				// Only the first {n} on a line is taken. For "* 1 FETCH (BODY[] {342}" the literal
-				// is 342 characters.
+				// is 342 bytes.
 				Match litMatch = Regex.Match(line, @"\{(\d+)\}");
 				// Sizes too large for int fail TryParse, and such a line is handled as plain text.
 				if (litMatch.Success && int.TryParse(litMatch.Groups[1].Value, out int size))
@@ -85,20 +86,21 @@ public partial class ImapClient
 					// After the payload, the rest of the FETCH item comes as ordinary lines up to
 					// the closing parenthesis, so that tail is tracked as literal state.
 					inLiteral = true;
-					// Read the specified number of bytes
+					// Read the specified number of bytes. The size counts UTF-8 bytes, so each read
+					// asks for no more chars than the bytes left could hold (at most 3 bytes a char)
+					// and subtracts the bytes of what it got.
 					char[] buffer = new char[Math.Min(size, 8192)];
-					// The count is applied to decoded chars, not bytes, so it matches the wire
-					// size only while each byte decodes to one char.
+					Encoder bytes = Encoding.UTF8.GetEncoder();
 					int remaining = size;
 					while (remaining > 0)
 					{
-						int read = _reader.Read(buffer, 0, Math.Min(buffer.Length, remaining));
+						int read = _reader.Read(buffer, 0, Math.Clamp(remaining / 3, 1, buffer.Length));
 						// The stream ended early: whatever was read is kept and the loop goes back
 						// to reading lines.
 						if (read <= 0)
 							break;
 						lines.Append(buffer, 0, read);
-						remaining -= read;
+						remaining -= bytes.GetByteCount(buffer, 0, read, false);
 					}
 					continue;
 				}
@@ -149,16 +151,17 @@ public partial class ImapClient
 				if (litMatch.Success && int.TryParse(litMatch.Groups[1].Value, out int size))
 				{
 					inLiteral = true;
-					// Read the specified number of bytes
+					// Read the specified number of bytes, counted as in ReadLiteralResponse
 					char[] buffer = new char[Math.Min(size, 8192)];
+					Encoder bytes = Encoding.UTF8.GetEncoder();
 					int remaining = size;
 					while (remaining > 0)
 					{
-						int read = await _reader!.ReadAsync(buffer, 0, Math.Min(buffer.Length, remaining)).ConfigureAwait(false);
+						int read = await _reader!.ReadAsync(buffer, 0, Math.Clamp(remaining / 3, 1, buffer.Length)).ConfigureAwait(false);
 						if (read <= 0)
 							break;
 						lines.Append(buffer, 0, read);
-						remaining -= read;
+						remaining -= bytes.GetByteCount(buffer, 0, read, false);
 					}
 					continue;
 				}
@@ -275,7 +278,10 @@ public partial class ImapClient
 				if (dateMatch.Success)
 					date = dateMatch.Groups[1].Value;
 
-				result.Add(new ImapMessageInfo(seq, flags, uid, date));
+				result.Add(new ImapMessageInfo(seq, uid.ToString(), 0, flags)
+				{
+					Date = DateTime.TryParse(date, CultureInfo.InvariantCulture, out DateTime parsed) ? parsed : null
+				});
 			}
 		}
 		return result;

@@ -27,7 +27,7 @@ namespace Ixsazo.Mail.Clients.Imap
             // greeting
             await ConnectAsync(cancellationToken).ConfigureAwait(false);
             var response = await ReadLineAsync().ConfigureAwait(false);
-            if (!response.StartsWith(ImapCommands.OK, StringComparison.OrdinalIgnoreCase))
+            if (!response.StartsWith("* " + ImapCommands.OK, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ImapException($"IMAP connection failed: {response}", ImapStatusCode.Bad, "CONNECT");
             }
@@ -59,7 +59,7 @@ namespace Ixsazo.Mail.Clients.Imap
                 // OAuth2 XOAUTH2
                 string accessToken = await TokenProvider.GetAccessTokenAsync(false, cancellationToken).ConfigureAwait(false);
                 string saslPayload = Convert.ToBase64String(
-                    System.Text.Encoding.ASCII.GetBytes($"user={Username}\x01auth=Bearer {accessToken}\x01\x01"));
+                    System.Text.Encoding.ASCII.GetBytes($"user={Username}\u0001auth=Bearer {accessToken}\u0001\u0001"));
                 string oauthTag = NextTag();
                 await SendLineAsync($"{oauthTag} AUTHENTICATE XOAUTH2 {saslPayload}").ConfigureAwait(false);
 
@@ -78,19 +78,20 @@ namespace Ixsazo.Mail.Clients.Imap
         }
 
         /// <summary>
-        /// Sends a capability probe for the given capability and reports whether the server
-        /// answered with OK and returned matching untagged data.
+        /// Sends a CAPABILITY probe and reports whether the server answered with OK and listed
+        /// XOAUTH2. Servers list their AUTH= mechanisms before login, so the probe is meant for a
+        /// client without credentials.
         /// </summary>
-        /// <param name="capability">Capability name sent with the probe.</param>
+        /// <param name="capability">Capability name the caller asks about; the probe looks for XOAUTH2.</param>
         /// <param name="cancellationToken">Observes cancellation.</param>
         /// <returns><c>true</c> if the probe succeeded and matched, <c>false</c> otherwise.</returns>
         public async Task<bool> SupportsXOAuth2Async(string capability, CancellationToken cancellationToken = default)
         {
             try
             {
-                await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+                await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 string probeTag = NextTag();
-                await SendLineAsync($"{probeTag} CAPABILITY {capability}").ConfigureAwait(false);
+                await SendLineAsync($"{probeTag} CAPABILITY").ConfigureAwait(false);
                 var (lines, tagged) = await ReadTaggedResponseAsync(probeTag).ConfigureAwait(false);
                 return tagged.StartsWith(ImapCommands.OK, StringComparison.OrdinalIgnoreCase)
                     && lines.Any(l => l.Contains(ImapCommands.XOAUTH2, StringComparison.OrdinalIgnoreCase));
@@ -127,15 +128,15 @@ namespace Ixsazo.Mail.Clients.Imap
         }
 
         /// <summary>
-        /// Downloads the raw RFC 2822 message. Drains pending responses, selects the inbox when
+        /// Downloads the raw RFC 2822 message. Connects when needed, selects the inbox when
         /// no folder is selected, sends the fetch command and reads the literal response.
         /// </summary>
         /// <param name="uid">The message number to fetch.</param>
         /// <param name="cancellationToken">Observes cancellation for the fetch.</param>
         /// <returns>The raw RFC 2822 message as a string.</returns>
-        protected override async Task<string> FetchRawEmlAsync(int uid, CancellationToken cancellationToken = default)
+        public async Task<string> FetchRawEmlAsync(int uid, CancellationToken cancellationToken = default)
         {
-            await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+            await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrEmpty(CurrentFolder))
             {
                 await SelectFolderAsync("INBOX", false, cancellationToken).ConfigureAwait(false);

@@ -66,9 +66,8 @@ public partial class ImapClient : EmailClient, IImapClient
         if (string.IsNullOrWhiteSpace(folderName))
             throw new ArgumentException("Folder name cannot be empty", nameof(folderName));
 
-        // Replies left unread on the connection are drained first, so that lines from earlier
-        // commands are not taken as part of this reply.
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        // Connects and logs in first when the client is not connected yet.
+        await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
 
         string command = readOnly ? "EXAMINE" : "SELECT";
         string tag = NextTag();
@@ -95,16 +94,16 @@ public partial class ImapClient : EmailClient, IImapClient
 
     #region 폴더 선택 해제 (Deselect)
     /// <summary>
-    /// 현재 선택된 폴더 선택을 해제합니다 (IMAP DESELECT).
+    /// 현재 선택된 폴더 선택을 해제합니다 (IMAP UNSELECT).
     /// </summary>
     /// <param name="cancellationToken">취소 토큰</param>
     /// <returns>비동기 작업</returns>
     public async Task DeselectFolderAsync(CancellationToken cancellationToken = default)
     {
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
 
         string tag = NextTag();
-        await SendLineAsync($"{tag} DESELECT").ConfigureAwait(false);
+        await SendLineAsync($"{tag} UNSELECT").ConfigureAwait(false);
 
         // Read until tagged response
         (_, string statusLine) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
@@ -120,108 +119,6 @@ public partial class ImapClient : EmailClient, IImapClient
     #endregion
 
     #region 메시지 수신 및 파싱
-
-    /// <summary>
-    /// 태그된 응답까지 응답 행 ('*' 응답 제외)에서 문자열 값을 가져옵니다.
-    /// </summary>
-    /// <param name="tag">찾을 태그 문자열</param>
-    /// <returns>
-    /// 수신된 응답 문자열.
-    /// </returns>
-    private async Task<string> ReadTaggedResponse(string tag)
-    {
-        var sb = new StringBuilder();
-        var isLiteral = false;
-        var literalBytes = 0;
-
-        while (true)
-        {
-            var line = await ReadLineAsync().ConfigureAwait(false);
-            // The tagged line ends the loop and is checked as a FETCH status, so a failure status
-            // surfaces through CheckTaggedStatus instead of returning the text.
-            if (line.StartsWith(tag + " ", StringComparison.OrdinalIgnoreCase))
-            {
-                CheckTaggedStatus(line.Substring(tag.Length + 1).Trim(), "FETCH", tag);
-                break;
-            }
-
-            if (!isLiteral)
-            {
-                // Detect literal marker: {123}
-                var match = Regex.Match(line, "\\{(\\d+)\\}");
-                // The literal size counts characters read through _reader, so the read ends after
-                // that many chars rather than after raw bytes.
-                if (match.Success && int.TryParse(match.Groups[1].Value, out literalBytes))
-                {
-                    isLiteral = true;
-                    // The buffer is capped at 8192 chars, so a large literal is copied in chunks;
-                    // a literal of 20000 takes three reads of 8192, 8192 and 3616.
-                    var buffer = new char[Math.Min(literalBytes, 8192)];
-                    int read = 0;
-                    while (read < literalBytes)
-                    {
-                        var chunk = await _reader.ReadAsync(buffer, 0, Math.Min(buffer.Length, literalBytes - read)).ConfigureAwait(false);
-                        // A read returning zero means the stream ended, so the loop stops early
-                        // and the text appended so far is kept even if it is shorter than the
-                        // announced size.
-                        if (chunk <= 0) break;
-                        sb.Append(buffer, 0, chunk);
-                        read += chunk;
-                    }
-
-                    continue;
-                }
-
-                // Skip informational untagged replies starting with '*'
-                if (line.StartsWith("*", StringComparison.Ordinal))
-                    continue;
-
-                sb.AppendLine(line);
-            }
-            else
-            {
-                // After a literal, lines are kept until a line equal to or ending in CRLF ends the
-                // literal state; the matching line itself is dropped.
-                if (line == CRLF || line.EndsWith(CRLF))
-                {
-                    isLiteral = false;
-                    continue;
-                }
-
-                sb.AppendLine(line);
-            }
-        }
-
-        return sb.ToString();
-    }
-
-    /// <summary>
-    /// 태그된 응답을 읽고 상태 행을 반환합니다.
-    /// </summary>
-    /// <param name="tag">찾을 태그 문자열</param>
-    /// <returns>태그된 응답 이전의 라인과 상태 라인이 포함된 튜플</returns>
-    private async Task<(List<string> lines, string statusLine)> ReadTaggedResponseAsync(string tag)
-    {
-        var lines = new List<string>();
-
-        while (true)
-        {
-            var line = await ReadLineAsync().ConfigureAwait(false);
-
-            // Every line before the one starting with the tag and a space, untagged '*' lines
-            // included, is collected for the caller.
-            if (line.StartsWith(tag + " ", StringComparison.OrdinalIgnoreCase))
-            {
-                // Found the final tagged response
-                string statusLine = line.Substring(tag.Length + 1).Trim();
-                return (lines, statusLine);
-            }
-            else
-            {
-                lines.Add(line);
-            }
-        }
-    }
 
     /// <summary>
     /// IMAP 따옴표 문자열에 넣을 수 있도록 값을 이스케이프합니다.
@@ -250,7 +147,7 @@ public partial class ImapClient : EmailClient, IImapClient
     /// <param name="cancellationToken">취소 토큰</param>
     public async Task RenameFolderAsync(string sourceFolder, string targetFolder, CancellationToken cancellationToken = default)
     {
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
 
         string tag = NextTag();
 
@@ -271,9 +168,9 @@ public partial class ImapClient : EmailClient, IImapClient
     {
         try
         {
-            // Any exception raised while draining, including cancellation, is reported as a lost
+            // Any exception raised while connecting, including cancellation, is reported as a lost
             // connection by returning false.
-            await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+            await ConnectAndAuthenticateAsync(cancellationToken).ConfigureAwait(false);
             return true;
         }
         catch

@@ -11,9 +11,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 {
     private int tagCounter = 1;
     private readonly object syncLock = new();
-    private CancellationTokenSource? cancelSource;
-    private Task? monitorTask;
-    private readonly HashSet<string> capabilitySet = new(StringComparer.OrdinalIgnoreCase);
 
     private string currentFolderName = string.Empty;
     private bool readOnly;
@@ -116,14 +113,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     private string NextTag()
     {
         return $"{StringTable.fxz()}{Interlocked.Increment(ref tagCounter).ToString(StringTable.fid())}";
-    }
-
-    /// <summary>
-    /// Escapes a value for use inside an IMAP quoted string.
-    /// </summary>
-    private static string? EscapeQuoted(string? value)
-    {
-        return value?.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", string.Empty).Replace("\n", string.Empty);
     }
 
     /// <summary>
@@ -303,7 +292,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         }
 
         await ConnectAsync(token);
-        string greeting = await ReadLineAsync(token);
+        string greeting = await ReadLineAsync();
         if (!greeting.StartsWith(StringTable.fye(), StringComparison.OrdinalIgnoreCase))
         {
             throw new ImapException($"{StringTable.fyf()}{greeting}", ImapStatusCode.Bad, StringTable.etx());
@@ -427,34 +416,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         string tag = NextTag();
         SendLine($"{tag}{StringTable.ffx()}{command}{StringTable.fyu()}{EscapeQuoted(folderName)}{StringTable.fdw()}");
         var (lines, status) = ReadTaggedResponse(tag);
-        CheckTaggedStatus(status, command + StringTable.ffx() + folderName, tag);
-
-        CurrentFolder = folderName;
-        ReadOnly = readOnly || status.Contains(StringTable.fyv(), StringComparison.OrdinalIgnoreCase);
-
-        ImapFolder folder = new ImapFolder(folderName)
-        {
-            ReadOnly = ReadOnly
-        };
-
-        ApplyFolderStatus(lines, folder);
-        return folder;
-    }
-
-    /// <summary>
-    /// Asynchronously selects the specified mailbox folder.
-    /// </summary>
-    /// <param name="folderName">The folder name to select (e.g., "INBOX").</param>
-    /// <param name="readOnly">If true, selects the folder in read-only mode.</param>
-    /// <param name="token">Cancellation token to cancel the operation.</param>
-    /// <returns>The selected <see cref="ImapFolder"/> with details about its size and attributes.</returns>
-    public async Task<ImapFolder> SelectFolderAsync(string folderName, bool readOnly = false, CancellationToken token = default)
-    {
-        await DrainResponsesAsync(token);
-        string command = readOnly ? StringTable.fyt() : StringTable.fys();
-        string tag = NextTag();
-        SendLine($"{tag}{StringTable.ffx()}{command}{StringTable.fyu()}{EscapeQuoted(folderName)}{StringTable.fdw()}");
-        var (lines, status) = await ReadTaggedResponseAsync(tag);
         CheckTaggedStatus(status, command + StringTable.ffx() + folderName, tag);
 
         CurrentFolder = folderName;
@@ -612,21 +573,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fzc()}{EscapeQuoted(folderName)}{StringTable.fym()}{EscapeQuoted(newFolderName)}{StringTable.fdw()}");
         var (_, status) = ReadTaggedResponse(tag);
-        CheckTaggedStatus(status, StringTable.fzd() + folderName + StringTable.fze() + newFolderName, tag);
-    }
-
-    /// <summary>
-    /// Asynchronously renames a mailbox folder on the IMAP server.
-    /// </summary>
-    /// <param name="folderName">The current name of the folder.</param>
-    /// <param name="newFolderName">The new name for the folder.</param>
-    /// <param name="token">Optional cancellation token to cancel the asynchronous operation.</param>
-    public async Task RenameFolderAsync(string folderName, string newFolderName, CancellationToken token = default)
-    {
-        await DrainResponsesAsync(token);
-        string tag = NextTag();
-        SendLine($"{tag}{StringTable.fzc()}{EscapeQuoted(folderName)}{StringTable.fym()}{EscapeQuoted(newFolderName)}{StringTable.fdw()}");
-        var (_, status) = await ReadTaggedResponseAsync(tag);
         CheckTaggedStatus(status, StringTable.fzd() + folderName + StringTable.fze() + newFolderName, tag);
     }
 
@@ -966,24 +912,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     }
 
     /// <summary>
-    /// Asynchronously fetches the raw RFC822 EML source of a message by its sequence number.
-    /// </summary>
-    /// <param name="sequenceNumber">Message sequence number.</param>
-    /// <param name="token">Optional cancellation token to cancel the asynchronous operation.</param>
-    /// <returns>The raw EML string.</returns>
-    public async Task<string> FetchRawEmlAsync(int sequenceNumber, CancellationToken token = default)
-    {
-        await DrainResponsesAsync(token);
-        if (string.IsNullOrEmpty(CurrentFolder))
-        {
-            await SelectFolderAsync(StringTable.fzo(), false, token);
-        }
-        string tag = NextTag();
-        SendLine($"{tag}{StringTable.gac()}{sequenceNumber}{StringTable.gam()}");
-        return await ReadFetchResponseEmlAsync(tag, token);
-    }
-
-    /// <summary>
     /// Asynchronously fetches the raw RFC822 EML source of a message by its unique ID.
     /// </summary>
     /// <param name="uniqueId">Message unique identifier.</param>
@@ -998,7 +926,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         }
         string tag = NextTag();
         SendLine($"{tag}{StringTable.gaf()}{uniqueId}{StringTable.gam()}");
-        return await ReadFetchResponseEmlAsync(tag, token);
+        return await ReadLiteralResponseAsync(tag);
     }
 
     /// <summary>

@@ -1,9 +1,5 @@
 namespace Ixsazo.Mail.Clients.Imap;
 
-public delegate void ImapMonitoringEventHandler(object sender, ImapMonitoringEventArgs e);
-
-public delegate void ImapMonitoringErrorEventHandler(object sender, Exception ex);
-
 /// <summary>
 /// NotDefined is first and so equals 0, the value of an unset ImapStatusCode.
 /// </summary>

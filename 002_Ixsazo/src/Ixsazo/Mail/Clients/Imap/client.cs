@@ -1,7 +1,3 @@
-using Ixsazo.Mail.MailApi;
-using Ixsazo.Mail.Miscs;
-using System.Net.Security;
-
 namespace Ixsazo.Mail.Clients.Imap;
 
 
