@@ -160,8 +160,10 @@ public class ImapTests : IClassFixture<DovecotServer>
         Assert.Equal("1", client.AppendMessage(first));
         Assert.Equal("2", await client.AppendMessageAsync(Message("Second", "Second body"), "INBOX"));
 
-        // The literal's size counts bytes, so the non-ASCII text is read whole and no further.
-        Assert.Equal(first.ToEml().ReplaceLineEndings(), (await client.FetchRawEmlAsync(1)).ReplaceLineEndings());
+        // The literal's size counts bytes, so the non-ASCII text is read whole and no further
+        // (reading past it would wait for a tagged line that was already taken).
+        string raw = await client.FetchRawEmlAsync(1).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(first.ToEml().ReplaceLineEndings(), raw.ReplaceLineEndings());
         Assert.Equal("Second body", (await client.FetchMessageAsync(2)).Body.Trim());
     }
 
