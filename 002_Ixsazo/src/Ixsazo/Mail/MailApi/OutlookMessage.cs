@@ -1663,6 +1663,12 @@ namespace Ixsazo.Mail.MailApi
             // The signed content is kept and re-applied by ToMailMessage, so later conversions
             // carry the signature.
             _signatureData = mime.GetSignedContent();
+            if (!detached)
+            {
+                // An opaque signature carries the content, as the MIME layer's emptied bodies do.
+                Body = string.Empty;
+                BodyHtml = string.Empty;
+            }
             // Extract any new attachments added during signing
             Attachments.Clear();
             foreach (var att in mime.Attachments)

@@ -152,22 +152,27 @@ public class MailMessage
             sb.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
         }
         sb.Append("MIME-Version: 1.0\r\n");
+        sb.Append(RenderBody());
+        return sb.ToString();
+    }
 
-        if (_signedContent != null && Attachments.Any(IsDetachedSignature))
-        {
-            var signature = Attachments.First(IsDetachedSignature);
-            string boundary = MakeBoundary(_signedContent, signature.Data);
-            sb.Append("Content-Type: multipart/signed; protocol=\"application/pkcs7-signature\"; micalg=sha-256; boundary=\"").Append(boundary).Append("\"\r\n\r\n");
-            sb.Append("--").Append(boundary).Append("\r\n");
-            sb.Append(Encoding.UTF8.GetString(_signedContent)).Append("\r\n");
-            sb.Append("--").Append(boundary).Append("\r\n");
-            sb.Append(RenderAttachment(signature));
-            sb.Append("--").Append(boundary).Append("--\r\n");
-        }
-        else
-        {
-            sb.Append(RenderContent(Attachments));
-        }
+    /// <summary>
+    /// The content entity; with a detached signature, the multipart/signed around the signed
+    /// entity, so that an envelope over it keeps the signature.
+    /// </summary>
+    private string RenderBody()
+    {
+        if (_signedContent == null || !Attachments.Any(IsDetachedSignature))
+            return RenderContent(Attachments);
+        var sb = new StringBuilder();
+        var signature = Attachments.First(IsDetachedSignature);
+        string boundary = MakeBoundary(_signedContent, signature.Data);
+        sb.Append("Content-Type: multipart/signed; protocol=\"application/pkcs7-signature\"; micalg=sha-256; boundary=\"").Append(boundary).Append("\"\r\n\r\n");
+        sb.Append("--").Append(boundary).Append("\r\n");
+        sb.Append(Encoding.UTF8.GetString(_signedContent)).Append("\r\n");
+        sb.Append("--").Append(boundary).Append("\r\n");
+        sb.Append(RenderAttachment(signature));
+        sb.Append("--").Append(boundary).Append("--\r\n");
         return sb.ToString();
     }
 
@@ -337,7 +342,7 @@ public class MailMessage
     /// </summary>
     public MailMessage Encrypt(X509Certificate2[] certificates)
     {
-        byte[] content = Encoding.UTF8.GetBytes(RenderContent(Attachments));
+        byte[] content = Encoding.UTF8.GetBytes(RenderBody());
         byte[] envelope = Cms.EncryptForRecipients(content, certificates);
         _signedContent = null;
         Body = string.Empty;
@@ -428,10 +433,11 @@ public class MailMessage
         else
         {
             string boundary = MakeBoundary(Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetBytes(html));
+            // Each delimiter brings its own line break, so a text part keeps its last one.
             body = "Content-Type: multipart/alternative; boundary=\"" + boundary + "\"\r\n\r\n"
                    + "--" + boundary + "\r\n" + RenderText(text, "text/plain")
-                   + "--" + boundary + "\r\n" + RenderText(html, "text/html")
-                   + "--" + boundary + "--\r\n";
+                   + "\r\n--" + boundary + "\r\n" + RenderText(html, "text/html")
+                   + "\r\n--" + boundary + "--\r\n";
         }
         if (files.Count == 0) return body;
         if (files.Count == 1 && string.IsNullOrEmpty(text) && html == null && files[0].MimeTag.StartsWith("application/pkcs7-mime", StringComparison.OrdinalIgnoreCase))
@@ -440,7 +446,7 @@ public class MailMessage
         string mixed = MakeBoundary(new[] { Encoding.UTF8.GetBytes(body) }.Concat(files.Select(f => f.Data)).ToArray());
         var sb = new StringBuilder();
         sb.Append("Content-Type: multipart/mixed; boundary=\"").Append(mixed).Append("\"\r\n\r\n");
-        sb.Append("--").Append(mixed).Append("\r\n").Append(body);
+        sb.Append("--").Append(mixed).Append("\r\n").Append(body).Append("\r\n");
         foreach (var file in files)
             sb.Append("--").Append(mixed).Append("\r\n").Append(RenderAttachment(file));
         sb.Append("--").Append(mixed).Append("--\r\n");
@@ -485,13 +491,17 @@ public class MailMessage
     }
 
     private static string FormatAddress(MailAddress address)
-        => string.IsNullOrWhiteSpace(address.DisplayName)
+        => string.IsNullOrWhiteSpace(address.DisplayName) || address.DisplayName == address.Address
             ? address.Address
             : (address.DisplayName.All(c => c < 128) ? "\"" + address.DisplayName.Replace("\"", "\\\"") + "\"" : EncodeWord(address.DisplayName)) + " <" + address.Address + ">";
 
+    /// <summary>
+    /// Written in UTC, as the date is read back, so a read or MAPI-converted message renders the
+    /// same Date header as the original (a DKIM signature over it still verifies).
+    /// </summary>
     private static string FormatDate(DateTime date)
     {
-        var offset = date.Kind == DateTimeKind.Utc ? new DateTimeOffset(date) : new DateTimeOffset(DateTime.SpecifyKind(date, DateTimeKind.Local));
+        var offset = (date.Kind == DateTimeKind.Utc ? new DateTimeOffset(date) : new DateTimeOffset(DateTime.SpecifyKind(date, DateTimeKind.Local))).ToUniversalTime();
         string zone = offset.ToString("zzz", CultureInfo.InvariantCulture).Replace(":", string.Empty);
         return offset.ToString("ddd, dd MMM yyyy HH:mm:ss ", CultureInfo.InvariantCulture) + zone;
     }

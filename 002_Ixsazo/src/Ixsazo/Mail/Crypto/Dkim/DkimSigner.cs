@@ -278,8 +278,9 @@ public class DkimSigner : IDisposable
             toSign.Append(CanonicalizeHeader(header.Key, header.Value, HeaderCanonicalization));
         }
         
-        // Remove trailing newlines from DKIM header itself
-        toSign.Append(CanonicalizeHeader("DKIM-Signature", dkimHeaderString, HeaderCanonicalization).TrimEnd('\r', '\n'));
+        // Remove trailing newlines from DKIM header itself; the space is the one written after
+        // the colon below, which simple canonicalization keeps.
+        toSign.Append(CanonicalizeHeader("DKIM-Signature", " " + dkimHeaderString, HeaderCanonicalization).TrimEnd('\r', '\n'));
 
         // Generate signature
         var dataToSign = Encoding.ASCII.GetBytes(toSign.ToString());

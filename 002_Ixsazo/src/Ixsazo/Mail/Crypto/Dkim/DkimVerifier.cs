@@ -186,8 +186,10 @@ public static class DkimVerifier
         }
 
         // Unfolding line breaks in the DKIM-Signature value is needed to rebuild the text that was
-        // signed. The field is appended last, and its trailing CRLF is trimmed.
+        // signed, with the b= value emptied. The field is appended last, and its trailing CRLF is
+        // trimmed.
         string rawB = Regex.Replace(dkimSignatureField.Value, @"(\r?\n)([ \t])", " ");
+        rawB = Regex.Replace(rawB, @"(^|;)(\s*b\s*=)[^;]*", "$1$2");
         string dkimHeaderCanon = DkimSigner.CanonicalizeHeader(DkimCore.DkimSignatureHeaderName, rawB, headerCanon);
         sb.Append(dkimHeaderCanon.TrimEnd('\r', '\n'));
 
