@@ -152,8 +152,9 @@ public partial class SmtpClient
         List<string> ehloResponse = ReadMultiLineResponse("250", out string finalResponse);
 
         // Fall back to HELO when the server did not accept EHLO
-        if (ehloResponse.Count == 0 && (finalResponse.StartsWith("220-", StringComparison.Ordinal) || finalResponse.StartsWith("550 ", StringComparison.Ordinal)))
+        if (!finalResponse.StartsWith("250", StringComparison.Ordinal))
         {
+            ehloResponse.Clear();
             this.SendLine("HELO " + this.ClientHostName);
             string heloResponse = this.ReadLine();
             if (!heloResponse.StartsWith("250", StringComparison.Ordinal))
@@ -216,8 +217,9 @@ public partial class SmtpClient
         (List<string> ehloResponse, string finalResponse) = await this.ReadMultiLineResponseAsync("250", token).ConfigureAwait(false);
 
         // Fall back to HELO when the server did not accept EHLO
-        if (ehloResponse.Count == 0 && (finalResponse.StartsWith("220-", StringComparison.Ordinal) || finalResponse.StartsWith("550 ", StringComparison.Ordinal)))
+        if (!finalResponse.StartsWith("250", StringComparison.Ordinal))
         {
+            ehloResponse.Clear();
             await this.SendLineAsync("HELO " + this.ClientHostName).ConfigureAwait(false);
             string heloResponse = await this.ReadLineAsync().ConfigureAwait(false);
             if (!heloResponse.StartsWith("250", StringComparison.Ordinal))

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -53,7 +54,9 @@ public partial class SmtpClient
         if (message == null)
         { throw new ArgumentNullException(nameof(message)); }
 
-        this.Send(new[] { message });
+        SendMessagesResult result = this.Send(new[] { message });
+        if (result.Failed.TryGetValue(message, out Exception? error))
+        { ExceptionDispatchInfo.Throw(error); }
     }
 
     /// <summary>
@@ -66,7 +69,9 @@ public partial class SmtpClient
         if (message == null)
         { throw new ArgumentNullException(nameof(message)); }
 
-        await this.SendAsync(new[] { message }, token).ConfigureAwait(false);
+        SendMessagesResult result = await this.SendAsync(new[] { message }, token).ConfigureAwait(false);
+        if (result.Failed.TryGetValue(message, out Exception? error))
+        { ExceptionDispatchInfo.Throw(error); }
     }
 
     /// <summary>
@@ -353,6 +358,12 @@ public partial class SmtpClient
         {
             throw new SmtpException(GetStatusCodeFromResponse(response), "Server did not respond with 250 to message data: " + response);
         }
+
+        // The message went to the accepted recipients; the refused ones are still reported
+        if (failedRecipients.Count > 0)
+        {
+            throw new SmtpFailedRecipientsException("Some recipients failed", failedRecipients);
+        }
     }
 
     /// <summary>
@@ -442,6 +453,12 @@ public partial class SmtpClient
         if (!response.StartsWith("250", StringComparison.Ordinal))
         {
             throw new SmtpException(GetStatusCodeFromResponse(response), "Server did not respond with 250 to message data: " + response);
+        }
+
+        // The message went to the accepted recipients; the refused ones are still reported
+        if (failedRecipients.Count > 0)
+        {
+            throw new SmtpFailedRecipientsException("Some recipients failed", failedRecipients);
         }
     }
 
