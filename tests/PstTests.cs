@@ -40,6 +40,9 @@ public sealed class PstTests : IDisposable
         var big = new OutlookMessage("dave@example.com", "bob@example.com", "Big report", LongBody) { MessageClass = "IPM.Note" };
         big.Attachments.Add(new MailApiAttachment("big.bin", BigBytes, "application/octet-stream"));
         big.Importance = MailApiImportance.High;
+        // Enough rows that the recipient table's heap has an allocation at the index its row
+        // matrix's subnode id would name.
+        big.Recipients.AddRange(Enumerable.Range(0, 14).Select(i => new MailApiRecipient($"r{i}@example.com", $"R {i}", MailApiRecipientType.Bcc)));
         projects.AddMessage(big);
 
         pst.GetPredefinedFolder(StandardFolder.Contacts).AddMapiMessageItem(new MailApiContact("Erin Example", "erin@example.com"));
@@ -84,6 +87,7 @@ public sealed class PstTests : IDisposable
         Assert.Equal(LongBody, big.Body);
         Assert.Equal(MailApiImportance.High, big.Importance);
         Assert.Equal(BigBytes, Assert.Single(big.Attachments).Data);
+        Assert.Equal(15, Addresses(big.Recipients).Length);
     }
 
     [Fact]
@@ -112,6 +116,7 @@ public sealed class PstTests : IDisposable
             OutlookMessage big = projects.GetMessages().Single();
 
             Assert.True(pst.MoveItem(big.EntryId, inbox.EntryId));
+            pst.AddAttachmentToMessage(big.EntryId, new MailApiAttachment("note.txt", OddBytes, "text/plain"));
             inbox.CopyMessage(hello, projects);
             Assert.True(pst.ChangeMessage(hello.EntryId, new MailApiProperty(0x0037001F, "Hello again")));
             inbox.SetReadStatus(false);
@@ -131,6 +136,7 @@ public sealed class PstTests : IDisposable
         OutlookMessage edited = backInbox.GetMessages().Single(m => m.Subject == "Hello again");
         Assert.Equal(new[] { "To:bob@example.com" }, Addresses(edited.Recipients));
         Assert.Empty(edited.Attachments);
+        Assert.Equal(new[] { "big.bin", "note.txt" }, backInbox.GetMessages().Single(m => m.Subject == "Big report").Attachments.Select(a => a.FileName));
         OutlookMessage copy = backInbox.GetSubFolder("Archive").GetMessages().Single();
         Assert.Equal(OddBytes, Assert.Single(copy.Attachments).Data);
     }
@@ -240,19 +246,19 @@ public sealed class PstTests : IDisposable
     }
 
     [Fact]
-    public void FolderTableOverOneBlockReadsBackEveryRow()
+    public void PropertyContextOverOnePageReadsBack()
     {
-        // 300 rows overrun one block of the contents table and one page of its heap.
-        string path = Path.Combine(dir, "rows.pst");
-        using (var pst = OutlookDataFile.Create(path))
-        {
-            DataFolder inbox = pst.GetPredefinedFolder(StandardFolder.Inbox);
-            for (int i = 0; i < 300; i++)
-            {
-                inbox.AddMessage(new OutlookMessage($"sender{i}@example.com", "b@example.com", $"Row {i:D3}", "text"));
-            }
-        }
-        Assert.Equal(Enumerable.Range(0, 300).Select(i => $"Row {i:D3}"), Subjects(path));
+        // 1100 values of odd and even sizes overrun a heap page and a B-tree leaf; the 10 KB
+        // value goes to a subnode.
+        var props = Enumerable.Range(0, 1100).Select(i => new MailApiProperty((uint)(0x6000 + i) << 16 | 0x0102, Encoding.ASCII.GetBytes($"value {i}"))).ToList();
+        props.Add(new MailApiProperty(0x37010102, BigBytes[..10000]));
+        var large = new List<KeyValuePair<uint, byte[]>>();
+        List<byte[]> pages = PropertyContextSerializer.SerializeProperties(props, large);
+        Assert.True(pages.Count > 1);
+        Assert.All(pages, page => Assert.True(page.Length <= 8176));
+
+        var back = PropertyContextReader.ReadProperties(pages, nid => large.Single(v => v.Key == nid).Value);
+        Assert.Equal(props.Select(p => (byte[])p.Value), props.Select(p => (byte[])back[p.Tag].Value));
     }
 
     [Theory]

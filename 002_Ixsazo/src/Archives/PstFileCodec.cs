@@ -578,12 +578,11 @@ namespace Archives
             IEnumerable<Dictionary<uint, object>> rows, ref ulong bidIndex,
             List<NodeIndexEntry> nodeEntries, List<BlockIndexEntry> dataBlocks)
         {
-            // A table whose row data does not fit the main block comes back with a separate
-            // Payload. That payload gets its own block and a one-entry subnode list that points to
-            // it.
+            // A table with rows comes back with its row data as a separate Payload. That payload
+            // gets its own blocks and an entry in the table's subnode list.
             var (tableBid, subnodeBid) = WriteTableNode(stream, TableWriter.BuildTable(columns, rows, nid), ref bidIndex, dataBlocks);
 
-            // A subnode BID of 0 means the table has no payload. Table nodes record parent 0,
+            // A subnode BID of 0 means the table has no subnodes. Table nodes record parent 0,
             // unlike folder and message nodes.
             nodeEntries.Add(new NodeIndexEntry(nid, tableBid, subnodeBid, 0u));
         }
@@ -1002,7 +1001,7 @@ namespace Archives
         #endregion
 
         /// <summary>
-        /// Builds the folder property block. Its entry ID uses folder.NodeId, so the NID must
+        /// Lists the folder's properties. Its entry ID uses folder.NodeId, so the NID must
         /// already be final when this runs.
         /// </summary>
         private List<MailApiProperty> SerializeFolderProperties(DataFolder folder)
@@ -1035,7 +1034,7 @@ namespace Archives
         }
 
         /// <summary>
-        /// Builds the message property block. It also embeds recipients and attachments as private
+        /// Lists the message's properties. It also embeds recipients and attachments as private
         /// binary blobs. ReadMessage falls back to these blobs when the table-based reading yields
         /// nothing.
         /// </summary>
