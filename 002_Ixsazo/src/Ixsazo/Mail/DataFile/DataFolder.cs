@@ -210,10 +210,9 @@ public class DataFolder
     /// <param name="containerClass">The container class.</param>
     public DataFolder(uint folderIndex, string displayName, string containerClass = "IPF.Note")
     {
-        // This constructor does not touch the shared folder counter. A folder index read from disk
-        // can therefore equal one the counter hands out later, and two folders would then share a
-        // NodeId.
-        _nodeId = MakeFolderNid(folderIndex);
+        // This constructor draws no sequence; setting NodeId moves the shared folder counter past
+        // the given index, so the counter never hands it out again.
+        NodeId = MakeFolderNid(folderIndex);
         _entryId = MailApiEntryId.CreateString(_nodeId, Guid.Empty);
         DisplayName = displayName;
         ContainerClass = containerClass;

@@ -33,7 +33,7 @@ public class OutlookDataFile : IDisposable
     /// <summary>Gets the file format version.</summary>
     public FileFormatVersion Version => codec.FormatVersion;
 
-    /// <summary>Gets a value indicating whether the underlying stream can be written to.</summary>
+    /// <summary>Gets a value indicating whether the file was opened writable and its stream can be written to.</summary>
     public bool CanWrite => writable && (dataStream?.CanWrite ?? false);
 
     /// <summary>Gets a value indicating whether the file is a unicode file.</summary>
