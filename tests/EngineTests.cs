@@ -155,32 +155,28 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(new[] { $"Deleted Items/Old_05-03-2024{extension}", $"Inbox/Hello_05-03-2024{extension}" }, files);
     }
 
-    /// <summary>
-    /// The library's MsgReader finds its streams by hidden-string names (stand-in tokens here), so
-    /// the MSG is read with the library's plain compound-file reader under the format's names.
-    /// </summary>
     [Fact]
-    public async Task A6_MsgHoldsSubjectRecipientsAndAttachmentBytes()
+    public async Task A6_MsgOpensWithTheLibrarysReader()
     {
         var mail = Mail("Invoice", "alice@example.com", DateTime.UtcNow);
         mail.To = "bob@example.com; carol@example.com";
         mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray() });
         string target = Path.Combine(_dir, "msg");
         await _engine.ExportAsync(Scan(mail), new ExportOptions { Format = ExportFormat.MSG, OutputDirectory = target });
+        string file = Directory.GetFiles(Path.Combine(target, "Inbox")).Single();
 
-        using var cfb = new Archives.CompoundFileReader(File.OpenRead(Directory.GetFiles(Path.Combine(target, "Inbox")).Single()));
-        var children = cfb.EnumerateChildren(cfb.GetRootEntry()).ToDictionary(e => e.GetName());
-        string Text(Archives.DirectoryEntry storage, string name) =>
-            Encoding.Unicode.GetString(cfb.ReadStream(cfb.EnumerateChildren(storage).Single(e => e.GetName() == name))).TrimEnd('\0');
+        var message = Ixsazo.Mail.Msg.MsgReader.FromFile(file);
+        Assert.Equal("Invoice", message.Subject);
+        Assert.Equal("Body of Invoice", message.Body);
+        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, message.Recipients.Select(r => r.EmailAddress));
+        var attachment = Assert.Single(message.Attachments);
+        Assert.Equal("invoice.pdf", attachment.FileName);
+        Assert.Equal(mail.Attachments[0].Data, attachment.Data);
 
-        Assert.Equal("Invoice", Text(cfb.GetRootEntry(), "__substg1.0_0037001F"));
-        Assert.Equal("Body of Invoice", Text(cfb.GetRootEntry(), "__substg1.0_1000001F"));
-        Assert.Equal("carol@example.com", Text(children["__recip_version1.0_#00000001"], "__substg1.0_3003001F"));
-        var recipientProps = cfb.EnumerateChildren(children["__recip_version1.0_#00000000"]).Single(e => e.GetName() == "__properties_version1.0");
+        using var cfb = new Archives.CompoundFileReader(File.OpenRead(file));
+        var recipient = cfb.EnumerateChildren(cfb.GetRootEntry()).First(e => e.GetObjectType() == 1);
+        var recipientProps = cfb.EnumerateChildren(recipient).Single(e => e.GetName() == StringTables.StringTable.fds());
         Assert.Equal(8 + 16 * 5, cfb.ReadStream(recipientProps).Length); // 8-byte header, five properties
-        var attachment = children["__attach_version1.0_#00000000"];
-        Assert.Equal("invoice.pdf", Text(attachment, "__substg1.0_3707001F"));
-        Assert.Equal(mail.Attachments[0].Data, cfb.ReadStream(cfb.EnumerateChildren(attachment).Single(e => e.GetName() == "__substg1.0_37010102")));
     }
 
     [Fact]

@@ -234,11 +234,11 @@ public sealed class PstTests : IDisposable
         pst.SaveAsIcs(ics);
         Assert.Contains("Standup", Encoding.UTF8.GetString(ics.ToArray()));
 
-        // The MSG and EML writers themselves are the message jobs' (M1, M2): here the message is
-        // found by its id and written in the asked format.
+        // The message is found by its id and written in the asked format.
         var msg = new MemoryStream();
         pst.SaveMessageToStream(Find(pst, "Hello").EntryId, msg);
-        Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, msg.ToArray()[..4]);
+        msg.Position = 0;
+        Assert.Equal("Hello", Ixsazo.Mail.Msg.MsgReader.FromStream(msg).Subject);
         var eml = new MemoryStream();
         pst.SaveMessageToStream(MailApiEntryId.ToHexString(Find(pst, "Standup").EntryIdBytes), eml, MessageFormat.Eml);
         Assert.Contains("Standup", Encoding.UTF8.GetString(eml.ToArray()));

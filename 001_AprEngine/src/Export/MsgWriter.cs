@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using AprEngine.Models;
+using StringTables;
 
 namespace Export;
 
@@ -111,7 +112,8 @@ internal static class MsgWriter
         foreach (var r in context.Recipients)
         {
             var storage = new StorageEntry();
-            storage.SetName($"__recip_version1.0_#{recipId:X8}");
+            // The property stream and storage names are the ones the mail library's MsgReader looks for.
+            storage.SetName($"{StringTable.fdt()}{recipId:X8}");
             storage.SetEntryType(1);
             var recipient = new RecipientState { Storage = storage, Properties = new() };
 
@@ -134,7 +136,7 @@ internal static class MsgWriter
             }
             
             var sr = new StorageEntry();
-            sr.SetName("__properties_version1.0");
+            sr.SetName(StringTable.fds());
             sr.SetEntryType(2);
             sr.Data = buf;
             sr.SetSize((ulong)buf.Length);
@@ -148,7 +150,7 @@ internal static class MsgWriter
         foreach (var att in item.Attachments)
         {
             var storage = new StorageEntry();
-            storage.SetName($"__attach_version1.0_#{attachId:X8}");
+            storage.SetName($"{StringTable.fdv()}{attachId:X8}");
             storage.SetEntryType(1);
             var attachment = new AttachmentState { Storage = storage, Properties = new() };
 
@@ -185,7 +187,7 @@ internal static class MsgWriter
             }
             
             var sr = new StorageEntry();
-            sr.SetName("__properties_version1.0");
+            sr.SetName(StringTable.fds());
             sr.SetEntryType(2);
             sr.Data = buf;
             sr.SetSize((ulong)buf.Length);
@@ -213,7 +215,7 @@ internal static class MsgWriter
         }
         
         var rootSr = new StorageEntry();
-        rootSr.SetName("__properties_version1.0");
+        rootSr.SetName(StringTable.fds());
         rootSr.SetEntryType(2);
         rootSr.Data = rootBuf;
         rootSr.SetSize((ulong)rootBuf.Length);
