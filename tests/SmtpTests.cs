@@ -89,7 +89,7 @@ public sealed class SmtpServerFixture : IDisposable
     /// The received messages, each with its X-Envelope-To and X-Tls headers.
     /// </summary>
     public List<MailMessage> Received(string subject)
-        => Directory.GetFiles(Path.Combine(Folder, "inbox"), "*.eml").Select(MailMessage.Load).Where(m => m.Subject == subject).ToList();
+        => Directory.GetFiles(Path.Combine(Folder, "inbox"), "*.eml").Select(f => { using var s = File.OpenRead(f); return MailMessage.Load(s); }).Where(m => m.Subject == subject).ToList();
 
     public string RawReceived(string subject)
         => Directory.GetFiles(Path.Combine(Folder, "inbox"), "*.eml").Select(File.ReadAllText).Single(t => t.Contains("Subject: " + subject + "\r\n"));
@@ -242,7 +242,8 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
 
         client.Send("alice@corp.lan", "bob@corp.lan", "Picked up", "Later.");
 
-        MailMessage written = MailMessage.Load(Assert.Single(Directory.GetFiles(folder, "*.eml")));
+        using var stream = File.OpenRead(Assert.Single(Directory.GetFiles(folder, "*.eml")));
+        MailMessage written = MailMessage.Load(stream);
         Assert.Equal("Picked up", written.Subject);
         Assert.Equal("bob@corp.lan", Assert.Single(written.To).Address);
         Assert.False(client.IsConnected);

@@ -96,12 +96,6 @@ public class MailMessage
         return Parse(buffer.ToArray());
     }
 
-    public static MailMessage Load(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Load(stream);
-    }
-
     public void Save(string path, MessageFormat format)
     {
         using var stream = new FileStream(path, FileMode.Create, FileAccess.Write);
