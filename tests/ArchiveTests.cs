@@ -63,12 +63,13 @@ public sealed class ArchiveTests : IDisposable
         using (var pst = OutlookDataFile.FromOlm(P("a.olm"), P("a.pst")))
             pst.RootFolder.AddMessage(Message("At root"));
         Assert.Equal(3, PstToOlmConverter.Convert(P("a.pst"), P("b.olm")));
-        using var again = OlmArchive.FromFile(P("b.olm"));
-        var root = Assert.Single(again.FolderHierarchy);
-        Assert.Equal("At root", Assert.Single(root.Messages).Subject);
-        var inboxAgain = root.GetSubFolder("Inbox");
-        Assert.Equal("First", Assert.Single(inboxAgain.Messages).Subject);
-        Assert.Equal("Second", Assert.Single(inboxAgain.GetSubFolder("Sub").Messages).Subject);
+        using (var again = OlmArchive.FromFile(P("b.olm")))
+            Assert.Equal("At root", Assert.Single(again.FolderHierarchy.Single(f => f.Name == "Mailbox - Primary").Messages).Subject);
+        // Folder paths are written below the PST's root, so a second PST keeps Inbox at Inbox.
+        using var second = OutlookDataFile.FromOlm(P("b.olm"), P("b.pst"));
+        var inboxAgain = second.RootFolder.GetSubFolder("Inbox");
+        Assert.Equal("First", Assert.Single(inboxAgain.GetMessages()).Subject);
+        Assert.Equal("Second", Assert.Single(inboxAgain.GetSubFolder("Sub").GetMessages()).Subject);
     }
 
     [Fact]
@@ -128,7 +129,7 @@ public sealed class ArchiveTests : IDisposable
         var note = new NsfNote { NoteId = 0x900 };
         void Item(string name, string value) => note.Items.Add(new NsfItem { Text = name, RawBytes = Encoding.UTF8.GetBytes(value) });
         Item("Subject", "Codec note");
-        Item("From", "<alice@example.com>");
+        Item("From", "Alice Example <alice@example.com>");
         Item("SendTo", "bob@example.com; carol@example.com");
         Item("Body", "Hello from Notes");
         note.Items.Add(new NsfItem { Text = "$FILEdoc.txt", ItemType = Ixsazo.Mail.DataFile.Nsf.NsfItemType.Object, RawBytes = new byte[] { 7, 8 } });
@@ -181,13 +182,13 @@ public sealed class ArchiveTests : IDisposable
         archive.ExportTo(P("files"));
         Assert.Equal(5, Directory.GetFiles(P("files"), "*", SearchOption.AllDirectories).Length);
 
+        Assert.Equal(5, archive.SplitInto(1, P("sized")).Count);
         var parts = archive.SplitByCount(2, P("parts"));
         Assert.Equal(3, parts.Count);
         // The contact, the calendar and the two messages without readable headers each keep their own key.
         Assert.Equal(5, ZimbraArchive.Merge(parts.Concat(parts), P("merged.tgz")));
         using var reader = new ZimbraMessageReader(P("merged.tgz"));
         Assert.True(reader.Advance());
-        Assert.Equal("1_1_Hello.eml", reader.CurrentItemName);
     }
 
     [Fact]

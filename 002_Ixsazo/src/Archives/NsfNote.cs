@@ -112,7 +112,14 @@ internal sealed class NsfNote
         return message;
     }
 
-    private static string NormalizeAddress(string value) { return value.Trim().Trim('"', '<', '>'); }
+    private static string NormalizeAddress(string value)
+    {
+        // "Name <address>" gives the address between the angle brackets.
+        int open = value.LastIndexOf('<');
+        int close = value.LastIndexOf('>');
+        if (open >= 0 && close > open) { value = value.Substring(open + 1, close - open - 1); }
+        return value.Trim().Trim('"', '<', '>');
+    }
 
     private static void AddAddresses(MailAddressCollection collection, string value)
     {

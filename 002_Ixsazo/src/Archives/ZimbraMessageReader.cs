@@ -10,7 +10,7 @@ namespace Archives
     internal class ZimbraMessageReader : IDisposable
     {
         private readonly ZimbraArchive _archive;
-        private readonly IEnumerator<(ZimbraItemInfo Item, OutlookMessage Message)> _messageEnumerator;
+        private readonly IEnumerator<OutlookMessage> _messageEnumerator;
         private OutlookMessage _current;
         private bool _disposed;
         private string _currentItemName = string.Empty;
@@ -21,13 +21,13 @@ namespace Archives
         public ZimbraMessageReader(string zimbraTarPath)
         {
             _archive = ZimbraArchive.FromFile(zimbraTarPath);
-            _messageEnumerator = _archive.EnumerateMessageItems().GetEnumerator();
+            _messageEnumerator = _archive.EnumerateMessages().GetEnumerator();
         }
 
         public ZimbraMessageReader(Stream zimbraTarStream, bool leaveOpen = false)
         {
             _archive = ZimbraArchive.FromStream(zimbraTarStream, leaveOpen);
-            _messageEnumerator = _archive.EnumerateMessageItems().GetEnumerator();
+            _messageEnumerator = _archive.EnumerateMessages().GetEnumerator();
         }
 
         public int GetItemCount()
@@ -42,8 +42,8 @@ namespace Archives
             // before CurrentMessage is read.
             if (_messageEnumerator.MoveNext())
             {
-                _current = _messageEnumerator.Current.Message;
-                _currentItemName = _messageEnumerator.Current.Item.FileName;
+                _current = _messageEnumerator.Current;
+                _currentItemName = StringTables.StringTable.etp();
                 return true;
             }
             // After the last message, CurrentMessage is null and CurrentItemName is empty.

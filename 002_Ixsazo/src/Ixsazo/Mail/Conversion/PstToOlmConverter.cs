@@ -45,7 +45,7 @@ public static class PstToOlmConverter
         }
 
         // One OLM writer receives the messages of every folder. Each message is filed under the
-        // full path of its PST folder.
+        // path of its PST folder below the root; the root's own messages under the root's name.
         using (var olmWriter = new OlmWriter(olmFilePath))
         {
             int count = 0;
@@ -55,7 +55,8 @@ public static class PstToOlmConverter
             {
                 // The path is computed once per folder and shared by all of that folder's
                 // messages.
-                var folderPath = folder.RetrieveFullPath();
+                var folderPath = folder == pst.RootFolder ? folder.DisplayName
+                    : folder.RetrieveFullPath().Substring(pst.RootFolder.DisplayName.Length + 1);
 
                 foreach (var message in folder.GetMessages())
                 {

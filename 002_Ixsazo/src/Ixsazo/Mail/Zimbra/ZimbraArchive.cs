@@ -100,12 +100,7 @@ public class ZimbraArchive : IDisposable
     /// Only processes items detected as mail messages (excludes contacts and calendars).
     /// </summary>
     /// <returns>An enumerable sequence of decoded OutlookMessages.</returns>
-    public IEnumerable<OutlookMessage> EnumerateMessages() => EnumerateMessageItems().Select(pair => pair.Message);
-
-    /// <summary>
-    /// The mail messages with the items they were decoded from.
-    /// </summary>
-    internal IEnumerable<(ZimbraItemInfo Item, OutlookMessage Message)> EnumerateMessageItems()
+    public IEnumerable<OutlookMessage> EnumerateMessages()
     {
         foreach (var item in _items)
         {
@@ -117,7 +112,7 @@ public class ZimbraArchive : IDisposable
             var message = ParseAndDecodeItem(item);
             if (message != null)
             {
-                yield return (item, message);
+                yield return message;
             }
         }
     }
@@ -205,17 +200,20 @@ public class ZimbraArchive : IDisposable
         int partIndex = 1;
         string currentFilePath = Path.Combine(outputDirectory, $"{prefix}{partIndex}.tgz");
         var currentWriter = new ZimbraWriter(currentFilePath);
+        // The writer's GZip and file streams buffer, so the part's size is counted from the bytes added.
+        long chunkBytes = 0;
 
         try
         {
             foreach (var info in _items)
             {
-                if (File.Exists(currentFilePath) && new FileInfo(currentFilePath).Length >= maxBytesPerChunk)
+                if (chunkBytes > 0 && chunkBytes >= maxBytesPerChunk)
                 {
                     currentWriter.Dispose();
                     generatedFiles.Add(currentFilePath);
 
                     partIndex++;
+                    chunkBytes = 0;
                     currentFilePath = Path.Combine(outputDirectory, $"{prefix}{partIndex}.tgz");
                     currentWriter = new ZimbraWriter(currentFilePath);
                 }
@@ -223,6 +221,7 @@ public class ZimbraArchive : IDisposable
                 if (_itemData.TryGetValue(info.EntryPath, out var data))
                 {
                     currentWriter.AddFile(info.EntryPath, data);
+                    chunkBytes += data.Length;
                 }
             }
 
