@@ -117,6 +117,7 @@ public sealed class PstTests : IDisposable
 
             Assert.True(pst.MoveItem(big.EntryId, inbox.EntryId));
             pst.AddAttachmentToMessage(big.EntryId, new MailApiAttachment("note.txt", OddBytes, "text/plain"));
+            pst.AddAttachmentToMessage(big.EntryId, new MailApiAttachment("note.txt", new byte[] { 4, 5, 6 }, "text/plain"));
             inbox.CopyMessage(hello, projects);
             Assert.True(pst.ChangeMessage(hello.EntryId, new MailApiProperty(0x0037001F, "Hello again")));
             inbox.SetReadStatus(false);
@@ -125,6 +126,7 @@ public sealed class PstTests : IDisposable
             projects.ChangeDisplayName("Archive");
             pst.RootFolder.GetSubFolder("Drafts").MoveSubfolders(inbox);
             Assert.True(pst.RootFolder.DeleteChildFolder("Outbox"));
+            pst.Store.ChangePassword("secret");
             pst.Save();
         }
 
@@ -136,7 +138,10 @@ public sealed class PstTests : IDisposable
         OutlookMessage edited = backInbox.GetMessages().Single(m => m.Subject == "Hello again");
         Assert.Equal(new[] { "To:bob@example.com" }, Addresses(edited.Recipients));
         Assert.Empty(edited.Attachments);
-        Assert.Equal(new[] { "big.bin", "note.txt" }, backInbox.GetMessages().Single(m => m.Subject == "Big report").Attachments.Select(a => a.FileName));
+        Assert.True(back.Store.IsPasswordProtected);
+        Assert.False(back.Store.IsPasswordValid("wrong"));
+        Assert.True(back.Store.IsPasswordValid("secret"));
+        Assert.Equal(new[] { "big.bin", "note.txt", "note.txt" }, backInbox.GetMessages().Single(m => m.Subject == "Big report").Attachments.Select(a => a.FileName));
         OutlookMessage copy = backInbox.GetSubFolder("Archive").GetMessages().Single();
         Assert.Equal(OddBytes, Assert.Single(copy.Attachments).Data);
     }
@@ -208,6 +213,7 @@ public sealed class PstTests : IDisposable
             parts = pst.SplitInto(1, Path.Combine(dir, "parts"));
         }
         Assert.True(parts.Count > 1);
+        Assert.All(parts, p => Assert.InRange(new FileInfo(p).Length, 0, 1024 * 1024));
         Assert.Equal(Subjects(path), parts.SelectMany(Subjects).OrderBy(s => s));
 
         byte[][] before = parts.Select(File.ReadAllBytes).ToArray();
@@ -304,6 +310,11 @@ public sealed class PstTests : IDisposable
     public void WrittenFileOpensWithReadpst(PstEncryptionType type, FileFormatVersion version)
     {
         string path = BuildSample($"readpst-{type}.pst", type, version);
+        // A reopened and saved file still gives other readers its attachments.
+        using (var pst = OutlookDataFile.FromFile(path))
+        {
+            pst.Save();
+        }
         string output = Directory.CreateDirectory(Path.Combine(dir, $"readpst-{type}")).FullName;
         using var process = Process.Start(new ProcessStartInfo("readpst", $"-S -D -o \"{output}\" \"{path}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
         process.StandardOutput.ReadToEnd();
@@ -314,5 +325,8 @@ public sealed class PstTests : IDisposable
         Assert.Equal(BigBytes, File.ReadAllBytes(Assert.Single(files, f => f.EndsWith("-big.bin"))));
         Assert.Equal(OddBytes, File.ReadAllBytes(Assert.Single(files, f => f.EndsWith("-odd.bin"))));
         Assert.Contains(files, f => File.ReadAllText(f).Contains(LongBody));
+        string hello = File.ReadAllText(Assert.Single(files, f => File.ReadAllText(f).Contains("Subject: Hello")));
+        Assert.Contains("From: alice@example.com <alice@example.com>\n", hello);
+        Assert.Contains("bob@example.com\nCc: Carol\nDate: ", hello);
     }
 }

@@ -37,6 +37,7 @@ namespace Archives
         private PstEncryptionType _encryptionType = PstEncryptionType.Permute;
         private Guid _storeGuid = MailApiEntryId.GenerateStoreGuid();
         private Dictionary<uint, MailApiProperty> _properties = new Dictionary<uint, MailApiProperty>();
+        private uint _passwordCrc;
         // Message NIDs taken during the current WriteFile call.
         private readonly HashSet<uint> _writtenMessageNids = new HashSet<uint>();
 
@@ -208,6 +209,19 @@ namespace Archives
 
         #endregion
 
+        #region PasswordCrc
+
+        /// <summary>
+        /// The store's password CRC (0x67FF0003); 0 when the store has no password.
+        /// </summary>
+        public uint PasswordCrc
+        {
+            get => _passwordCrc;
+            set => _passwordCrc = value;
+        }
+
+        #endregion
+
         #endregion;
 
         #region ==================== Write Operations ====================
@@ -321,7 +335,7 @@ namespace Archives
                     new MailApiProperty(0x35E30102, MailApiEntryId.Create(wastebasketNid, StoreGuid)),
                     new MailApiProperty(0x35E70102, MailApiEntryId.Create(32834u, StoreGuid)),
                     new MailApiProperty(0x35DF0003, 63),
-                    new MailApiProperty(0x67FF0003, 0)
+                    new MailApiProperty(0x67FF0003, (int)PasswordCrc)
                 }, ref bidIndex, nodeEntries, dataBlocks);
             // NID 33 is the message store. Its property block carries the entry IDs for the root
             // (32802), the wastebasket and the search root (32834), all built from StoreGuid.
@@ -783,7 +797,10 @@ namespace Archives
                 // recipient table, attachment objects and the attachment table. All are written
                 // into one list block at the end.
                 var subnodes = new List<SubnodeEntry>();
-                ulong messageBid = WriteProperties(stream, SerializeMessageProperties(message, messageNid), subnodes, ref bidIndex, dataBlocks);
+                // The message object and its contents-table row carry the same times.
+                DateTime deliveryTime = message.DeliveryTime ?? DateTime.UtcNow;
+                DateTime submitTime = message.ClientSubmitTime ?? deliveryTime;
+                ulong messageBid = WriteProperties(stream, SerializeMessageProperties(message, messageNid, deliveryTime, submitTime), subnodes, ref bidIndex, dataBlocks);
 
                 // 收件人表 (NID 1682)
                 var recipientRows = new List<Dictionary<uint, object>>();
@@ -859,10 +876,12 @@ namespace Archives
 
                         // Properties set explicitly above take priority. Caller-supplied
                         // properties with the same tag are dropped, so they cannot override size,
-                        // names or data.
+                        // names or data. The attachment table's row id columns (0x67F2, 0x67F3),
+                        // copied onto attachments read back, stay out of the object: with them,
+                        // readpst no longer finds data stored outside the heap.
                         foreach (var kvp in attachment.Properties)
                         {
-                            if (!attachmentProps.Any(p => p.Tag == kvp.Key))
+                            if (kvp.Key != 0x67F20003 && kvp.Key != 0x67F30003 && !attachmentProps.Any(p => p.Tag == kvp.Key))
                             {
                                 attachmentProps.Add(kvp.Value);
                             }
@@ -927,22 +946,10 @@ namespace Archives
                     [0x0E080003] = (message.Body?.Length ?? 0) + 128,
                     [0x00170003] = (int)message.Importance,
                     [0x0C1A001F] = message.SenderName ?? string.Empty,
-                    [0x0E04001F] = message.DisplayTo ?? string.Empty
+                    [0x0E04001F] = message.DisplayTo ?? string.Empty,
+                    [0x0E060040] = deliveryTime,
+                    [0x00390040] = submitTime
                 };
-
-                if (message.DeliveryTime.HasValue)
-                {
-                    row[0x0E060040] = message.DeliveryTime.Value;
-                    row[0x00390040] = message.DeliveryTime.Value;
-                }
-                else
-                {
-                    // A message with no delivery time gets the current UTC time here, but
-                    // SerializeMessageProperties leaves the time out. The table row and the
-                    // message block can therefore differ.
-                    row[0x0E060040] = DateTime.UtcNow;
-                    row[0x00390040] = DateTime.UtcNow;
-                }
                 messageRows.Add(row);
             }
 
@@ -1036,9 +1043,10 @@ namespace Archives
         /// <summary>
         /// Lists the message's properties. It also embeds recipients and attachments as private
         /// binary blobs. ReadMessage falls back to these blobs when the table-based reading yields
-        /// nothing.
+        /// nothing. The sender, display To/Cc and times are the ones the contents-table row
+        /// carries; the sent-representing sender (0x0042, 0x0065) is what other readers show as From.
         /// </summary>
-        private List<MailApiProperty> SerializeMessageProperties(OutlookMessage message, uint messageNid)
+        private List<MailApiProperty> SerializeMessageProperties(OutlookMessage message, uint messageNid, DateTime deliveryTime, DateTime submitTime)
         {
             var flags = message.Flags;
             if (message.Attachments.Count > 0)
@@ -1050,6 +1058,12 @@ namespace Archives
                 new MailApiProperty(0x1000001F, message.Body ?? string.Empty),
                 new MailApiProperty(0x0C1A001F, message.SenderName ?? string.Empty),
                 new MailApiProperty(0x0C1F001F, message.SenderEmailAddress ?? string.Empty),
+                new MailApiProperty(0x0042001F, message.SenderName ?? string.Empty),
+                new MailApiProperty(0x0065001F, message.SenderEmailAddress ?? string.Empty),
+                new MailApiProperty(0x0E04001F, message.DisplayTo ?? string.Empty),
+                new MailApiProperty(0x0E03001F, message.DisplayCc ?? string.Empty),
+                new MailApiProperty(0x0E060040, deliveryTime),
+                new MailApiProperty(0x00390040, submitTime),
                 new MailApiProperty(0x001A001F, message.MessageClass ?? StringTable.exe()),
                 new MailApiProperty(0x00170003, (int)message.Importance),
                 new MailApiProperty(0x0E070003, (int)flags),
@@ -1064,13 +1078,6 @@ namespace Archives
             {
                 props.Add(new MailApiProperty(0x10130102, Encoding.UTF8.GetBytes(message.BodyHtml)));
             }
-            // Delivery time is written only when set, unlike the contents row, which always gets a
-            // time.
-            if (message.DeliveryTime.HasValue)
-            {
-                props.Add(new MailApiProperty(0x0E060040, message.DeliveryTime.Value));
-            }
-
             // The recipient and attachment blobs are built below from the current lists, never
             // carried over from an earlier read.
             foreach (var kvp in message.Properties)
@@ -1187,6 +1194,7 @@ namespace Archives
                     // The store properties replace Properties wholesale, so a second ReadFile
                     // never mixes in old values.
                     Properties = storeProps;
+                    PasswordCrc = storeProps.TryGetValue(0x67FF0003, out MailApiProperty passwordProp) ? (uint)passwordProp.GetInt32() : 0u;
 
                     if (storeProps.TryGetValue(0x0FF90102, out MailApiProperty recordKeyProp))
                     {
@@ -2343,6 +2351,9 @@ namespace Archives
                             {
                                 subnodeIndex = subnodes.IndexOf(attachmentSubnodes[i]);
                             }
+                            // An attachment is a duplicate only when its node was already read.
+                            uint attachmentNid = subnodeIndex >= 0 ? subnodes[subnodeIndex].Nid : rowNid;
+                            bool alreadyRead = attachmentNid != 0 && handledNids.Contains(attachmentNid);
                             if (subnodeIndex >= 0)
                             {
                                 handledNids.Add(subnodes[subnodeIndex].Nid);
@@ -2404,10 +2415,7 @@ namespace Archives
                                         attachment.SetProperty(new MailApiProperty(kvp.Key, kvp.Value));
                                 }
 
-                                // An attachment counts as a duplicate when its display name or
-                                // file name matches an existing one and the data length is equal.
-                                // The first one read is kept.
-                                if (!message.Attachments.Any(a => (a.DisplayName == attachment.DisplayName || a.FileName == attachment.FileName) && a.Data.Length == attachment.Data.Length))
+                                if (!alreadyRead)
                                     message.Attachments.Add(attachment);
                             }
                         }
@@ -2449,24 +2457,21 @@ namespace Archives
                                 data = dataIndex >= 0 ? ReadBlockBytes(attachmentChildren[dataIndex].BidData) : ReadBlockBytes(attachmentChildren[0].BidData);
                             }
 
-                            if (!message.Attachments.Any(a => (a.DisplayName == fileName || a.FileName == fileName) && a.Data.Length == data.Length))
+                            var attachment = new MailApiAttachment(fileName, data, mimeType)
                             {
-                                var attachment = new MailApiAttachment(fileName, data, mimeType)
-                                {
-                                    DisplayName = !string.IsNullOrEmpty(displayName) ? displayName : fileName,
-                                    FileName = fileName
-                                };
-                                string extension = GetStringProperty(attachmentProps, 0x3703001F, StringTable.etx());
-                                if (!string.IsNullOrEmpty(extension))
-                                {
-                                    attachment.Extension = extension;
-                                }
-                                foreach (var kvp in attachmentProps)
-                                {
-                                    attachment.SetProperty(kvp.Value);
-                                }
-                                message.Attachments.Add(attachment);
+                                DisplayName = !string.IsNullOrEmpty(displayName) ? displayName : fileName,
+                                FileName = fileName
+                            };
+                            string extension = GetStringProperty(attachmentProps, 0x3703001F, StringTable.etx());
+                            if (!string.IsNullOrEmpty(extension))
+                            {
+                                attachment.Extension = extension;
                             }
+                            foreach (var kvp in attachmentProps)
+                            {
+                                attachment.SetProperty(kvp.Value);
+                            }
+                            message.Attachments.Add(attachment);
                         }
                     }
                 }

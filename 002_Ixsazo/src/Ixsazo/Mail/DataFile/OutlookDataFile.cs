@@ -773,6 +773,7 @@ public class OutlookDataFile : IDisposable
         // format.
         var originalFormat = codec.Format;
         codec.Format = format;
+        codec.PasswordCrc = Store.IsPasswordProtected ? Store.PasswordCrc : 0u;
         try
         {
             codec.WriteFile(destinationStream, RootFolder);
@@ -854,6 +855,7 @@ public class OutlookDataFile : IDisposable
     /// </summary>
     public void Save(string destinationPath = null)
     {
+        codec.PasswordCrc = Store.IsPasswordProtected ? Store.PasswordCrc : 0u;
         // With a path, the data goes to a new file and the opened stream is left as it was.
         // Without a path, the opened stream itself must be writable.
         if (!string.IsNullOrEmpty(destinationPath))
@@ -884,6 +886,7 @@ public class OutlookDataFile : IDisposable
             throw new ArgumentNullException(nameof(targetStream));
         }
 
+        codec.PasswordCrc = Store.IsPasswordProtected ? Store.PasswordCrc : 0u;
         codec.WriteFile(targetStream, RootFolder);
     }
 
@@ -990,6 +993,9 @@ public class OutlookDataFile : IDisposable
         {
             Store.SetProperty(kvp.Value);
         }
+
+        Store.PasswordCrc = codec.PasswordCrc;
+        Store.IsPasswordProtected = codec.PasswordCrc != 0;
     }
 
     /// <summary>

@@ -259,6 +259,8 @@ public static class DataFileSplitter
     /// <summary>
     /// Gives a rough byte estimate, not the real on-disk size. Plain strings count 2 bytes per
     /// char, HTML and RTF count UTF-8 bytes, and recipients and attachments add fixed overheads.
+    /// Attachment bytes count twice: the writer stores them in the attachment object and in the
+    /// message's attachment blob (0x0E130102).
     /// </summary>
     private static long EstimateMessageSize(OutlookMessage message)
     {
@@ -285,7 +287,7 @@ public static class DataFileSplitter
         // Attachments
         foreach (var att in message.Attachments)
         {
-            size += 512 + (att.Data?.Length ?? 0) + (att.DisplayName?.Length ?? 0) * 2 + (att.FileName?.Length ?? 0) * 2;
+            size += 512 + 2 * (att.Data?.Length ?? 0) + (att.DisplayName?.Length ?? 0) * 2 + (att.FileName?.Length ?? 0) * 2;
         }
 
         // Round up to a multiple of 64
