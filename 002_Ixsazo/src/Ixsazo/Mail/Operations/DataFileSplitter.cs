@@ -14,8 +14,8 @@ namespace Ixsazo.Mail.Operations;
 /// </summary>
 public static class DataFileSplitter
 {
-    // Minimal PST size
-    private const long MinPst2013 = 16896;
+    // What an empty part holds before any message: header, maps, default folders, index trees
+    private const long MinPst2013 = 32768;
 
     /// <summary>
     /// Splits the source into files named prefix_1.pst, prefix_2.pst and so on, returning their
@@ -92,7 +92,7 @@ public static class DataFileSplitter
         splitPaths.Add(currentFile);
 
         // Size accounting starts from the empty-file baseline, so the first chunk holds about
-        // chunkSize minus 16896 bytes of estimated content.
+        // chunkSize minus 32768 bytes of estimated content.
         long currentSize = MinPst2013; // Default to min PST size
         int currentMessageCount = 0;
 
@@ -177,9 +177,12 @@ public static class DataFileSplitter
     {
         // 1. Process messages in current folder
         var messages = sourceFolder.GetMessages();
+        // The folder (about 1.25 KB) counts once in each part that holds its messages.
+        long folderSize = currentTargetPath.Count > 0 ? 1280L : 0L;
+        bool folderCounted = false;
         foreach (var message in messages)
         {
-            long messageSize = EstimateMessageSize(message);
+            long messageSize = EstimateMessageSize(message) + (folderCounted ? 0 : folderSize);
 
             // Check if we need to split NOW (before adding this message)
             if (targetMessageCount > 0 && (targetPstSize + messageSize) > chunkSize)
@@ -198,6 +201,7 @@ public static class DataFileSplitter
                 // same way.
                 targetPstSize = MinPst2013; // Reset base size
                 targetMessageCount = 0;
+                if (folderCounted) messageSize += folderSize;
 
                 // EnsureFolderStructure re-creates the needed folders as we add messages.
             }
@@ -209,6 +213,7 @@ public static class DataFileSplitter
 
             targetPstSize += messageSize;
             targetMessageCount++;
+            folderCounted = true;
         }
 
         // 2. Process sub-folders
@@ -257,19 +262,21 @@ public static class DataFileSplitter
     }
 
     /// <summary>
-    /// Gives a rough byte estimate, not the real on-disk size. Plain strings count 2 bytes per
+    /// Estimates the bytes the writer adds for the message. Plain strings count 2 bytes per
     /// char, HTML and RTF count UTF-8 bytes, and recipients and attachments add fixed overheads.
     /// Attachment bytes count twice: the writer stores them in the attachment object and in the
     /// message's attachment blob (0x0E130102).
     /// </summary>
     private static long EstimateMessageSize(OutlookMessage message)
     {
-        long size = 512; // Base overhead
+        // Base overhead: the message object, its subnode list, recipient table, contents-table row
+        // and index entries
+        long size = 1024;
 
-        // Sum up property sizes
+        // Sum up property sizes; the sender is written twice, as sender and as sent-representing
         size += (message.Subject?.Length ?? 0) * 2;
-        size += (message.SenderName?.Length ?? 0) * 2;
-        size += (message.SenderEmailAddress?.Length ?? 0) * 2;
+        size += (message.SenderName?.Length ?? 0) * 4;
+        size += (message.SenderEmailAddress?.Length ?? 0) * 4;
         size += (message.Body?.Length ?? 0) * 2;
 
         if (!string.IsNullOrEmpty(message.BodyHtml))
@@ -284,10 +291,12 @@ public static class DataFileSplitter
             size += 256 + (r.DisplayName?.Length ?? 0) * 2 + (r.EmailAddress?.Length ?? 0) * 2;
         }
 
-        // Attachments
+        // Attachments: the object and table row; the bytes twice, with block trailers and index
+        // entries (1/64)
         foreach (var att in message.Attachments)
         {
-            size += 512 + 2 * (att.Data?.Length ?? 0) + (att.DisplayName?.Length ?? 0) * 2 + (att.FileName?.Length ?? 0) * 2;
+            long length = att.Data?.Length ?? 0;
+            size += 1024 + 2 * length + length / 64 + (att.DisplayName?.Length ?? 0) * 2 + (att.FileName?.Length ?? 0) * 2;
         }
 
         // Round up to a multiple of 64
