@@ -181,11 +181,6 @@ public class ImapTests : IClassFixture<DovecotServer>
         Assert.Equal(2, await FirstUnseen());
         client.RemoveMessageFlags(1, ImapMessageFlags.IsRead);
         Assert.Equal(1, await FirstUnseen());
-
-        // Setting replaces the message's flags: \Flagged takes the place of \Seen.
-        client.SetMessageFlags(1, ImapMessageFlags.IsRead);
-        client.SetMessageFlags(1, ImapMessageFlags.Flagged);
-        Assert.Equal(1, await FirstUnseen());
     }
 
     [Fact]
@@ -211,12 +206,19 @@ public class ImapTests : IClassFixture<DovecotServer>
         client.AppendMessage(Message("Two", "second body"));
         await client.SelectFolderAsync("INBOX");
 
+        client.SetMessageFlags(2, ImapMessageFlags.IsRead | ImapMessageFlags.Flagged);
+
         client.DeleteMessage(1);
         client.DeleteMessage(2);
         client.UndeleteMessage(2);
         client.CommitDeletes();
 
         Assert.Equal(1, (await client.SelectFolderAsync("INBOX")).TotalMessageCount);
+        // Delete and undelete add and remove \Deleted only; the other flags stay.
+        client.SendLine("f FETCH 1 FLAGS");
+        var flags = new ImapMessageFlags(client.ReadLine().Split("FLAGS")[1]);
+        client.ReadLine();
+        Assert.True(flags.IsSeen && flags.IsFlagged && !flags.IsDeleted);
         Assert.Contains("second body", await client.FetchRawEmlAsync(2));
     }
 

@@ -40,7 +40,7 @@ public partial class ImapClient : EmailClient, IImapClient
 	{
 		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
-		SendLine($"{tag} STORE {sequenceNumber} FLAGS.SILENT {flags}");
+		SendLine($"{tag} STORE {sequenceNumber} +FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"SetMessageFlags {sequenceNumber} {flags}", tag);
 	}
@@ -49,7 +49,7 @@ public partial class ImapClient : EmailClient, IImapClient
 	{
 		ConnectAndAuthenticateAsync().GetAwaiter().GetResult();
 		string tag = NextTag();
-		SendLine($"{tag} UID STORE {uniqueId} FLAGS.SILENT {flags}");
+		SendLine($"{tag} UID STORE {uniqueId} +FLAGS.SILENT {flags}");
 		string status = ReadTaggedResponse(tag).Status;
 		CheckTaggedStatus(status, $"SetMessageFlags UID {uniqueId} {flags}", tag);
 	}

@@ -190,5 +190,79 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
     #endregion
 
+    #region Private methods
+
+    private sealed partial class AsyncWorkers
+    {
+        internal async Task ProcessIdleNotificationsAsync()
+        {
+            try
+            {
+                string tag = Owner.NextTag();
+                await Owner.SendLineAsync(tag + Constants.OpIdle).ConfigureAwait(false);
+
+                string response = await Owner.ReadLineAsync().ConfigureAwait(false);
+                if (!response.StartsWith(Constants.Continuation, StringComparison.Ordinal))
+                {
+                    throw new ImapException(Constants.ErrorIdleFailed + response, ImapStatusCode.Bad, tag);
+                }
+
+                while (!Token.IsCancellationRequested)
+                {
+                    string? line = await Owner.ReadLineAsync().ConfigureAwait(false);
+                    // Only untagged lines are examined; empty lines and tagged replies are ignored
+                    // while idling.
+                    if (!string.IsNullOrEmpty(line) && line.StartsWith(Constants.UntaggedPrefix, StringComparison.Ordinal))
+                    {
+                        var match = Regex.Match(line, Constants.PatternExists, RegexOptions.IgnoreCase);
+                        if (match.Success)
+                        {
+                            // Only the sequence number is known from an EXISTS or EXPUNGE line, so
+                            // the other fields stay empty or zero.
+                            var newMessageInfo = new ImapMessageInfo(int.Parse(match.Groups[1].Value), string.Empty, 0, string.Empty);
+                            Callback.Invoke(Owner, new ImapMonitoringEventArgs(FolderName, [newMessageInfo], null));
+                        }
+
+                        var expungedMatch = Regex.Match(line, Constants.PatternExpungedNum, RegexOptions.IgnoreCase);
+                        if (expungedMatch.Success)
+                        {
+                            var expungedMessageInfo = new ImapMessageInfo(int.Parse(expungedMatch.Groups[1].Value), string.Empty, 0, string.Empty);
+                            Callback.Invoke(Owner, new ImapMonitoringEventArgs(FolderName, null, [expungedMessageInfo]));
+                        }
+                    }
+                }
+
+                // End IDLE mode
+                await Owner.SendLineAsync(Constants.IdleEnd).ConfigureAwait(false);
+                // The tagged reply to IDLE arrives only after DONE, and it is read so it does not
+                // linger for the next command.
+                await Owner.ReadTaggedResponseAsync(tag).ConfigureAwait(false);
+            }
+            catch (Exception error)
+            {
+                // Errors are not rethrown; without an error callback they are lost.
+                ErrorCallback?.Invoke(Owner, error);
+            }
+        }
+    }
+
+    #endregion
+
+    /// <summary>
+    /// What <see cref="AsyncWorkers.ProcessIdleNotificationsAsync"/> reads. Nothing in the library
+    /// creates or starts a worker.
+    /// </summary>
+    private sealed partial class AsyncWorkers
+    {
+        internal ImapClient Owner { get; init; }
+
+        internal CancellationToken Token { get; init; }
+
+        internal string FolderName { get; init; }
+
+        internal EventHandler<ImapMonitoringEventArgs> Callback { get; init; }
+
+        internal ImapMonitoringErrorEventHandler? ErrorCallback { get; init; }
+    }
 
 }

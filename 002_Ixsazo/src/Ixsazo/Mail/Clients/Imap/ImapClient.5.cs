@@ -49,62 +49,6 @@ namespace Ixsazo.Mail.Clients.Imap
 			}
 			return capabilitySet.ToArray();
 		}
-
-		/// <summary>
-		/// 	<para>
-		/// 		Permanently removes the messages marked as deleted, selecting the given folder first when needed.
-		/// 	</para>
-		/// </summary>
-		/// <param name="folderName">The folder name.</param>
-		/// <param name="cancellationToken">The cancellation token.</param>
-		public async Task CommitDeletesAsync(string folderName, CancellationToken cancellationToken = default(CancellationToken))
-		{
-			// A null or empty name runs the command on whatever folder is already selected. The
-			// name is compared ignoring case, so a folder differing only in case is not selected
-			// again.
-			if (!string.IsNullOrEmpty(folderName) && !string.Equals(CurrentFolder, folderName, StringComparison.OrdinalIgnoreCase))
-			{
-				await SelectFolderAsync(folderName, false, cancellationToken).ConfigureAwait(false);
-			}
-			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
-			string tag = NextTag();
-			await SendLineAsync(tag + StringTable.gbm()).ConfigureAwait(false);
-			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.gbn(), tag);
-		}
-
-		/// <summary>
-		/// 	<para>
-		/// 		Creates a folder.
-		/// 	</para>
-		/// </summary>
-		/// <param name="folderName">The folder name.</param>
-		/// <param name="cancellationToken">The cancellation token.</param>
-		public override async Task CreateFolderAsync(string folderName, CancellationToken cancellationToken)
-		{
-			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
-			string tag = NextTag();
-			string safeName = StripLineBreaks(folderName);
-			await SendLineAsync(tag + StringTable.fyy() + safeName + StringTable.fdw()).ConfigureAwait(false);
-			// The name with line breaks removed goes into the failure text, matching what was
-			// actually sent.
-			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.fyz() + safeName, tag);
-		}
-
-		/// <summary>
-		/// 	<para>
-		/// 		Deletes a folder.
-		/// 	</para>
-		/// </summary>
-		/// <param name="folderName">The folder name.</param>
-		/// <param name="cancellationToken">The cancellation token.</param>
-		public override async Task DeleteFolderAsync(string folderName, CancellationToken cancellationToken)
-		{
-			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
-			string tag = NextTag();
-			string safeName = StripLineBreaks(folderName);
-			await SendLineAsync(tag + StringTable.fza() + safeName + StringTable.fdw()).ConfigureAwait(false);
-			CheckTaggedStatus((await ReadTaggedResponseAsync(tag).ConfigureAwait(false)).Item2, StringTable.fzb() + safeName, tag);
-		}
 		#endregion
 
 		/// <summary>

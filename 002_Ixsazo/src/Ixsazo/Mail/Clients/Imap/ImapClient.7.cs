@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using Ixsazo.Mail.Accounts;
-using Ixsazo.Mail.Messages;
 using StringTables;
 
 namespace Ixsazo.Mail.Clients.Imap;
@@ -27,46 +25,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         return await ReadLiteralResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
     }
 
-    public async Task<ImapFolder> GetFolderInfoAsync(string folderName,
-        CancellationToken cancellationToken = default)
-    {
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
-        string text = NextTag();
-        string command = text + StringTable.fzf() + folderName + StringTable.fzg();
-        await SendLineAsync(command).ConfigureAwait(false);
-        var tuple = await ReadTaggedResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
-        List<string> item = tuple.Item1;
-        // The tagged status is checked before any line is parsed, so a refused request never
-        // yields a folder object.
-        CheckTaggedStatus(tuple.Item2, StringTable.fzh() + folderName, text);
-        ImapFolder imapFolder = new ImapFolder(folderName);
-        // Only untagged status lines are examined; a count the server does not report keeps the
-        // folder's default value.
-        foreach (string item2 in item)
-        {
-            if (item2.StartsWith(StringTable.fzi(), StringComparison.OrdinalIgnoreCase))
-            {
-                Match match = Regex.Match(item2, StringTable.fzj(), RegexOptions.IgnoreCase);
-                if (match.Success)
-                    imapFolder.TotalMessageCount = int.Parse(match.Groups[1].Value);
-                Match match2 = Regex.Match(item2, StringTable.fzk(), RegexOptions.IgnoreCase);
-                if (match2.Success)
-                    imapFolder.RecentMessageCount = int.Parse(match2.Groups[1].Value);
-                Match match3 = Regex.Match(item2, StringTable.fzl(), RegexOptions.IgnoreCase);
-                if (match3.Success)
-                    imapFolder.UnseenMessageCount = int.Parse(match3.Groups[1].Value);
-                Match match4 = Regex.Match(item2, StringTable.fzm(), RegexOptions.IgnoreCase);
-                if (match4.Success)
-                    imapFolder.UidValidity = long.Parse(match4.Groups[1].Value);
-                Match match5 = Regex.Match(item2, StringTable.fzn(), RegexOptions.IgnoreCase);
-                if (match5.Success)
-                    imapFolder.UidNext = long.Parse(match5.Groups[1].Value);
-            }
-        }
-
-        return imapFolder;
-    }
-    
     public async Task<ImapFolderCollection> GetFoldersAsync(string? referenceName = null,
         CancellationToken cancellationToken = default)
     {

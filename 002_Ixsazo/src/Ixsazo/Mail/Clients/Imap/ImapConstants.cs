@@ -17,6 +17,22 @@ internal static class Constants
 
     /// <summary>The UID in an "[APPENDUID validity uid]" reply.</summary>
     public const string PatternUid = @"APPENDUID \d+ (\d+)";
+
+    /// <summary>Follows the tag: starts IDLE.</summary>
+    public const string OpIdle = " IDLE";
+
+    /// <summary>Ends IDLE.</summary>
+    public const string IdleEnd = "DONE";
+
+    public const string ErrorIdleFailed = "IDLE failed: ";
+
+    public const string UntaggedPrefix = "* ";
+
+    /// <summary>The sequence number in a "* n EXISTS" line.</summary>
+    public const string PatternExists = @"^\* (\d+) EXISTS";
+
+    /// <summary>The sequence number in a "* n EXPUNGE" line.</summary>
+    public const string PatternExpungedNum = @"^\* (\d+) EXPUNGE";
 }
 
 /// <summary>
