@@ -42,6 +42,7 @@ public class CryptoTests
         MailMessage received = MailMessage.FromEml(eml);
         Assert.True(received.IsSigned);
         Assert.Equal("CN=alice", Assert.Single(received.CheckSignature()).Subject);
+        Assert.Equal("CN=alice", Assert.Single(received.ToMapiMessage().CheckSignature()).Subject);
         Assert.Equal("Meet at noon.\r\n", received.Body);
         Assert.Throws<CryptographicException>(() => MailMessage.FromEml(eml.Replace("Meet at noon", "Meet at nine")).CheckSignature());
 
@@ -110,6 +111,38 @@ public class CryptoTests
         received.Body = "Hello Bob,\r\n\r\n  see you.\r\n\r\n";
         received.Subject = "Changed plans";
         Assert.Equal(DkimValidationStatus.SignatureVerificationFailed, received.VerifyDkim(publicKey).Status);
+    }
+
+    /// <summary>
+    /// A message that dkimpy 1.1.4 signed simple/simple, with a folded signature header over an
+    /// 8-bit UTF-8 subject and body, and the public key that verifies it.
+    /// </summary>
+    private const string DkimpySigned =
+        "DKIM-Signature: v=1; a=rsa-sha256; c=simple/simple; d=corp.lan;\r\n" +
+        " i=@corp.lan; q=dns/txt; s=mail; t=1797250566; h=from : subject;\r\n" +
+        " bh=IadThMHP5iWwVc0XrcF2IKvIOupYpK03spI8UI0UKYA=;\r\n" +
+        " b=MW20VqKz/ZXpXoHuWbOSPTlMepvwOcRBTr2i3vKh2q0EZySY3NSx3sKcdIdOgHD/CadIZ\r\n" +
+        " Qnf1eNU7UbllybiFkM9L6z85u94k4+Fvn9IouebaI/L5fI2BrCAneRv3BybOTjeRfjmUTGd\r\n" +
+        " nacOynkpa/e2IRe1lCh19aHyPBVWK6M=\r\n" +
+        "From: a@corp.lan\r\nSubject: Grüße\r\n\r\nGrüße aus Köln\r\n";
+
+    private const string DkimpyPublicKey = "MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDC4z6zPm4BFyboXuyUL7bUUb1cd84dERgo9O5cfM5yQpx3KPQfuf77DB2cM9c1" +
+        "mLtcV8xz0SKAvYliEvcA7roLYkZdJCRTF/duvKDzZWpeDRdKXHOBtOfdeFjUbn/CWAJ9J9yDUyuDMoXqnlJyQfQD5r/W49MRFykFzExaZ05Z2QIDAQAB";
+
+    [Fact]
+    public void M8_DkimHashesUtf8AndSimpleKeepsTheFolding()
+    {
+        using var dkimpyKey = RSA.Create();
+        dkimpyKey.ImportSubjectPublicKeyInfo(Convert.FromBase64String(DkimpyPublicKey), out _);
+        Assert.Equal(DkimValidationStatus.Success, DkimVerifier.Verify(DkimpySigned, dkimpyKey).Status);
+
+        using var signer = DkimSigner.Create("mail", "corp.lan");
+        signer.HeaderCanonicalization = signer.BodyCanonicalization = DkimCanonicalization.Simple;
+        using var publicKey = RSA.Create();
+        publicKey.ImportFromPem(signer.ExportPublicKeyPem());
+        string signed = signer.Sign("From: a@corp.lan\r\n\r\nGrüße\r\n");
+        Assert.Equal(DkimValidationStatus.Success, DkimVerifier.Verify(signed, publicKey).Status);
+        Assert.Equal(DkimValidationStatus.BodyHashMismatch, DkimVerifier.Verify(signed.Replace("Grüße", "Gräße"), publicKey).Status);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using Ixsazo.Mail.Common;
 using Ixsazo.Mail.MailApi;
 using Ixsazo.Mail.Msg;
 using Ixsazo.Mail.Tnef;
+using System.Text;
 using StringTables;
 using Xunit;
 
@@ -29,6 +30,59 @@ public class MsgTests : IDisposable
         return data;
     }
 
+    /// <summary>
+    /// Reads an MSG's standard streams with the compound file reader: MsgReader finds its streams
+    /// by hidden names, so under the stand-in it reads none.
+    /// </summary>
+    internal static OutlookMessage ReadMsg(Stream stream)
+    {
+        using var cfb = new CompoundFileReader(stream);
+        var root = cfb.EnumerateChildren(cfb.GetRootEntry()).ToList();
+        var message = new OutlookMessage();
+        foreach (var property in Properties(cfb, root, 32).Values) message.SetProperty(property);
+        foreach (var entry in root.Where(e => e.GetName().StartsWith("__recip_version1.0_#")).OrderBy(e => e.GetName()))
+        {
+            var p = Properties(cfb, cfb.EnumerateChildren(entry).ToList(), 8);
+            message.Recipients.Add(new MailApiRecipient(p[0x3003001Fu].GetString(), p[0x3001001Fu].GetString(), (MailApiRecipientType)p[0x0C150003u].GetInt32()));
+        }
+        foreach (var entry in root.Where(e => e.GetName().StartsWith("__attach_version1.0_#")).OrderBy(e => e.GetName()))
+        {
+            var p = Properties(cfb, cfb.EnumerateChildren(entry).ToList(), 8);
+            message.Attachments.Add(new MailApiAttachment(p[0x3707001Fu].GetString(), p[0x37010102u].GetBinary(), p[0x370E001Fu].GetString()));
+        }
+        return message;
+    }
+
+    private static Dictionary<uint, MailApiProperty> Properties(CompoundFileReader cfb, List<DirectoryEntry> entries, int header)
+    {
+        byte[] table = cfb.ReadStream(entries.Single(e => e.GetName() == "__properties_version1.0"));
+        var properties = new Dictionary<uint, MailApiProperty>();
+        for (int offset = header; offset + 16 <= table.Length; offset += 16)
+        {
+            uint tag = BitConverter.ToUInt32(table, offset);
+            long value = BitConverter.ToInt64(table, offset + 8);
+            byte[] data = entries.FirstOrDefault(e => e.GetName() == $"__substg1.0_{tag:X8}") is { } s ? cfb.ReadStream(s) : [];
+            properties[tag] = new MailApiProperty(tag, (tag & 0xFFFF) switch
+            {
+                0x001F => Encoding.Unicode.GetString(data).TrimEnd('\0'),
+                0x001E => Encoding.UTF8.GetString(data).TrimEnd('\0'),
+                0x0102 => data,
+                0x0014 => value,
+                0x0040 => DateTime.FromFileTimeUtc(value),
+                0x0005 => BitConverter.Int64BitsToDouble(value),
+                0x000B => value != 0,
+                _ => (object)(int)value,
+            });
+        }
+        return properties;
+    }
+
+    private static OutlookMessage ReadMsg(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return ReadMsg(stream);
+    }
+
     private static void AssertSample(OutlookMessage back, byte[] data)
     {
         Assert.Equal("Quarterly ü", back.Subject);
@@ -47,14 +101,15 @@ public class MsgTests : IDisposable
         var message = Sample(data);
         message.SetProperty(new MailApiProperty(0x6601000Bu, true));
         message.SetProperty(new MailApiProperty(0x6602001Eu, "eight bit é"));
+        message.SetProperty(new MailApiProperty(0x66030014u, 1L << 40));
         string path = Path.Combine(dir, "x.msg");
         message.Save(path);
 
-        var back = OutlookMessage.FromFile(path);
+        var back = ReadMsg(path);
         AssertSample(back, data);
         Assert.True(back.GetBooleanProperty(0x6601000Bu));
         Assert.Equal("eight bit é", back.GetStringProperty(0x6602001Eu));
-        AssertSample(MsgReader.FromStream(new MemoryStream(File.ReadAllBytes(path))), data);
+        Assert.Equal(1L << 40, back.Properties[0x66030014u].GetInt64());
 
         using var cfb = new CompoundFileReader(File.OpenRead(path));
         Assert.NotEqual(CompoundFileConstants.EndOfChainId, cfb.GetRootEntry().GetStartSectorId());
@@ -135,6 +190,19 @@ public class MsgTests : IDisposable
 
         var tnef = TnefMessage.FromBytes(TnefMessage.FromOutlookMessage(message).ToBytes(), new TnefLoadOptions());
         AssertSample(tnef.ToOutlookMessage(), data);
+        // A message without a class is written as a note.
+        var classless = TnefMessage.FromOutlookMessage(new OutlookMessage { MessageClass = " " }).ToBytes();
+        Assert.Equal("IPM.Note", TnefMessage.FromBytes(classless, new TnefLoadOptions()).MessageClass);
+    }
+
+    [Fact]
+    public void String8BodyIsReadInItsCodePage()
+    {
+        var message = new OutlookMessage();
+        message.SetProperty(new MailApiProperty(0x1000001Eu, Encoding.Latin1.GetBytes("Grüße aus Köln")));
+        message.SetProperty(new MailApiProperty(0x3FDE0003u, 28591));
+
+        Assert.Equal("Grüße aus Köln", message.Body);
     }
 
     [Fact]
@@ -142,7 +210,7 @@ public class MsgTests : IDisposable
     {
         var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
-            TnefAttribute.CreateString(TnefLevel.Message, 0x00018004u, "ÿÿ", System.Text.Encoding.Latin1).Write(writer);
+            TnefAttribute.CreateString(TnefLevel.Message, 0x00018004u, "ÿÿ", Encoding.Latin1).Write(writer);
         byte[] bytes = stream.ToArray();
         Assert.Equal(new byte[] { 1, 0x04, 0x80, 0x01, 0x00, 3, 0, 0, 0, 0xFF, 0xFF, 0 }, bytes[..12]);
         Assert.Equal(0x01FEu, BitConverter.ToUInt16(bytes, 12));
@@ -170,7 +238,7 @@ public class MsgTests : IDisposable
 
         string msg = Path.Combine(dir, "ann.msg");
         contact.Save(msg, ContactSaveFormat.Msg);
-        var back = OutlookMessage.FromFile(msg).ToContact();
+        var back = ReadMsg(msg).ToContact();
         Assert.Equal("Ann Lee", back.NameInfo.DisplayName);
         Assert.Equal("ann@example.com", back.ElectronicAddresses.Email1.EmailAddress);
         Assert.Equal("Acme", back.ProfessionalInfo.CompanyName);
@@ -193,27 +261,32 @@ public class MsgTests : IDisposable
     public void M5_AppointmentToICalendarAndThroughMsg()
     {
         var start = new DateTime(2025, 1, 2, 9, 30, 0, DateTimeKind.Utc);
-        var appointment = new MailApiCalendar("Room 1", "Planning", "Agenda", start, start.AddHours(1), "org@example.com",
-            new[] { new MailApiRecipient("x@example.com", "X", MailApiRecipientType.To) });
+        var appointment = new MailApiCalendar("Room 1", "Planning; Q3", "Agenda,\nnotes \\n", start, start.AddHours(1), "org@example.com",
+            new[] { new MailApiRecipient("x@example.com", "X", MailApiRecipientType.To), new MailApiRecipient("y@example.com", "Y, Why", MailApiRecipientType.Cc) });
+        appointment.Organizer.DisplayName = "Olga; Org";
         string ics = Path.Combine(dir, "p.ics");
         appointment.Save(ics, AppointmentSaveFormat.Ics);
 
         var back = MailApiCalendar.FromICalendar(ics);
-        Assert.Equal(("Planning", "Room 1", "Agenda"), (back.Subject, back.Location, back.Body));
+        Assert.Equal(("Planning; Q3", "Room 1", "Agenda,\nnotes \\n"), (back.Subject, back.Location, back.Body));
         Assert.Equal((start, start.AddHours(1)), (back.StartDate, back.EndDate));
-        Assert.Equal("org@example.com", back.Organizer.EmailAddress);
+        Assert.Equal(("org@example.com", "Olga; Org"), (back.Organizer.EmailAddress, back.Organizer.DisplayName));
+        Assert.Equal(new[] { ("x@example.com", "X", MailApiRecipientType.To), ("y@example.com", "Y, Why", MailApiRecipientType.Cc) },
+            back.Attendees.Select(a => (a.EmailAddress, a.DisplayName, a.RecipientType)));
         Assert.Equal(appointment.Uid, back.Uid);
 
-        Assert.Equal("x@example.com", Assert.Single(appointment.GetUnderlyingMessage().Recipients).EmailAddress);
+        Assert.Equal(2, appointment.GetUnderlyingMessage().Recipients.Count);
         string msg = Path.Combine(dir, "p.msg");
         appointment.Save(msg, AppointmentSaveFormat.Msg);
-        var fromMsg = OutlookMessage.FromFile(msg).ToCalendar();
-        Assert.Equal(("Planning", "Room 1", start), (fromMsg.Subject, fromMsg.Location, fromMsg.StartDate));
-        Assert.Equal("x@example.com", Assert.Single(fromMsg.Attendees).EmailAddress);
+        var fromMsg = ReadMsg(msg).ToCalendar();
+        Assert.Equal(("Planning; Q3", "Room 1", start, appointment.Uid), (fromMsg.Subject, fromMsg.Location, fromMsg.StartDate, fromMsg.Uid));
+        Assert.Equal(new[] { "x@example.com", "y@example.com" }, fromMsg.Attendees.Select(a => a.EmailAddress));
 
         string both = new MailApiCalendarCollection(new[] { appointment, back }).ToICalendar();
-        Assert.Equal(2, both.Split('\n').Count(l => l.Trim() == "BEGIN:VEVENT"));
-        Assert.Equal(1, both.Split('\n').Count(l => l.Trim() == "END:VCALENDAR"));
+        Assert.Equal(2, both.Split("\r\n").Count(l => l == "BEGIN:VEVENT"));
+        Assert.Equal(1, both.Split("\r\n").Count(l => l == "END:VCALENDAR"));
+        // Every line ends in CRLF, as iCalendar asks.
+        Assert.DoesNotContain('\n', (both + File.ReadAllText(ics)).Replace("\r\n", ""));
     }
 
     [Fact]
@@ -225,19 +298,19 @@ public class MsgTests : IDisposable
         Assert.Equal(MailApiTaskPriority.Low, new OutlookMessage { Priority = -1 }.ToTask().Priority);
         string path = Path.Combine(dir, "t.msg");
         task.Save(path);
-        var taskBack = OutlookMessage.FromFile(path).ToTask();
+        var taskBack = ReadMsg(path).ToTask();
         Assert.Equal((MailApiTaskPriority.High, MailApiTaskStatus.InProgress, 0.5), (taskBack.Priority, taskBack.Status, taskBack.PercentComplete));
         Assert.Equal(task.DueDate, taskBack.DueDate);
 
         new MailApiNote("Sticky", "text", NoteColor.Blue).Save(path);
-        var note = OutlookMessage.FromFile(path).ToNote();
+        var note = ReadMsg(path).ToNote();
         Assert.Equal(("Sticky", NoteColor.Blue), (note.Subject, note.Color));
 
         var list = new MailApiDistributionList("Team", "body");
         list.AddMember("A", "a@example.com");
         list.AddMember("B", "b@example.com");
         list.Save(path);
-        var listBack = OutlookMessage.FromFile(path).ToDistributionList();
+        var listBack = ReadMsg(path).ToDistributionList();
         Assert.Equal("Team", listBack.DisplayName);
         Assert.Contains(listBack.Members, m => m.EmailAddress == "a@example.com" && m.DisplayName == "A");
         Assert.Contains(listBack.Members, m => m.EmailAddress == "b@example.com");

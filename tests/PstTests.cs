@@ -238,7 +238,10 @@ public sealed class PstTests : IDisposable
         var msg = new MemoryStream();
         pst.SaveMessageToStream(Find(pst, "Hello").EntryId, msg);
         msg.Position = 0;
-        Assert.Equal("Hello", Ixsazo.Mail.Msg.MsgReader.FromStream(msg).Subject);
+        OutlookMessage hello = MsgTests.ReadMsg(msg);
+        Assert.Equal(("Hello", "Short body"), (hello.Subject, hello.Body));
+        Assert.Equal(new[] { "To:bob@example.com", "Cc:carol@example.com" }, Addresses(hello.Recipients));
+        Assert.Equal(OddBytes, Assert.Single(hello.Attachments).Data);
         var eml = new MemoryStream();
         pst.SaveMessageToStream(MailApiEntryId.ToHexString(Find(pst, "Standup").EntryIdBytes), eml, MessageFormat.Eml);
         Assert.Contains("Standup", Encoding.UTF8.GetString(eml.ToArray()));

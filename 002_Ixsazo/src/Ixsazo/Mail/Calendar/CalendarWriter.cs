@@ -23,7 +23,7 @@ namespace Ixsazo.Mail.Calendar
         public CalendarWriter(Stream stream, bool leaveOpen)
         {
             if (stream == null) throw new ArgumentNullException(nameof(stream));
-            writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, leaveOpen);
+            writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, leaveOpen) { NewLine = "\r\n" };
         }
 
         public void Write(MailApiCalendar appointment)

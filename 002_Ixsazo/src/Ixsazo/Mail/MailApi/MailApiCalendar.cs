@@ -300,6 +300,10 @@ namespace Ixsazo.Mail.MailApi
                 this.Organizer = new MailApiElectronicAddress(org, message.SenderName, "SMTP");
             }
 
+            // The UID that GetUnderlyingMessage stores as UTF-8 bytes.
+            var uidBytes = message.GetBinaryProperty(0x00030102);
+            if (uidBytes != null && uidBytes.Length > 0) this.Uid = Encoding.UTF8.GetString(uidBytes);
+
             // Attendees (Recipients)
             foreach (var rec in message.Recipients)
             {
@@ -500,22 +504,24 @@ namespace Ixsazo.Mail.MailApi
             }
 
             sb.AppendLine("END:VEVENT");
-            return sb.ToString();
+            // iCalendar lines end in CRLF whatever the platform's line end.
+            return sb.Replace(Environment.NewLine, "\r\n").ToString();
         }
 
         public string ToICalendar()
         {
             var sb = new StringBuilder();
-            // AppendLine uses Environment.NewLine, so lines end in CRLF on Windows and LF
-            // elsewhere.
+            // AppendLine uses Environment.NewLine; the header lines get the CRLF that iCalendar
+            // needs before the event, whose lines already end in CRLF, is added.
             sb.AppendLine("BEGIN:VCALENDAR");
             sb.AppendLine("VERSION:2.0");
             sb.AppendLine("PRODID:-//Ixsazo.Mail//MailApiCalendar//EN");
             sb.AppendLine("CALSCALE:GREGORIAN");
             sb.AppendLine("METHOD:PUBLISH");
+            sb.Replace(Environment.NewLine, "\r\n");
             // Append, not AppendLine, because ToVEvent already ends with a line break.
             sb.Append(this.ToVEvent());
-            sb.AppendLine("END:VCALENDAR");
+            sb.Append("END:VCALENDAR\r\n");
             return sb.ToString();
         }
 
@@ -534,6 +540,21 @@ namespace Ixsazo.Mail.MailApi
                 .Replace("\r\n", "\\n")
                 .Replace("\n", "\\n")
                 .Replace("\r", "\\n");
+        }
+
+        /// <summary>
+        /// Undoes EscapeIcsText in one pass, so an escaped backslash before an n stays a backslash.
+        /// </summary>
+        private static string UnescapeIcsText(string text)
+            => System.Text.RegularExpressions.Regex.Replace(text, @"\\([\\;,nN])", m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
+
+        /// <summary>
+        /// The unescaped value of a property parameter such as CN, or null when the line has none.
+        /// </summary>
+        private static string? GetIcsParameter(string line, string name)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(line, ";" + name + @"=(""[^""]*""|(?:\\.|[^;:\\])*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return match.Success ? UnescapeIcsText(match.Groups[1].Value.Trim('"')) : null;
         }
 
         /// <summary>
@@ -576,20 +597,18 @@ namespace Ixsazo.Mail.MailApi
                     if (inAlarm) continue;
                     if (line.StartsWith("SUMMARY:", StringComparison.OrdinalIgnoreCase))
                     {
-                        // 8 is the length of "SUMMARY:". The value is kept as written, without
-                        // unescaping.
-                        cal.Subject = line.Substring(8).Trim();
+                        // 8 is the length of "SUMMARY:".
+                        cal.Subject = UnescapeIcsText(line.Substring(8).Trim());
                     }
                     else if (line.StartsWith("LOCATION:", StringComparison.OrdinalIgnoreCase))
                     {
-                        // 9 is the length of "LOCATION:". The value is kept as written, without
-                        // unescaping.
-                        cal.Location = line.Substring(9).Trim();
+                        // 9 is the length of "LOCATION:".
+                        cal.Location = UnescapeIcsText(line.Substring(9).Trim());
                     }
                     else if (line.StartsWith("DESCRIPTION:", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Only \n is turned back into a line break. Other escapes stay as written.
-                        cal.Body = line.Substring("DESCRIPTION:".Length).Replace("\\n", "\n").Trim();
+                        // An escaped line break comes back as \n.
+                        cal.Body = UnescapeIcsText(line.Substring("DESCRIPTION:".Length)).Trim();
                     }
                     else if (line.StartsWith("UID:", StringComparison.OrdinalIgnoreCase))
                     {
@@ -640,12 +659,24 @@ namespace Ixsazo.Mail.MailApi
                     else if (line.StartsWith("ORGANIZER", StringComparison.OrdinalIgnoreCase))
                     {
                         int emailIdx = line.IndexOf("mailto:", StringComparison.OrdinalIgnoreCase);
-                        // 7 is the length of "mailto:". The address doubles as the display name,
-                        // and any CN parameter is not read.
+                        // 7 is the length of "mailto:". The address doubles as the display name
+                        // when there is no CN parameter.
                         if (emailIdx > 0)
                         {
                             var email = line.Substring(emailIdx + 7).Trim();
-                            cal.Organizer = new MailApiElectronicAddress(email, email, "SMTP");
+                            cal.Organizer = new MailApiElectronicAddress(email, GetIcsParameter(line, "CN") ?? email, "SMTP");
+                        }
+                    }
+                    else if (line.StartsWith("ATTENDEE", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Optional participants are read back as Cc, the others as To, the way
+                        // ToVEvent writes them.
+                        int emailIdx = line.IndexOf("mailto:", StringComparison.OrdinalIgnoreCase);
+                        if (emailIdx > 0)
+                        {
+                            var email = line.Substring(emailIdx + 7).Trim();
+                            var type = string.Equals(GetIcsParameter(line, "ROLE"), "OPT-PARTICIPANT", StringComparison.OrdinalIgnoreCase) ? MailApiRecipientType.Cc : MailApiRecipientType.To;
+                            cal.Attendees.Add(new MailApiCalendarAttendee(email, GetIcsParameter(line, "CN") ?? email, type));
                         }
                     }
                 }

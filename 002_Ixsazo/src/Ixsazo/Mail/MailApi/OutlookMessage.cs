@@ -24,6 +24,11 @@ namespace Ixsazo.Mail.MailApi
         /// ToMailMessage applies it when it is not null.
         /// </summary>
         private byte[] _signatureData;
+
+        /// <summary>
+        /// Keeps the signed content of a detached signature read from MIME, as AttachSignature does.
+        /// </summary>
+        internal void SetSignedContent(byte[] content) => _signatureData = content;
         /// <summary>
         /// 核心属性：主题
         /// </summary>
@@ -53,7 +58,9 @@ namespace Ixsazo.Mail.MailApi
         {
             get
             {
-                string body = GetStringProperty(0x1000001Fu);
+                // Only the Unicode body is read as a string here: GetStringProperty would also take
+                // String8 bytes and read them as UTF-16.
+                string body = _properties.TryGetValue(0x1000001Fu, out var unicodeBody) ? unicodeBody.GetString() : null;
                 if (!string.IsNullOrEmpty(body)) return body;
                 // Falls back to the String8 body read as raw bytes, so the decoder can apply the
                 // stored code page.

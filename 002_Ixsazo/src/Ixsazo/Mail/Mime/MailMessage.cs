@@ -251,6 +251,7 @@ public class MailMessage
         foreach (var address in CC) message.Recipients.Add(new MailApiRecipient(address.Address, address.DisplayName, MailApiRecipientType.Cc));
         foreach (var address in Bcc) message.Recipients.Add(new MailApiRecipient(address.Address, address.DisplayName, MailApiRecipientType.Bcc));
         foreach (var attachment in Attachments) message.Attachments.Add(attachment);
+        if (_signedContent != null) message.SetSignedContent(_signedContent);
         if (!string.IsNullOrEmpty(MessageId)) message.InternetMessageId = MessageId;
         if (Date != default)
         {

@@ -1,7 +1,6 @@
 using Ixsazo.Mail.MailApi;
 using Archives;
 using Ixsazo.Mail.Mime;
-using StringTables;
 
 namespace Ixsazo.Mail.Msg;
 
@@ -87,8 +86,8 @@ public static class MsgWriter
         if (message.CreationTime.HasValue) AddFixedProp(fixedPropList, PR_CREATION_TIME, message.CreationTime.Value);
         if (message.LastModificationTime.HasValue) AddFixedProp(fixedPropList, PR_LAST_MODIFICATION_TIME, message.LastModificationTime.Value);
 
-        // 32-bit, 16-bit, boolean, double and time custom properties go into the fixed list. A tag
-        // already written from a typed field above wins, and the custom value is dropped.
+        // 32-bit, 16-bit, 64-bit, boolean, double and time custom properties go into the fixed list.
+        // A tag already written from a typed field above wins, and the custom value is dropped.
         foreach (var prop in message.Properties.Values)
         {
             ushort typeTag = (ushort)(prop.Tag & 0xFFFF);
@@ -106,6 +105,10 @@ public static class MsgWriter
             else if (typeTag == 0x0005)
             {
                 fixedPropList.Add((prop.Tag, 0x00000006u, BitConverter.GetBytes(prop.GetDouble())));
+            }
+            else if (typeTag == 0x0014)
+            {
+                fixedPropList.Add((prop.Tag, 0x00000006u, BitConverter.GetBytes(prop.GetInt64())));
             }
         }
 
@@ -206,15 +209,14 @@ public static class MsgWriter
             currentOffset += 16;
         }
 
-        // The property stream and storage names are the ones MsgReader looks for.
-        storage.AddStream(StringTable.fds(), topHeader);
+        storage.AddStream("__properties_version1.0", topHeader);
 
         for (int i = 0; i < message.Recipients.Count; i++)
         {
             var r = message.Recipients[i];
-            // Substorage names end in the zero-based index as eight hex digits. Example: index 10
-            // ends in 0000000A.
-            string rName = $"{StringTable.fdt()}{i:X8}";
+            // Substorage names use the zero-based index as eight hex digits. Example: index 10
+            // gives __recip_version1.0_#0000000A.
+            string rName = $"__recip_version1.0_#{i:X8}";
             storage.AddStorage(rName);
 
             var rFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -232,13 +234,13 @@ public static class MsgWriter
             // Recipient and attachment property streams use the shorter 8-byte header built by
             // CreateMapiHeader.
             byte[] rHeader = CreateMapiHeader(rFixed, rVar);
-            storage.AddStream(rName + "/" + StringTable.fds(), rHeader);
+            storage.AddStream(rName + "/__properties_version1.0", rHeader);
         }
 
         for (int i = 0; i < message.Attachments.Count; i++)
         {
             var att = message.Attachments[i];
-            string aName = $"{StringTable.fdv()}{i:X8}";
+            string aName = $"__attach_version1.0_#{i:X8}";
             storage.AddStorage(aName);
 
             var aFixed = new List<(uint tag, uint flags, byte[] valueBytes)>();
@@ -268,7 +270,7 @@ public static class MsgWriter
             AddVarProp(storage, aName, aVar, PR_DISPLAY_NAME_W, displayName);
 
             byte[] aHeader = CreateMapiHeader(aFixed, aVar);
-            storage.AddStream(aName + "/" + StringTable.fds(), aHeader);
+            storage.AddStream(aName + "/__properties_version1.0", aHeader);
         }
 
         storage.Save(stream);

@@ -22,7 +22,7 @@ namespace Ixsazo.Mail.Tnef
         /// <summary>
         /// Message class string (from attMessageClass)
         /// </summary>
-        public string MessageClass { get; set; } = "IPON.Note";
+        public string MessageClass { get; set; } = "IPM.Note";
 
         /// <summary>
         /// Message subject
@@ -409,7 +409,7 @@ namespace Ixsazo.Mail.Tnef
             new TnefAttribute(TnefLevel.Message, 430087u, oemCodepage).Write(writer);
 
             // Message class attMessageClass / Tag 491528
-            var msgClass = string.IsNullOrEmpty(MessageClass) ? "IPON.Note" : MessageClass;
+            var msgClass = string.IsNullOrEmpty(MessageClass) ? "IPM.Note" : MessageClass;
             TnefAttribute.CreateString(TnefLevel.Message, 491528u, msgClass, Encoding.ASCII).Write(writer);
 
             // Message importance attPriority / Tag 294925
@@ -649,7 +649,7 @@ namespace Ixsazo.Mail.Tnef
                 Body = message.Body,
                 BodyHtml = message.BodyHtml,
                 BodyRtf = message.BodyRtf,
-                MessageClass = string.IsNullOrWhiteSpace(message.MessageClass) ? "IPON.Note" : message.MessageClass,
+                MessageClass = string.IsNullOrWhiteSpace(message.MessageClass) ? "IPM.Note" : message.MessageClass,
                 Importance = message.Importance,
                 SenderEmailAddress = message.SenderEmailAddress,
                 SenderName = message.SenderName,

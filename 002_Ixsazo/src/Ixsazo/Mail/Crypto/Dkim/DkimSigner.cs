@@ -212,9 +212,8 @@ public class DkimSigner : IDisposable
         
         // Canonicalize and calculate body hash
         var canonicalizedBody = CanonicalizeBody(body, BodyCanonicalization);
-        // ASCII encoding turns every non-ASCII character into '?', so the body hash covers altered
-        // text when the body holds such characters.
-        var bodyBytes = Encoding.ASCII.GetBytes(canonicalizedBody);
+        // The body is hashed as the UTF-8 bytes it travels in, so 8-bit text keeps its bytes.
+        var bodyBytes = Encoding.UTF8.GetBytes(canonicalizedBody);
         var bodyHash = (_hashAlgorithm == DkimHashAlgorithm.Sha256)
             ? SHA256.HashData(bodyBytes)
             : SHA1.HashData(bodyBytes);
@@ -283,7 +282,7 @@ public class DkimSigner : IDisposable
         toSign.Append(CanonicalizeHeader("DKIM-Signature", " " + dkimHeaderString, HeaderCanonicalization).TrimEnd('\r', '\n'));
 
         // Generate signature
-        var dataToSign = Encoding.ASCII.GetBytes(toSign.ToString());
+        var dataToSign = Encoding.UTF8.GetBytes(toSign.ToString());
         var hashAlgorithm = _hashAlgorithm == DkimHashAlgorithm.Sha256 
             ? HashAlgorithmName.SHA256 
             : HashAlgorithmName.SHA1;

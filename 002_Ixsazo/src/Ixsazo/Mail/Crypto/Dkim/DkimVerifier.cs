@@ -124,7 +124,7 @@ public static class DkimVerifier
         // The body hash is checked before the signature, so a changed body is reported as
         // BodyHashMismatch and not as a signature failure.
         string canonicalizedBody = DkimSigner.CanonicalizeBody(bodySection, bodyCanon);
-        byte[] bodyBytes = Encoding.ASCII.GetBytes(canonicalizedBody);
+        byte[] bodyBytes = Encoding.UTF8.GetBytes(canonicalizedBody);
         string computedBh = Convert.ToBase64String(hashAlg == HashAlgorithmName.SHA256 ? SHA256.HashData(bodyBytes) : SHA1.HashData(bodyBytes));
 
         if (!string.Equals(bh.Trim(), computedBh, StringComparison.Ordinal))
@@ -185,15 +185,14 @@ public static class DkimVerifier
             }
         }
 
-        // Unfolding line breaks in the DKIM-Signature value is needed to rebuild the text that was
-        // signed, with the b= value emptied. The field is appended last, and its trailing CRLF is
-        // trimmed.
-        string rawB = Regex.Replace(dkimSignatureField.Value, @"(\r?\n)([ \t])", " ");
-        rawB = Regex.Replace(rawB, @"(^|;)(\s*b\s*=)[^;]*", "$1$2");
+        // The DKIM-Signature value is rebuilt as it was signed, with the b= value emptied; simple
+        // canonicalization keeps its folding, relaxed unfolds it. The field is appended last, and
+        // its trailing CRLF is trimmed.
+        string rawB = Regex.Replace(dkimSignatureField.Value, @"(^|;)(\s*b\s*=)[^;]*", "$1$2");
         string dkimHeaderCanon = DkimSigner.CanonicalizeHeader(DkimCore.DkimSignatureHeaderName, rawB, headerCanon);
         sb.Append(dkimHeaderCanon.TrimEnd('\r', '\n'));
 
-        byte[] dataToVerify = Encoding.ASCII.GetBytes(sb.ToString());
+        byte[] dataToVerify = Encoding.UTF8.GetBytes(sb.ToString());
 
         // PKCS#1 v1.5 padding is used, with the hash chosen by the a= tag.
         bool valid = publicKey.VerifyData(dataToVerify, signatureBytes, hashAlg, RSASignaturePadding.Pkcs1);
@@ -307,7 +306,7 @@ public static class DkimVerifier
                 }
 
                 // A continuation line is joined back with a line break, so the value keeps its
-                // folding. The verifier depends on this when it unfolds the DKIM-Signature value.
+                // folding, which simple canonicalization hashes as it stands.
                 if (currentLine.StartsWith(" ") || currentLine.StartsWith(DkimCore.HeaderTab))
                 {
                     currentFieldValue.Append(DkimCore.LineBreak);
