@@ -140,7 +140,7 @@ public class CryptoTests
         signer.HeaderCanonicalization = signer.BodyCanonicalization = DkimCanonicalization.Simple;
         using var publicKey = RSA.Create();
         publicKey.ImportFromPem(signer.ExportPublicKeyPem());
-        string signed = signer.Sign("From: a@corp.lan\r\n\r\nGrüße\r\n");
+        string signed = signer.Sign("From: a@corp.lan\r\nSubject: Grüße\r\n\r\nGrüße\r\n");
         Assert.Equal(DkimValidationStatus.Success, DkimVerifier.Verify(signed, publicKey).Status);
         Assert.Equal(DkimValidationStatus.BodyHashMismatch, DkimVerifier.Verify(signed.Replace("Grüße", "Gräße"), publicKey).Status);
     }

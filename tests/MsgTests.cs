@@ -1,7 +1,6 @@
 using Archives;
 using Ixsazo.Mail.Common;
 using Ixsazo.Mail.MailApi;
-using Ixsazo.Mail.Msg;
 using Ixsazo.Mail.Tnef;
 using System.Text;
 using StringTables;
@@ -210,7 +209,7 @@ public class MsgTests : IDisposable
     {
         var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
-            TnefAttribute.CreateString(TnefLevel.Message, 0x00018004u, "ÿÿ", Encoding.Latin1).Write(writer);
+            TnefAttribute.CreateString(TnefLevel.Message, 0x00018004u, "ÿÿ", System.Text.Encoding.Latin1).Write(writer);
         byte[] bytes = stream.ToArray();
         Assert.Equal(new byte[] { 1, 0x04, 0x80, 0x01, 0x00, 3, 0, 0, 0, 0xFF, 0xFF, 0 }, bytes[..12]);
         Assert.Equal(0x01FEu, BitConverter.ToUInt16(bytes, 12));
