@@ -156,27 +156,32 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task A6_MsgOpensWithTheLibrarysReader()
+    public async Task A6_MsgHoldsTheStandardStreams()
     {
         var mail = Mail("Invoice", "alice@example.com", DateTime.UtcNow);
         mail.To = "bob@example.com; carol@example.com";
-        mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray() });
+        var data = new byte[7_500_000]; // over 109 FAT sectors: the header's FAT list goes on in DIFAT sectors
+        new Random(1).NextBytes(data);
+        mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = data });
         string target = Path.Combine(_dir, "msg");
         await _engine.ExportAsync(Scan(mail), new ExportOptions { Format = ExportFormat.MSG, OutputDirectory = target });
         string file = Directory.GetFiles(Path.Combine(target, "Inbox")).Single();
 
-        var message = Ixsazo.Mail.Msg.MsgReader.FromFile(file);
-        Assert.Equal("Invoice", message.Subject);
-        Assert.Equal("Body of Invoice", message.Body);
-        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, message.Recipients.Select(r => r.EmailAddress));
-        var attachment = Assert.Single(message.Attachments);
-        Assert.Equal("invoice.pdf", attachment.FileName);
-        Assert.Equal(mail.Attachments[0].Data, attachment.Data);
-
         using var cfb = new Archives.CompoundFileReader(File.OpenRead(file));
-        var recipient = cfb.EnumerateChildren(cfb.GetRootEntry()).First(e => e.GetObjectType() == 1);
-        var recipientProps = cfb.EnumerateChildren(recipient).Single(e => e.GetName() == StringTables.StringTable.fds());
+        Assert.True(cfb.GetRootEntry().GetStreamSize() > 0); // the mini stream holds the small streams
+        string Text(Archives.DirectoryEntry parent, string tag) =>
+            Encoding.Unicode.GetString(cfb.ReadStream(cfb.EnumerateChildren(parent).Single(e => e.GetName() == "__substg1.0_" + tag))).TrimEnd('\0');
+        var root = cfb.GetRootEntry();
+        Assert.Equal("Invoice", Text(root, "0037001F"));
+        Assert.Equal("Body of Invoice", Text(root, "1000001F"));
+        var children = cfb.EnumerateChildren(root).ToList();
+        var recipients = children.Where(e => e.GetName().StartsWith("__recip_version1.0_#")).OrderBy(e => e.GetName()).ToList();
+        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, recipients.Select(r => Text(r, "3003001F")));
+        var recipientProps = cfb.EnumerateChildren(recipients[0]).Single(e => e.GetName() == "__properties_version1.0");
         Assert.Equal(8 + 16 * 5, cfb.ReadStream(recipientProps).Length); // 8-byte header, five properties
+        var attachment = children.Single(e => e.GetName() == "__attach_version1.0_#00000000");
+        Assert.Equal("invoice.pdf", Text(attachment, "3707001F"));
+        Assert.Equal(data, cfb.ReadStream(cfb.EnumerateChildren(attachment).Single(e => e.GetName() == "__substg1.0_37010102")));
     }
 
     [Fact]

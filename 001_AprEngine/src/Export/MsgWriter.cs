@@ -3,7 +3,6 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using AprEngine.Models;
-using StringTables;
 
 namespace Export;
 
@@ -112,8 +111,7 @@ internal static class MsgWriter
         foreach (var r in context.Recipients)
         {
             var storage = new StorageEntry();
-            // The property stream and storage names are the ones the mail library's MsgReader looks for.
-            storage.SetName($"{StringTable.fdt()}{recipId:X8}");
+            storage.SetName($"__recip_version1.0_#{recipId:X8}");
             storage.SetEntryType(1);
             var recipient = new RecipientState { Storage = storage, Properties = new() };
 
@@ -136,7 +134,7 @@ internal static class MsgWriter
             }
             
             var sr = new StorageEntry();
-            sr.SetName(StringTable.fds());
+            sr.SetName("__properties_version1.0");
             sr.SetEntryType(2);
             sr.Data = buf;
             sr.SetSize((ulong)buf.Length);
@@ -150,7 +148,7 @@ internal static class MsgWriter
         foreach (var att in item.Attachments)
         {
             var storage = new StorageEntry();
-            storage.SetName($"{StringTable.fdv()}{attachId:X8}");
+            storage.SetName($"__attach_version1.0_#{attachId:X8}");
             storage.SetEntryType(1);
             var attachment = new AttachmentState { Storage = storage, Properties = new() };
 
@@ -187,7 +185,7 @@ internal static class MsgWriter
             }
             
             var sr = new StorageEntry();
-            sr.SetName(StringTable.fds());
+            sr.SetName("__properties_version1.0");
             sr.SetEntryType(2);
             sr.Data = buf;
             sr.SetSize((ulong)buf.Length);
@@ -215,7 +213,7 @@ internal static class MsgWriter
         }
         
         var rootSr = new StorageEntry();
-        rootSr.SetName(StringTable.fds());
+        rootSr.SetName("__properties_version1.0");
         rootSr.SetEntryType(2);
         rootSr.Data = rootBuf;
         rootSr.SetSize((ulong)rootBuf.Length);
@@ -228,6 +226,29 @@ internal static class MsgWriter
         uint sectorCounter = 0;
         var fatArray = new List<byte[]>();
         var allSectorsFAT = new List<uint>();
+        // Streams under the 4096-byte cutoff go into the mini stream: 64-byte sectors chained in the mini FAT.
+        var miniStream = new MemoryStream();
+        var miniFat = new List<uint>();
+
+        uint AddChain(byte[] data)
+        {
+            uint start = sectorCounter;
+            int numSectors = (data.Length + 511) / 512;
+            for (int j = 0; j < numSectors; j++)
+            {
+                var sector = new byte[512];
+                int srcOffset = j * 512;
+                int len = Math.Min(512, data.Length - srcOffset);
+                Buffer.BlockCopy(data, srcOffset, sector, 0, len);
+                fatArray.Add(sector);
+                if (j < numSectors - 1)
+                    allSectorsFAT.Add(sectorCounter + 1);
+                else
+                    allSectorsFAT.Add(0xFFFFFFFE);
+                sectorCounter++;
+            }
+            return start;
+        }
 
         foreach (var d in context.Entries)
         {
@@ -238,25 +259,35 @@ internal static class MsgWriter
                     d.SetStartSector(0xFFFFFFFE);
                     d.SetSize(0);
                 }
+                else if (d.Data.Length < 4096)
+                {
+                    d.SetStartSector((uint)miniFat.Count);
+                    int numMiniSectors = (d.Data.Length + 63) / 64;
+                    for (int j = 0; j < numMiniSectors; j++)
+                        miniFat.Add(j < numMiniSectors - 1 ? (uint)miniFat.Count + 1 : 0xFFFFFFFE);
+                    miniStream.Write(d.Data);
+                    miniStream.Write(new byte[numMiniSectors * 64 - d.Data.Length]);
+                }
                 else
                 {
-                    d.SetStartSector(sectorCounter);
-                    int numSectors = (d.Data.Length + 511) / 512;
-                    for (int j = 0; j < numSectors; j++)
-                    {
-                        var sector = new byte[512];
-                        int srcOffset = j * 512;
-                        int len = Math.Min(512, d.Data.Length - srcOffset);
-                        Buffer.BlockCopy(d.Data, srcOffset, sector, 0, len);
-                        fatArray.Add(sector);
-                        if (j < numSectors - 1)
-                            allSectorsFAT.Add(sectorCounter + 1);
-                        else
-                            allSectorsFAT.Add(0xFFFFFFFE);
-                        sectorCounter++;
-                    }
+                    d.SetStartSector(AddChain(d.Data));
                 }
             }
+        }
+
+        // The mini stream is the root entry's stream; the mini FAT follows it in regular sectors.
+        uint miniFatStart = 0xFFFFFFFE;
+        uint miniFatSectors = 0;
+        if (miniStream.Length > 0)
+        {
+            context.RootStorage.SetStartSector(AddChain(miniStream.ToArray()));
+            context.RootStorage.SetSize((ulong)miniStream.Length);
+            while (miniFat.Count % 128 != 0) miniFat.Add(0xFFFFFFFF);
+            var miniFatData = new byte[miniFat.Count * 4];
+            for (int i = 0; i < miniFat.Count; i++)
+                BinaryPrimitives.WriteUInt32LittleEndian(miniFatData.AsSpan(i * 4, 4), miniFat[i]);
+            miniFatSectors = (uint)miniFat.Count / 128;
+            miniFatStart = AddChain(miniFatData);
         }
 
         int dirSectorsCount = (context.Entries.Count + 3) / 4;
@@ -271,13 +302,25 @@ internal static class MsgWriter
         }
 
         uint numFatSectors = (uint)((allSectorsFAT.Count + 1 + 127) / 128);
-        while (allSectorsFAT.Count + numFatSectors > numFatSectors * 128)
+        uint numDifatSectors;
+        while (true)
+        {
+            // The header holds 109 FAT sector numbers; each DIFAT sector holds 127 more and the next one's number.
+            numDifatSectors = numFatSectors > 109 ? (numFatSectors - 109 + 126) / 127 : 0;
+            if (allSectorsFAT.Count + numFatSectors + numDifatSectors <= numFatSectors * 128) break;
             numFatSectors++;
+        }
         uint fatStartSector = sectorCounter;
 
         for (uint f = 0; f < numFatSectors; f++)
         {
             allSectorsFAT.Add(0xFFFFFFFD); // FATSECT
+            sectorCounter++;
+        }
+        uint difatStartSector = sectorCounter;
+        for (uint f = 0; f < numDifatSectors; f++)
+        {
+            allSectorsFAT.Add(0xFFFFFFFC); // DIFSECT
             sectorCounter++;
         }
 
@@ -300,8 +343,10 @@ internal static class MsgWriter
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x2C, 4), numFatSectors);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x30, 4), dirSrtingStart);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x38, 4), 4096);
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x3C, 4), 0xFFFFFFFE);
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x44, 4), 0xFFFFFFFE);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x3C, 4), miniFatStart);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x40, 4), miniFatSectors);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x44, 4), numDifatSectors > 0 ? difatStartSector : 0xFFFFFFFE);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x48, 4), numDifatSectors);
 
         for (uint j = 0; j < numFatSectors && j < 109; j++)
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (int)j * 4, 4), (uint)(fatStartSector + j));
@@ -337,6 +382,18 @@ internal static class MsgWriter
             BinaryPrimitives.WriteUInt32LittleEndian(fatSectorsData.AsSpan(i * 4, 4), allSectorsFAT[i]);
         }
         bw.Write(fatSectorsData);
+
+        for (uint d = 0; d < numDifatSectors; d++)
+        {
+            var difat = new byte[512];
+            for (uint i = 0; i < 127; i++)
+            {
+                uint fatIndex = 109 + d * 127 + i;
+                BinaryPrimitives.WriteUInt32LittleEndian(difat.AsSpan((int)i * 4, 4), fatIndex < numFatSectors ? fatStartSector + fatIndex : 0xFFFFFFFF);
+            }
+            BinaryPrimitives.WriteUInt32LittleEndian(difat.AsSpan(508, 4), d + 1 < numDifatSectors ? difatStartSector + d + 1 : 0xFFFFFFFE);
+            bw.Write(difat);
+        }
         fs.Flush();
     }
 
