@@ -125,6 +125,9 @@ public sealed class EngineTests : IDisposable
     public async Task A5_RepairedPstScansAgainAndCompactSavesAttachments()
     {
         var scan = await _engine.ScanAsync(CreatePst(extraInboxMails: 12), ScanMode.FastScan);
+        var longMail = Mail("Long", "alice@example.com", DateTime.UtcNow);
+        longMail.BodyText = string.Concat(Enumerable.Repeat("a line of a long body\n", 2000)); // 88 KB: subnode over a data-block list
+        scan.AllFolders.Single(f => f.Name == "Inbox").Items.Insert(0, longMail);
         string target = Path.Combine(_dir, "repaired");
 
         int written = await _engine.ExportAsync(scan, new ExportOptions { Format = ExportFormat.PST, OutputDirectory = target, PstOption = PstSaveOption.CompactAndSave });
@@ -135,6 +138,10 @@ public sealed class EngineTests : IDisposable
         var expected = scan.AllFolders.SelectMany(f => f.Items.Take(10)).Select(i => (i.FolderName, i.Subject, i.GetType())).Order();
         Assert.Equal(expected, rescan.AllFolders.SelectMany(f => f.Items).Select(i => (i.FolderName, i.Subject, i.GetType())).Order());
         Assert.True(rescan.AllFolders.Single(f => f.Name == "Deleted Items").Items.Single().IsDeleted);
+        Assert.Equal(longMail.BodyText, rescan.AllFolders.SelectMany(f => f.Items).OfType<MailItem>().Single(i => i.Subject == "Long").BodyText);
+        // The blocks after the long body lie past 64 KB, where only the folded signature holds.
+        var carved = await _engine.CarveForensicDirectAsync(Path.Combine(target, "mailbox_Repaired.pst"));
+        Assert.Equal(expected.Select(e => e.Subject).Order(), carved.Items.Select(i => i.Subject).Order());
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(target, "mailbox_Repaired_Attachments", "data.bin")));
     }
 

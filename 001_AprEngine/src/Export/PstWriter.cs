@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using AprEngine.Models;
 using AprEngine.Services;
+using Archives;
+using Ixsazo.Mail.Ltp;
 
 namespace Export;
 
@@ -87,11 +89,11 @@ internal static class PstWriter
             bw.Write(dataReserve);
 
             // Emit content blocks helper: payload, padding and 16-byte trailer as one 64-byte aligned block, registered in BBT
-            (ulong bid, long offset, int length) EmitContentBlock(byte[] payload)
+            (ulong bid, long offset, int length) EmitContentBlock(byte[] payload, bool internalBlock = false)
             {
                 // Block ids step by 4 from 0x10, so ids stay distinct across content blocks and
-                // the two table pages.
-                var bidLocal = nextBid;
+                // the two table pages; an internal block (data-block or subnode list) has bit 1 set.
+                var bidLocal = internalBlock ? nextBid | 2 : nextBid;
                 nextBid += 4UL;
                 var startPos = fs.Position;
                 var length = (ushort)payload.Length;
@@ -105,9 +107,9 @@ internal static class PstWriter
                 // Write 16-byte block trailer
                 var trailer = length + pad;
                 BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(trailer, 2), length); // cb
-                // The signature is the low 16 bits of file offset XOR block id, e.g. the first
-                // block at 4608 (0x1200) with id 0x10 gives 0x1210.
-                var sig = unchecked((ushort)((startPos ^ (long)bidLocal) & 0xFFFF));
+                // The signature folds file offset XOR block id to 16 bits (ComputeSig), e.g. the
+                // first block at 4608 (0x1200) with id 0x10 gives 0x1210.
+                var sig = ComputeSig(startPos, bidLocal);
                 BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(trailer + 2, 2), sig);
                 // The CRC covers only the payload bytes, not the padding or the trailer.
                 var crc = ComputeCrc32(block.AsSpan(0, length));
@@ -184,9 +186,25 @@ internal static class PstWriter
                 else if (folderMap.TryGetValue("Inbox", out var inbox))
                     parentNid2 = inbox;
 
-                var ipm = CreateMessagePayload(item);
+                var largeValues = new List<KeyValuePair<uint, byte[]>>();
+                var ipm = CreateMessagePayload(item, largeValues);
                 var content = EmitContentBlock(ipm);
                 var dataBid = content.bid;
+
+                // Values the heap cannot hold are the node's subnodes: data blocks of at most one
+                // heap page each, under a data-block list when there are more, then the subnode list.
+                var subnodes = new List<SubnodeEntry>();
+                foreach (var value in largeValues)
+                {
+                    var blocks = new List<(ulong Bid, long Size)>();
+                    for (var offset = 0; offset < value.Value.Length; offset += HeapWriter.MaxPageSize)
+                    {
+                        var piece = value.Value.AsSpan(offset, Math.Min(HeapWriter.MaxPageSize, value.Value.Length - offset)).ToArray();
+                        blocks.Add((EmitContentBlock(piece).bid, piece.Length));
+                    }
+                    subnodes.Add(new SubnodeEntry(value.Key, PstFileCodec.BuildBlockLists(blocks, true, list => EmitContentBlock(list, true).bid), 0));
+                }
+                var subnodeBid = subnodes.Count == 0 ? 0UL : EmitContentBlock(SubnodeListWriter.Serialize(subnodes), true).bid;
 
                 // Item node ids count up from 0x200004 in steps of 0x20, so the low five bits keep
                 // the message node type; separate from the folder id range.
@@ -197,7 +215,7 @@ internal static class PstWriter
                 {
                     NodeId = itemNid,
                     DataOffset = dataBid,
-                    SubnodeOffset = 0UL,
+                    SubnodeOffset = subnodeBid,
                     ParentId = parentNid2
                 });
 
@@ -233,7 +251,7 @@ internal static class PstWriter
         return CreatePropertyContext(new List<(ushort, ushort, byte[])> { (0x3001, 0x001F, UnicodeValue(text)) });
     }
 
-    private static byte[] CreateMessagePayload(OutlookItem item)
+    private static byte[] CreateMessagePayload(OutlookItem item, List<KeyValuePair<uint, byte[]>> largeValues)
     {
         var mailItem = item as MailItem;
         var subject = item.Subject ?? string.Empty;
@@ -258,7 +276,7 @@ internal static class PstWriter
         // PidTagMessageDeliveryTime (PT_SYSTIME), when the item has a date a FILETIME can hold
         if (item.DateTimeStamp.Year > 1601)
             props.Insert(4, (0x0E06, 0x0040, BitConverter.GetBytes(item.DateTimeStamp.ToFileTimeUtc())));
-        return CreatePropertyContext(props);
+        return CreatePropertyContext(props, largeValues);
     }
 
     // Strings are UTF-16LE with an explicit two-byte terminator.
@@ -268,21 +286,35 @@ internal static class PstWriter
     /// Lays out a heap-on-node holding a property context: the 12-byte heap header, each value as
     /// one allocation, the B-tree header, the property records, then the page map. An allocation's
     /// heap id is its 1-based index shifted left by 5; the last one ends where the page map starts.
+    /// The heap is one block: a value larger than an allocation may be, or than the room left on
+    /// the page, goes to largeValues under a subnode id (low five bits 0x1F) that its record holds.
     /// </summary>
-    private static byte[] CreatePropertyContext(List<(ushort Id, ushort Type, byte[] Value)> props)
+    private static byte[] CreatePropertyContext(List<(ushort Id, ushort Type, byte[] Value)> props, List<KeyValuePair<uint, byte[]>>? largeValues = null)
     {
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);
         bw.Write(new byte[12]);
         var allocations = new List<ushort>();
+        var refs = new List<uint>();
+        // Page room less the header, B-tree header, records and page map
+        var room = HeapWriter.MaxPageSize - 12 - 8 - 8 * props.Count - 2 * (props.Count + 5);
         foreach (var prop in props)
         {
+            if (largeValues != null && (prop.Value.Length > HeapWriter.MaxAllocation || prop.Value.Length > room))
+            {
+                largeValues.Add(new KeyValuePair<uint, byte[]>((uint)(largeValues.Count + 1) << 5 | 0x1F, prop.Value));
+                refs.Add(largeValues[^1].Key);
+                continue;
+            }
+            room -= prop.Value.Length;
             allocations.Add((ushort)ms.Length);
             bw.Write(prop.Value);
+            refs.Add((uint)allocations.Count << 5);
         }
 
         // B-tree header: type 0xB5, key size 2, entry size 6, no index levels, records' heap id.
-        var recordsHid = (uint)(props.Count + 2) << 5;
+        var bthHid = (uint)(allocations.Count + 1) << 5;
+        var recordsHid = (uint)(allocations.Count + 2) << 5;
         allocations.Add((ushort)ms.Length);
         bw.Write((byte)0xB5);
         bw.Write((byte)2);
@@ -290,14 +322,14 @@ internal static class PstWriter
         bw.Write((byte)0);
         bw.Write(recordsHid);
 
-        // Records: property id, type, and the value's heap id (values of 4 bytes or less would
-        // stand inline; every value here is a heap allocation).
+        // Records: property id, type, and the value's heap id or subnode id (values of 4 bytes or
+        // less would stand inline; every value here is a heap allocation or a subnode).
         allocations.Add((ushort)ms.Length);
         for (var i = 0; i < props.Count; i++)
         {
             bw.Write(props[i].Id);
             bw.Write(props[i].Type);
-            bw.Write((uint)(i + 1) << 5);
+            bw.Write(refs[i]);
         }
 
         // Page map: allocation count, free count, then every allocation's start and the end.
@@ -313,7 +345,7 @@ internal static class PstWriter
         bw.Write(pageMap);
         bw.Write((byte)0xEC);
         bw.Write((byte)0xBC);
-        bw.Write((uint)(props.Count + 1) << 5);
+        bw.Write(bthHid);
         return ms.ToArray();
     }
 
@@ -410,8 +442,7 @@ internal static class PstWriter
         payload[496] = pageType;
         payload[497] = pageType;
 
-        var sig = unchecked((ushort)((startOffset ^ (long)bid) & 0xFFFF));
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(498, 2), sig);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(498, 2), ComputeSig(startOffset, bid));
 
         // The CRC spans bytes 0 to 495, so it does not cover the signature at 498 or the id at
         // 504.
@@ -420,6 +451,16 @@ internal static class PstWriter
         BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(504, 8), bid);
 
         bw.Write(payload);
+    }
+
+    /// <summary>
+    /// Block and page signature (MS-PST ComputeSig): file offset XOR block id, its bits 16-31
+    /// folded onto bits 0-15.
+    /// </summary>
+    private static ushort ComputeSig(long ib, ulong bid)
+    {
+        var x = (ulong)ib ^ bid;
+        return unchecked((ushort)((x >> 16) ^ x));
     }
 
     private static byte[] PackHeader(long eof, ulong nbtBid, long nbtOffset, ulong bbtBid, long bbtOffset, ulong nextBid, ulong nextNid)

@@ -655,9 +655,8 @@ namespace Archives
         }
 
         /// <summary>
-        /// Writes data pieces as data blocks and returns the BID that stands for all of them: the
-        /// block itself for one piece, else an internal data-block list (level 1) of their BIDs,
-        /// under a list of lists (level 2) when one list cannot hold them all.
+        /// Writes data pieces as data blocks and returns the BID that stands for all of them (see
+        /// BuildBlockLists).
         /// </summary>
         private ulong WritePages(Stream stream, IReadOnlyList<byte[]> pages, ref ulong bidIndex, List<BlockIndexEntry> dataBlocks)
         {
@@ -669,7 +668,27 @@ namespace Archives
                 WriteBlock(stream, page, bid, dataBlocks, false);
                 level.Add((bid, page.Length));
             }
-            int bidSize = IsUnicode ? 8 : 4;
+            ulong next = bidIndex;
+            ulong root = BuildBlockLists(level, IsUnicode, list =>
+            {
+                ulong listBid = next | 2;
+                next += 4;
+                WriteBlock(stream, list, listBid, dataBlocks, true);
+                return listBid;
+            });
+            bidIndex = next;
+            return root;
+        }
+
+        /// <summary>
+        /// The BID that stands for written data blocks (BID and size each): the block itself for
+        /// one, else an internal data-block list (level 1) of their BIDs, under a list of lists
+        /// (level 2) when one list cannot hold them all. writeList writes one list block and gives
+        /// its BID. The engine's PST writer builds its lists here too.
+        /// </summary>
+        internal static ulong BuildBlockLists(List<(ulong Bid, long Size)> level, bool unicode, Func<byte[], ulong> writeList)
+        {
+            int bidSize = unicode ? 8 : 4;
             int perList = (MaxBlockData - 8) / bidSize;
             for (byte depth = 1; level.Count > 1; depth++)
             {
@@ -687,10 +706,7 @@ namespace Archives
                     {
                         Array.Copy(BitConverter.GetBytes(group[j].Bid), 0, list, 8 + j * bidSize, bidSize);
                     }
-                    ulong listBid = bidIndex | 2;
-                    bidIndex += 4;
-                    WriteBlock(stream, list, listBid, dataBlocks, true);
-                    lists.Add((listBid, total));
+                    lists.Add((writeList(list), total));
                 }
                 level = lists;
             }
