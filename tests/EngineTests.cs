@@ -206,6 +206,51 @@ public sealed class EngineTests : IDisposable
         }
     }
 
+    private async Task<string> ExportText(OutlookItem item, ExportFormat format)
+    {
+        string target = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N"));
+        await _engine.ExportAsync(Scan(item), new ExportOptions { Format = format, OutputDirectory = target });
+        return File.ReadAllText(Directory.GetFiles(target, "*", SearchOption.AllDirectories).Single());
+    }
+
+    [Fact]
+    public async Task A6_TextFormatsHoldEachKindsOwnText()
+    {
+        var note = new NoteItem { Subject = "Sticky", Content = "Buy milk", FolderName = "Notes", DateTimeStamp = new DateTime(2024, 3, 5) };
+        foreach (var format in new[] { ExportFormat.EML, ExportFormat.HTML, ExportFormat.RTF, ExportFormat.PDF, ExportFormat.MBOX })
+            Assert.Contains("Buy milk", await ExportText(note, format));
+    }
+
+    [Fact]
+    public async Task A6_RtfAndMboxEscapeTheirBodies()
+    {
+        var mail = Mail("Menu", "alice@example.com", new DateTime(2024, 3, 5, 9, 30, 0));
+        mail.BodyText = "first line\nFrom here\nCafé";
+        Assert.Contains(@"first line\par From here\par Caf\u233?", await ExportText(mail, ExportFormat.RTF));
+
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            string mbox = await ExportText(mail, ExportFormat.MBOX);
+            Assert.StartsWith("From alice@example.com Tue Mar 05 09:30:00 2024", mbox);
+            Assert.Contains("\n>From here", mbox);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public async Task A6_PdfXrefPointsAtEachObject()
+    {
+        var mail = Mail("Menü", "alice@example.com", new DateTime(2024, 3, 5));
+        mail.BodyText = "first line\nsecond line";
+        string pdf = await ExportText(mail, ExportFormat.PDF);
+        int xref = int.Parse(pdf.Split("startxref")[1].Trim().Split('\n')[0]);
+        Assert.StartsWith("xref", pdf.Substring(xref));
+        var entries = pdf.Substring(xref).Split('\n').Skip(3).Take(5).Select(l => int.Parse(l[..10])).ToList();
+        for (int i = 0; i < 5; i++) Assert.StartsWith($"{i + 1} 0 obj", pdf.Substring(entries[i]));
+    }
+
     [Theory]
     [InlineData("Subject", "Report")]
     [InlineData("Date(YYYY-MM-DD) + Subject", "2024-03-05_Report")]

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AprEngine.Models;
@@ -136,7 +138,7 @@ namespace Export
         private async Task WriteEmlAsync(OutlookItem item, string destPath, CancellationToken ct)
         {
             var mail = item as MailItem;
-            string bodyHtml = mail?.BodyHtml ?? $"<p>{WebUtility.HtmlEncode(mail?.BodyText ?? item.Subject)}</p>";
+            string bodyHtml = mail?.BodyHtml ?? $"<p>{WebUtility.HtmlEncode(BodyOf(item))}</p>";
             string boundary = $"====_Outlook_Boundary_{Guid.NewGuid():N}_====";
 
             var sb = new StringBuilder();
@@ -272,7 +274,7 @@ namespace Export
             sb.AppendLine("</div>");
 
             sb.AppendLine("<div class='body-content'>");
-            sb.AppendLine(mail?.BodyHtml ?? $"<p>{WebUtility.HtmlEncode(mail?.BodyText ?? item.Subject)}</p>");
+            sb.AppendLine(mail?.BodyHtml ?? $"<p>{WebUtility.HtmlEncode(BodyOf(item))}</p>");
             sb.AppendLine("</div>");
 
             sb.AppendLine("</body></html>");
@@ -300,7 +302,7 @@ namespace Export
             sb.AppendLine(@"\hr\par");
 
             // Body is emitted as plain text
-            sb.AppendLine($@"\fs24 {EscapeRtf(mail?.BodyText ?? item.Subject)}\par");
+            sb.AppendLine($@"\fs24 {EscapeRtf(BodyOf(item))}\par");
             sb.AppendLine("}");
 
             await File.WriteAllTextAsync(destPath, sb.ToString(), Encoding.ASCII, ct);
@@ -312,8 +314,14 @@ namespace Export
             var sb = new StringBuilder();
             sb.AppendLine("%PDF-1.4");
             sb.AppendLine("% APR Engine - Advanced PST Recovery (Written by Jordan Avery)");
+            // Each object's byte offset for the xref table, counted in the ASCII bytes written.
+            var offsets = new List<int>();
+            int Written() => Encoding.ASCII.GetByteCount(sb.ToString());
+            offsets.Add(Written());
             sb.AppendLine("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj");
+            offsets.Add(Written());
             sb.AppendLine("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj");
+            offsets.Add(Written());
             sb.AppendLine("3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >> endobj");
 
             string stream = $"BT /F1 16 Tf 50 740 Td ({EscapePdf(item.Subject)}) Tj " +
@@ -324,7 +332,7 @@ namespace Export
                             $"0 -28 Td (Message Preview:) Tj ";
 
             // Get first few lines of body
-            string[] lines = (mail?.BodyText ?? item.Subject).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = BodyOf(item).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             int lineCount = 0;
             foreach (string line in lines)
             {
@@ -333,11 +341,16 @@ namespace Export
             }
             stream += "ET";
 
-            sb.AppendLine($"4 0 obj << /Length {stream.Length} >> stream");
+            offsets.Add(Written());
+            sb.AppendLine($"4 0 obj << /Length {Encoding.ASCII.GetByteCount(stream)} >> stream");
             sb.AppendLine(stream);
             sb.AppendLine("endstream endobj");
+            offsets.Add(Written());
             sb.AppendLine("5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj");
-            sb.AppendLine("xref\n0 6\n0000000000 65535 f \n0000000060 00000 n \n0000000115 00000 n \n0000000174 00000 n \n0000000300 00000 n \n0000000800 00000 n \ntrailer << /Size 6 /Root 1 0 R >>\nstartxref\n900\n%%EOF");
+            int xref = Written();
+            sb.Append("xref\n0 6\n0000000000 65535 f \n");
+            foreach (int offset in offsets) sb.Append($"{offset:D10} 00000 n \n");
+            sb.AppendLine($"trailer << /Size 6 /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF");
 
             await File.WriteAllTextAsync(destPath, sb.ToString(), Encoding.ASCII, ct);
         }
@@ -354,14 +367,15 @@ namespace Export
             var sb = new StringBuilder();
 
             // Unix mbox envelope "From " header
-            sb.AppendLine($"From {mail?.From ?? "MAILER-DAEMON"} {item.DateTimeStamp:ddd MMM dd HH:mm:ss yyyy}");
+            sb.AppendLine($"From {mail?.From ?? "MAILER-DAEMON"} {item.DateTimeStamp.ToString("ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture)}");
             sb.AppendLine($"From: {mail?.From ?? "user@corporate-exchange.com"}");
             sb.AppendLine($"To: {mail?.To ?? "recipient@corporate-exchange.com"}");
             sb.AppendLine($"Subject: {item.Subject}");
             sb.AppendLine($"Date: {item.DateTimeStamp:R}");
             sb.AppendLine("Content-Type: text/plain; charset=utf-8");
             sb.AppendLine();
-            sb.AppendLine(mail?.BodyText ?? item.Subject);
+            // A body line starting with "From " would read as the next message's envelope.
+            sb.AppendLine(Regex.Replace(BodyOf(item), "^From ", ">From ", RegexOptions.Multiline));
             sb.AppendLine();
 
             await File.AppendAllTextAsync(destPath, sb.ToString(), new UTF8Encoding(false), ct);
@@ -464,9 +478,29 @@ namespace Export
             return fileName.Trim();
         }
 
+        /// <summary>
+        /// The item's own text, as Export/MsgWriter.cs takes it: a mail's body, an appointment's,
+        /// task's or journal item's description, a contact's notes, a note's content, else the subject.
+        /// </summary>
+        private static string BodyOf(OutlookItem item)
+        {
+            return (item as MailItem)?.BodyText ?? (item as CalendarItem)?.Description ?? (item as TaskItem)?.Description ??
+                (item as ContactItem)?.Notes ?? (item as JournalItem)?.Description ?? (item as NoteItem)?.Content ?? item.Subject;
+        }
+
         private string EscapeRtf(string text)
         {
-            return text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
+            // Line breaks become \par; characters past ASCII become \uN? (signed UTF-16 unit, then
+            // the one substitute character that \uc1 announces).
+            var sb = new StringBuilder();
+            foreach (char c in text.Replace("\r\n", "\n"))
+            {
+                if (c == '\\' || c == '{' || c == '}') sb.Append('\\').Append(c);
+                else if (c == '\n' || c == '\r') sb.Append("\\par ");
+                else if (c > 0x7F) sb.Append("\\u").Append((short)c).Append('?');
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         private string EscapePdf(string text)
