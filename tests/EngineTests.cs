@@ -125,6 +125,9 @@ public sealed class EngineTests : IDisposable
     public async Task A5_RepairedPstScansAgainAndCompactSavesAttachments()
     {
         var scan = await _engine.ScanAsync(CreatePst(extraInboxMails: 12), ScanMode.FastScan);
+        var longMail = Mail("Long", "alice@example.com", DateTime.UtcNow);
+        longMail.BodyText = string.Concat(Enumerable.Repeat("a line of a long body\n", 2000)); // 88 KB: subnode over a data-block list
+        scan.AllFolders.Single(f => f.Name == "Inbox").Items.Insert(0, longMail);
         string target = Path.Combine(_dir, "repaired");
 
         int written = await _engine.ExportAsync(scan, new ExportOptions { Format = ExportFormat.PST, OutputDirectory = target, PstOption = PstSaveOption.CompactAndSave });
@@ -135,6 +138,10 @@ public sealed class EngineTests : IDisposable
         var expected = scan.AllFolders.SelectMany(f => f.Items.Take(10)).Select(i => (i.FolderName, i.Subject, i.GetType())).Order();
         Assert.Equal(expected, rescan.AllFolders.SelectMany(f => f.Items).Select(i => (i.FolderName, i.Subject, i.GetType())).Order());
         Assert.True(rescan.AllFolders.Single(f => f.Name == "Deleted Items").Items.Single().IsDeleted);
+        Assert.Equal(longMail.BodyText, rescan.AllFolders.SelectMany(f => f.Items).OfType<MailItem>().Single(i => i.Subject == "Long").BodyText);
+        // The blocks after the long body lie past 64 KB, where only the folded signature holds.
+        var carved = await _engine.CarveForensicDirectAsync(Path.Combine(target, "mailbox_Repaired.pst"));
+        Assert.Equal(expected.Select(e => e.Subject).Order(), carved.Items.Select(i => i.Subject).Order());
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(target, "mailbox_Repaired_Attachments", "data.bin")));
     }
 
@@ -156,27 +163,32 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task A6_MsgOpensWithTheLibrarysReader()
+    public async Task A6_MsgHoldsTheStandardStreams()
     {
         var mail = Mail("Invoice", "alice@example.com", DateTime.UtcNow);
         mail.To = "bob@example.com; carol@example.com";
-        mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray() });
+        var data = new byte[7_500_000]; // over 109 FAT sectors: the header's FAT list goes on in DIFAT sectors
+        new Random(1).NextBytes(data);
+        mail.Attachments.Add(new AttachmentItem { FileName = "invoice.pdf", Data = data });
         string target = Path.Combine(_dir, "msg");
         await _engine.ExportAsync(Scan(mail), new ExportOptions { Format = ExportFormat.MSG, OutputDirectory = target });
         string file = Directory.GetFiles(Path.Combine(target, "Inbox")).Single();
 
-        var message = Ixsazo.Mail.Msg.MsgReader.FromFile(file);
-        Assert.Equal("Invoice", message.Subject);
-        Assert.Equal("Body of Invoice", message.Body);
-        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, message.Recipients.Select(r => r.EmailAddress));
-        var attachment = Assert.Single(message.Attachments);
-        Assert.Equal("invoice.pdf", attachment.FileName);
-        Assert.Equal(mail.Attachments[0].Data, attachment.Data);
-
         using var cfb = new Archives.CompoundFileReader(File.OpenRead(file));
-        var recipient = cfb.EnumerateChildren(cfb.GetRootEntry()).First(e => e.GetObjectType() == 1);
-        var recipientProps = cfb.EnumerateChildren(recipient).Single(e => e.GetName() == StringTables.StringTable.fds());
+        Assert.True(cfb.GetRootEntry().GetStreamSize() > 0); // the mini stream holds the small streams
+        string Text(Archives.DirectoryEntry parent, string tag) =>
+            Encoding.Unicode.GetString(cfb.ReadStream(cfb.EnumerateChildren(parent).Single(e => e.GetName() == "__substg1.0_" + tag))).TrimEnd('\0');
+        var root = cfb.GetRootEntry();
+        Assert.Equal("Invoice", Text(root, "0037001F"));
+        Assert.Equal("Body of Invoice", Text(root, "1000001F"));
+        var children = cfb.EnumerateChildren(root).ToList();
+        var recipients = children.Where(e => e.GetName().StartsWith("__recip_version1.0_#")).OrderBy(e => e.GetName()).ToList();
+        Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, recipients.Select(r => Text(r, "3003001F")));
+        var recipientProps = cfb.EnumerateChildren(recipients[0]).Single(e => e.GetName() == "__properties_version1.0");
         Assert.Equal(8 + 16 * 5, cfb.ReadStream(recipientProps).Length); // 8-byte header, five properties
+        var attachment = children.Single(e => e.GetName() == "__attach_version1.0_#00000000");
+        Assert.Equal("invoice.pdf", Text(attachment, "3707001F"));
+        Assert.Equal(data, cfb.ReadStream(cfb.EnumerateChildren(attachment).Single(e => e.GetName() == "__substg1.0_37010102")));
     }
 
     [Fact]
@@ -192,6 +204,51 @@ public sealed class EngineTests : IDisposable
             Assert.StartsWith(start, text, StringComparison.Ordinal); // no BOM before it
             Assert.Contains("Body of Plain", text);
         }
+    }
+
+    private async Task<string> ExportText(OutlookItem item, ExportFormat format)
+    {
+        string target = Path.Combine(_dir, "out-" + Guid.NewGuid().ToString("N"));
+        await _engine.ExportAsync(Scan(item), new ExportOptions { Format = format, OutputDirectory = target });
+        return File.ReadAllText(Directory.GetFiles(target, "*", SearchOption.AllDirectories).Single());
+    }
+
+    [Fact]
+    public async Task A6_TextFormatsHoldEachKindsOwnText()
+    {
+        var note = new NoteItem { Subject = "Sticky", Content = "Buy milk", FolderName = "Notes", DateTimeStamp = new DateTime(2024, 3, 5) };
+        foreach (var format in new[] { ExportFormat.EML, ExportFormat.HTML, ExportFormat.RTF, ExportFormat.PDF, ExportFormat.MBOX })
+            Assert.Contains("Buy milk", await ExportText(note, format));
+    }
+
+    [Fact]
+    public async Task A6_RtfAndMboxEscapeTheirBodies()
+    {
+        var mail = Mail("Menu", "alice@example.com", new DateTime(2024, 3, 5, 9, 30, 0));
+        mail.BodyText = "first line\nFrom here\nCafé";
+        Assert.Contains(@"first line\par From here\par Caf\u233?", await ExportText(mail, ExportFormat.RTF));
+
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            string mbox = await ExportText(mail, ExportFormat.MBOX);
+            Assert.StartsWith("From alice@example.com Tue Mar 05 09:30:00 2024", mbox);
+            Assert.Contains("\n>From here", mbox);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public async Task A6_PdfXrefPointsAtEachObject()
+    {
+        var mail = Mail("Menü", "alice@example.com", new DateTime(2024, 3, 5));
+        mail.BodyText = "first line\nsecond line";
+        string pdf = await ExportText(mail, ExportFormat.PDF);
+        int xref = int.Parse(pdf.Split("startxref")[1].Trim().Split('\n')[0]);
+        Assert.StartsWith("xref", pdf.Substring(xref));
+        var entries = pdf.Substring(xref).Split('\n').Skip(3).Take(5).Select(l => int.Parse(l[..10])).ToList();
+        for (int i = 0; i < 5; i++) Assert.StartsWith($"{i + 1} 0 obj", pdf.Substring(entries[i]));
     }
 
     [Theory]
