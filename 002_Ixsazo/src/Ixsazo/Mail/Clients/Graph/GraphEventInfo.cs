@@ -9,6 +9,9 @@ public class GraphEventInfo
 	/// <summary>Gets or sets the subject.</summary>
 	public string Subject { get; set; } = string.Empty;
 
+	/// <summary>Gets or sets the start of the body as plain text.</summary>
+	public string BodyPreview { get; set; } = string.Empty;
+
 	/// <summary>Gets or sets the location's display name.</summary>
 	public string? Location { get; set; }
 
@@ -20,4 +23,7 @@ public class GraphEventInfo
 
 	/// <summary>Gets or sets a value indicating whether the event lasts all day.</summary>
 	public bool IsAllDay { get; set; }
+
+	/// <summary>Gets or sets the link that opens the event in Outlook on the web.</summary>
+	public string? WebLink { get; set; }
 }

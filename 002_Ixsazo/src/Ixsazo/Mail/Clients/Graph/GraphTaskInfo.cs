@@ -14,4 +14,7 @@ public class GraphTaskInfo
 
 	/// <summary>Gets or sets the importance: "low", "normal" or "high".</summary>
 	public string? Importance { get; set; }
+
+	/// <summary>Gets or sets the due date.</summary>
+	public DateTimeOffset? DueDateTime { get; set; }
 }

@@ -1,5 +1,3 @@
-using Ixsazo.Mail.Clients.Graph.AdHoc;
-using Ixsazo.Mail.Clients.Graph.Mime;
 using Ixsazo.Mail.Common;
 using Ixsazo.Mail.DataFile;
 using Ixsazo.Mail.MailApi;
@@ -21,19 +19,6 @@ namespace Ixsazo.Mail.Clients.Graph;
 /// </summary>
 public partial class Office365Client : IOffice365Client, IDisposable
 {
-    #region DeleteMessageAsync
-
-    /// <summary>Deletes the specified Graph message.</summary>
-    public async Task DeleteMessageAsync(string messageId, CancellationToken cancellationToken = default)
-    {
-        var requestUri = $"{BaseUserPath}/messages/{messageId}";
-        var request = await CreateRequestAsync(HttpMethod.Delete, requestUri, cancellationToken).ConfigureAwait(false);
-        var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
-    }
-
-    #endregion
-
     #region DeleteMessageAsync (folder-scoped)
 
     /// <summary>Deletes a message from the specified folder via Microsoft Graph.</summary>
@@ -114,100 +99,6 @@ public partial class Office365Client : IOffice365Client, IDisposable
         // BaseUserPath.
         var msg = await FetchMessageAsync(messageId, cancellationToken).ConfigureAwait(false);
         return msg.ToMapiMessage();
-    }
-
-    #endregion
-
-    #region FetchMessageAsync
-
-    /// <summary>Fetches a single message by its Graph message ID.</summary>
-    public async Task<MailMessage> FetchMessageAsync(string messageId, CancellationToken cancellationToken = default)
-    {
-        var requestUri = $"{BaseUserPath}/messages/{messageId}{StringTable.gjp()}";
-        var request = await CreateRequestAsync(HttpMethod.Get, requestUri, cancellationToken).ConfigureAwait(false);
-        var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-
-        // A failed raw request is not thrown here; it falls through to the metadata request, whose
-        // own failure handling decides the outcome.
-        if (response.IsSuccessStatusCode)
-        {
-            var mimeContent = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            // Raw content is used only when it is non-blank and contains one of the two expected
-            // markers; anything else is treated as unusable and the message is rebuilt from its
-            // metadata.
-            if (!string.IsNullOrWhiteSpace(mimeContent) &&
-                (mimeContent.Contains(StringTable.euj()) ||
-                 mimeContent.Contains(StringTable.eui())))
-            {
-                return MailMessage.FromEml(mimeContent);
-            }
-        }
-
-        // Fallback path: the message is rebuilt from its JSON properties, so attachments,
-        // recipients and headers beyond those read below are not carried over.
-        var metaUri = $"{BaseUserPath}/messages/{messageId}";
-        var metaDoc = await GetJsonAsync(metaUri, cancellationToken).ConfigureAwait(false);
-        var root = metaDoc.RootElement;
-
-        var subject = root.TryGetProperty(StringTable.ezq(), out var subjectElem)
-            ? subjectElem.GetString() ?? StringTable.etx()
-            : StringTable.etx();
-
-        var textBody = StringTable.etx();
-        var htmlBody = StringTable.etx();
-        if (root.TryGetProperty(StringTable.fad(), out var bodyElem))
-        {
-            // A missing or null content type falls back to a default, and any type other than the
-            // one compared below is stored as plain text.
-            var bodyType = bodyElem.TryGetProperty(StringTable.faw(), out var typeElem)
-                ? typeElem.GetString() ?? StringTable.gjg()
-                : StringTable.gjg();
-            var bodyContent = bodyElem.TryGetProperty(StringTable.faz(), out var contentElem)
-                ? contentElem.GetString() ?? StringTable.etx()
-                : StringTable.etx();
-            // The comparison ignores case, so the type string matches regardless of
-            // capitalisation.
-            if (bodyType.Equals(StringTable.fai(), StringComparison.OrdinalIgnoreCase))
-                htmlBody = bodyContent;
-            else
-                textBody = bodyContent;
-        }
-
-        var fromAddress = StringTable.gjq();
-        var fromName = StringTable.etx();
-        // The sender address keeps its default unless the nested address property is present and
-        // non-null.
-        if (root.TryGetProperty(StringTable.ezt(), out var fromElem) &&
-            fromElem.TryGetProperty(StringTable.faq(), out var emailElem))
-        {
-            fromAddress = emailElem.TryGetProperty(StringTable.far(), out var addressElem)
-                ? addressElem.GetString() ?? fromAddress
-                : fromAddress;
-            fromName = emailElem.TryGetProperty(StringTable.exp(), out var nameElem)
-                ? nameElem.GetString() ?? StringTable.etx()
-                : StringTable.etx();
-        }
-
-        // The constructor body prefers text; for an HTML-only message the HTML is passed here and
-        // is also set as HtmlBody below.
-        var typed = new MailMessage(fromAddress, StringTable.gjr(), subject, !string.IsNullOrEmpty(textBody) ? textBody : htmlBody);
-        if (!string.IsNullOrEmpty(fromName))
-            typed.From.DisplayName = fromName;
-        if (!string.IsNullOrEmpty(htmlBody))
-            typed.HtmlBody = htmlBody;
-        return typed;
-    }
-
-    #endregion
-
-    #region GetFolderAsync
-
-    /// <summary>Gets a mail folder by its Graph folder ID.</summary>
-    public async Task<GraphFolderInfo> GetFolderAsync(string folderId, CancellationToken cancellationToken = default)
-    {
-        var requestUri = $"{BaseUserPath}{StringTable.gip()}{folderId}";
-        var doc = await GetJsonAsync(requestUri, cancellationToken).ConfigureAwait(false);
-        return ParseFolderInfo(doc.RootElement);
     }
 
     #endregion

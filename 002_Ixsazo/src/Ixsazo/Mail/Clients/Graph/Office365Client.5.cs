@@ -266,20 +266,4 @@ public partial class Office365Client : IOffice365Client, IDisposable
         
         return tasks;
     }
-    
-    /// <summary>
-    /// Creates a child folder in a parent folder.
-    /// </summary>
-    public async Task<GraphFolderInfo> CreateFolderAsync(string parentFolder, string displayName, CancellationToken cancellationToken)
-    {
-        var url = BaseUserPath + StringTable.gip() + parentFolder + StringTable.gkx();
-        // The anonymous property name is written as is, so the JSON key is exactly displayName as
-        // spelled here.
-        var body = JsonSerializer.Serialize(new { displayName = displayName });
-        
-        var doc = await this.PostJsonAsync(url, body, cancellationToken).ConfigureAwait(false);
-        // The reply body for the created folder is parsed directly, so its Id comes from the
-        // service's reply.
-        return this.ParseFolderInfo(doc.RootElement);
-    }
 }
