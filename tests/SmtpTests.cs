@@ -149,6 +149,7 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
         client.SucceededSending += (_, e) => sent.Add(e.Message);
 
         Assert.True(client.ValidateCredentials());
+        client.Connect();
         client.Noop();
         client.Send(message);
 
@@ -177,6 +178,8 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
         using var publicKey = RSA.Create();
         publicKey.ImportFromPem(dkim.ExportPublicKeyPem());
         using var client = _server.Client(SecurityOptions.SSLExplicit);
+        await client.ConnectAsync();
+        await client.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(10));
         client.DkimSigner = dkim;
         client.SmimeSigningCertificate = alice;
         client.SmimeEncryptionCertificates = new X509Certificate2Collection(X509CertificateLoader.LoadCertificate(bob.RawData));
@@ -207,6 +210,18 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
         Assert.Empty(_server.Received("Nobody"));
         Assert.Equal("dan@corp.lan", Assert.Single(_server.Received("Partly")).Headers["X-Envelope-To"]);
         Assert.Equal(new Exception[] { all, some }, failures);
+    }
+
+    [Fact]
+    public void N1_OutlookMessageWithOnlyDisplayToGoesToThatAddress()
+    {
+        var message = new OutlookMessage { Subject = "Display only", Body = "x" };
+        message.Recipients.Add(new MailApiRecipient(string.Empty, "dan@corp.lan"));
+        using var client = _server.Client();
+
+        client.Send(message);
+
+        Assert.Equal("dan@corp.lan", Assert.Single(_server.Received("Display only")).Headers["X-Envelope-To"]);
     }
 
     [Fact]

@@ -114,7 +114,7 @@ public partial class SmtpClient
     /// </summary>
     public override void Connect()
     {
-        if (this.DeliveryMethod != SmtpDeliveryMethod.Network)
+        if (this.DeliveryMethod != SmtpDeliveryMethod.Network || this.IsConnected)
         { return; }
 
         base.Connect();
@@ -126,7 +126,7 @@ public partial class SmtpClient
     /// </summary>
     public override async Task ConnectAsync(CancellationToken token = default)
     {
-        if (this.DeliveryMethod != SmtpDeliveryMethod.Network)
+        if (this.DeliveryMethod != SmtpDeliveryMethod.Network || this.IsConnected)
         { return; }
 
         await base.ConnectAsync(token).ConfigureAwait(false);

@@ -112,6 +112,65 @@ public partial class SmtpClient
     /// <returns>The converted MailMessage</returns>
     private static MailMessage ConvertOutlookMessage(OutlookMessage outlookMessage)
     {
-        return MailMessage.FromMapiMessage(outlookMessage);
+        // Validate and prepare the sender address
+        string fromAddress = !string.IsNullOrEmpty(outlookMessage.SenderEmailAddress)
+            ? outlookMessage.SenderEmailAddress
+            : "user@example.com"; // Per RFC 5322, sender is required, so provide a default
+
+        MailMessage mailMessage = new MailMessage();
+
+        // Set required From field according to RFC 5322
+        mailMessage.From = new MailAddress(fromAddress, outlookMessage.SenderName);
+
+        // Set subject (required field)
+        mailMessage.Subject = outlookMessage.Subject ?? string.Empty;
+
+        // Set body content
+        mailMessage.Body = outlookMessage.Body ?? string.Empty;
+        if (!string.IsNullOrEmpty(outlookMessage.BodyHtml))
+        {
+            mailMessage.HtmlBody = outlookMessage.BodyHtml;
+            mailMessage.IsBodyHtml = true;
+        }
+
+        // Add recipients from collection
+        foreach (MailApiRecipient recipient in outlookMessage.Recipients)
+        {
+            if (!string.IsNullOrEmpty(recipient.EmailAddress))
+            {
+                MailAddress mailAddress = new MailAddress(recipient.EmailAddress, recipient.DisplayName);
+
+                if (recipient.RecipientType == MailApiRecipientType.Cc)
+                {
+                    mailMessage.CC.Add(mailAddress);
+                }
+                else if (recipient.RecipientType == MailApiRecipientType.Bcc)
+                {
+                    mailMessage.Bcc.Add(mailAddress);
+                }
+                else // To
+                {
+                    mailMessage.To.Add(mailAddress);
+                }
+            }
+        }
+
+        // If no To recipients were added from the collection, use DisplayTo as fallback
+        if (mailMessage.To.Count == 0 && !string.IsNullOrEmpty(outlookMessage.DisplayTo))
+        {
+            string[] toAddresses = outlookMessage.DisplayTo.Split(';', StringSplitOptions.RemoveEmptyEntries);
+            foreach (string address in toAddresses)
+            {
+                mailMessage.To.Add(address.Trim());
+            }
+        }
+
+        // Add attachments
+        foreach (MailApiAttachment attachment in outlookMessage.Attachments)
+        {
+            mailMessage.Attachments.Add(attachment);
+        }
+
+        return mailMessage;
     }
 }
