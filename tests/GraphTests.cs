@@ -53,6 +53,13 @@ public sealed class GraphStandInFixture : IDisposable
     }
 }
 
+/// <summary>The Graph tests run alone: one of them sets the process's local time zone for a moment.</summary>
+[CollectionDefinition(nameof(GraphCollection), DisableParallelization = true)]
+public class GraphCollection
+{
+}
+
+[Collection(nameof(GraphCollection))]
 public class GraphTests : IClassFixture<GraphStandInFixture>
 {
     private readonly GraphStandInFixture server;
@@ -147,18 +154,34 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
         client.DeleteContact(contact.Id);
         Assert.Empty(client.ListContacts());
 
-        var start = new DateTime(2025, 3, 4, 9, 0, 0, DateTimeKind.Utc);
-        var calendarEvent = client.CreateEvent(new MailApiCalendar("Room 1", "Standup", "Daily", start, start.AddMinutes(30)));
-        var listedEvent = Assert.Single(client.ListEvents());
-        Assert.Equal(("Standup", "Room 1"), (listedEvent.Subject, listedEvent.Location));
-        Assert.Equal(new DateTimeOffset(start), listedEvent.StartDateTime);
-        Assert.Equal(new DateTimeOffset(start.AddMinutes(30)), listedEvent.EndDateTime);
-        client.DeleteEvent(calendarEvent.Id);
-        Assert.Empty(client.ListEvents());
+        // A local time of +05:30 (the class runs alone, see GraphCollection): the event goes out in UTC.
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var start = new DateTime(2025, 3, 4, 10, 0, 0, DateTimeKind.Local);
+            var calendarEvent = client.CreateEvent(new MailApiCalendar("Room 1", "Standup", "Daily", start, start.AddMinutes(30)));
+            var listedEvent = Assert.Single(client.ListEvents());
+            Assert.Equal(("Standup", "Room 1"), (listedEvent.Subject, listedEvent.Location));
+            Assert.Equal(new DateTimeOffset(start), listedEvent.StartDateTime);
+            Assert.Equal(new DateTimeOffset(start.AddMinutes(30)), listedEvent.EndDateTime);
+            client.DeleteEvent(calendarEvent.Id);
+            Assert.Empty(client.ListEvents());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
 
         var task = client.CreateTask(new MailApiTask("Report", "Write it") { Importance = MailApiImportance.High });
         var listedTask = Assert.Single(client.ListTasks());
         Assert.Equal(("Report", "high"), (listedTask.Title, listedTask.Importance));
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", new OAuthTokenProvider("contoso", "app-id", "app-secret") { Authority = server.Root }.GetAccessToken());
+        var stored = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(client.BaseUserPath + "/outlook/tasks/" + task.Id).Result)!;
+        Assert.Equal("Write it", (string?)stored["body"]?["content"]);
         client.DeleteTask(task.Id);
         Assert.Empty(client.ListTasks());
     }

@@ -819,6 +819,11 @@ namespace Ixsazo.Mail.Clients.Graph
                 {
                     ["contentType"] = "html", ["content"] = task.BodyHtml
                 };
+            else if (!string.IsNullOrEmpty(task.Body))
+                body["body"] = new Dictionary<string, string>
+                {
+                    ["contentType"] = "text", ["content"] = task.Body
+                };
             if (task.DueDate.HasValue)
                 body["dueDateTime"] = new Dictionary<string, object>
                 {
