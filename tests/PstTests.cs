@@ -20,8 +20,8 @@ public sealed class PstTests : IDisposable
     public void Dispose() => Directory.Delete(dir, true);
 
     /// <summary>
-    /// Two mail folders, a mail with two recipients and a 3-byte attachment, a mail with a long
-    /// body and a 200 KB attachment, a contact and an appointment.
+    /// Two mail folders, a mail with two recipients and a 3-byte attachment, a mail sent on behalf
+    /// of another with a long body and a 200 KB attachment, a contact and an appointment.
     /// </summary>
     private string BuildSample(string name = "sample.pst", PstEncryptionType encryption = PstEncryptionType.Permute, FileFormatVersion version = FileFormatVersion.Unicode)
     {
@@ -40,6 +40,8 @@ public sealed class PstTests : IDisposable
         var big = new OutlookMessage("dave@example.com", "bob@example.com", "Big report", LongBody) { MessageClass = "IPM.Note" };
         big.Attachments.Add(new MailApiAttachment("big.bin", BigBytes, "application/octet-stream"));
         big.Importance = MailApiImportance.High;
+        big.SentRepresentingName = "Boss";
+        big.SentRepresentingEmailAddress = "boss@example.com";
         // Enough rows that the recipient table's heap has an allocation at the index its row
         // matrix's subnode id would name.
         big.Recipients.AddRange(Enumerable.Range(0, 14).Select(i => new MailApiRecipient($"r{i}@example.com", $"R {i}", MailApiRecipientType.Bcc)));
@@ -86,6 +88,7 @@ public sealed class PstTests : IDisposable
         OutlookMessage big = Find(pst, "Big report");
         Assert.Equal(LongBody, big.Body);
         Assert.Equal(MailApiImportance.High, big.Importance);
+        Assert.Equal(("dave@example.com", "Boss", "boss@example.com"), (big.SenderEmailAddress, big.SentRepresentingName, big.SentRepresentingEmailAddress));
         Assert.Equal(BigBytes, Assert.Single(big.Attachments).Data);
         Assert.Equal(15, Addresses(big.Recipients).Length);
     }
