@@ -21,7 +21,8 @@ internal class MboxReader : IDisposable
     private readonly StreamReader reader;
     private bool disposed;
     /// <summary>
-    /// Holds a marker line that was read ahead and has not been consumed yet. Rewind clears it.
+    /// Holds a marker line that was read ahead and has not been consumed yet. Rewind clears it
+    /// when the stream can seek.
     /// </summary>
     private string? pendingLine;
 
@@ -231,11 +232,13 @@ internal class MboxReader : IDisposable
     private void Rewind()
     {
         if (stream.CanSeek)
+        {
             stream.Position = 0;
-        // The buffered text must be dropped after seeking, or the reader would return stale data
-        // from the old position.
-        reader.DiscardBufferedData();
-        pendingLine = null;
+            // The buffered text must be dropped after seeking, or the reader would return stale data
+            // from the old position.
+            reader.DiscardBufferedData();
+            pendingLine = null;
+        }
     }
 
     private bool TryReadRecord(out string? content, out string? fromLine)
