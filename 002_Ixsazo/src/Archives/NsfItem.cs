@@ -81,7 +81,7 @@ internal sealed class NsfItem
         {
             long ticks = BitConverter.ToInt64(RawBytes, 0);
             try { return new DateTime(ticks, DateTimeKind.Utc); }
-            catch { }
+            catch { return null; }
         }
 
         string text = AsString();
