@@ -155,7 +155,7 @@ internal static class PropertyContextReader
 					break;
 				}
 				default:
-					value = subnodeData == null ? ((object)reader.ReadBlock(rawValue)) : ((object)Encoding.Unicode.GetString(subnodeData));
+					value = (subnodeData ?? reader.ReadBlock(rawValue)) is byte[] otherData ? Encoding.Unicode.GetString(otherData) : null;
 					value = value ?? rawValue;
 					break;
 				}
