@@ -171,7 +171,15 @@ internal static class PropertyContextSerializer
 			case MailApiPropertyType.Unicode:
 			{
 				string text = item.GetString() ?? string.Empty;
-				byte[] array = ((item.Type == MailApiPropertyType.Unicode) ? Encoding.Unicode.GetBytes(text) : Encoding.ASCII.GetBytes(text));
+				// 8-bit text that ASCII cannot hold is stored as Unicode, unless a Unicode value
+				// with the same id is written too.
+				bool unicode = item.Type == MailApiPropertyType.Unicode || (text.Any((char c) => c > '\u007f')
+					&& !properties.Any((MailApiProperty p) => p.Id == id && p.Type == MailApiPropertyType.Unicode));
+				if (unicode)
+				{
+					type = (ushort)MailApiPropertyType.Unicode;
+				}
+				byte[] array = (unicode ? Encoding.Unicode.GetBytes(text) : Encoding.ASCII.GetBytes(text));
 				value = AddValue(array);
 				break;
 			}
