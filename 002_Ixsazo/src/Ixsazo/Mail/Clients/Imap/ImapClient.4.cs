@@ -60,14 +60,14 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             {
                 // first try/catch clause
                 bool firstTryFailed = false;
-                // Any failure of the fetch or the store, cancellation included, is swallowed here
-                // and only marks the message for retry.
+                // A failure of the fetch or the store only marks the message for retry;
+                // cancellation reaches the caller.
                 try
                 {
                     var msg = await FetchMessageAsync(message.SequenceNumber, cancellationToken).ConfigureAwait(false);
                     subfolder.AddMessage(msg);
                 }
-                catch
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
                 {
                     firstTryFailed = true;
                 }
@@ -87,7 +87,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                             subfolder.AddMessage(msg);
                             break;
                         }
-                        catch
+                        catch (Exception) when (!cancellationToken.IsCancellationRequested)
                         {
                         }
                     }
