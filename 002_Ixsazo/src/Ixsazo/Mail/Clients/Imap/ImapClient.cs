@@ -15,6 +15,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     private string currentFolderName = string.Empty;
     private bool readOnly;
     private ImapMailboxInfo? cachedMailboxInfo;
+    private bool authenticated;
 
     /// <summary>
     /// Gets the default port that the IMAP email client will connect to.
@@ -232,11 +233,14 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
     private void EnsureAuthenticated()
     {
-        if (IsConnected)
+        if (IsConnected && authenticated)
         {
             return;
         }
 
+        // A connection whose login failed is dropped, so that the login starts again.
+        if (IsConnected) Disconnect();
+        authenticated = false;
         Connect();
         string greeting = ReadLine();
         if (!greeting.StartsWith(StringTable.fye(), StringComparison.OrdinalIgnoreCase))
@@ -246,6 +250,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
         if (SecurityOptions == SecurityOptions.SSLExplicit || SecurityOptions == SecurityOptions.Auto)
         {
+            bool tlsStarted = false;
             try
             {
                 string tag = NextTag();
@@ -254,12 +259,17 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
                 if (status.StartsWith(StringTable.fyh(), StringComparison.OrdinalIgnoreCase))
                 {
+                    tlsStarted = true;
                     UpgradeToTls();
+                }
+                else if (SecurityOptions == SecurityOptions.SSLExplicit)
+                {
+                    CheckTaggedStatus(status, StringTable.fyg(), tag);
                 }
             }
             catch
             {
-                if (SecurityOptions == SecurityOptions.SSLExplicit)
+                if (SecurityOptions == SecurityOptions.SSLExplicit || tlsStarted)
                 {
                     throw;
                 }
@@ -282,15 +292,19 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             var (_, status) = ReadTaggedResponse(tag);
             CheckTaggedStatus(status, StringTable.fvr(), tag);
         }
+
+        authenticated = true;
     }
 
     private async Task DrainResponsesAsync(CancellationToken token = default)
     {
-        if (IsConnected)
+        if (IsConnected && authenticated)
         {
             return;
         }
 
+        if (IsConnected) Disconnect();
+        authenticated = false;
         await ConnectAsync(token);
         string greeting = await ReadLineAsync();
         if (!greeting.StartsWith(StringTable.fye(), StringComparison.OrdinalIgnoreCase))
@@ -300,6 +314,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
         if (SecurityOptions == SecurityOptions.SSLExplicit || SecurityOptions == SecurityOptions.Auto)
         {
+            bool tlsStarted = false;
             try
             {
                 string tag = NextTag();
@@ -307,12 +322,17 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                 var (_, status) = await ReadTaggedResponseAsync(tag);
                 if (status.StartsWith(StringTable.fyh(), StringComparison.OrdinalIgnoreCase))
                 {
+                    tlsStarted = true;
                     await UpgradeToTlsAsync(token);
+                }
+                else if (SecurityOptions == SecurityOptions.SSLExplicit)
+                {
+                    CheckTaggedStatus(status, StringTable.fyg(), tag);
                 }
             }
             catch
             {
-                if (SecurityOptions == SecurityOptions.SSLExplicit)
+                if (SecurityOptions == SecurityOptions.SSLExplicit || tlsStarted)
                 {
                     throw;
                 }
@@ -335,6 +355,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             var (_, status) = await ReadTaggedResponseAsync(tag);
             CheckTaggedStatus(status, StringTable.fvr(), tag);
         }
+
+        authenticated = true;
     }
 
     /// <summary>
