@@ -331,6 +331,7 @@ public class Pop3Client : EmailClient, IPop3Client
             {
                 headers[currentHeader] = sb.ToString().Trim();
                 sb.Clear();
+                currentHeader = null;
             }
 
             int colon = line.IndexOf(':');
@@ -375,6 +376,7 @@ public class Pop3Client : EmailClient, IPop3Client
             {
                 headers[currentHeader] = sb.ToString().Trim();
                 sb.Clear();
+                currentHeader = null;
             }
 
             int colon = line.IndexOf(':');
@@ -512,7 +514,7 @@ public class Pop3Client : EmailClient, IPop3Client
             ReadLine();
         }
         catch { }
-        finally { Disconnect(); }
+        finally { Disconnect(); ClearUidCaches(); }
     }
 
     public async Task CommitDeletesAsync(CancellationToken token = default)
@@ -524,7 +526,7 @@ public class Pop3Client : EmailClient, IPop3Client
             await ReadLineAsync().ConfigureAwait(false);
         }
         catch { }
-        finally { Disconnect(); }
+        finally { Disconnect(); ClearUidCaches(); }
     }
 
     public void Noop()
@@ -575,20 +577,25 @@ public class Pop3Client : EmailClient, IPop3Client
         if (!IsConnected)
         {
             Connect();
+            ClearUidCaches();
             ValidateResponse(ReadLine(), Inline.Get("Pop3_Greeting"));
 
             if (SecurityOptions == SecurityOptions.SSLExplicit || SecurityOptions == SecurityOptions.Auto)
             {
+                bool tlsStarted = false;
                 try
                 {
                     SendLine(Inline.Get("Pop3_Stls"));
                     string response = ReadLine();
                     if (response.StartsWith(Inline.Get("Pop3_Ok"), StringComparison.OrdinalIgnoreCase))
+                    {
+                        tlsStarted = true;
                         UpgradeToTls();
+                    }
                     else if (SecurityOptions == SecurityOptions.SSLExplicit)
                         throw new Pop3Exception(Inline.Get("Pop3_Stls"), response);
                 }
-                catch { if (SecurityOptions == SecurityOptions.SSLExplicit) throw; }
+                catch { if (SecurityOptions == SecurityOptions.SSLExplicit || tlsStarted) throw; }
             }
 
             Authenticate();
@@ -600,20 +607,25 @@ public class Pop3Client : EmailClient, IPop3Client
         if (!IsConnected)
         {
             await ConnectAsync(token).ConfigureAwait(false);
+            ClearUidCaches();
             ValidateResponse(await ReadLineAsync().ConfigureAwait(false), Inline.Get("Pop3_Greeting"));
 
             if (SecurityOptions == SecurityOptions.SSLExplicit || SecurityOptions == SecurityOptions.Auto)
             {
+                bool tlsStarted = false;
                 try
                 {
                     await SendLineAsync(Inline.Get("Pop3_Stls")).ConfigureAwait(false);
                     string response = await ReadLineAsync().ConfigureAwait(false);
                     if (response.StartsWith(Inline.Get("Pop3_Ok"), StringComparison.OrdinalIgnoreCase))
+                    {
+                        tlsStarted = true;
                         await UpgradeToTlsAsync(token).ConfigureAwait(false);
+                    }
                     else if (SecurityOptions == SecurityOptions.SSLExplicit)
                         throw new Pop3Exception(Inline.Get("Pop3_Stls"), response);
                 }
-                catch { if (SecurityOptions == SecurityOptions.SSLExplicit) throw; }
+                catch { if (SecurityOptions == SecurityOptions.SSLExplicit || tlsStarted) throw; }
             }
 
             await AuthenticateAsync(token).ConfigureAwait(false);
@@ -777,6 +789,13 @@ public class Pop3Client : EmailClient, IPop3Client
             await ListMessagesAsync(false, token).ConfigureAwait(false);
         if (_uidToSeqCache.TryGetValue(identifier, out int resolved)) return resolved;
         throw new Pop3Exception(Inline.Get("Pop3_Error_ResolveUid_Fmt", identifier));
+    }
+
+    private void ClearUidCaches()
+    {
+        _uidToSeqCache.Clear();
+        _seqToUidCache.Clear();
+        _bulkUidCacheLoaded = false;
     }
 
     private static void ValidateResponse(string response, string context)
