@@ -34,7 +34,7 @@ public partial class SmtpClient
                 finalResponse = line;
                 break;
             }
-            if (line.Length < 4 || line[3] == '-')
+            if (line.Length < 3 || (line.Length >= 4 && line[3] == '-'))
             {
                 continue;
             }
@@ -69,7 +69,7 @@ public partial class SmtpClient
                 finalResponse = line;
                 break;
             }
-            if (line.Length < 4 || line[3] == '-')
+            if (line.Length < 3 || (line.Length >= 4 && line[3] == '-'))
             {
                 continue;
             }
