@@ -31,6 +31,7 @@ public static class MsgReader
     private const uint RtfCompressedTag = 0x10090102;
     private const uint SenderNameTag = 0x0C1A001F;
     private const uint SenderEmailAddressTag = 0x0C1F001F;
+    private const uint SenderSmtpAddressTag = 0x5D01001F;
     private const uint SentRepresentingNameTag = 0x0042001F;
     private const uint SentRepresentingEmailAddressTag = 0x0065001F;
     private const uint MessageClassTag = 0x001A001F;
@@ -232,7 +233,9 @@ public static class MsgReader
         {
             message.SenderEmailAddress = senderEmail.GetString() ?? string.Empty;
         }
-        if (properties.TryGetValue(SmtpAddressTag, out MailApiProperty? senderSmtp))
+        // MsgWriter stores the sender's SMTP address under the recipient SMTP tag.
+        if (properties.TryGetValue(SenderSmtpAddressTag, out MailApiProperty? senderSmtp)
+            || properties.TryGetValue(SmtpAddressTag, out senderSmtp))
         {
             message.SenderSmtpAddress = senderSmtp.GetString() ?? string.Empty;
         }
