@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Archives;
 
@@ -462,7 +463,7 @@ public class NsfStorage : IDisposable
                 SenderName = note.Sender,
                 DeliveryTime = note.Date,
                 ClientSubmitTime = note.Date,
-                InternetMessageId = note.MessageId ?? $"NSFNOTE-{note.NoteId:X8}@{Environment.MachineName}.nsf.local"
+                InternetMessageId = note.MessageId ?? $"NSFNOTE-{note.NoteId:X8}-{FallbackIdHash(note)}@{Environment.MachineName}.nsf.local"
             };
 
             foreach (var rec in note.Recipients)
@@ -554,6 +555,13 @@ public class NsfStorage : IDisposable
         {
             return null;
         }
+    }
+
+    private static string FallbackIdHash(NsfNoteInfo note)
+    {
+        string key = $"{note.Subject}\n{note.SenderAddress}\n{note.Date?.Ticks}";
+        byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+        return Convert.ToHexString(hash, 0, 8);
     }
 
     public void Dispose()
