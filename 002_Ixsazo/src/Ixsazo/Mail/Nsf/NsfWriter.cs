@@ -306,6 +306,11 @@ public class NsfWriter : IDisposable
     {
         byte[] nameBytes = Encoding.UTF8.GetBytes(StringTable.fdh());
         byte[] contentBytes = Encoding.UTF8.GetBytes(content);
+        // Content past what the 16-bit length fields can describe is cut.
+        if (contentBytes.Length > ushort.MaxValue - 4)
+        {
+            contentBytes = contentBytes.AsSpan(0, ushort.MaxValue - 4).ToArray();
+        }
 
         // The four extra bytes are the segment marker and the content length written after the
         // name.
@@ -326,6 +331,11 @@ public class NsfWriter : IDisposable
         string filename = attachment.FileName ?? "attachment.bin";
         byte[] nameBytes = Encoding.UTF8.GetBytes(StringTable.fdd());
         byte[] fileData = attachment.Data ?? Array.Empty<byte>();
+        // Data past what the 16-bit item length can describe is cut.
+        if (fileData.Length > ushort.MaxValue - 32)
+        {
+            fileData = fileData.AsSpan(0, ushort.MaxValue - 32).ToArray();
+        }
 
         // The 32 covers the descriptor header written ahead of the file data.
         int totalValueLength = fileData.Length + 32;
