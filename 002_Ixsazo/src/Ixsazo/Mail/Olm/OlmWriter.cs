@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
 using Ixsazo.Mail.MailApi;
@@ -59,7 +60,7 @@ public class OlmWriter : IDisposable
         if (message == null) throw new ArgumentNullException(nameof(message));
         // A null path goes to "Inbox"; backslashes become slashes and outer slashes are removed,
         // so "\Inbox\Sub\" gives "Inbox/Sub".
-        var folder = (folderPath ?? "Inbox").Trim('/').Replace('\\', '/');
+        var folder = (folderPath ?? "Inbox").Replace('\\', '/').Trim('/');
         // The counter makes each entry name unique across all folders, so two messages in the same
         // folder never collide; e.g. the third message written becomes ".../Inbox/3.xml".
         var entryPath = $"Accounts/Account1/2021/1/{folder}/{_folderCounter}.xml";
@@ -85,11 +86,11 @@ public class OlmWriter : IDisposable
         // stored in the DateTime.
         if (message.ClientSubmitTime.HasValue)
             messageEl.Add(new XElement("sentOn",
-                message.ClientSubmitTime.Value.ToString("yyyy-MM-ddTHH:mm:ss")));
+                message.ClientSubmitTime.Value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)));
 
         if (message.DeliveryTime.HasValue)
             messageEl.Add(new XElement("receivedTime",
-                message.DeliveryTime.Value.ToString("yyyy-MM-ddTHH:mm:ss")));
+                message.DeliveryTime.Value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)));
         
         
         // Recipients
