@@ -237,11 +237,13 @@ public static class DataFileSplitter
     {
         DataFolder current = pst.RootFolder;
 
-        // If the target has a top-level container folder, use it as the root for the path.
+        // If the target has a top-level container folder, use it as the root for the path unless
+        // the path already starts with that folder.
         DataFolder splitBackup = current.GetSubFolder("Top of Outlook data file", true) ?? 
                                  current.GetSubFolder("Split Backup", true) ?? 
                                  current.GetSubFolder("Root - Mailbox", true);
-        if (splitBackup != null)
+        if (splitBackup != null &&
+            !(pathSegments.Count > 0 && string.Equals(pathSegments[0], splitBackup.DisplayName, StringComparison.OrdinalIgnoreCase)))
         {
             current = splitBackup;
         }
