@@ -151,17 +151,32 @@ namespace Ixsazo.Mail.Thunderbird
 
             // 以追加模式打开文件
             using (var fs = new FileStream(MboxFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-            using (var writer = new StreamWriter(fs, Encoding.UTF8))
+            using (var writer = new StreamWriter(fs, new UTF8Encoding(false)))
             {
                 // 写入 MBOX 分隔符行
                 writer.WriteLine($"{StringTable.exs()}{DateTime.UtcNow.ToString(StringTable.ext())}");
 
                 // 写入邮件内容
-                writer.WriteLine(emlContent.TrimEnd());
+                writer.WriteLine(EscapeFromLines(emlContent.TrimEnd()));
 
                 // 空行分隔
                 writer.WriteLine();
             }
+        }
+
+        /// <summary>
+        /// Prefixes lines that could be read as a marker, as MboxStorageWriter does.
+        /// </summary>
+        private static string EscapeFromLines(string content)
+        {
+            var lines = content.Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].StartsWith(StringTable.evh(), StringComparison.Ordinal)
+                    || lines[i].StartsWith(StringTable.fhd(), StringComparison.Ordinal))
+                    lines[i] = StringTable.fdg() + lines[i];
+            }
+            return string.Join("\n", lines);
         }
 
         public override string ToString()
