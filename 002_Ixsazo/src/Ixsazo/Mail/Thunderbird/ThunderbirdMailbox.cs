@@ -731,17 +731,23 @@ public class ThunderbirdMailbox : IDisposable
             {
                 if (File.Exists(folder.MboxFilePath))
                 {
-                    string tempPath = folder.MboxFilePath + ".compact_tmp";
+                    string tempPath = outputPath == null
+                        ? folder.MboxFilePath + ".compact_tmp"
+                        : Path.Combine(outputPath, Path.GetRelativePath(_rootPath, folder.MboxFilePath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
                     using (var archive = Mbox.MboxArchive.FromFile(folder.MboxFilePath))
                     {
                         archive.Compact(tempPath);
                     }
 
-                    File.Delete(folder.MboxFilePath);
-                    File.Move(tempPath, folder.MboxFilePath);
-                    // A fresh index stub is written only when none exists after the swap, and this
-                    // happens regardless of the GenerateMsfIndex option.
-                    EnsureMsfExists(folder.MboxFilePath);
+                    if (outputPath == null)
+                    {
+                        File.Delete(folder.MboxFilePath);
+                        File.Move(tempPath, folder.MboxFilePath);
+                        // A fresh index stub is written only when none exists after the swap, and this
+                        // happens regardless of the GenerateMsfIndex option.
+                        EnsureMsfExists(folder.MboxFilePath);
+                    }
                 }
             }
         }
