@@ -500,13 +500,12 @@ public partial class ImapClient : EmailClient, IImapClient
 			{
 				try
 				{
-					// Inside the try, cancellation is caught like any failure. A cancelled token
-					// then makes the Task.Delay in the retry throw, which stops the backup.
+					// Cancellation is not caught below, so it stops the backup.
 					token.ThrowIfCancellationRequested();
 					// Fetch the full message
 					OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 					pstFolder.AddMessage(msg);
-				} catch {
+				} catch when (!token.IsCancellationRequested) {
 					if (settings.RestoreConnection)
 					{
 						// Retry restore conection
@@ -517,7 +516,7 @@ public partial class ImapClient : EmailClient, IImapClient
 								OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 								pstFolder.AddMessage(msg);
 								break;
-							} catch {
+							} catch when (!token.IsCancellationRequested) {
 								// retry
 							}
 						}
