@@ -22,7 +22,11 @@ namespace Ixsazo.Mail.Clients.Imap
         /// <exception cref="ImapException">Server rejects login, TLS negotiation fails, or unexpected response.</exception>
         public async Task ConnectAndAuthenticateAsync(CancellationToken cancellationToken = default)
         {
-            if (IsConnected) return;
+            if (IsConnected && authenticated) return;
+
+            // a connection whose login failed is dropped, so that the login starts again
+            if (IsConnected) Disconnect();
+            authenticated = false;
 
             // greeting
             await ConnectAsync(cancellationToken).ConfigureAwait(false);
@@ -36,6 +40,7 @@ namespace Ixsazo.Mail.Clients.Imap
             if (SecurityOptions == Clients.SecurityOptions.SSLExplicit ||
                 SecurityOptions == Clients.SecurityOptions.Auto)
             {
+                bool tlsStarted = false;
                 try
                 {
                     string tag = NextTag();
@@ -43,13 +48,18 @@ namespace Ixsazo.Mail.Clients.Imap
                     var (_, tagResponse) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
                     if (tagResponse.StartsWith(ImapCommands.OK, StringComparison.OrdinalIgnoreCase))
                     {
+                        tlsStarted = true;
                         await UpgradeToTlsAsync(cancellationToken).ConfigureAwait(false);
+                    }
+                    else if (SecurityOptions == Clients.SecurityOptions.SSLExplicit)
+                    {
+                        CheckTaggedStatus(tagResponse, "STARTTLS", tag);
                     }
                 }
                 catch
                 {
                     // fall through — server may not support STARTTLS
-                    if (SecurityOptions == Clients.SecurityOptions.SSLExplicit) throw;
+                    if (SecurityOptions == Clients.SecurityOptions.SSLExplicit || tlsStarted) throw;
                 }
             }
 
@@ -75,6 +85,8 @@ namespace Ixsazo.Mail.Clients.Imap
                 var (_, resp) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
                 CheckTaggedStatus(resp, ImapCommands.OK, tag);
             }
+
+            authenticated = true;
         }
 
         /// <summary>
