@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Archives;
 using Ixsazo.Mail.Common;
@@ -70,6 +71,29 @@ public sealed class ArchiveTests : IDisposable
         var inboxAgain = second.RootFolder.GetSubFolder("Inbox");
         Assert.Equal("First", Assert.Single(inboxAgain.GetMessages()).Subject);
         Assert.Equal("Second", Assert.Single(inboxAgain.GetSubFolder("Sub").GetMessages()).Subject);
+    }
+
+    [Fact]
+    public void F2_OlmFolderPathWithBackslashesAndDatesUnderAnotherCalendar()
+    {
+        var message = Message("Back");
+        message.DeliveryTime = new DateTime(2024, 3, 15, 10, 30, 0);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            using var writer = new OlmWriter(P("b.olm"));
+            writer.AddMessage("\\Inbox\\Sub\\", message);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        using var archive = OlmArchive.FromFile(P("b.olm"));
+        var sub = Assert.Single(Assert.Single(archive.FolderHierarchy).SubFolders);
+        Assert.Equal("Inbox/Sub", sub.Path);
+        Assert.Equal(message.DeliveryTime, Assert.Single(sub.EnumerateMapiMessages()).DeliveryTime);
     }
 
     [Fact]

@@ -128,6 +128,8 @@ public class ImapTests : IClassFixture<DovecotServer>
         client.Password = "wrong";
         var error = await Assert.ThrowsAsync<ImapException>(() => client.ConnectAndAuthenticateAsync());
         Assert.Equal(ImapStatusCode.No, error.StatusCode);
+        // The socket stays open after the refusal; a second try must log in again, not pass.
+        await Assert.ThrowsAsync<ImapException>(() => client.ConnectAndAuthenticateAsync());
     }
 
     [Fact]

@@ -84,6 +84,21 @@ public class MboxTests : IDisposable
     }
 
     [Fact]
+    public void F1_ReadingAStreamThatCannotSeekGoesOnAfterTheFirstMessage()
+    {
+        var packed = new MemoryStream();
+        using (var gzip = new GZipStream(packed, CompressionMode.Compress, true))
+            gzip.Write(File.ReadAllBytes(WriteThree()));
+        packed.Position = 0;
+
+        using var reader = new MboxReader(new GZipStream(packed, CompressionMode.Decompress));
+        Assert.Equal("body one", reader.ReadNextMessage()!.Body.Trim());
+        var rest = reader.ReadMessages().ToList();
+        Assert.Equal(2, rest.Count);
+        Assert.Equal("body three", rest[1].Body.Trim());
+    }
+
+    [Fact]
     public void F1_SplitIntoFilesKeepsWholeMessages()
     {
         // With the stand-in the chunk number format is a token, so every chunk gets the same
@@ -121,6 +136,23 @@ public class MboxTests : IDisposable
         var inbox = pst.RootFolder.GetSubFolder("Thunderbird Archive", true)!.GetSubFolder("Inbox", true)!;
         Assert.Equal("alpha text", Assert.Single(inbox.GetMessages()).Body.Trim());
         Assert.Equal(2, inbox.GetSubFolder("Work", true)!.ContentCount);
+    }
+
+    [Fact]
+    public void F5_CompactToAnOutputPathLeavesTheMailboxAndAddEmlWritesNoByteOrderMark()
+    {
+        using var mailbox = ThunderbirdMailbox.Create(P("Mail"));
+        mailbox.CreateFolder("Inbox/Work");
+        mailbox.AddMessage("Inbox/Work", Msg("two", "beta text"));
+        byte[] before = File.ReadAllBytes(P("Mail/Inbox.sbd/Work"));
+
+        mailbox.Compact(P("compacted"));
+        Assert.True(File.Exists(P("compacted/Inbox.sbd/Work")));
+        Assert.Equal(before, File.ReadAllBytes(P("Mail/Inbox.sbd/Work")));
+
+        var inbox = mailbox.GetFolder("Inbox")!;
+        inbox.AddEml("Subject: plain\r\n\r\nbody");
+        Assert.NotEqual(0xEF, File.ReadAllBytes(inbox.MboxFilePath)[0]);
     }
 
     [Fact]

@@ -230,6 +230,26 @@ public sealed class PstTests : IDisposable
     }
 
     [Fact]
+    public void P4_SplitKeepsAFolderUnderTheTopContainerInOnePlace()
+    {
+        string path = Path.Combine(dir, "top.pst");
+        using (var pst = OutlookDataFile.Create(path))
+        {
+            DataFolder work = pst.RootFolder.AddSubFolder("Top of Outlook data file").AddSubFolder("Work");
+            work.AddMessage(new OutlookMessage("a@example.com", "b@example.com", "One", "text"));
+            work.AddMessage(new OutlookMessage("a@example.com", "b@example.com", "Two", "text"));
+        }
+
+        string part;
+        using (var pst = OutlookDataFile.FromFile(path, false))
+            part = Assert.Single(pst.SplitInto(1, Path.Combine(dir, "parts")));
+        using var split = OutlookDataFile.FromFile(part, false);
+        DataFolder top = split.RootFolder.GetSubFolder("Top of Outlook data file");
+        Assert.Equal(2, top.GetSubFolder("Work").GetMessages().Count);
+        Assert.Null(top.GetSubFolder("Top of Outlook data file"));
+    }
+
+    [Fact]
     public void P5_ContactsCalendarAndMessagesExport()
     {
         using var pst = OutlookDataFile.FromFile(BuildSample(), false);
@@ -271,6 +291,16 @@ public sealed class PstTests : IDisposable
 
         var back = PropertyContextReader.ReadProperties(pages, nid => large.Single(v => v.Key == nid).Value);
         Assert.Equal(props.Select(p => (byte[])p.Value), props.Select(p => (byte[])back[p.Tag].Value));
+    }
+
+    [Fact]
+    public void AccentedEightBitTextAndADoubleKeepTheirValues()
+    {
+        // The serializer stores a double, which has no case of its own, as text.
+        var props = new List<MailApiProperty> { new(0x3001001E, "Grüße aus Köln"), new(0x60000005, 2.5) };
+        var back = PropertyContextReader.ReadProperties(PropertyContextSerializer.SerializeProperties(props), null);
+        Assert.Equal("Grüße aus Köln", back[0x3001001F].GetString());
+        Assert.Equal(2.5, back[0x60000005].GetDouble());
     }
 
     [Theory]

@@ -17,7 +17,8 @@ namespace Tests;
 /// <summary>
 /// Debian's aiosmtpd on a free 127.0.0.1 port, run by a controller script of the tests: AUTH
 /// (user/secret) is required, STARTTLS uses a certificate made by openssl, "refused@" recipients
-/// get 550, and each message is written to a folder with its envelope recipients and TLS state.
+/// get 550, a client that says EHLO as "bare.…" gets a last reply line of the code alone, and each
+/// message is written to a folder with its envelope recipients and TLS state.
 /// </summary>
 public sealed class SmtpServerFixture : IDisposable
 {
@@ -34,6 +35,12 @@ public sealed class SmtpServerFixture : IDisposable
                     return '550 5.1.1 No such user'
                 envelope.rcpt_tos.append(address)
                 return '250 OK'
+
+            async def handle_EHLO(self, server, session, envelope, hostname, responses):
+                session.host_name = hostname
+                if hostname.startswith('bare.'):
+                    responses[-1] = '250'
+                return responses
 
             async def handle_DATA(self, server, session, envelope):
                 name = os.path.join(folder, '%d.eml' % len(os.listdir(folder)))
@@ -159,6 +166,19 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
         Assert.Equal("Numbers attached.\r\n.hidden dot", received.Body);
         Assert.Equal(new byte[] { 9, 8, 7 }, Assert.Single(received.Attachments).Data);
         Assert.Same(message, Assert.Single(sent));
+    }
+
+    [Fact]
+    public void N1_ReplyOfTheCodeAloneEndsTheReply()
+    {
+        // The server ends its EHLO reply with a line of the code alone.
+        using var client = _server.Client();
+        client.ClientHostName = "bare.corp.lan";
+        client.Timeout = 5000;
+
+        client.Send(new MailMessage("alice@corp.lan", "bob@corp.lan", "Bare", "Code only."));
+
+        Assert.Single(_server.Received("Bare"));
     }
 
     [Fact]
