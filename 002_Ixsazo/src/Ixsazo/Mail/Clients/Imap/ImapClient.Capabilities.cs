@@ -22,9 +22,8 @@ namespace Ixsazo.Mail.Clients.Imap
 		/// <returns>The supported capabilities.</returns>
 		public async Task<string[]> GetCapabilitiesAsync(CancellationToken cancellationToken)
 		{
-			// Responses still waiting are read off first, so the tagged reply read below belongs
-			// to this command.
-			await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+			// Connects and logs in first when there is no authenticated session yet.
+			await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
 			string tag = NextTag();
 			await SendLineAsync(tag + StringTable.fyb()).ConfigureAwait(false);
 			var (lines, status) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);

@@ -8,9 +8,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     public async Task<string> FetchRawEmlByUidAsync(string uid,
         CancellationToken cancellationToken = default)
     {
-        // Pending server lines are drained first so that leftover untagged output from an earlier
-        // command is not read as part of this command's reply.
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        // Connects and logs in first when there is no authenticated session yet.
+        await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
         // A per-message fetch works only on a selected folder, so a default folder is selected
         // when none is current yet.
         if (string.IsNullOrEmpty(CurrentFolder))
@@ -28,7 +27,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     public async Task<ImapFolderCollection> GetFoldersAsync(string? referenceName = null,
         CancellationToken cancellationToken = default)
     {
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
         // With no reference name a fixed argument is sent; otherwise the name is wrapped on both
         // sides by the same delimiter.
         string arg = string.IsNullOrEmpty(referenceName) ? StringTable.fyn() : (StringTable.fdw() + referenceName + StringTable.fdw());
@@ -74,7 +73,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
-        await DrainResponsesAsync(cancellationToken).ConfigureAwait(false);
+        await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
         string text = NextTag();
         string command = text + StringTable.fya();
         await SendLineAsync(command).ConfigureAwait(false);

@@ -140,7 +140,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     {
         try
         {
-            await DrainResponsesAsync(token);
+            await EnsureAuthenticatedAsync(token);
             return true;
         }
         catch
@@ -167,7 +167,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <param name="token">Cancellation token to cancel the operation.</param>
     public async Task NoopAsync(CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine(tag + StringTable.fya());
         var (_, status) = await ReadTaggedResponseAsync(tag);
@@ -209,7 +209,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <returns>An array of supported capability keywords.</returns>
     public async Task<string[]> ClientCapabilitiesAsync(CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fyb()}");
         var (lines, status) = await ReadTaggedResponseAsync(tag);
@@ -296,7 +296,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         authenticated = true;
     }
 
-    private async Task DrainResponsesAsync(CancellationToken token = default)
+    private async Task EnsureAuthenticatedAsync(CancellationToken token = default)
     {
         if (IsConnected && authenticated)
         {
@@ -397,7 +397,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <returns>A collection of mailbox folders.</returns>
     public async Task<ImapFolderCollection> ListFoldersAsync(string? parentFolder = null, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string listArg = string.IsNullOrEmpty(parentFolder) ? StringTable.fyn() : StringTable.fdw() + EscapeQuoted(parentFolder) + StringTable.fdw();
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fyo()}{listArg}{StringTable.fyp()}");
@@ -476,7 +476,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <param name="token">Optional cancellation token to cancel the asynchronous operation.</param>
     public async Task UnselectFolderAsync(bool doNotExpunge = false, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fyw()}");
         var (_, status) = await ReadTaggedResponseAsync(tag);
@@ -518,7 +518,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     {
         try
         {
-            await DrainResponsesAsync(token);
+            await EnsureAuthenticatedAsync(token);
             string tag = NextTag();
             SendLine($"{tag}{StringTable.fyx()}{EscapeQuoted(folderName)}{StringTable.fdw()}");
             var (lines, status) = await ReadTaggedResponseAsync(tag);
@@ -550,7 +550,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <param name="token">Optional cancellation token to cancel the asynchronous operation.</param>
     public async Task CreateFolderAsync(string folderName, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fyy()}{EscapeQuoted(folderName)}{StringTable.fdw()}");
         var (_, status) = await ReadTaggedResponseAsync(tag);
@@ -577,7 +577,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <param name="token">Optional cancellation token to cancel the asynchronous operation.</param>
     public async Task DeleteFolderAsync(string folderName, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fza()}{EscapeQuoted(folderName)}{StringTable.fdw()}");
         var (_, status) = await ReadTaggedResponseAsync(tag);
@@ -644,7 +644,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <returns>An <see cref="ImapFolder"/> containing folder stats.</returns>
     public async Task<ImapFolder> GetFolderInfoAsync(string folderName, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         string tag = NextTag();
         SendLine($"{tag}{StringTable.fzf()}{EscapeQuoted(folderName)}{StringTable.fzg()}");
         var (lines, status) = await ReadTaggedResponseAsync(tag);
@@ -941,7 +941,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
     /// <returns>The raw EML string.</returns>
     public async Task<string> FetchRawEmlAsync(string uniqueId, CancellationToken token = default)
     {
-        await DrainResponsesAsync(token);
+        await EnsureAuthenticatedAsync(token);
         if (string.IsNullOrEmpty(CurrentFolder))
         {
             await SelectFolderAsync(StringTable.fzo(), false, token);
