@@ -58,7 +58,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
             foreach (var message in messages)
             {
-                // first try/catch clause
                 bool firstTryFailed = false;
                 // A failure of the fetch or the store only marks the message for retry;
                 // cancellation reaches the caller.
@@ -144,7 +143,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
         await SendLineAsync(messageText).ConfigureAwait(false);
 
-        var (untagged, result) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
+        var (_, result) = await ReadTaggedResponseAsync(tag).ConfigureAwait(false);
 
         CheckTaggedStatus(result, Constants.ErrorAppendFailed + folderPath, tag);
 
