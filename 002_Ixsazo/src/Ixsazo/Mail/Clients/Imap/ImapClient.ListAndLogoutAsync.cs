@@ -16,12 +16,12 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             await SelectFolderAsync(StringTable.fzo(), false, cancellationToken).ConfigureAwait(false);
         // Each command gets a fresh tag so its tagged completion can be told apart from other
         // replies.
-        string text = NextTag();
-        string command = text + StringTable.gaf() + uid + StringTable.gam();
+        string tag = NextTag();
+        string command = tag + StringTable.gaf() + uid + StringTable.gam();
         await SendLineAsync(command).ConfigureAwait(false);
         // The message comes back as a literal, so it is read as a block until the tagged line that
         // matches this command's tag.
-        return await ReadLiteralResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
+        return await ReadLiteralResponseAsync(tag).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     public async Task<ImapFolderCollection> GetFoldersAsync(string? referenceName = null,
@@ -31,26 +31,25 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         // With no reference name a fixed argument is sent; otherwise the name is wrapped on both
         // sides by the same delimiter.
         string arg = string.IsNullOrEmpty(referenceName) ? StringTable.fyn() : (StringTable.fdw() + referenceName + StringTable.fdw());
-        string text = NextTag();
-        string command = text + StringTable.fyo() + arg + StringTable.fyp();
+        string tag = NextTag();
+        string command = tag + StringTable.fyo() + arg + StringTable.fyp();
         await SendLineAsync(command).ConfigureAwait(false);
-        var tuple = await ReadTaggedResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
-        List<string> item = tuple.Item1;
-        CheckTaggedStatus(tuple.Item2, StringTable.fxh(), text);
-        ImapFolderCollection imapFolderCollection = new ImapFolderCollection();
-        foreach (string item2 in item)
+        var (lines, status) = await ReadTaggedResponseAsync(tag).ConfigureAwait(continueOnCapturedContext: false);
+        CheckTaggedStatus(status, StringTable.fxh(), tag);
+        ImapFolderCollection folders = new ImapFolderCollection();
+        foreach (string line in lines)
         {
-            if (item2.StartsWith(StringTable.fyq(), StringComparison.OrdinalIgnoreCase))
+            if (line.StartsWith(StringTable.fyq(), StringComparison.OrdinalIgnoreCase))
             {
-                ImapFolder imapFolder = ParseFolderListLine(item2);
+                ImapFolder folder = ParseFolderListLine(line);
                 // Lines that ParseFolderListLine cannot turn into a folder come back null and are
                 // skipped, not added.
-                if (imapFolder != null)
-                    imapFolderCollection.Add(imapFolder);
+                if (folder != null)
+                    folders.Add(folder);
             }
         }
 
-        return imapFolderCollection;
+        return folders;
     }
     
     public async Task<ImapMessageInfoCollection> FetchMessagesInfoAsync(string? folderName = null,
@@ -62,22 +61,21 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             await SelectFolderAsync(folderName, false, cancellationToken).ConfigureAwait(false);
         else if (string.IsNullOrEmpty(CurrentFolder))
             await SelectFolderAsync(StringTable.fzo(), false, cancellationToken).ConfigureAwait(false);
-        string text = NextTag();
-        string command = text + StringTable.gaa();
+        string tag = NextTag();
+        string command = tag + StringTable.gaa();
         await SendLineAsync(command).ConfigureAwait(false);
-        var tuple = await ReadTaggedResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
-        List<string> item = tuple.Item1;
-        CheckTaggedStatus(tuple.Item2, StringTable.gab(), text);
-        return ParseMessageInfos(item);
+        var (lines, status) = await ReadTaggedResponseAsync(tag).ConfigureAwait(continueOnCapturedContext: false);
+        CheckTaggedStatus(status, StringTable.gab(), tag);
+        return ParseMessageInfos(lines);
     }
 
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
-        string text = NextTag();
-        string command = text + StringTable.fya();
+        string tag = NextTag();
+        string command = tag + StringTable.fya();
         await SendLineAsync(command).ConfigureAwait(false);
-        var tuple = await ReadTaggedResponseAsync(text).ConfigureAwait(continueOnCapturedContext: false);
-        CheckTaggedStatus(tuple.Item2, StringTable.fwj(), text);
+        var (_, status) = await ReadTaggedResponseAsync(tag).ConfigureAwait(continueOnCapturedContext: false);
+        CheckTaggedStatus(status, StringTable.fwj(), tag);
     }
 }
