@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Ixsazo.Mail.Clients.Imap
 {
-    /// <summary>Result of a batch APPEND operation (<see cref="OutlookMailStore.AppendMessages"/>).</summary>
+    /// <summary>Result of a batch APPEND operation (<see cref="ImapClient.AppendMessages"/>).</summary>
     public class AppendMessagesResult
     {
         /// <summary>

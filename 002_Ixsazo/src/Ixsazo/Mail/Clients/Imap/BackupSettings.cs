@@ -6,7 +6,7 @@ namespace Ixsazo.Mail.Clients.Imap
     public class BackupSettings
     {
         /// <summary>
-        /// Important property to get the default setting to configure a custom <see cref="BackupSettings"/> data. Use it in <see cref="IMailStore.Backup(string, BackupSettings)"/> method.
+        /// Important property to get the default setting to configure a custom <see cref="BackupSettings"/> data. Use it in <see cref="ImapClient.Backup"/> method.
         /// </summary>
         public static BackupSettings Default => new();
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Ixsazo.Mail.Clients.Imap
 {
-    /// <summary>Event arguments carried by <see cref="ImapClient.MessageAdded"/> and <see cref="ImapClient.MessageRemoved"/> events.</summary>
+    /// <summary>Event arguments that report messages added to or removed from a monitored folder.</summary>
     public class ImapMonitoringEventArgs : EventArgs
     {
         /// <summary>The folder name associated with this event.</summary>
