@@ -232,7 +232,7 @@ namespace Ixsazo.Mail.Clients.Graph
         public async Task DeleteFolderAsync(string folderId, CancellationToken token = default)
         {
             string url = BaseUserPath + "/mailFolders/" + Uri.EscapeDataString(folderId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public List<GraphMessageInfo> ListMessages(string folderId, int top = 50)
         {
@@ -457,7 +457,7 @@ namespace Ixsazo.Mail.Clients.Graph
         public async Task DeleteMessageAsync(string messageId, CancellationToken token = default)
         {
             string url = BaseUserPath + "/messages/" + Uri.EscapeDataString(messageId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public void SendMail(MailMessage message, bool saveToSentItems = true)
         {
@@ -566,7 +566,7 @@ namespace Ixsazo.Mail.Clients.Graph
         {
             string url = BaseUserPath + "/messages/" + Uri.EscapeDataString(messageId) +
                          "/attachments/" + Uri.EscapeDataString(attachmentId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public async Task<GraphAttachmentInfo> UploadLargeAttachmentAsync(string messageId, string fileName,
             Stream fileStream, string contentType = "application/octet-stream",
@@ -736,7 +736,7 @@ namespace Ixsazo.Mail.Clients.Graph
         public async Task DeleteContactAsync(string contactId, CancellationToken token = default)
         {
             string url = BaseUserPath + "/contacts/" + Uri.EscapeDataString(contactId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public List<GraphEventInfo> ListEvents(int top = 50)
         {
@@ -772,7 +772,7 @@ namespace Ixsazo.Mail.Clients.Graph
             // Deletion goes through the calendar/events path, while creating and listing use
             // /events.
             string url = BaseUserPath + "/calendar/events/" + Uri.EscapeDataString(eventId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public List<GraphTaskInfo> ListTasks(string taskListId = null, int top = 50)
         {
@@ -872,7 +872,7 @@ namespace Ixsazo.Mail.Clients.Graph
             else
                 url = BaseUserPath + "/outlook/taskLists/" + Uri.EscapeDataString(taskListId) + "/tasks/" +
                       Uri.EscapeDataString(taskId);
-            await DeleteJsonAsync(url, token).ConfigureAwait(false);
+            await DeleteAsync(url, token).ConfigureAwait(false);
         }
         public GraphDeltaResult SyncFolder(string folderId, string deltaToken = null)
         {
