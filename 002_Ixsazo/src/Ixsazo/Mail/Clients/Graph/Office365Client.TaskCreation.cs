@@ -49,12 +49,12 @@ public partial class Office365Client : IOffice365Client, IDisposable
     };
     var requestBody = JsonSerializer.Serialize(payload);
     var document = await this.PostJsonAsync(taskUrl, requestBody, cancellationToken).ConfigureAwait(false);
-    var doc = document.RootElement;
+    var root = document.RootElement;
     // Only Id comes from the server reply. Title, Status and Importance repeat the values that
     // were sent. If "id" is missing or JSON null, the same fallback string is used in both cases.
     return new GraphTaskInfo
     {
-        Id = doc.TryGetProperty(StringTable.gcr(), out var idProp) ? idProp.GetString() ?? StringTable.etx() : StringTable.etx(),
+        Id = root.TryGetProperty(StringTable.gcr(), out var idProp) ? idProp.GetString() ?? StringTable.etx() : StringTable.etx(),
         Title = task.Subject,
         Status = payload.status,
         Importance = payload.importance

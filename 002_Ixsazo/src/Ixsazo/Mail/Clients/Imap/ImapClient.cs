@@ -341,8 +341,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
         if (TokenProvider != null && !string.IsNullOrEmpty(Username))
         {
-            string token_val = await TokenProvider.GetAccessTokenAsync(false, token);
-            string oauthString = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{StringTable.fvx()}{Username}{StringTable.fyi()}{token_val}{StringTable.fvz()}"));
+            string accessToken = await TokenProvider.GetAccessTokenAsync(false, token);
+            string oauthString = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{StringTable.fvx()}{Username}{StringTable.fyi()}{accessToken}{StringTable.fvz()}"));
             string tag = NextTag();
             SendLine($"{tag}{StringTable.fyj()}{oauthString}");
             var (_, status) = await ReadTaggedResponseAsync(tag);
