@@ -310,9 +310,9 @@ public sealed class PstTests : IDisposable
     {
         byte[] plain = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
         byte[] data = (byte[])plain.Clone();
-        Permuter.bta(data, 0, data.Length, type, false, 0x1234);
+        Permuter.CryptBlock(data, 0, data.Length, type, false, 0x1234);
         Assert.NotEqual(plain, data);
-        Permuter.bta(data, 0, data.Length, type, true, 0x1234);
+        Permuter.CryptBlock(data, 0, data.Length, type, true, 0x1234);
         Assert.Equal(plain, data);
 
 

@@ -73,7 +73,7 @@ internal static class Permuter
 	/// Encodes or decodes count bytes of data in place. Cyclic encoding uses the low 32 bits of
 	/// the block id as its key; it is its own inverse.
 	/// </summary>
-	public static void bta(byte[] data, int offset, int count, PstEncryptionType type, bool decode, ulong blockId = 0)
+	public static void CryptBlock(byte[] data, int offset, int count, PstEncryptionType type, bool decode, ulong blockId = 0)
 	{
 		if (data == null) throw new ArgumentNullException(nameof(data));
 		if (offset < 0 || count < 0 || offset + count > data.Length) throw new ArgumentOutOfRangeException(nameof(count));

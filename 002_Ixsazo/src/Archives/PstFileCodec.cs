@@ -546,7 +546,7 @@ namespace Archives
                 // The block is permuted on a clone, so the caller's array, which may be shared,
                 // keeps its plain bytes.
                 encoded = (byte[])data.Clone();
-                Permuter.bta(encoded, 0, encoded.Length, EncryptionType, false, bid);
+                Permuter.CryptBlock(encoded, 0, encoded.Length, EncryptionType, false, bid);
             }
             else
             {
@@ -1937,7 +1937,7 @@ namespace Archives
                                 stream.Position = (long)child.Offset;
                                 byte[] childData = new byte[child.Size];
                                 stream.ReadExactly(childData, 0, child.Size);
-                                Permuter.bta(childData, 0, childData.Length, header.EncryptionType, true, childBid);
+                                Permuter.CryptBlock(childData, 0, childData.Length, header.EncryptionType, true, childBid);
                                 result.Add(childData);
                             }
                         }
@@ -1962,7 +1962,7 @@ namespace Archives
                 // blocks are never encoded.
                 if ((bid & 2) == 0)
                 {
-                    Permuter.bta(data, 0, data.Length, header.EncryptionType, true, bid);
+                    Permuter.CryptBlock(data, 0, data.Length, header.EncryptionType, true, bid);
                 }
                 result.Add(data);
                 return result;

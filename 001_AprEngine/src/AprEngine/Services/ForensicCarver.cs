@@ -79,7 +79,7 @@ namespace AprEngine.Services
             foreach (var type in new[] { PstEncryptionType.None, PstEncryptionType.Permute, PstEncryptionType.Cyclic })
             {
                 var plain = (byte[])data.Clone();
-                Permuter.bta(plain, 0, plain.Length, type, true, bid);
+                Permuter.CryptBlock(plain, 0, plain.Length, type, true, bid);
                 if (Crc32.ComputeCrc32(plain, 0, plain.Length, 0u) == crc) return plain;
             }
             return null;
