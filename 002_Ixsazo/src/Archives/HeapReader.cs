@@ -7,22 +7,32 @@ namespace Archives;
 
 internal class HeapReader
 {
-	private ushort heapSize;
+	private ushort pageMapOffset;
+
+	private byte heapSignature;
 
 	private byte clientSignature;
 
-	private byte fillLevel;
-
 	private uint rootHid;
 
-	public ushort GetHeapSize()
+	public ushort GetPageMapOffset()
 	{
-		return heapSize;
+		return pageMapOffset;
 	}
 
-	private void SetHeapSize(ushort value)
+	private void SetPageMapOffset(ushort value)
 	{
-		heapSize = value;
+		pageMapOffset = value;
+	}
+
+	public byte GetHeapSignature()
+	{
+		return heapSignature;
+	}
+
+	private void SetHeapSignature(byte value)
+	{
+		heapSignature = value;
 	}
 
 	public byte GetClientSignature()
@@ -33,16 +43,6 @@ internal class HeapReader
 	private void SetClientSignature(byte value)
 	{
 		clientSignature = value;
-	}
-
-	public byte GetFillLevel()
-	{
-		return fillLevel;
-	}
-
-	private void SetFillLevel(byte value)
-	{
-		fillLevel = value;
 	}
 
 	public uint GetRootHid()
@@ -85,13 +85,13 @@ internal class HeapReader
 	private void ParsePages()
 	{
 		byte[] header = pages[0];
-		SetHeapSize(BitConverter.ToUInt16(header, 0));
-		SetClientSignature(header[2]);
-		SetFillLevel(header[3]);
+		SetPageMapOffset(BitConverter.ToUInt16(header, 0));
+		SetHeapSignature(header[2]);
+		SetClientSignature(header[3]);
 		SetRootHid(BitConverter.ToUInt32(header, 4));
-		if (GetClientSignature() != 236)
+		if (GetHeapSignature() != 236)
 		{
-			throw new InvalidDataException($"Invalid page type signature 0x{GetClientSignature():X2}, expected 0x{(byte)236:X2}");
+			throw new InvalidDataException($"Invalid page type signature 0x{GetHeapSignature():X2}, expected 0x{(byte)236:X2}");
 		}
 		int i = 0;
 		for (int count = pages.Count; i < count; i++)
