@@ -450,15 +450,15 @@ namespace Archives
             if (stream.Length < 271360L)
                 stream.SetLength(271360L);
 
-            header.NodeBTreeRoot = (ulong)stream.Length;
-            header.BlockBTreeRoot = 17408UL;
-            header.FreeMapOffset = 235264UL;
-            header.UnusedMapOffset = bbtRootBid;
-            header.UnusedMapSize = bbtRootOffset;
-            header.PageMapOffset = nbtRootBid;
-            header.PageMapSize = nbtRootOffset;
+            header.FileEof = (ulong)stream.Length;
+            header.LastAMapOffset = 17408UL;
+            header.AMapFreeBytes = 235264UL;
+            header.BlockBTreeRootBid = bbtRootBid;
+            header.BlockBTreeRootOffset = bbtRootOffset;
+            header.NodeBTreeRootBid = nbtRootBid;
+            header.NodeBTreeRootOffset = nbtRootOffset;
             // Records the next unused BID, counting the pages the index trees just took.
-            header.DataOffset = bidIndex + 4;
+            header.NextBlockId = bidIndex + 4;
             // The header goes last, because it depends on the index roots and the final length.
             header.Write(stream);
 
@@ -491,7 +491,7 @@ namespace Archives
 
             // The node index is walked only when its recorded value is non-zero and lies inside
             // the stream. Anything else falls straight through to the default tree.
-            if (header.PageMapSize > 0 && header.PageMapSize < (ulong)stream.Length)
+            if (header.NodeBTreeRootOffset > 0 && header.NodeBTreeRootOffset < (ulong)stream.Length)
             {
                 var folder = ReadFolders(stream, header);
                 // A null result from ReadFolders also falls back. Exceptions thrown there are
@@ -1188,11 +1188,10 @@ namespace Archives
             try
             {
                 context.unicode = context.header.IsUnicodeFormat;
-                // The block index root is taken from UnusedMapSize and the node index root from
-                // PageMapSize. WriteFile stores the B-tree root offsets in these header fields, so
-                // reader and writer must stay paired.
-                context.blocks = ReadBlockIndex(context.stream, context.header.UnusedMapSize, context.unicode);
-                context.nodeList = ReadNodeIndex(context.stream, context.header.PageMapSize, context.unicode);
+                // The block index root is taken from BlockBTreeRootOffset and the node index root
+                // from NodeBTreeRootOffset, the B-tree root offsets WriteFile stores in the header.
+                context.blocks = ReadBlockIndex(context.stream, context.header.BlockBTreeRootOffset, context.unicode);
+                context.nodeList = ReadNodeIndex(context.stream, context.header.NodeBTreeRootOffset, context.unicode);
                 context.nodesByNid = new Dictionary<uint, NodeIndexEntry>();
                 // Duplicate NIDs in the node index keep the last entry in this map. nodeList still
                 // holds every entry for the orphan pass.

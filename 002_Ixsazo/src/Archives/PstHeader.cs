@@ -21,16 +21,16 @@ namespace Archives
         public byte ClientPlatform { get; set; } = 1;
         public byte PlatformVersion { get; set; } = 1;
         public Ixsazo.Mail.Common.PstEncryptionType EncryptionType { get; set; } = Ixsazo.Mail.Common.PstEncryptionType.Permute;
-        public ulong NodeBTreeRoot { get; set; }
-        public ulong BlockBTreeRoot { get; set; } = 17408;
-        public ulong FreeMapOffset { get; set; } = 235328;
-        public ulong FreeMapSize { get; set; }
-        public ulong PageMapOffset { get; set; }
-        public ulong PageMapSize { get; set; }
-        public ulong UnusedMapOffset { get; set; }
-        public ulong UnusedMapSize { get; set; }
-        public byte IndexDepth { get; set; } = 2;
-        public ulong DataOffset { get; set; } = 164;
+        public ulong FileEof { get; set; }
+        public ulong LastAMapOffset { get; set; } = 17408;
+        public ulong AMapFreeBytes { get; set; } = 235328;
+        public ulong PMapFreeBytes { get; set; }
+        public ulong NodeBTreeRootBid { get; set; }
+        public ulong NodeBTreeRootOffset { get; set; }
+        public ulong BlockBTreeRootBid { get; set; }
+        public ulong BlockBTreeRootOffset { get; set; }
+        public byte AMapValid { get; set; } = 2;
+        public ulong NextBlockId { get; set; } = 164;
         public uint TailChecksum { get; set; }
 
         // version checker
@@ -48,8 +48,8 @@ namespace Archives
             header.ClientPlatform = 0x01;
             header.PlatformVersion = 0x01;
             header.EncryptionType = encryption;
-            header.BlockBTreeRoot = 17408;
-            header.IndexDepth = 2;
+            header.LastAMapOffset = 17408;
+            header.AMapValid = 2;
             return header;
         }
 
@@ -78,20 +78,20 @@ namespace Archives
 
             if (header.IsUnicodeFormat)
             {
-                header.NodeBTreeRoot = BitConverter.ToUInt64(buffer, 184);
-                header.BlockBTreeRoot = BitConverter.ToUInt64(buffer, 192);
-                header.FreeMapOffset = BitConverter.ToUInt64(buffer, 200);
-                header.FreeMapSize = BitConverter.ToUInt64(buffer, 208);
-                header.PageMapOffset = BitConverter.ToUInt64(buffer, 216);
-                header.PageMapSize = BitConverter.ToUInt64(buffer, 224);
-                header.UnusedMapOffset = BitConverter.ToUInt64(buffer, 232);
-                header.UnusedMapSize = BitConverter.ToUInt64(buffer, 240);
-                header.IndexDepth = buffer[248];
+                header.FileEof = BitConverter.ToUInt64(buffer, 184);
+                header.LastAMapOffset = BitConverter.ToUInt64(buffer, 192);
+                header.AMapFreeBytes = BitConverter.ToUInt64(buffer, 200);
+                header.PMapFreeBytes = BitConverter.ToUInt64(buffer, 208);
+                header.NodeBTreeRootBid = BitConverter.ToUInt64(buffer, 216);
+                header.NodeBTreeRootOffset = BitConverter.ToUInt64(buffer, 224);
+                header.BlockBTreeRootBid = BitConverter.ToUInt64(buffer, 232);
+                header.BlockBTreeRootOffset = BitConverter.ToUInt64(buffer, 240);
+                header.AMapValid = buffer[248];
 
                 if (read >= UnicodeHeaderSize)
                 {
                     header.EncryptionType = (Ixsazo.Mail.Common.PstEncryptionType)buffer[0x201];
-                    header.DataOffset = BitConverter.ToUInt64(buffer, 0x204);
+                    header.NextBlockId = BitConverter.ToUInt64(buffer, 0x204);
                     header.TailChecksum = BitConverter.ToUInt32(buffer, 0x20C);
                 }
                 else
@@ -103,15 +103,15 @@ namespace Archives
             {
                 // The ANSI root structure starts at 164: the same fields as the Unicode one at
                 // 180, four bytes each.
-                header.NodeBTreeRoot = BitConverter.ToUInt32(buffer, 168);
-                header.BlockBTreeRoot = BitConverter.ToUInt32(buffer, 172);
-                header.FreeMapOffset = BitConverter.ToUInt32(buffer, 176);
-                header.FreeMapSize = BitConverter.ToUInt32(buffer, 180);
-                header.PageMapOffset = BitConverter.ToUInt32(buffer, 184);
-                header.PageMapSize = BitConverter.ToUInt32(buffer, 188);
-                header.UnusedMapOffset = BitConverter.ToUInt32(buffer, 192);
-                header.UnusedMapSize = BitConverter.ToUInt32(buffer, 196);
-                header.IndexDepth = buffer[200];
+                header.FileEof = BitConverter.ToUInt32(buffer, 168);
+                header.LastAMapOffset = BitConverter.ToUInt32(buffer, 172);
+                header.AMapFreeBytes = BitConverter.ToUInt32(buffer, 176);
+                header.PMapFreeBytes = BitConverter.ToUInt32(buffer, 180);
+                header.NodeBTreeRootBid = BitConverter.ToUInt32(buffer, 184);
+                header.NodeBTreeRootOffset = BitConverter.ToUInt32(buffer, 188);
+                header.BlockBTreeRootBid = BitConverter.ToUInt32(buffer, 192);
+                header.BlockBTreeRootOffset = BitConverter.ToUInt32(buffer, 196);
+                header.AMapValid = buffer[200];
                 header.EncryptionType = (Ixsazo.Mail.Common.PstEncryptionType)buffer[461];
             }
 
@@ -135,15 +135,15 @@ namespace Archives
                 BitConverter.GetBytes(448UL).CopyTo(writeHeader, 32);
                 BitConverter.GetBytes(11U).CopyTo(writeHeader, 40);
 
-                BitConverter.GetBytes(NodeBTreeRoot).CopyTo(writeHeader, 184);
-                BitConverter.GetBytes(BlockBTreeRoot).CopyTo(writeHeader, 192);
-                BitConverter.GetBytes(FreeMapOffset).CopyTo(writeHeader, 200);
-                BitConverter.GetBytes(FreeMapSize).CopyTo(writeHeader, 208);
-                BitConverter.GetBytes(PageMapOffset).CopyTo(writeHeader, 216);
-                BitConverter.GetBytes(PageMapSize).CopyTo(writeHeader, 224);
-                BitConverter.GetBytes(UnusedMapOffset).CopyTo(writeHeader, 232);
-                BitConverter.GetBytes(UnusedMapSize).CopyTo(writeHeader, 240);
-                writeHeader[248] = IndexDepth;
+                BitConverter.GetBytes(FileEof).CopyTo(writeHeader, 184);
+                BitConverter.GetBytes(LastAMapOffset).CopyTo(writeHeader, 192);
+                BitConverter.GetBytes(AMapFreeBytes).CopyTo(writeHeader, 200);
+                BitConverter.GetBytes(PMapFreeBytes).CopyTo(writeHeader, 208);
+                BitConverter.GetBytes(NodeBTreeRootBid).CopyTo(writeHeader, 216);
+                BitConverter.GetBytes(NodeBTreeRootOffset).CopyTo(writeHeader, 224);
+                BitConverter.GetBytes(BlockBTreeRootBid).CopyTo(writeHeader, 232);
+                BitConverter.GetBytes(BlockBTreeRootOffset).CopyTo(writeHeader, 240);
+                writeHeader[248] = AMapValid;
                 writeHeader[249] = 0;
                 writeHeader[250] = 0;
                 writeHeader[251] = 0;
@@ -153,7 +153,7 @@ namespace Archives
                 writeHeader[0x202] = 0;
                 writeHeader[0x203] = 0;
 
-                BitConverter.GetBytes(DataOffset != 0 ? DataOffset : 164UL).CopyTo(writeHeader, 0x204);
+                BitConverter.GetBytes(NextBlockId != 0 ? NextBlockId : 164UL).CopyTo(writeHeader, 0x204);
 
                 Checksum = Crc32.ComputeCrc32(writeHeader, 8, 471, 0);
                 BitConverter.GetBytes(Checksum).CopyTo(writeHeader, 4);
@@ -163,16 +163,16 @@ namespace Archives
             }
             else
             {
-                BitConverter.GetBytes((uint)NodeBTreeRoot).CopyTo(writeHeader, 168);
-                BitConverter.GetBytes((uint)BlockBTreeRoot).CopyTo(writeHeader, 172);
-                BitConverter.GetBytes((uint)FreeMapOffset).CopyTo(writeHeader, 176);
-                BitConverter.GetBytes((uint)FreeMapSize).CopyTo(writeHeader, 180);
-                BitConverter.GetBytes((uint)PageMapOffset).CopyTo(writeHeader, 184);
-                BitConverter.GetBytes((uint)PageMapSize).CopyTo(writeHeader, 188);
-                BitConverter.GetBytes((uint)UnusedMapOffset).CopyTo(writeHeader, 192);
-                BitConverter.GetBytes((uint)UnusedMapSize).CopyTo(writeHeader, 196);
+                BitConverter.GetBytes((uint)FileEof).CopyTo(writeHeader, 168);
+                BitConverter.GetBytes((uint)LastAMapOffset).CopyTo(writeHeader, 172);
+                BitConverter.GetBytes((uint)AMapFreeBytes).CopyTo(writeHeader, 176);
+                BitConverter.GetBytes((uint)PMapFreeBytes).CopyTo(writeHeader, 180);
+                BitConverter.GetBytes((uint)NodeBTreeRootBid).CopyTo(writeHeader, 184);
+                BitConverter.GetBytes((uint)NodeBTreeRootOffset).CopyTo(writeHeader, 188);
+                BitConverter.GetBytes((uint)BlockBTreeRootBid).CopyTo(writeHeader, 192);
+                BitConverter.GetBytes((uint)BlockBTreeRootOffset).CopyTo(writeHeader, 196);
 
-                writeHeader[200] = IndexDepth;
+                writeHeader[200] = AMapValid;
                 writeHeader[461] = (byte)EncryptionType;
 
                 Checksum = Crc32.ComputeCrc32(writeHeader, 8, 471, 0);
