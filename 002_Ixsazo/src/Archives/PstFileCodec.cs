@@ -342,7 +342,7 @@ namespace Archives
             // Changing StoreGuid after this point would leave those entry IDs stale.
 
             // 2. Name-to-ID Map (NID 97 = 0x61)
-            byte[] nameMapStream = PstTables.LoadTableTwo();
+            byte[] nameMapStream = PstTables.LoadNameToIdMapStream();
             ulong nameMapStreamBid = bidIndex;
             bidIndex += 4;
             WriteBlock(stream, nameMapStream, nameMapStreamBid, dataBlocks, false);
@@ -355,7 +355,7 @@ namespace Archives
             bidIndex += 4;
             WriteBlock(stream, nameMapSubnodes, nameMapSubnodeBid, dataBlocks, true);
 
-            byte[] nameMapData = PstTables.LoadTableOne();
+            byte[] nameMapData = PstTables.LoadNameToIdMapBlock();
             ulong nameMapBid = bidIndex;
             bidIndex += 4;
             WriteBlock(stream, nameMapData, nameMapBid, dataBlocks, false);
