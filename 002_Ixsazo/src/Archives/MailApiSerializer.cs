@@ -22,9 +22,9 @@ namespace Archives
         /// <summary>
         /// 跳过4字节对齐的填充
         /// </summary>
-        private static void SkipPadding(BinaryReader reader, int additionalPadding)
+        private static void SkipPadding(BinaryReader reader, int valueLength)
         {
-            long currentEnd = additionalPadding;
+            long currentEnd = valueLength;
             // The outer "% 4" makes an already aligned length need no padding: length 5 gives 3
             // pad bytes, length 8 gives 0.
             long pad = (4 - currentEnd % 4) % 4;
@@ -52,9 +52,9 @@ namespace Archives
         /// <summary>
         /// 写入对齐填充
         /// </summary>
-        private static void WritePadding(BinaryWriter writer, int additionalPadding)
+        private static void WritePadding(BinaryWriter writer, int valueLength)
         {
-            long currentEnd = additionalPadding;
+            long currentEnd = valueLength;
             // Must match SkipPadding exactly, or the reader falls out of step with everything
             // written after a variable-length value.
             long pad = (4 - currentEnd % 4) % 4;
@@ -507,7 +507,7 @@ namespace Archives
         /// <summary>
         /// 将收件人列表序列化为二进制数据
         /// </summary>
-        public static byte[] WriteProperties(IEnumerable<MailApiRecipient> recipients, Encoding encoding = null)
+        public static byte[] WriteRecipients(IEnumerable<MailApiRecipient> recipients, Encoding encoding = null)
         {
             if (recipients == null)
                 return Array.Empty<byte>();

@@ -507,9 +507,10 @@ namespace Ixsazo.Mail.Tnef
             // Message recipients attRecipTable / Tag 430084
             if (Recipients.Count > 0)
             {
-                // Recipients go through the same property writer as the message properties. Load
-                // reads them back with MailApiSerializer.ReadRecipients.
-                var recipData = MailApiSerializer.WriteProperties(Recipients, Encoding.UTF8);
+                // Recipients go through MailApiSerializer.WriteRecipients, which writes each one's
+                // properties as the message properties are written. Load reads them back with
+                // MailApiSerializer.ReadRecipients.
+                var recipData = MailApiSerializer.WriteRecipients(Recipients, Encoding.UTF8);
                 new TnefAttribute(TnefLevel.Message, 430084u, recipData).Write(writer);
             }
 
