@@ -32,7 +32,7 @@ internal class HeapWriter
 
 	private int pageUsed = 12;
 
-	public HeapWriter(byte clientSignature = 188)
+	public HeapWriter(byte clientSignature = DefaultClientSignature)
 	{
 		this.clientSignature = clientSignature;
 	}

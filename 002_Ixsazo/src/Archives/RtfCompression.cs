@@ -24,12 +24,12 @@ internal static class RtfCompression
 		uint rawSize = BitConverter.ToUInt32(data, 4);
 		uint signature = BitConverter.ToUInt32(data, 8);
 		BitConverter.ToUInt32(data, 12);
-		if (signature == 1095517517)
+		if (signature == UncompressedSignature)
 		{
 			int count = Math.Min((int)rawSize, data.Length - 16);
 			return Encoding.UTF8.GetString(data, 16, Math.Max(0, count));
 		}
-		if (signature != 1967544908)
+		if (signature != CompressedSignature)
 		{
 			return Encoding.UTF8.GetString(data);
 		}
@@ -93,7 +93,7 @@ internal static class RtfCompression
 		byte[] array = new byte[16 + bytes.Length];
 		BitConverter.GetBytes((uint)(bytes.Length + 12)).CopyTo(array, 0);
 		BitConverter.GetBytes((uint)bytes.Length).CopyTo(array, 4);
-		BitConverter.GetBytes(1095517517u).CopyTo(array, 8);
+		BitConverter.GetBytes(UncompressedSignature).CopyTo(array, 8);
 		BitConverter.GetBytes(Crc32.ComputeCrc32(bytes, 0, bytes.Length, 0u)).CopyTo(array, 12);
 		Buffer.BlockCopy(bytes, 0, array, 16, bytes.Length);
 		return array;
