@@ -242,13 +242,13 @@ namespace Archives
             // survive past the new end.
             stream.SetLength(0L);
 
-            // Zero-fills everything before offset 17408 (0x4400). The header is written over the
-            // start of this area at the very end, once the tree roots are known.
-            byte[] headerArea = new byte[17408];
+            // Zero-fills everything before AllocationMapOffset (17408, 0x4400). The header is
+            // written over the start of this area at the very end, once the tree roots are known.
+            byte[] headerArea = new byte[AllocationMapOffset];
             stream.Position = 0L;
             stream.Write(headerArea, 0, headerArea.Length);
 
-            byte[] densityPage = new byte[512];
+            byte[] densityPage = new byte[PageSize];
             densityPage[0] = 0;
             densityPage[1] = 1;
             densityPage[4] = 1;
@@ -259,10 +259,10 @@ namespace Archives
             // position it is written to just below.
             BitConverter.GetBytes(16896UL).CopyTo(densityPage, 504);
             stream.Position = 16896L;
-            stream.Write(densityPage, 0, 512);
+            stream.Write(densityPage, 0, PageSize);
 
             // 写入 AMap 页
-            byte[] amapData = new byte[512];
+            byte[] amapData = new byte[PageSize];
             // The first 36 bytes of the map are set to 0xFF. That is 36 × 8 = 288 bits flagged as
             // in use.
             for (int i = 0; i < 36; i++)
@@ -276,12 +276,12 @@ namespace Archives
             // The CRC covers bytes 0–495 only, so every byte it covers must be set before this
             // line. The page offset is stored after the CRC and is not covered by it.
             BitConverter.GetBytes(Crc32.ComputeCrc32(amapData, 0, 496, 0u)).CopyTo(amapData, 500);  // CRC at offset 500
-            BitConverter.GetBytes(17408UL).CopyTo(amapData, 504);
-            stream.Position = 17408L;
-            stream.Write(amapData, 0, 512);
+            BitConverter.GetBytes((ulong)AllocationMapOffset).CopyTo(amapData, 504);
+            stream.Position = AllocationMapOffset;
+            stream.Write(amapData, 0, PageSize);
 
             // 写入 PMap 页
-            byte[] pmapData = new byte[512];
+            byte[] pmapData = new byte[PageSize];
             // The page map is filled 0xFF across its whole 496-byte data area.
             for (int i = 0; i < 496; i++)
             {
@@ -292,11 +292,11 @@ namespace Archives
             BitConverter.GetBytes(Crc32.ComputeCrc32(pmapData, 0, 496, 0u)).CopyTo(pmapData, 500);
             BitConverter.GetBytes(17920UL).CopyTo(pmapData, 504);
             stream.Position = 17920L;
-            stream.Write(pmapData, 0, 512);
+            stream.Write(pmapData, 0, PageSize);
 
             // Block data starts at DataStartOffset (18432, 0x4800). Everything after this is
             // appended in order, so stream.Position is the offset that WriteBlock records.
-            PadTo(stream, 18432L);
+            PadTo(stream, DataStartOffset);
 
             // 收集所有节点和数据块
             _writtenMessageNids.Clear();
@@ -436,11 +436,11 @@ namespace Archives
             WriteFolderRecursive(stream, root, 290u, ref folderNodeCounter, ref messageNodeCounter, ref bidIndex, nodeEntries, dataBlocks);
 
             // 计算 BTree
-            AlignTo(stream, 512);
+            AlignTo(stream, PageSize);
             // The B-tree writers draw their page BIDs from the same counter, so pages never share
             // a BID with data blocks.
             var (bbtRootBid, bbtRootOffset) = WriteBlockBTree(stream, dataBlocks, ref bidIndex);
-            AlignTo(stream, 512);
+            AlignTo(stream, PageSize);
             var (nbtRootBid, nbtRootOffset) = WriteNodeBTree(stream, nodeEntries, ref bidIndex);
 
             // 写入头部
@@ -451,7 +451,7 @@ namespace Archives
                 stream.SetLength(271360L);
 
             header.FileEof = (ulong)stream.Length;
-            header.LastAMapOffset = 17408UL;
+            header.LastAMapOffset = AllocationMapOffset;
             header.AMapFreeBytes = 235264UL;
             header.BlockBTreeRootBid = bbtRootBid;
             header.BlockBTreeRootOffset = bbtRootOffset;
@@ -1451,7 +1451,7 @@ namespace Archives
 
         private void WriteBlockLeaf(Stream stream, List<BlockIndexEntry> entries, ulong bid)
         {
-            byte[] page = new byte[512];
+            byte[] page = new byte[PageSize];
             ulong pageOffset = (ulong)stream.Position;
             int count = entries.Count;
             bool isUnicode = IsUnicode;
@@ -1512,7 +1512,7 @@ namespace Archives
                 BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
-            stream.Write(page, 0, 512);
+            stream.Write(page, 0, PageSize);
         }
 
         private (ulong Bid, ulong Offset) WriteNodeBTree(Stream stream, List<NodeIndexEntry> entries, ref ulong bidCounter)
@@ -1576,7 +1576,7 @@ namespace Archives
                 ulong pageBid = bidCounter;
                 bidCounter += 4;
                 ulong pageOffset = (ulong)stream.Position;
-                byte[] page = new byte[512];
+                byte[] page = new byte[PageSize];
                 int insertOffset = 0;
 
                 if (isUnicode)
@@ -1620,7 +1620,7 @@ namespace Archives
                     BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
                 }
 
-                stream.Write(page, 0, 512);
+                stream.Write(page, 0, PageSize);
                 // The parent key is the first key of the batch, which is the lowest key under that
                 // page, because the input is sorted.
                 parentPages.Add((batch[0].Key, pageBid, pageOffset));
@@ -1634,7 +1634,7 @@ namespace Archives
 
         private void WriteNodeLeaf(Stream stream, List<NodeIndexEntry> entries, ulong bid)
         {
-            byte[] page = new byte[512];
+            byte[] page = new byte[PageSize];
             ulong pageOffset = (ulong)stream.Position;
             int count = entries.Count;
             bool isUnicode = IsUnicode;
@@ -1689,7 +1689,7 @@ namespace Archives
                 BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
-            stream.Write(page, 0, 512);
+            stream.Write(page, 0, PageSize);
         }
 
         /// <summary>
@@ -1708,14 +1708,14 @@ namespace Archives
         private Dictionary<ulong, BlockIndexEntry> ReadBlockIndex(Stream stream, ulong pageOffset, bool isUnicode, HashSet<ulong> visitedPages)
         {
             var result = new Dictionary<ulong, BlockIndexEntry>();
-            if (pageOffset == 0 || pageOffset + 512 > (ulong)stream.Length || !visitedPages.Add(pageOffset))
+            if (pageOffset == 0 || pageOffset + PageSize > (ulong)stream.Length || !visitedPages.Add(pageOffset))
             {
                 return result;
             }
 
             stream.Position = (long)pageOffset;
-            byte[] page = new byte[512];
-            stream.ReadExactly(page, 0, 512);
+            byte[] page = new byte[PageSize];
+            stream.ReadExactly(page, 0, PageSize);
 
             // Count and level are read from the Unicode or ANSI trailer position. A count larger
             // than fits is cut off by the limit check in the loop, not trusted.
@@ -1774,14 +1774,14 @@ namespace Archives
         private List<NodeIndexEntry> ReadNodeIndex(Stream stream, ulong pageOffset, bool isUnicode, HashSet<ulong> visitedPages)
         {
             var result = new List<NodeIndexEntry>();
-            if (pageOffset == 0 || pageOffset + 512 > (ulong)stream.Length || !visitedPages.Add(pageOffset))
+            if (pageOffset == 0 || pageOffset + PageSize > (ulong)stream.Length || !visitedPages.Add(pageOffset))
             {
                 return result;
             }
 
             stream.Position = (long)pageOffset;
-            byte[] page = new byte[512];
-            stream.ReadExactly(page, 0, 512);
+            byte[] page = new byte[PageSize];
+            stream.ReadExactly(page, 0, PageSize);
 
             int count = isUnicode ? page[488] : page[496];
             byte level = isUnicode ? page[491] : page[499];
