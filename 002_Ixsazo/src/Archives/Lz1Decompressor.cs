@@ -41,9 +41,9 @@ namespace Archives
 				}
 				// Each token opens with one flag bit: 0 means a literal byte, 1 means a
 				// back-reference.
-				byte matchFlag = (byte)((int)(input[(int)inPos] >> (int)bitPos) & 1);
+				byte matchFlag = (byte)((input[(int)inPos] >> bitPos) & 1);
 				bitPos += 1;
-				if ((int)bitPos >= 8)
+				if (bitPos >= 8)
 				{
 					bitPos = 0;
 					inPos += 1U;
@@ -75,9 +75,9 @@ namespace Archives
 					{
 						throw new InvalidOperationException(StringTables.StringTable.fcj());
 					}
-					byte shortLengthFlag = (byte)((int)(input[(int)inPos] >> (int)bitPos) & 1);
+					byte shortLengthFlag = (byte)((input[(int)inPos] >> bitPos) & 1);
 					bitPos += 1;
-					if ((int)bitPos >= 8)
+					if (bitPos >= 8)
 					{
 						bitPos = 0;
 						inPos += 1U;
@@ -108,7 +108,7 @@ namespace Archives
 				            bits >>= 1;
 				        }
 				        bitPos += lengthBits;
-				        if ((int)bitPos >= 8)
+				        if (bitPos >= 8)
 				        {
 				            bitPos &= 7;
 				            inPos += 1U;
@@ -117,18 +117,18 @@ namespace Archives
 				        {
 				            throw new InvalidOperationException(StringTables.StringTable.fcl());
 				        }
-				        bits = (ushort)(input[(int)inPos] >> (int)bitPos);
+				        bits = (ushort)(input[(int)inPos] >> bitPos);
 				        bitPos += lengthBits;
-				        if ((int)bitPos >= 8 && inPos + 1U < inputLength)
+				        if (bitPos >= 8 && inPos + 1U < inputLength)
 				        {
-				            bits |= (ushort)((int)input[(int)inPos + 1] << (8 + (int)lengthBits - (int)bitPos));
+				            bits |= (ushort)(input[(int)inPos + 1] << (8 + lengthBits - bitPos));
 				            bitPos &= 7;
 				            inPos += 1U;
 				        }
 				        // Example: lengthBits=3 gives base 7, plus 3 extra bits (0-7), so 7-14.
 				        // Adding 2 gives 9-16.
-				        length = (ushort)((1 << (int)lengthBits) - 1);
-				        length += (ushort)((int)bits & (int)length);
+				        length = (ushort)((1 << lengthBits) - 1);
+				        length += (ushort)(bits & length);
 				    }
 				    length += 2;
 					// A length of 258 or more ends the stream and acts as the terminator.
@@ -144,9 +144,9 @@ namespace Archives
 						{
 							throw new InvalidOperationException(StringTables.StringTable.fcm());
 						}
-						byte shortDistanceFlag = (byte)((int)(input[(int)inPos] >> (int)bitPos) & 1);
+						byte shortDistanceFlag = (byte)((input[(int)inPos] >> bitPos) & 1);
 						bitPos += 1;
-						if ((int)bitPos >= 8)
+						if (bitPos >= 8)
 						{
 							bitPos = 0;
 							inPos += 1U;
@@ -170,7 +170,7 @@ namespace Archives
 				            bits >>= 1;
 				        }
 				        bitPos += distanceBits;
-				        if ((int)bitPos >= 8)
+				        if (bitPos >= 8)
 				        {
 				            bitPos &= 7;
 				            inPos += 1U;
@@ -179,16 +179,16 @@ namespace Archives
 				        {
 				            throw new InvalidOperationException(StringTables.StringTable.fco());
 				        }
-				        bits = (ushort)(input[(int)inPos] >> (int)bitPos);
+				        bits = (ushort)(input[(int)inPos] >> bitPos);
 				        bitPos += distanceBits;
-				        if ((int)bitPos >= 8 && inPos + 1U < inputLength)
+				        if (bitPos >= 8 && inPos + 1U < inputLength)
 				        {
-				            bits |= (ushort)((int)input[(int)inPos + 1] << (8 + (int)distanceBits - (int)bitPos));
+				            bits |= (ushort)(input[(int)inPos + 1] << (8 + distanceBits - bitPos));
 				            bitPos &= 7;
 				            inPos += 1U;
 				        }
-				        distance = (ushort)((1 << (int)distanceBits) - 1);
-				        distance += (ushort)((int)bits & (int)distance);
+				        distance = (ushort)((1 << distanceBits) - 1);
+				        distance += (ushort)(bits & distance);
 				        // The extended value becomes the high byte of the distance. The low byte
 				        // is read below.
 				        distance <<= 8;
@@ -207,7 +207,7 @@ namespace Archives
 					distance |= (byte)bits;
 					// A distance of zero passes this check and copies the byte at outPos onto
 					// itself.
-					if ((uint)distance > outPos)
+					if (distance > outPos)
 					{
 						throw new InvalidOperationException(string.Format("{0}{1}{2}{3}", new object[]
 						{
@@ -217,7 +217,7 @@ namespace Archives
 							outPos
 						}));
 					}
-					if (outPos + (uint)length > outputLength)
+					if (outPos + length > outputLength)
 					{
 						throw new InvalidOperationException(StringTables.StringTable.fci());
 					}
@@ -225,7 +225,7 @@ namespace Archives
 					// output, as run-length encoding does.
 					while (0 < length)
 					{
-						output[(int)outPos] = output[(int)(outPos - (uint)distance)];
+						output[(int)outPos] = output[(int)(outPos - distance)];
 						outPos += 1U;
 						length -= 1;
 					}
