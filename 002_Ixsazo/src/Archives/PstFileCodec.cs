@@ -2320,7 +2320,7 @@ namespace Archives
                     {
                         // The rows live in the table's own subnodes, as the writer stores them.
                         List<SubnodeEntry> tableSubnodes = ReadSubnodes(subEntry.BidSub);
-                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockData(subEntry.BidData), (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockData(subEntry.BidData), null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                         {
                             string email = GetStringProperty(row, 0x3003001F, StringTable.etx());
                             string name = GetStringProperty(row, 0x3001001F, StringTable.etx());
@@ -2338,7 +2338,7 @@ namespace Archives
                     {
                         List<byte[]> tableData = ReadBlockData(subEntry.BidData);
                         List<SubnodeEntry> tableSubnodes = subEntry.BidSub != 0 ? ReadSubnodes(subEntry.BidSub) : new List<SubnodeEntry>();
-                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
+                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
                         List<SubnodeEntry> attachmentSubnodes = subnodes.Where(s => (s.Nid & 0x1F) == 5).ToList();
 
                         for (int i = 0; i < rows.Count; i++)
@@ -2568,7 +2568,7 @@ namespace Archives
                 {
                     List<byte[]> tableData = ReadBlockData(hierarchyNode.Bid);
                     List<SubnodeEntry> tableSubnodes = ReadSubnodes(hierarchyNode.SubBid);
-                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                     {
                         // The child NID is taken from key 0, then from the row ID column, then
                         // from the NID at offset 20 of the entry ID. A row that yields 0, or the
@@ -2635,7 +2635,7 @@ namespace Archives
                 {
                     List<byte[]> tableData = ReadBlockData(contentsNode.Bid);
                     List<SubnodeEntry> tableSubnodes = ReadSubnodes(contentsNode.SubBid);
-                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                     {
                         uint messageNid = 0;
                         if (row.TryGetValue(0u, out object rowIdValue) && rowIdValue != null)

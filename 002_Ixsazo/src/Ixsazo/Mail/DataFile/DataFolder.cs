@@ -150,12 +150,12 @@ public class DataFolder
     // Node-ID sequence helpers
     // -----------------------------------------------------------------------
 
-    public static uint MakeFolderNid(uint folderIndex) => (folderIndex << NID_TYPE_BITS) | (uint)NID_TYPE_HIERARCHY;
+    public static uint MakeFolderNid(uint folderIndex) => (folderIndex << NID_TYPE_BITS) | NID_TYPE_HIERARCHY;
     /// <summary>
     /// The index is shifted left by five bits, so any index at or above 2^27 loses its top bits and
     /// can produce a node ID that repeats a smaller one. For example, index 0x10000 gives 0x200004.
     /// </summary>
-    public static uint MakeMessageNid( uint msgIndex ) => (msgIndex << NID_TYPE_BITS) | (uint)NID_TYPE_NORMAL_MESSAGE;
+    public static uint MakeMessageNid( uint msgIndex ) => (msgIndex << NID_TYPE_BITS) | NID_TYPE_NORMAL_MESSAGE;
 
     /// <summary>
     /// Resets the internal counters used for Node ID (NID) allocation.

@@ -64,7 +64,7 @@ public class OutlookDataFile : IDisposable
         // The root entry ID is built from the store GUID the codec holds at construction.
         // LoadFromStream later replaces RootFolder with the folder read from the file, so this
         // root only survives for newly created files.
-        this.RootFolder.EntryId = MailApiEntryId.CreateString((uint)this.RootFolder.NodeId, this.codec.StoreGuid);
+        this.RootFolder.EntryId = MailApiEntryId.CreateString(this.RootFolder.NodeId, this.codec.StoreGuid);
 
         this.Store = new MessageStore(this);
     }

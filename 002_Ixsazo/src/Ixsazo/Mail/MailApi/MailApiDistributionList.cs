@@ -142,7 +142,7 @@ public class MailApiDistributionList : MailApiMessageItemBase
 
 		// The group name is written both as subject and as property 0x3001001F so the wrapping
 		// constructor can read it back.
-		message.SetProperty(new MailApiProperty(0x3001001Fu, (object)DisplayName));
+		message.SetProperty(new MailApiProperty(0x3001001Fu, DisplayName));
 
 		foreach (MailApiDistributionListMember member in Members)
 		{
