@@ -6,7 +6,7 @@ public enum MessageFormat
     /// <summary>The MIME message format based on RFC 2822.</summary>
     Eml,
 
-    /// <summary>The Outlook CFML message format.</summary>
+    /// <summary>The Outlook MSG (compound file) message format.</summary>
     Msg,
 
     /// <summary>The plain text message format.</summary>
