@@ -242,13 +242,13 @@ namespace Archives
             // survive past the new end.
             stream.SetLength(0L);
 
-            // Zero-fills everything before offset 17408 (0x4400). The header is written over the
-            // start of this area at the very end, once the tree roots are known.
-            byte[] headerArea = new byte[17408];
+            // Zero-fills everything before AllocationMapOffset (17408, 0x4400). The header is
+            // written over the start of this area at the very end, once the tree roots are known.
+            byte[] headerArea = new byte[AllocationMapOffset];
             stream.Position = 0L;
             stream.Write(headerArea, 0, headerArea.Length);
 
-            byte[] densityPage = new byte[512];
+            byte[] densityPage = new byte[PageSize];
             densityPage[0] = 0;
             densityPage[1] = 1;
             densityPage[4] = 1;
@@ -259,10 +259,10 @@ namespace Archives
             // position it is written to just below.
             BitConverter.GetBytes(16896UL).CopyTo(densityPage, 504);
             stream.Position = 16896L;
-            stream.Write(densityPage, 0, 512);
+            stream.Write(densityPage, 0, PageSize);
 
             // 写入 AMap 页
-            byte[] amapData = new byte[512];
+            byte[] amapData = new byte[PageSize];
             // The first 36 bytes of the map are set to 0xFF. That is 36 × 8 = 288 bits flagged as
             // in use.
             for (int i = 0; i < 36; i++)
@@ -276,12 +276,12 @@ namespace Archives
             // The CRC covers bytes 0–495 only, so every byte it covers must be set before this
             // line. The page offset is stored after the CRC and is not covered by it.
             BitConverter.GetBytes(Crc32.ComputeCrc32(amapData, 0, 496, 0u)).CopyTo(amapData, 500);  // CRC at offset 500
-            BitConverter.GetBytes(17408UL).CopyTo(amapData, 504);
-            stream.Position = 17408L;
-            stream.Write(amapData, 0, 512);
+            BitConverter.GetBytes((ulong)AllocationMapOffset).CopyTo(amapData, 504);
+            stream.Position = AllocationMapOffset;
+            stream.Write(amapData, 0, PageSize);
 
             // 写入 PMap 页
-            byte[] pmapData = new byte[512];
+            byte[] pmapData = new byte[PageSize];
             // The page map is filled 0xFF across its whole 496-byte data area.
             for (int i = 0; i < 496; i++)
             {
@@ -292,11 +292,11 @@ namespace Archives
             BitConverter.GetBytes(Crc32.ComputeCrc32(pmapData, 0, 496, 0u)).CopyTo(pmapData, 500);
             BitConverter.GetBytes(17920UL).CopyTo(pmapData, 504);
             stream.Position = 17920L;
-            stream.Write(pmapData, 0, 512);
+            stream.Write(pmapData, 0, PageSize);
 
             // Block data starts at DataStartOffset (18432, 0x4800). Everything after this is
             // appended in order, so stream.Position is the offset that WriteBlock records.
-            PadTo(stream, 18432L);
+            PadTo(stream, DataStartOffset);
 
             // 收集所有节点和数据块
             _writtenMessageNids.Clear();
@@ -342,7 +342,7 @@ namespace Archives
             // Changing StoreGuid after this point would leave those entry IDs stale.
 
             // 2. Name-to-ID Map (NID 97 = 0x61)
-            byte[] nameMapStream = PstTables.LoadTableTwo();
+            byte[] nameMapStream = PstTables.LoadNameToIdMapStream();
             ulong nameMapStreamBid = bidIndex;
             bidIndex += 4;
             WriteBlock(stream, nameMapStream, nameMapStreamBid, dataBlocks, false);
@@ -355,7 +355,7 @@ namespace Archives
             bidIndex += 4;
             WriteBlock(stream, nameMapSubnodes, nameMapSubnodeBid, dataBlocks, true);
 
-            byte[] nameMapData = PstTables.LoadTableOne();
+            byte[] nameMapData = PstTables.LoadNameToIdMapBlock();
             ulong nameMapBid = bidIndex;
             bidIndex += 4;
             WriteBlock(stream, nameMapData, nameMapBid, dataBlocks, false);
@@ -436,11 +436,11 @@ namespace Archives
             WriteFolderRecursive(stream, root, 290u, ref folderNodeCounter, ref messageNodeCounter, ref bidIndex, nodeEntries, dataBlocks);
 
             // 计算 BTree
-            AlignTo(stream, 512);
+            AlignTo(stream, PageSize);
             // The B-tree writers draw their page BIDs from the same counter, so pages never share
             // a BID with data blocks.
             var (bbtRootBid, bbtRootOffset) = WriteBlockBTree(stream, dataBlocks, ref bidIndex);
-            AlignTo(stream, 512);
+            AlignTo(stream, PageSize);
             var (nbtRootBid, nbtRootOffset) = WriteNodeBTree(stream, nodeEntries, ref bidIndex);
 
             // 写入头部
@@ -450,15 +450,15 @@ namespace Archives
             if (stream.Length < 271360L)
                 stream.SetLength(271360L);
 
-            header.NodeBTreeRoot = (ulong)stream.Length;
-            header.BlockBTreeRoot = 17408UL;
-            header.FreeMapOffset = 235264UL;
-            header.UnusedMapOffset = bbtRootBid;
-            header.UnusedMapSize = bbtRootOffset;
-            header.PageMapOffset = nbtRootBid;
-            header.PageMapSize = nbtRootOffset;
+            header.FileEof = (ulong)stream.Length;
+            header.LastAMapOffset = AllocationMapOffset;
+            header.AMapFreeBytes = 235264UL;
+            header.BlockBTreeRootBid = bbtRootBid;
+            header.BlockBTreeRootOffset = bbtRootOffset;
+            header.NodeBTreeRootBid = nbtRootBid;
+            header.NodeBTreeRootOffset = nbtRootOffset;
             // Records the next unused BID, counting the pages the index trees just took.
-            header.DataOffset = bidIndex + 4;
+            header.NextBlockId = bidIndex + 4;
             // The header goes last, because it depends on the index roots and the final length.
             header.Write(stream);
 
@@ -491,7 +491,7 @@ namespace Archives
 
             // The node index is walked only when its recorded value is non-zero and lies inside
             // the stream. Anything else falls straight through to the default tree.
-            if (header.PageMapSize > 0 && header.PageMapSize < (ulong)stream.Length)
+            if (header.NodeBTreeRootOffset > 0 && header.NodeBTreeRootOffset < (ulong)stream.Length)
             {
                 var folder = ReadFolders(stream, header);
                 // A null result from ReadFolders also falls back. Exceptions thrown there are
@@ -546,7 +546,7 @@ namespace Archives
                 // The block is permuted on a clone, so the caller's array, which may be shared,
                 // keeps its plain bytes.
                 encoded = (byte[])data.Clone();
-                Permuter.bta(encoded, 0, encoded.Length, EncryptionType, false, bid);
+                Permuter.CryptBlock(encoded, 0, encoded.Length, EncryptionType, false, bid);
             }
             else
             {
@@ -1188,11 +1188,10 @@ namespace Archives
             try
             {
                 context.unicode = context.header.IsUnicodeFormat;
-                // The block index root is taken from UnusedMapSize and the node index root from
-                // PageMapSize. WriteFile stores the B-tree root offsets in these header fields, so
-                // reader and writer must stay paired.
-                context.blocks = ReadBlockIndex(context.stream, context.header.UnusedMapSize, context.unicode);
-                context.nodeList = ReadNodeIndex(context.stream, context.header.PageMapSize, context.unicode);
+                // The block index root is taken from BlockBTreeRootOffset and the node index root
+                // from NodeBTreeRootOffset, the B-tree root offsets WriteFile stores in the header.
+                context.blocks = ReadBlockIndex(context.stream, context.header.BlockBTreeRootOffset, context.unicode);
+                context.nodeList = ReadNodeIndex(context.stream, context.header.NodeBTreeRootOffset, context.unicode);
                 context.nodesByNid = new Dictionary<uint, NodeIndexEntry>();
                 // Duplicate NIDs in the node index keep the last entry in this map. nodeList still
                 // holds every entry for the orphan pass.
@@ -1452,7 +1451,7 @@ namespace Archives
 
         private void WriteBlockLeaf(Stream stream, List<BlockIndexEntry> entries, ulong bid)
         {
-            byte[] page = new byte[512];
+            byte[] page = new byte[PageSize];
             ulong pageOffset = (ulong)stream.Position;
             int count = entries.Count;
             bool isUnicode = IsUnicode;
@@ -1513,7 +1512,7 @@ namespace Archives
                 BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
-            stream.Write(page, 0, 512);
+            stream.Write(page, 0, PageSize);
         }
 
         private (ulong Bid, ulong Offset) WriteNodeBTree(Stream stream, List<NodeIndexEntry> entries, ref ulong bidCounter)
@@ -1577,7 +1576,7 @@ namespace Archives
                 ulong pageBid = bidCounter;
                 bidCounter += 4;
                 ulong pageOffset = (ulong)stream.Position;
-                byte[] page = new byte[512];
+                byte[] page = new byte[PageSize];
                 int insertOffset = 0;
 
                 if (isUnicode)
@@ -1621,7 +1620,7 @@ namespace Archives
                     BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
                 }
 
-                stream.Write(page, 0, 512);
+                stream.Write(page, 0, PageSize);
                 // The parent key is the first key of the batch, which is the lowest key under that
                 // page, because the input is sorted.
                 parentPages.Add((batch[0].Key, pageBid, pageOffset));
@@ -1635,7 +1634,7 @@ namespace Archives
 
         private void WriteNodeLeaf(Stream stream, List<NodeIndexEntry> entries, ulong bid)
         {
-            byte[] page = new byte[512];
+            byte[] page = new byte[PageSize];
             ulong pageOffset = (ulong)stream.Position;
             int count = entries.Count;
             bool isUnicode = IsUnicode;
@@ -1690,7 +1689,7 @@ namespace Archives
                 BitConverter.GetBytes(Crc32.ComputeCrc32(page, 0, 500, 0u)).CopyTo(page, 508);
             }
 
-            stream.Write(page, 0, 512);
+            stream.Write(page, 0, PageSize);
         }
 
         /// <summary>
@@ -1709,14 +1708,14 @@ namespace Archives
         private Dictionary<ulong, BlockIndexEntry> ReadBlockIndex(Stream stream, ulong pageOffset, bool isUnicode, HashSet<ulong> visitedPages)
         {
             var result = new Dictionary<ulong, BlockIndexEntry>();
-            if (pageOffset == 0 || pageOffset + 512 > (ulong)stream.Length || !visitedPages.Add(pageOffset))
+            if (pageOffset == 0 || pageOffset + PageSize > (ulong)stream.Length || !visitedPages.Add(pageOffset))
             {
                 return result;
             }
 
             stream.Position = (long)pageOffset;
-            byte[] page = new byte[512];
-            stream.ReadExactly(page, 0, 512);
+            byte[] page = new byte[PageSize];
+            stream.ReadExactly(page, 0, PageSize);
 
             // Count and level are read from the Unicode or ANSI trailer position. A count larger
             // than fits is cut off by the limit check in the loop, not trusted.
@@ -1775,14 +1774,14 @@ namespace Archives
         private List<NodeIndexEntry> ReadNodeIndex(Stream stream, ulong pageOffset, bool isUnicode, HashSet<ulong> visitedPages)
         {
             var result = new List<NodeIndexEntry>();
-            if (pageOffset == 0 || pageOffset + 512 > (ulong)stream.Length || !visitedPages.Add(pageOffset))
+            if (pageOffset == 0 || pageOffset + PageSize > (ulong)stream.Length || !visitedPages.Add(pageOffset))
             {
                 return result;
             }
 
             stream.Position = (long)pageOffset;
-            byte[] page = new byte[512];
-            stream.ReadExactly(page, 0, 512);
+            byte[] page = new byte[PageSize];
+            stream.ReadExactly(page, 0, PageSize);
 
             int count = isUnicode ? page[488] : page[496];
             byte level = isUnicode ? page[491] : page[499];
@@ -1937,7 +1936,7 @@ namespace Archives
                                 stream.Position = (long)child.Offset;
                                 byte[] childData = new byte[child.Size];
                                 stream.ReadExactly(childData, 0, child.Size);
-                                Permuter.bta(childData, 0, childData.Length, header.EncryptionType, true, childBid);
+                                Permuter.CryptBlock(childData, 0, childData.Length, header.EncryptionType, true, childBid);
                                 result.Add(childData);
                             }
                         }
@@ -1962,7 +1961,7 @@ namespace Archives
                 // blocks are never encoded.
                 if ((bid & 2) == 0)
                 {
-                    Permuter.bta(data, 0, data.Length, header.EncryptionType, true, bid);
+                    Permuter.CryptBlock(data, 0, data.Length, header.EncryptionType, true, bid);
                 }
                 result.Add(data);
                 return result;
@@ -2321,7 +2320,7 @@ namespace Archives
                     {
                         // The rows live in the table's own subnodes, as the writer stores them.
                         List<SubnodeEntry> tableSubnodes = ReadSubnodes(subEntry.BidSub);
-                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockData(subEntry.BidData), (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                        foreach (Dictionary<uint, object> row in TableReader.ReadRows(ReadBlockData(subEntry.BidData), null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                         {
                             string email = GetStringProperty(row, 0x3003001F, StringTable.etx());
                             string name = GetStringProperty(row, 0x3001001F, StringTable.etx());
@@ -2339,7 +2338,7 @@ namespace Archives
                     {
                         List<byte[]> tableData = ReadBlockData(subEntry.BidData);
                         List<SubnodeEntry> tableSubnodes = subEntry.BidSub != 0 ? ReadSubnodes(subEntry.BidSub) : new List<SubnodeEntry>();
-                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
+                        List<Dictionary<uint, object>> rows = TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid));
                         List<SubnodeEntry> attachmentSubnodes = subnodes.Where(s => (s.Nid & 0x1F) == 5).ToList();
 
                         for (int i = 0; i < rows.Count; i++)
@@ -2569,7 +2568,7 @@ namespace Archives
                 {
                     List<byte[]> tableData = ReadBlockData(hierarchyNode.Bid);
                     List<SubnodeEntry> tableSubnodes = ReadSubnodes(hierarchyNode.SubBid);
-                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                     {
                         // The child NID is taken from key 0, then from the row ID column, then
                         // from the NID at offset 20 of the entry ID. A row that yields 0, or the
@@ -2636,7 +2635,7 @@ namespace Archives
                 {
                     List<byte[]> tableData = ReadBlockData(contentsNode.Bid);
                     List<SubnodeEntry> tableSubnodes = ReadSubnodes(contentsNode.SubBid);
-                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, (byte[])null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
+                    foreach (Dictionary<uint, object> row in TableReader.ReadRows(tableData, null, tableNid => FindSubnodeBytes(tableSubnodes, tableNid)))
                     {
                         uint messageNid = 0;
                         if (row.TryGetValue(0u, out object rowIdValue) && rowIdValue != null)
