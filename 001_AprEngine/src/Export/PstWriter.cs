@@ -159,7 +159,7 @@ internal static class PstWriter
                 // every other folder hangs under the top folder.
                 var parentNid = targetNid == nidRootEntry ? 0u : targetNid == nidTopOfPersonalFolders ? nidRootEntry : nidTopOfPersonalFolders;
 
-                nbt.Add(new NodeEntry { NodeId = targetNid, DataOffset = title.bid, SubnodeOffset = 0UL, ParentId = parentNid });
+                nbt.Add(new NodeEntry { NodeId = targetNid, DataBid = title.bid, SubnodeBid = 0UL, ParentId = parentNid });
             }
 
             // If no scanned folder supplied a root, one is added at the front of the node list so
@@ -167,7 +167,7 @@ internal static class PstWriter
             if (!nbt.Exists(n => n.NodeId == nidRootEntry))
             {
                 var title = EmitContentBlock(CreateUnicodeStringPayload("Root Entry"));
-                nbt.Insert(0, new NodeEntry { NodeId = nidRootEntry, DataOffset = title.bid, SubnodeOffset = 0UL, ParentId = 0u });
+                nbt.Insert(0, new NodeEntry { NodeId = nidRootEntry, DataBid = title.bid, SubnodeBid = 0UL, ParentId = 0u });
             }
 
             // Process extracted OutlookItems into NBT
@@ -214,8 +214,8 @@ internal static class PstWriter
                 nbt.Add(new NodeEntry
                 {
                     NodeId = itemNid,
-                    DataOffset = dataBid,
-                    SubnodeOffset = subnodeBid,
+                    DataBid = dataBid,
+                    SubnodeBid = subnodeBid,
                     ParentId = parentNid2
                 });
 
@@ -382,8 +382,8 @@ internal static class PstWriter
             var e = entries[i];
             var idx = i * 32;
             BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx, 8), e.NodeId);
-            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 8, 8), e.DataOffset);
-            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 16, 8), e.SubnodeOffset);
+            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 8, 8), e.DataBid);
+            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 16, 8), e.SubnodeBid);
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 24, 4), e.ParentId);
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 28, 4), 0);
         }
@@ -526,8 +526,8 @@ internal static class PstWriter
     private class NodeEntry
     {
         public ulong NodeId { get; set; }
-        public ulong DataOffset { get; set; }
-        public ulong SubnodeOffset { get; set; }
+        public ulong DataBid { get; set; }
+        public ulong SubnodeBid { get; set; }
         public uint ParentId { get; set; }
     }
 }
