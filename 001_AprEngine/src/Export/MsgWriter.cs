@@ -291,7 +291,7 @@ internal static class MsgWriter
         }
 
         int dirSectorsCount = (context.Entries.Count + 3) / 4;
-        uint dirSrtingStart = sectorCounter;
+        uint firstDirectorySector = sectorCounter;
         for (int i = 0; i < dirSectorsCount; i++)
         {
             if (i < dirSectorsCount - 1)
@@ -341,7 +341,7 @@ internal static class MsgWriter
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(0x1E, 2), 9);
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(0x20, 2), 6);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x2C, 4), numFatSectors);
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x30, 4), dirSrtingStart);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x30, 4), firstDirectorySector);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x38, 4), 4096);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x3C, 4), miniFatStart);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x40, 4), miniFatSectors);
