@@ -170,7 +170,7 @@ internal static class MsgWriter
 
             var sizeData = new byte[8];
             BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)attData.Length);
-            attachment.Properties.Add(((ushort)0x0102, (ushort)0x3701, 2u, sizeData)); // Attachment data, binary
+            attachment.Properties.Add((0x0102, 0x3701, 2u, sizeData)); // Attachment data, binary
 
             int headerSize = 8;
             var buf = new byte[headerSize + (attachment.Properties.Count * 16)];
@@ -349,7 +349,7 @@ internal static class MsgWriter
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x48, 4), numDifatSectors);
 
         for (uint j = 0; j < numFatSectors && j < 109; j++)
-            BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (int)j * 4, 4), (uint)(fatStartSector + j));
+            BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (int)j * 4, 4), fatStartSector + j);
 
         for (uint j = numFatSectors; j < 109; j++)
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (int)j * 4, 4), 0xFFFFFFFF);
@@ -411,7 +411,7 @@ internal static class MsgWriter
 
         var sizeData = new byte[8];
         BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)valBytes.Length);
-        context.Properties.Add(((ushort)0x001F, tag, 2u, sizeData));
+        context.Properties.Add((0x001F, tag, 2u, sizeData));
     }
 
     private static void AddPropBinary(ushort tag, byte[] val, ref WriterState context)
@@ -427,14 +427,14 @@ internal static class MsgWriter
 
         var sizeData = new byte[8];
         BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)val.Length);
-        context.Properties.Add(((ushort)0x0102, tag, 2u, sizeData));
+        context.Properties.Add((0x0102, tag, 2u, sizeData));
     }
 
     private static void AddPropInt32(ushort tag, int val, ref WriterState context)
     {
         var valData = new byte[8];
         BinaryPrimitives.WriteInt32LittleEndian(valData.AsSpan(0, 4), val);
-        context.Properties.Add(((ushort)0x0003, tag, 2u, valData));
+        context.Properties.Add((0x0003, tag, 2u, valData));
     }
 
     private static void AddPropTime(ushort tag, DateTime val, ref WriterState context)
@@ -450,7 +450,7 @@ internal static class MsgWriter
             // Fallback to current time
             BinaryPrimitives.WriteInt64LittleEndian(valData.AsSpan(0, 8), DateTime.UtcNow.ToFileTimeUtc());
         }
-        context.Properties.Add(((ushort)0x0040, tag, 2u, valData));
+        context.Properties.Add((0x0040, tag, 2u, valData));
     }
 
     private static void AddRecipientStr(string emailString, int type, ref WriterState context)
@@ -479,14 +479,14 @@ internal static class MsgWriter
 
         var sizeData = new byte[8];
         BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)valBytes.Length);
-        rdata.Properties.Add(((ushort)0x001F, tag, 2u, sizeData));
+        rdata.Properties.Add((0x001F, tag, 2u, sizeData));
     }
 
     private static void AddPropInt32(ushort tag, int val, ref RecipientState rdata)
     {
         var valData = new byte[8];
         BinaryPrimitives.WriteInt32LittleEndian(valData.AsSpan(0, 4), val);
-        rdata.Properties.Add(((ushort)0x0003, tag, 2u, valData));
+        rdata.Properties.Add((0x0003, tag, 2u, valData));
     }
     
     private static void AddPropStr(ushort tag, string val, ref AttachmentState adata)
@@ -503,14 +503,14 @@ internal static class MsgWriter
 
         var sizeData = new byte[8];
         BinaryPrimitives.WriteUInt32LittleEndian(sizeData.AsSpan(0, 4), (uint)valBytes.Length);
-        adata.Properties.Add(((ushort)0x001F, tag, 2u, sizeData));
+        adata.Properties.Add((0x001F, tag, 2u, sizeData));
     }
 
     private static void AddPropInt32(ushort tag, int val, ref AttachmentState adata)
     {
         var valData = new byte[8];
         BinaryPrimitives.WriteInt32LittleEndian(valData.AsSpan(0, 4), val);
-        adata.Properties.Add(((ushort)0x0003, tag, 2u, valData));
+        adata.Properties.Add((0x0003, tag, 2u, valData));
     }
 
     private static void AssignFlatIds(StorageEntry d, ref WriterState context)

@@ -474,13 +474,13 @@ internal static class PstWriter
         buf[3] = 0x4E;
 
         // wMagicClient ("SM")
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), (ushort)0x4D53);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), 0x4D53);
 
         // wVer = 23 (0x0017)
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(10, 2), (ushort)0x0017);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(10, 2), 0x0017);
 
         // wVerClient
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(12, 2), (ushort)0x0013);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(12, 2), 0x0013);
 
         // bPlatformCreate / bPlatformAccess
         buf[14] = 0x01;
