@@ -35,12 +35,12 @@ internal static class MsgWriter
         rootStorage.SetClsid(new byte[] { 11, 13, 2, 0, 0, 0, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46 });
         context.RootStorage = rootStorage;
 
-        var mail = (item as MailItem);
-        var cal = (item as CalendarItem);
-        var con = (item as ContactItem);
-        var task = (item as TaskItem);
-        var jrnl = (item as JournalItem);
-        var note = (item as NoteItem);
+        var mail = item as MailItem;
+        var cal = item as CalendarItem;
+        var con = item as ContactItem;
+        var task = item as TaskItem;
+        var jrnl = item as JournalItem;
+        var note = item as NoteItem;
 
         string subject = item.Subject ?? string.Empty;
         string sender = mail?.From ?? (con != null ? con.FullName : cal != null ? cal.Organizer : "Outlook Recovery");
@@ -442,8 +442,8 @@ internal static class MsgWriter
         var valData = new byte[8];
         try
         {
-            long unixTicks = val.ToFileTimeUtc();
-            BinaryPrimitives.WriteInt64LittleEndian(valData.AsSpan(0, 8), unixTicks);
+            long fileTime = val.ToFileTimeUtc();
+            BinaryPrimitives.WriteInt64LittleEndian(valData.AsSpan(0, 8), fileTime);
         }
         catch
         {
