@@ -178,13 +178,13 @@ internal static class PstWriter
                 var item = exportedItems[i];
 
                 // Resolve parent folder NID mapping
-                var parentNid2 = nidTopOfPersonalFolders;
+                var parentNid = nidTopOfPersonalFolders;
                 // Items with no folder name, or an unknown one, go to Inbox. Because Inbox is
                 // always in the map, the top-folder default is not reached here.
                 if (!string.IsNullOrEmpty(item.FolderName) && folderMap.TryGetValue(item.FolderName, out var resolved))
-                    parentNid2 = resolved;
+                    parentNid = resolved;
                 else if (folderMap.TryGetValue("Inbox", out var inbox))
-                    parentNid2 = inbox;
+                    parentNid = inbox;
 
                 var largeValues = new List<KeyValuePair<uint, byte[]>>();
                 var ipm = CreateMessagePayload(item, largeValues);
@@ -216,7 +216,7 @@ internal static class PstWriter
                     NodeId = itemNid,
                     DataBid = dataBid,
                     SubnodeBid = subnodeBid,
-                    ParentId = parentNid2
+                    ParentId = parentNid
                 });
 
                 // Reports on every 25th item and on the last one. Packing is scaled to 90%, e.g.
