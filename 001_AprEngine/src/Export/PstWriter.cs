@@ -159,7 +159,7 @@ internal static class PstWriter
                 // every other folder hangs under the top folder.
                 var parentNid = targetNid == nidRootEntry ? 0u : targetNid == nidTopOfPersonalFolders ? nidRootEntry : nidTopOfPersonalFolders;
 
-                nbt.Add(new NodeEntry { NodeId = targetNid, DataOffset = title.bid, SubnodeOffset = 0UL, ParentId = parentNid });
+                nbt.Add(new NodeEntry { NodeId = targetNid, DataBid = title.bid, SubnodeBid = 0UL, ParentId = parentNid });
             }
 
             // If no scanned folder supplied a root, one is added at the front of the node list so
@@ -167,7 +167,7 @@ internal static class PstWriter
             if (!nbt.Exists(n => n.NodeId == nidRootEntry))
             {
                 var title = EmitContentBlock(CreateUnicodeStringPayload("Root Entry"));
-                nbt.Insert(0, new NodeEntry { NodeId = nidRootEntry, DataOffset = title.bid, SubnodeOffset = 0UL, ParentId = 0u });
+                nbt.Insert(0, new NodeEntry { NodeId = nidRootEntry, DataBid = title.bid, SubnodeBid = 0UL, ParentId = 0u });
             }
 
             // Process extracted OutlookItems into NBT
@@ -178,13 +178,13 @@ internal static class PstWriter
                 var item = exportedItems[i];
 
                 // Resolve parent folder NID mapping
-                var parentNid2 = nidTopOfPersonalFolders;
+                var parentNid = nidTopOfPersonalFolders;
                 // Items with no folder name, or an unknown one, go to Inbox. Because Inbox is
                 // always in the map, the top-folder default is not reached here.
                 if (!string.IsNullOrEmpty(item.FolderName) && folderMap.TryGetValue(item.FolderName, out var resolved))
-                    parentNid2 = resolved;
+                    parentNid = resolved;
                 else if (folderMap.TryGetValue("Inbox", out var inbox))
-                    parentNid2 = inbox;
+                    parentNid = inbox;
 
                 var largeValues = new List<KeyValuePair<uint, byte[]>>();
                 var ipm = CreateMessagePayload(item, largeValues);
@@ -214,9 +214,9 @@ internal static class PstWriter
                 nbt.Add(new NodeEntry
                 {
                     NodeId = itemNid,
-                    DataOffset = dataBid,
-                    SubnodeOffset = subnodeBid,
-                    ParentId = parentNid2
+                    DataBid = dataBid,
+                    SubnodeBid = subnodeBid,
+                    ParentId = parentNid
                 });
 
                 // Reports on every 25th item and on the last one. Packing is scaled to 90%, e.g.
@@ -382,8 +382,8 @@ internal static class PstWriter
             var e = entries[i];
             var idx = i * 32;
             BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx, 8), e.NodeId);
-            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 8, 8), e.DataOffset);
-            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 16, 8), e.SubnodeOffset);
+            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 8, 8), e.DataBid);
+            BinaryPrimitives.WriteUInt64LittleEndian(payload.AsSpan(idx + 16, 8), e.SubnodeBid);
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 24, 4), e.ParentId);
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(idx + 28, 4), 0);
         }
@@ -474,13 +474,13 @@ internal static class PstWriter
         buf[3] = 0x4E;
 
         // wMagicClient ("SM")
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), (ushort)0x4D53);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(8, 2), 0x4D53);
 
         // wVer = 23 (0x0017)
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(10, 2), (ushort)0x0017);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(10, 2), 0x0017);
 
         // wVerClient
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(12, 2), (ushort)0x0013);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(12, 2), 0x0013);
 
         // bPlatformCreate / bPlatformAccess
         buf[14] = 0x01;
@@ -526,8 +526,8 @@ internal static class PstWriter
     private class NodeEntry
     {
         public ulong NodeId { get; set; }
-        public ulong DataOffset { get; set; }
-        public ulong SubnodeOffset { get; set; }
+        public ulong DataBid { get; set; }
+        public ulong SubnodeBid { get; set; }
         public uint ParentId { get; set; }
     }
 }
