@@ -209,10 +209,8 @@ internal class MboxReader : IDisposable
                     string? line;
                     while ((line = lines.ReadLine()) != null)
                     {
-                        if (inBody && options.UnescapeFromMarker
-                            && (line.StartsWith(StringTable.evh(), StringComparison.Ordinal)
-                                || line.StartsWith(StringTable.fhd(), StringComparison.Ordinal)))
-                            line = StringTable.fdg() + line;
+                        if (inBody && options.UnescapeFromMarker)
+                            line = MboxStorageWriter.EscapeMarkerLine(line);
                         inBody |= string.IsNullOrWhiteSpace(line);
                         writer.WriteLine(line);
                     }

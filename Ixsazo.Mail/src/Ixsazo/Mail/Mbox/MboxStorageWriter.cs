@@ -98,13 +98,10 @@ public class MboxStorageWriter : IDisposable
                         writer.WriteLine(line);
                     }
                 }
-                else if (options.FromShouldBeEscaped
-                         && (line.StartsWith(StringTable.evh(), StringComparison.Ordinal)
-                             || line.StartsWith(StringTable.fhd(), StringComparison.Ordinal)))
+                else if (options.FromShouldBeEscaped)
                 {
-                    // A prefix is added to body lines that could be read as a new entry's marker.
-                    // The reader removes it again when UnescapeFromMarker is set.
-                    writer.WriteLine(StringTable.fdg() + line);
+                    // The reader removes the prefix again when UnescapeFromMarker is set.
+                    writer.WriteLine(EscapeMarkerLine(line));
                 }
                 else
                 {
@@ -117,6 +114,17 @@ public class MboxStorageWriter : IDisposable
             writer.Flush();
             return fromMarker;
         }
+    }
+
+    /// <summary>
+    /// Adds a prefix to a body line that could be read as a new entry's marker.
+    /// </summary>
+    internal static string EscapeMarkerLine(string line)
+    {
+        return line.StartsWith(StringTable.evh(), StringComparison.Ordinal)
+            || line.StartsWith(StringTable.fhd(), StringComparison.Ordinal)
+            ? StringTable.fdg() + line
+            : line;
     }
 
     public void WriteMessages(IEnumerable<OutlookMessage> messages)

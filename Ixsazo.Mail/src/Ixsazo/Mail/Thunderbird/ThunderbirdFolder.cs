@@ -157,26 +157,13 @@ namespace Ixsazo.Mail.Thunderbird
                 writer.WriteLine($"{StringTable.exs()}{DateTime.UtcNow.ToString(StringTable.ext())}");
 
                 // 写入邮件内容
-                writer.WriteLine(EscapeFromLines(emlContent.TrimEnd()));
+                // Lines that could be read as a marker get the mbox writer's prefix.
+                writer.WriteLine(string.Join("\n",
+                    emlContent.TrimEnd().Split('\n').Select(MboxStorageWriter.EscapeMarkerLine)));
 
                 // 空行分隔
                 writer.WriteLine();
             }
-        }
-
-        /// <summary>
-        /// Prefixes lines that could be read as a marker, as MboxStorageWriter does.
-        /// </summary>
-        private static string EscapeFromLines(string content)
-        {
-            var lines = content.Split('\n');
-            for (int i = 0; i < lines.Length; i++)
-            {
-                if (lines[i].StartsWith(StringTable.evh(), StringComparison.Ordinal)
-                    || lines[i].StartsWith(StringTable.fhd(), StringComparison.Ordinal))
-                    lines[i] = StringTable.fdg() + lines[i];
-            }
-            return string.Join("\n", lines);
         }
 
         public override string ToString()
