@@ -76,7 +76,7 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
     private static string TempPst() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pst");
 
     [Fact]
-    public void Messages_CreateListFetchUpdateMoveCopyDelete()
+    public async Task Messages_CreateListFetchUpdateMoveCopyDelete()
     {
         using var client = server.NewMailbox();
         var folder = client.CreateFolder("Projects");
@@ -90,6 +90,8 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
 
         var fetched = client.FetchMessage(created.Id);
         Assert.Equal("Plan", fetched.Subject);
+        using (var other = server.NewMailbox())
+            Assert.Equal("Plan", (await other.FetchOutlookMessageAsync(client.TargetUserId, created.Id)).Subject);
         Assert.Equal("<p>The <b>plan</b></p>", fetched.HtmlBody);
         Assert.Equal("alice@contoso.test", fetched.From.Address);
         Assert.Equal("bob@contoso.test", Assert.Single(fetched.To).Address);
@@ -123,6 +125,7 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
 
         var listed = client.ListAttachments(message.Id);
         Assert.Equal(new[] { "note.txt", "big.bin" }, listed.Select(a => a.Name));
+        Assert.Equal((listed[1].Id, "big.bin"), (uploaded.Id, uploaded.Name));
         var fetched = client.FetchMapiMessage(message.Id);
         Assert.Equal(big, fetched.Attachments.Single(a => a.FileName == "big.bin").Data);
 
@@ -326,7 +329,7 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
     {
         using var client = server.NewMailbox();
         var first = client.CreateMessage(KnownFolders.Inbox, Mail("First"));
-        client.CreateMessage(KnownFolders.Inbox, Mail("Second"));
+        var second = client.CreateMessage(KnownFolders.Inbox, Mail("Second"));
         string pstPath = TempPst();
         try
         {
@@ -336,18 +339,19 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
                 Assert.Equal(2, report.MessagesAdded);
                 client.UpdateMessage(first.Id, subject: "First, edited");
                 client.CreateMessage(KnownFolders.Inbox, Mail("Third"));
+                client.DeleteMessage(second.Id);
                 report = await ExchangeDataSynchronizer.SyncGraphToPstAsync(client, pst, KnownFolders.Inbox,
-                    new PstSyncOptions { SavedSyncState = report.NewSyncStateToken });
-                Assert.Equal((1, 1), (report.MessagesAdded, report.MessagesUpdated));
+                    new PstSyncOptions { SavedSyncState = report.NewSyncStateToken, MirrorDeletions = true });
+                Assert.Equal((1, 1, 1), (report.MessagesAdded, report.MessagesUpdated, report.MessagesDeleted));
             }
             using (var pst = OutlookDataFile.FromFile(pstPath))
             {
                 var inbox = pst.GetPredefinedFolder(StandardFolder.Inbox, false);
-                Assert.Equal(new[] { "First, edited", "Second", "Third" }, inbox.GetMessages().Select(m => m.Subject).OrderBy(s => s));
+                Assert.Equal(new[] { "First, edited", "Third" }, inbox.GetMessages().Select(m => m.Subject).OrderBy(s => s));
 
                 var target = client.CreateFolder("Uploaded");
-                Assert.Equal(3, await ExchangeDataSynchronizer.UploadPstToGraphAsync(pst, client, StandardFolder.Inbox, target.Id));
-                Assert.Equal(3, (await client.ListMessagesAsync(target.Id)).Count);
+                Assert.Equal(2, await ExchangeDataSynchronizer.UploadPstToGraphAsync(pst, client, StandardFolder.Inbox, target.Id));
+                Assert.Equal(2, (await client.ListMessagesAsync(target.Id)).Count);
             }
         }
         finally

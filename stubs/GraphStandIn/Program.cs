@@ -20,6 +20,7 @@ static class GraphStandIn
     static readonly Dictionary<string, Mailbox> mailboxes = new();
     static readonly Dictionary<string, Upload> uploads = new();
     static long seq;
+    static string? location;
     static DateTime lastTime;
 
     static void Main(string[] args)
@@ -49,6 +50,9 @@ static class GraphStandIn
                 reply = Error(400, e.Message);
             }
             ctx.Response.StatusCode = reply.Status;
+            if (location != null)
+                ctx.Response.RedirectLocation = location;
+            location = null;
             if (reply.Body != null)
             {
                 ctx.Response.ContentType = "application/json";
@@ -105,7 +109,9 @@ static class GraphStandIn
             return (202, new JsonObject { ["nextExpectedRanges"] = new JsonArray(up.Data.Length + "-") });
         uploads.Remove(id);
         up.Item["contentBytes"] = Convert.ToBase64String(up.Data.ToArray());
-        return (201, up.Box.AddAttachment(up.Message, up.Item));
+        // As Graph does, the last chunk's 201 carries no body, only the new attachment's Location.
+        location = root + "/v1.0/Attachments('" + Str(up.Box.AddAttachment(up.Message, up.Item), "id") + "')";
+        return (201, null);
     }
 
     static (int, JsonNode?) Error(int status, string message) =>

@@ -86,7 +86,7 @@ public partial class Office365Client : IOffice365Client, IDisposable
     /// Fetches a single message by its Graph message ID.
     /// Returns an OutlookMessage for interoperability with the rest of Ixsazo.Mail.
     /// </summary>
-    /// <param name="userId">Mailbox user ID (email address or GUID); null uses the default user ("me").</param>
+    /// <param name="userId">Mailbox user ID (email address or GUID); null uses this client's <see cref="TargetUserId"/>.</param>
     /// <param name="messageId">Graph message ID to fetch.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>An OutlookMessage representation of the message.</returns>
@@ -95,9 +95,9 @@ public partial class Office365Client : IOffice365Client, IDisposable
         string messageId,
         CancellationToken cancellationToken = default)
     {
-        // userId is not passed on; the message is always fetched from the mailbox under
-        // BaseUserPath.
-        var msg = await FetchMessageAsync(messageId, cancellationToken).ConfigureAwait(false);
+        // A given userId fetches from that user's mailbox through a client for that user.
+        var client = userId == null ? this : ForUser(userId);
+        var msg = await client.FetchMessageAsync(messageId, cancellationToken).ConfigureAwait(false);
         return msg.ToMapiMessage();
     }
 

@@ -685,9 +685,20 @@ namespace Ixsazo.Mail.Clients.Graph
                     }
                     else
                     {
-                        // Any non-error status other than 202 is taken as the final chunk's reply,
-                        // and its body should describe the created attachment.
-                        lastResponse = string.IsNullOrEmpty(text) ? null : JsonDocument.Parse(text);
+                        // Any non-error status other than 202 is taken as the final chunk's reply.
+                        // Its body describes the created attachment; an empty one (Graph answers
+                        // 201 with only a Location header) leaves the announced item, with the id
+                        // that ends the Location, e.g. .../Attachments('AAMk...').
+                        if (string.IsNullOrEmpty(text))
+                        {
+                            var item = (Dictionary<string, object>)sessionBody["AttachmentItem"];
+                            var location = resp.Headers.Location?.ToString() ?? "";
+                            int idStart = location.LastIndexOf("('", StringComparison.Ordinal);
+                            if (idStart >= 0 && location.EndsWith("')", StringComparison.Ordinal))
+                                item["id"] = location.Substring(idStart + 2, location.Length - idStart - 4);
+                            text = JsonSerializer.Serialize(item);
+                        }
+                        lastResponse = JsonDocument.Parse(text);
                     }
                 }
 

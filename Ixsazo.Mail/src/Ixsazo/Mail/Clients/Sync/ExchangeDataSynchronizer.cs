@@ -3,6 +3,7 @@ using Ixsazo.Mail.Clients.Graph;
 using Ixsazo.Mail.Common;
 using Ixsazo.Mail.DataFile;
 using Ixsazo.Mail.MailApi;
+using System.Text;
 
 namespace Ixsazo.Mail.Clients.Sync;
 
@@ -51,6 +52,7 @@ public static class ExchangeDataSynchronizer
             foreach (ExchangeMessageSummary item in ewsResult.NewItems)
             {
                 OutlookMessage mapiMsg = await ewsClient.FetchItemAsync(item.UniqueUri, token).ConfigureAwait(false);
+                LinkToServerItem(mapiMsg, item.UniqueUri);
                 localFolder.AddMessage(mapiMsg);
                 report.MessagesAdded++;
             }
@@ -60,15 +62,16 @@ public static class ExchangeDataSynchronizer
             foreach (ExchangeMessageSummary item in ewsResult.ChangedItems)
             {
                 OutlookMessage mapiMsg = await ewsClient.FetchItemAsync(item.UniqueUri, token).ConfigureAwait(false);
+                LinkToServerItem(mapiMsg, item.UniqueUri);
                 if (AddOrUpdate(localFolder, mapiMsg)) report.MessagesUpdated++;
                 else report.MessagesAdded++;
             }
 
-            // Deletions are only counted in the report, and only when MirrorDeletions is set; the
-            // server's count is taken as it stands.
+            // Deletions are mirrored only when MirrorDeletions is set; the report counts the local
+            // copies removed.
             if (options.MirrorDeletions && ewsResult.DeletedItems.Count > 0)
             {
-                report.MessagesDeleted += ewsResult.DeletedItems.Count;
+                report.MessagesDeleted += DeleteLocalCopies(localFolder, ewsResult.DeletedItems);
             }
 
             // Keep this token and pass it back as SavedSyncState on the next incremental run, so
@@ -82,6 +85,7 @@ public static class ExchangeDataSynchronizer
             foreach (ExchangeMessageSummary item in fullSet)
             {
                 OutlookMessage mapiMsg = await ewsClient.FetchItemAsync(item.UniqueUri, token).ConfigureAwait(false);
+                LinkToServerItem(mapiMsg, item.UniqueUri);
                 localFolder.AddMessage(mapiMsg);
                 report.MessagesAdded++;
             }
@@ -131,13 +135,14 @@ public static class ExchangeDataSynchronizer
             foreach (GraphMessageInfo msg in delta.NewOrUpdatedMessages)
             {
                 OutlookMessage mapiMsg = await graphClient.FetchMapiMessageAsync(msg.Id, token).ConfigureAwait(false);
+                LinkToServerItem(mapiMsg, msg.Id);
                 if (AddOrUpdate(localFolder, mapiMsg)) report.MessagesUpdated++;
                 else report.MessagesAdded++;
             }
 
             if (options.MirrorDeletions && delta.DeletedMessageIds.Count > 0)
             {
-                report.MessagesDeleted += delta.DeletedMessageIds.Count;
+                report.MessagesDeleted += DeleteLocalCopies(localFolder, delta.DeletedMessageIds);
             }
 
             // Store the returned delta token as the next run's SavedSyncState; the Graph and EWS
@@ -151,6 +156,7 @@ public static class ExchangeDataSynchronizer
             foreach (GraphMessageInfo msg in fullList)
             {
                 OutlookMessage mapiMsg = await graphClient.FetchMapiMessageAsync(msg.Id, token).ConfigureAwait(false);
+                LinkToServerItem(mapiMsg, msg.Id);
                 localFolder.AddMessage(mapiMsg);
                 report.MessagesAdded++;
             }
@@ -224,6 +230,25 @@ public static class ExchangeDataSynchronizer
         }
         message.EntryId = local.EntryId;
         return folder.UpdateMessage(message);
+    }
+
+    /// <summary>
+    /// Source key (PidTagSourceKey) under which a local copy keeps its server item id, as UTF-8.
+    /// </summary>
+    private const uint ServerItemIdTag = 0x65E00102;
+
+    private static void LinkToServerItem(OutlookMessage message, string serverId) =>
+        message.SetProperty(new MailApiProperty(ServerItemIdTag, Encoding.UTF8.GetBytes(serverId)));
+
+    /// <summary>
+    /// Removes the local copies of the given server items and returns how many were removed.
+    /// </summary>
+    private static int DeleteLocalCopies(DataFolder folder, List<string> serverIds)
+    {
+        List<OutlookMessage> copies = folder.GetMessages().Where(m => m.GetBinaryProperty(ServerItemIdTag) is byte[] id
+            && serverIds.Contains(Encoding.UTF8.GetString(id))).ToList();
+        copies.ForEach(copy => folder.DeleteMessage(copy));
+        return copies.Count;
     }
 
     /// <summary>
