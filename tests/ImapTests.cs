@@ -230,15 +230,21 @@ public class ImapTests : IClassFixture<DovecotServer>
         using var watcher = server.Client("monitor");
         watcher.PollingInterval = TimeSpan.FromMilliseconds(200);
         var reported = new TaskCompletionSource<ImapMonitorEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-        watcher.StartMonitoring("INBOX", (_, args) => { reported.TrySetResult(args); return Task.CompletedTask; });
+        int errors = 0;
+        watcher.StartMonitoring("INBOX", (_, args) => { reported.TrySetResult(args); return Task.CompletedTask; },
+            (_, _) => { Interlocked.Increment(ref errors); return Task.CompletedTask; });
 
         using (var other = server.Client("monitor"))
             other.AppendMessage(Message("New", "news"));
 
         var report = await reported.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // A lost connection fails each round, once per polling interval, not in a busy loop.
+        watcher.Disconnect();
+        await Task.Delay(1000);
         watcher.StopMonitoring();
         Assert.Equal(1, report.MessageCount);
         Assert.Equal("INBOX", report.FolderName);
+        Assert.InRange(errors, 1, 10);
     }
 
     private sealed class Token : ITokenProvider

@@ -28,9 +28,9 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         CancellationToken cancellationToken = default)
     {
         await EnsureAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
-        // With no reference name a fixed argument is sent; otherwise the name is wrapped on both
-        // sides by the same delimiter.
-        string arg = string.IsNullOrEmpty(referenceName) ? StringTable.fyn() : (StringTable.fdw() + referenceName + StringTable.fdw());
+        // With no reference name a fixed argument is sent; otherwise the escaped name is wrapped
+        // on both sides by the same delimiter.
+        string arg = string.IsNullOrEmpty(referenceName) ? StringTable.fyn() : (StringTable.fdw() + EscapeQuoted(referenceName) + StringTable.fdw());
         string tag = NextTag();
         string command = tag + StringTable.fyo() + arg + StringTable.fyp();
         await SendLineAsync(command).ConfigureAwait(false);

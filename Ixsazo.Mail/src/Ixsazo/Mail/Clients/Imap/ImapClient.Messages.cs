@@ -348,6 +348,10 @@ public partial class ImapClient : EmailClient, IImapClient
 				{
 					if (errorCallback is not null)
 						await errorCallback(this, ex);
+					// A failed round waits the polling interval too, so a dropped connection is not
+					// retried in a busy loop.
+					try { await Task.Delay(PollingInterval, token).ConfigureAwait(false); }
+					catch (OperationCanceledException) { break; }
 				}
 			}
 		}, token);
