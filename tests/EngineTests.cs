@@ -127,6 +127,7 @@ public sealed class EngineTests : IDisposable
         var scan = await _engine.ScanAsync(CreatePst(extraInboxMails: 12), ScanMode.FastScan);
         var longMail = Mail("Long", "alice@example.com", DateTime.UtcNow);
         longMail.BodyText = string.Concat(Enumerable.Repeat("a line of a long body\n", 2000)); // 88 KB: subnode over a data-block list
+        longMail.Attachments.Add(new AttachmentItem { FileName = "data.bin", Data = new byte[] { 9 } });
         scan.AllFolders.Single(f => f.Name == "Inbox").Items.Insert(0, longMail);
         string target = Path.Combine(_dir, "repaired");
 
@@ -142,7 +143,9 @@ public sealed class EngineTests : IDisposable
         // The blocks after the long body lie past 64 KB, where only the folded signature holds.
         var carved = await _engine.CarveForensicDirectAsync(Path.Combine(target, "mailbox_Repaired.pst"));
         Assert.Equal(expected.Select(e => e.Subject).Order(), carved.Items.Select(i => i.Subject).Order());
-        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(target, "mailbox_Repaired_Attachments", "data.bin")));
+        // Two attachments named data.bin: the second gets a numbered suffix.
+        Assert.Equal(new[] { "1,2,3,4", "9" }, new[] { "data.bin", "data_1.bin" }
+            .Select(n => string.Join(",", File.ReadAllBytes(Path.Combine(target, "mailbox_Repaired_Attachments", n)))).Order());
     }
 
     [Theory]

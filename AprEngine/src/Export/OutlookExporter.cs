@@ -403,22 +403,27 @@ namespace Export
                     Directory.CreateDirectory(attachPath);
                 }
 
+                // Attachments with the same name get a numbered suffix; a file of an earlier export
+                // to this folder is overwritten, as the repaired PST is.
+                var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var item in items)
                 {
                     foreach (var att in item.Attachments)
                     {
                         string safeName = SanitizeFileName(att.FileName);
                         string attFile = Path.Combine(attachPath, safeName);
-                        if (!File.Exists(attFile))
+                        int suffix = 1;
+                        while (!written.Add(attFile))
                         {
-                            if (att.Data != null && att.Data.Length > 0)
-                            {
-                                await File.WriteAllBytesAsync(attFile, att.Data, ct);
-                            }
-                            else
-                            {
-                                await File.WriteAllTextAsync(attFile, $"Attachment: {att.FileName}\r\nParent Subject: {item.Subject}\r\nSize: {att.FormattedSize}", ct);
-                            }
+                            attFile = Path.Combine(attachPath, $"{Path.GetFileNameWithoutExtension(safeName)}_{suffix++}{Path.GetExtension(safeName)}");
+                        }
+                        if (att.Data != null && att.Data.Length > 0)
+                        {
+                            await File.WriteAllBytesAsync(attFile, att.Data, ct);
+                        }
+                        else
+                        {
+                            await File.WriteAllTextAsync(attFile, $"Attachment: {att.FileName}\r\nParent Subject: {item.Subject}\r\nSize: {att.FormattedSize}", ct);
                         }
                     }
                 }
