@@ -183,6 +183,8 @@ public sealed class ArchiveTests : IDisposable
         {
             writer.AddFolder("Inbox");
             writer.AddMessage("Inbox", Message("Hello"));
+            // A flush in between leaves no end marker ahead of the later entries.
+            writer.Flush();
             writer.AddMessage("Inbox/Sub", Message("World"));
             writer.AddFile("Inbox/plain.eml", Encoding.UTF8.GetBytes("From: dave@example.com\r\nSubject: Plain report\r\nMessage-ID: <p1@example.com>\r\n\r\nbody\r\n"));
             writer.AddFile("Contacts/a.vcf", Encoding.UTF8.GetBytes("BEGIN:VCARD\r\nEND:VCARD\r\n"));

@@ -195,6 +195,18 @@ public class MsgTests : IDisposable
     }
 
     [Fact]
+    public void TnefPropertiesAfterANamedOrUnlistedTypeReadBack()
+    {
+        var tnef = TnefMessage.FromOutlookMessage(new OutlookMessage("alice@example.com", "bob@example.com", "Plans", "Body"));
+        tnef.Properties.Add(new MailApiProperty(0x80020003, 7));
+        tnef.Properties.Add(new MailApiProperty(0x6001000A, new byte[] { 1, 2, 3, 4, 5 }));
+        var back = TnefMessage.FromBytes(tnef.ToBytes(), new TnefLoadOptions()).Properties;
+        Assert.Equal(7, back.Single(p => p.Tag == 0x80020003).GetInt32());
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, back.Single(p => p.Tag == 0x6001000A).GetBinary());
+        Assert.Equal("Plans", back.Single(p => p.Tag == 0x0037001F).GetString());
+    }
+
+    [Fact]
     public void String8BodyIsReadInItsCodePage()
     {
         var message = new OutlookMessage();
@@ -226,6 +238,7 @@ public class MsgTests : IDisposable
     public void M5_ContactToVCardAndThroughMsg()
     {
         var contact = new MailApiContact("Ann Lee", "ann@example.com", "Acme", "Engineer") { Body = "Met at a fair" };
+        contact.PhysicalAddresses.HomeAddress.City = "Lyon";
         string vcf = Path.Combine(dir, "ann.vcf");
         contact.Save(vcf, ContactSaveFormat.VCard);
 
@@ -243,6 +256,7 @@ public class MsgTests : IDisposable
         Assert.Equal("Acme", back.ProfessionalInfo.CompanyName);
         Assert.Equal("Engineer", back.ProfessionalInfo.Title);
         Assert.Equal("Met at a fair", back.Body);
+        Assert.Equal("Lyon", back.PhysicalAddresses.HomeAddress.City);
     }
 
     [Fact]
@@ -273,6 +287,7 @@ public class MsgTests : IDisposable
         Assert.Equal(new[] { ("x@example.com", "X", MailApiRecipientType.To), ("y@example.com", "Y, Why", MailApiRecipientType.Cc) },
             back.Attendees.Select(a => (a.EmailAddress, a.DisplayName, a.RecipientType)));
         Assert.Equal(appointment.Uid, back.Uid);
+        Assert.Contains("\r\nTRANSP:OPAQUE\r\n", File.ReadAllText(ics));
 
         Assert.Equal(2, appointment.GetUnderlyingMessage().Recipients.Count);
         string msg = Path.Combine(dir, "p.msg");
@@ -280,6 +295,11 @@ public class MsgTests : IDisposable
         var fromMsg = ReadMsg(msg).ToCalendar();
         Assert.Equal(("Planning; Q3", "Room 1", start, appointment.Uid), (fromMsg.Subject, fromMsg.Location, fromMsg.StartDate, fromMsg.Uid));
         Assert.Equal(new[] { "x@example.com", "y@example.com" }, fromMsg.Attendees.Select(a => a.EmailAddress));
+        // All-day is the appointment sub-type (0x8215), not the colour (0x8214) beside it.
+        var allDay = new OutlookMessage { MessageClass = "IPM.Appointment" };
+        allDay.SetProperty(new MailApiProperty(0x8215000B, true));
+        allDay.SetProperty(new MailApiProperty(0x82140003, 0));
+        Assert.True(allDay.ToCalendar().IsAllDay);
 
         string both = new MailApiCalendarCollection(new[] { appointment, back }).ToICalendar();
         Assert.Equal(2, both.Split("\r\n").Count(l => l == "BEGIN:VEVENT"));

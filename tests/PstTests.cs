@@ -98,12 +98,16 @@ public sealed class PstTests : IDisposable
     {
         var stream = new MemoryStream();
         var ost = OutlookDataFile.CreateOst(stream);
-        ost.GetPredefinedFolder(StandardFolder.Drafts).AddMessage(new OutlookMessage("a@example.com", "b@example.com", "Draft", "text"));
+        var draft = new OutlookMessage("a@example.com", "b@example.com", "Draft", "text");
+        // An attachment without data is saved as an empty one.
+        draft.Attachments.Add(new MailApiAttachment { FileName = "empty.txt", Data = null! });
+        ost.GetPredefinedFolder(StandardFolder.Drafts).AddMessage(draft);
         ost.Save();
 
         var back = OutlookDataFile.FromStream(stream, false);
         Assert.Equal(FileFormat.Ost, back.Format);
         Assert.Equal("Draft", back.RootFolder.GetSubFolder("Drafts").GetMessages().Single().Subject);
+        Assert.Empty(back.RootFolder.GetSubFolder("Drafts").GetMessages().Single().Attachments.Single(a => a.FileName == "empty.txt").Data);
         Assert.Throws<InvalidOperationException>(() => back.Save());
     }
 
@@ -291,6 +295,16 @@ public sealed class PstTests : IDisposable
 
         var back = PropertyContextReader.ReadProperties(pages, nid => large.Single(v => v.Key == nid).Value);
         Assert.Equal(props.Select(p => (byte[])p.Value), props.Select(p => (byte[])back[p.Tag].Value));
+    }
+
+    [Fact]
+    public void TableRowLeavesOutAColumnWhoseBitIsClear()
+    {
+        // Bits 0 and 7 share a byte: only the second column is set, so the first stays out.
+        var columns = new[] { new PropertyColumn(0x66000003, 0, 4, 0), new PropertyColumn(0x66010003, 4, 4, 7) };
+        var rows = TableReader.ReadRows(TableWriter.BuildTable(columns, new[] { new Dictionary<uint, object> { [0x66010003] = 5 } }));
+        Assert.Equal(5, Assert.Single(rows)[0x66010003]);
+        Assert.False(rows[0].ContainsKey(0x66000003));
     }
 
     [Fact]

@@ -221,23 +221,19 @@ namespace Archives
                     return new MailApiProperty(tag, data);
 
                 default:
-                    // 对于未知类型，尝试作为大块二进制处理
-                    if ((type & 4096) != 0) // MV flag
+                    // 对于未知类型，尝试作为大块二进制处理: the count, length and padded block that
+                    // WriteProperty writes for any type it has no case for.
+                    reader.ReadInt32(); // 值数量
+                    if (stream.Position + 4 <= stream.Length)
                     {
-                        reader.ReadInt32(); // 值数量
-                        if (stream.Position + 4 <= stream.Length)
+                        int size = reader.ReadInt32();
+                        if (size > 0 && stream.Position + size <= stream.Length)
                         {
-                            int size = reader.ReadInt32();
-                            if (size > 0 && stream.Position + size <= stream.Length)
-                            {
-                                var bin = reader.ReadBytes(size);
-                                SkipPadding(reader, size);
-                                return new MailApiProperty(tag, bin);
-                            }
+                            var bin = reader.ReadBytes(size);
+                            SkipPadding(reader, size);
+                            return new MailApiProperty(tag, bin);
                         }
                     }
-                    // Nothing is consumed for an unsupported value, so any properties after it are
-                    // read from the wrong position.
                     return null; // 不支持的类型
             }
         }
@@ -274,6 +270,16 @@ namespace Archives
 
                     writer.Write(type);
                     writer.Write(id);
+
+                    // A named property carries its property set and MNID_ID ahead of the value, as
+                    // ReadProperties expects; the set is not kept on the property, so it is written
+                    // empty with the id itself.
+                    if (id >= 0x8000)
+                    {
+                        writer.Write(Guid.Empty.ToByteArray());
+                        writer.Write(0u);
+                        writer.Write((uint)id);
+                    }
 
                     // 写入属性值
                     WriteProperty(writer, property, encoding);
@@ -375,9 +381,8 @@ namespace Archives
 
                 case MailApiPropertyType.Binary:
                 case MailApiPropertyType.Object:
-                // Any other type is written as a length-prefixed binary block. A reader expects
-                // that layout only for types 13 and 258 or multi-valued types, so other types do
-                // not round-trip.
+                // Any other type is written as a length-prefixed binary block, which the reader
+                // reads back as binary.
                 default:
                     var bin = property.GetBinary() ?? Array.Empty<byte>();
                     writer.Write(1); // count

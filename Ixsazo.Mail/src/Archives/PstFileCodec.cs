@@ -1136,10 +1136,9 @@ namespace Archives
                     bw.Write(a.FileName ?? string.Empty);
                     bw.Write(a.DisplayName ?? string.Empty);
                     bw.Write(a.MimeTag ?? string.Empty);
-                    // a.Data is dereferenced without a null fallback here, unlike the attachment
-                    // object above, which substitutes an empty array.
-                    bw.Write(a.Data.Length);
-                    bw.Write(a.Data);
+                    // Missing data is written as empty, as the attachment object above does.
+                    bw.Write(a.Data?.Length ?? 0);
+                    bw.Write(a.Data ?? Array.Empty<byte>());
                 }
                 props.Add(new MailApiProperty(0x0E130102, bos.ToArray()));
             }

@@ -241,10 +241,8 @@ namespace Archives
                             if (bitmapByte < matrix.Length && bitmapOffset > 0)
                             {
                                 byte bits = matrix[bitmapByte];
-                                // Either bit order counts as set, so bitmaps written
-                                // high-bit-first or low-bit-first both read.
-                                bool present = (bits & (1 << (7 - column.GetBitIndex() % 8))) != 0
-                                    || (bits & (1 << (column.GetBitIndex() % 8))) != 0;
+                                // Bit 0 is the high bit of its byte, as TableWriter writes it.
+                                bool present = (bits & (1 << (7 - column.GetBitIndex() % 8))) != 0;
                                 if (!present)
                                 {
                                     continue;

@@ -55,9 +55,9 @@ public class MailApiAttachment
     }
 
     /// <summary>
-    /// Attachment size in bytes.
+    /// Attachment size in bytes; 0 when Data was set to null.
     /// </summary>
-    public int Size => Data.Length;
+    public int Size => Data?.Length ?? 0;
 
     /// <summary>
     /// Defines properties of the attachment.

@@ -273,7 +273,7 @@ namespace Ixsazo.Mail.MailApi
                 this.BusyStatus = (MailApiCalendarBusyStatus)busy.Value;
             }
 
-            var allDay = message.GetBooleanProperty(0x8214000B);
+            var allDay = message.GetBooleanProperty(0x8215000B);
             if (allDay.HasValue)
             {
                 this.IsAllDay = allDay.Value;
@@ -341,7 +341,7 @@ namespace Ixsazo.Mail.MailApi
             msg.SetProperty(new MailApiProperty(0x820D0040, this.StartDate));
             msg.SetProperty(new MailApiProperty(0x820E0040, this.EndDate));
             msg.SetProperty(new MailApiProperty(0x82050003, (int)this.BusyStatus));
-            msg.SetProperty(new MailApiProperty(0x8214000B, this.IsAllDay));
+            msg.SetProperty(new MailApiProperty(0x8215000B, this.IsAllDay));
             msg.SetProperty(new MailApiProperty(0x8503000B, this.ReminderSet));
             msg.SetProperty(new MailApiProperty(0x85010003, this.ReminderDelta));
 
@@ -461,7 +461,8 @@ namespace Ixsazo.Mail.MailApi
 
             string busyStr;
             // Only Free and Tentative produce their own text. OutOfOffice and any unnamed value
-            // are written the same way as Busy.
+            // are written the same way as Busy. TRANSP takes only OPAQUE or TRANSPARENT (free), so
+            // the busy text goes to X-MICROSOFT-CDO-BUSYSTATUS.
             switch (this.BusyStatus)
             {
                 case MailApiCalendarBusyStatus.Free: busyStr = "FREE"; break;
@@ -470,7 +471,8 @@ namespace Ixsazo.Mail.MailApi
                 case MailApiCalendarBusyStatus.OutOfOffice: busyStr = "BUSY"; break;
                 default: busyStr = "BUSY"; break;
             }
-            sb.AppendLine($"TRANSP:{busyStr}");
+            sb.AppendLine($"TRANSP:{(busyStr == "FREE" ? "TRANSPARENT" : "OPAQUE")}");
+            sb.AppendLine($"X-MICROSOFT-CDO-BUSYSTATUS:{busyStr}");
 
             if (this.Organizer != null && !string.IsNullOrEmpty(this.Organizer.EmailAddress))
             {

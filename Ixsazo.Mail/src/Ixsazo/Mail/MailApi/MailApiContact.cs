@@ -248,6 +248,13 @@ namespace Ixsazo.Mail.MailApi
             if (!string.IsNullOrEmpty(PhysicalAddresses.WorkAddress.PostalCode)) msg.SetProperty(new MailApiProperty(0x3A2A001Fu, PhysicalAddresses.WorkAddress.PostalCode));
             if (!string.IsNullOrEmpty(PhysicalAddresses.WorkAddress.Country)) msg.SetProperty(new MailApiProperty(0x3A26001Fu, PhysicalAddresses.WorkAddress.Country));
 
+            // Add Physical Home Address, under the tags the message constructor reads it from
+            if (!string.IsNullOrEmpty(PhysicalAddresses.HomeAddress.Street)) msg.SetProperty(new MailApiProperty(0x801A001Fu, PhysicalAddresses.HomeAddress.Street));
+            if (!string.IsNullOrEmpty(PhysicalAddresses.HomeAddress.City)) msg.SetProperty(new MailApiProperty(0x801B001Fu, PhysicalAddresses.HomeAddress.City));
+            if (!string.IsNullOrEmpty(PhysicalAddresses.HomeAddress.StateOrProvince)) msg.SetProperty(new MailApiProperty(0x801C001Fu, PhysicalAddresses.HomeAddress.StateOrProvince));
+            if (!string.IsNullOrEmpty(PhysicalAddresses.HomeAddress.PostalCode)) msg.SetProperty(new MailApiProperty(0x801D001Fu, PhysicalAddresses.HomeAddress.PostalCode));
+            if (!string.IsNullOrEmpty(PhysicalAddresses.HomeAddress.Country)) msg.SetProperty(new MailApiProperty(0x801E001Fu, PhysicalAddresses.HomeAddress.Country));
+
             // Add Personal Info
             if (!string.IsNullOrEmpty(PersonalInfo.SpouseName)) msg.SetProperty(new MailApiProperty(0x3A48001Fu, PersonalInfo.SpouseName));
             if (!string.IsNullOrEmpty(PersonalInfo.PersonalHomePage)) msg.SetProperty(new MailApiProperty(0x3A0B001Fu, PersonalInfo.PersonalHomePage));

@@ -520,7 +520,7 @@ public class NsfStorage : IDisposable
                         fileName = Encoding.UTF8.GetString(valueBytes, 20, fileNameLen).Trim();
                     }
 
-                    uint uncompSize = BitConverter.ToUInt32(valueBytes, 18);
+                    uint uncompSize = BitConverter.ToUInt16(valueBytes, 18);
                     byte[] compressedData = new byte[valueBytes.Length - 32];
                     Buffer.BlockCopy(valueBytes, 32, compressedData, 0, compressedData.Length);
 

@@ -349,7 +349,8 @@ public class NsfWriter : IDisposable
         descHeader[0] = 0x03;
         descHeader[12] = 0;
         BitConverter.TryWriteBytes(descHeader.AsSpan(4, 4), (uint)fileData.Length);
-        BitConverter.TryWriteBytes(descHeader.AsSpan(18, 4), (uint)fileData.Length);
+        // The size at 18 holds 16 bits (the data is cut to fit them); the file name starts at 20.
+        BitConverter.TryWriteBytes(descHeader.AsSpan(18, 2), (ushort)fileData.Length);
 
         byte[] fnBytes = Encoding.UTF8.GetBytes(filename);
         // Only the first 12 UTF-8 bytes of the file name are stored, and their count goes at byte

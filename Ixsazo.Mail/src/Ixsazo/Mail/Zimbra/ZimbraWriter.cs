@@ -165,14 +165,8 @@ namespace Ixsazo.Mail.Zimbra
         /// </summary>
         public void Flush()
         {
-            // Once disposed, Flush returns at once, so the end marker is written only one time.
+            // Once disposed, Flush returns at once.
             if (_disposed) return;
-
-            // Write end-of-archive marker
-            var endMarker = new byte[1024];
-            // Two zero-filled 512-byte blocks mark the end of the tar data. Calling Flush more
-            // than once writes the marker again each time.
-            _gzipStream.Write(endMarker, 0, endMarker.Length);
 
             _gzipStream.Flush();
         }
@@ -184,8 +178,12 @@ namespace Ixsazo.Mail.Zimbra
         {
             if (_disposed) return;
 
-            // Flush must run before _disposed is set; otherwise its guard would skip the end
-            // marker.
+            // Write end-of-archive marker
+            var endMarker = new byte[1024];
+            // Two zero-filled 512-byte blocks mark the end of the tar data. They are written once,
+            // here, so entries added after a Flush still come before them.
+            _gzipStream.Write(endMarker, 0, endMarker.Length);
+            // Flush must run before _disposed is set; otherwise its guard would skip it.
             Flush();
             _disposed = true;
 

@@ -774,20 +774,22 @@ public class Pop3Client : EmailClient, IPop3Client
         catch { }
     }
 
+    // A unique id is looked up first, since a server may use numeric ones; a number that is no
+    // unique id is taken as a sequence number.
     private int ResolveToSequenceNumberImpl(string identifier)
     {
-        if (int.TryParse(identifier, out int seq)) return seq;
         if (!_bulkUidCacheLoaded || !_uidToSeqCache.ContainsKey(identifier)) ListMessages(false);
         if (_uidToSeqCache.TryGetValue(identifier, out int resolved)) return resolved;
+        if (int.TryParse(identifier, out int seq)) return seq;
         throw new Pop3Exception(Inline.Get("Pop3_Error_ResolveUid_Fmt", identifier));
     }
 
     private async Task<int> ResolveToSequenceNumberImplAsync(string identifier, CancellationToken token)
     {
-        if (int.TryParse(identifier, out int seq)) return seq;
         if (!_bulkUidCacheLoaded || !_uidToSeqCache.ContainsKey(identifier))
             await ListMessagesAsync(false, token).ConfigureAwait(false);
         if (_uidToSeqCache.TryGetValue(identifier, out int resolved)) return resolved;
+        if (int.TryParse(identifier, out int seq)) return seq;
         throw new Pop3Exception(Inline.Get("Pop3_Error_ResolveUid_Fmt", identifier));
     }
 
