@@ -1137,7 +1137,7 @@ namespace Archives
                     bw.Write(a.DisplayName ?? string.Empty);
                     bw.Write(a.MimeTag ?? string.Empty);
                     // Missing data is written as empty, as the attachment object above does.
-                    bw.Write(a.Data?.Length ?? 0);
+                    bw.Write(a.Size);
                     bw.Write(a.Data ?? Array.Empty<byte>());
                 }
                 props.Add(new MailApiProperty(0x0E130102, bos.ToArray()));
