@@ -230,6 +230,13 @@ public class SmtpTests : IClassFixture<SmtpServerFixture>
         Assert.Empty(_server.Received("Nobody"));
         Assert.Equal("dan@corp.lan", Assert.Single(_server.Received("Partly")).Headers["X-Envelope-To"]);
         Assert.Equal(new Exception[] { all, some }, failures);
+
+        // A message with no recipient fails after MAIL FROM; the next one in the batch still goes.
+        var noOne = new MailMessage("alice@corp.lan", "bob@corp.lan", "No one", "x");
+        noOne.To.Clear();
+        var batch = client.Send(noOne, new MailMessage("alice@corp.lan", "dan@corp.lan", "After no one", "x"));
+        Assert.IsType<InvalidOperationException>(Assert.Single(batch.Failed).Value);
+        Assert.Single(_server.Received("After no one"));
     }
 
     [Fact]

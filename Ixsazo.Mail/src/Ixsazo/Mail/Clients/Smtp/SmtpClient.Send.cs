@@ -299,6 +299,9 @@ public partial class SmtpClient
 
         if (validRecipients.Count == 0)
         {
+            // MAIL FROM was accepted: the transaction is reset so the next message can start one
+            this.SendLine("RSET");
+            this.ReadLine(); // Discard the response to RSET
             throw new InvalidOperationException("No recipients defined in the message");
         }
 
@@ -331,6 +334,9 @@ public partial class SmtpClient
         response = this.ReadLine();
         if (!response.StartsWith("354", StringComparison.Ordinal))
         {
+            // The refused DATA leaves the transaction open; it is reset as above
+            this.SendLine("RSET");
+            this.ReadLine(); // Discard the response to RSET
             throw new SmtpException(GetStatusCodeFromResponse(response), "Server did not respond with 354 to DATA: " + response);
         }
 
@@ -394,6 +400,9 @@ public partial class SmtpClient
 
         if (validRecipients.Count == 0)
         {
+            // MAIL FROM was accepted: the transaction is reset so the next message can start one
+            await this.SendLineAsync("RSET").ConfigureAwait(false);
+            await this.ReadLineAsync().ConfigureAwait(false); // Discard the response to RSET
             throw new InvalidOperationException("No recipients defined in the message");
         }
 
@@ -427,6 +436,9 @@ public partial class SmtpClient
         response = await this.ReadLineAsync().ConfigureAwait(false);
         if (!response.StartsWith("354", StringComparison.Ordinal))
         {
+            // The refused DATA leaves the transaction open; it is reset as above
+            await this.SendLineAsync("RSET").ConfigureAwait(false);
+            await this.ReadLineAsync().ConfigureAwait(false); // Discard the response to RSET
             throw new SmtpException(GetStatusCodeFromResponse(response), "Server did not respond with 354 to DATA: " + response);
         }
 
