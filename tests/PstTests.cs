@@ -259,6 +259,9 @@ public sealed class PstTests : IDisposable
         using var pst = OutlookDataFile.FromFile(BuildSample(), false);
         Assert.Equal("Erin Example", Assert.Single(pst.GetContactItems()).Subject);
         Assert.Equal("Standup", Assert.Single(pst.GetCalendarItems()).Subject);
+        var start = new DateTime(2024, 5, 7, 9, 0, 0, DateTimeKind.Utc);
+        pst.GetPredefinedFolder(StandardFolder.DeletedItems).AddMapiMessageItem(new MailApiCalendar("Room 2", "Cancelled", "x", start, start.AddMinutes(15)));
+        Assert.Equal(new[] { "Cancelled", "Standup" }, pst.GetCalendarItems().Select(c => c.Subject).OrderBy(s => s));
 
         var vcf = new MemoryStream();
         pst.SaveAsVcf(vcf);

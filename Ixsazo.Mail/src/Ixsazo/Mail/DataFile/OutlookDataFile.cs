@@ -895,15 +895,14 @@ public class OutlookDataFile : IDisposable
     /// </summary>
     public MailApiCalendarCollection GetCalendarItems()
     {
-        // Deleted Items is searched again after the recursive root search. Items found both ways
-        // are added without a duplicate check.
         var results = RootFolder.GetCalendarItems(true);
 
-        // Also pick up recovered appointments from the Deleted Items folder
+        // Also pick up recovered appointments from the Deleted Items folder, unless the recursive
+        // root search above already covered it.
         var deleted = GetPredefinedFolder(StandardFolder.DeletedItems);
         // Asking for Deleted Items creates that folder if it is absent, so exporting can add a
         // folder to the file.
-        if (deleted != null)
+        if (deleted != null && !RootFolder.EnumerateFolders(true).Contains(deleted))
             foreach (var e in deleted.GetCalendarItems(true)) results.Add(e);
 
         return results;
