@@ -103,6 +103,9 @@ public class GraphTests : IClassFixture<GraphStandInFixture>
 
         client.MoveMessage(created.Id, KnownFolders.Inbox);
         Assert.Equal(2, client.ListMessages(folder.Id).Count);
+        // In another language the inbox is found by its well-known name.
+        client.UpdateFolder(KnownFolders.Inbox, "Posteingang");
+        Assert.Equal("Plan B", client.FetchMessage("latest").Subject);
         var copy = client.CopyMessage(created.Id, folder.Id);
         Assert.Equal("Plan B", client.FetchMapiMessage(copy.Id).Subject);
         client.DeleteMessage(created.Id);

@@ -174,7 +174,8 @@ static class GraphStandIn
         {
             switch (method, path)
             {
-                case ("GET", ["mailFolders"]): return (200, Page(Children(rootId), q, url));
+                // Graph lists the top-level folders by display name, so Inbox is not first.
+                case ("GET", ["mailFolders"]): return (200, Page(Children(rootId).OrderBy(f => Str(f, "displayName"), StringComparer.Ordinal), q, url));
                 case ("POST", ["mailFolders"]): return AddFolder(Str(json, "displayName"), rootId);
                 case ("GET", ["mailFolders", var f]): return (200, FolderJson(Folder(f)));
                 case ("PATCH", ["mailFolders", var f]):

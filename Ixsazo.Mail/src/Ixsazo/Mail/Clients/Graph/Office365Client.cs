@@ -299,7 +299,8 @@ namespace Ixsazo.Mail.Clients.Graph
                 messageId == "inbox/latest")
             {
                 // Only top-level folders are searched. The inbox is matched by display name,
-                // ignoring case, and the first folder is used if no name matches.
+                // ignoring case, and by its well-known name if no display name matches (a
+                // mailbox in another language).
                 var folders = await ListFoldersAsync(null, token).ConfigureAwait(false);
                 GraphFolderInfo inbox = null;
                 foreach (var f in folders)
@@ -310,7 +311,7 @@ namespace Ixsazo.Mail.Clients.Graph
                     }
 
                 if (inbox == null)
-                    inbox = folders.Count > 0 ? folders[0] : null;
+                    inbox = folders.Count > 0 ? new GraphFolderInfo { Id = KnownFolders.Inbox } : null;
                 if (inbox == null)
                     throw new InvalidOperationException("No folders found");
                 // $top=1 with receivedDateTime descending returns just the newest message.
