@@ -247,6 +247,9 @@ public class MsgTests : IDisposable
         Assert.Contains(StringTable.VCard_FN() + "Ann Lee", text);
         Assert.Contains(StringTable.VCard_Email() + "ann@example.com", text);
         Assert.EndsWith("Ann Lee", MailApiContact.FromVCard(vcf).NameInfo.DisplayName);
+        // An escaped value reads back unescaped; with the stand-in, its Comma token is what is escaped.
+        var titled = new MailApiContact("Ann Lee", "ann@example.com", "Acme", "Head" + StringTable.Comma() + " of sales");
+        Assert.EndsWith(titled.ProfessionalInfo.Title, MailApiContact.FromVCardString(titled.ToVCard()).ProfessionalInfo.Title);
 
         string msg = Path.Combine(dir, "ann.msg");
         contact.Save(msg, ContactSaveFormat.Msg);

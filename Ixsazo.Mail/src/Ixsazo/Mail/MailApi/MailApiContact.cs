@@ -3,6 +3,7 @@ using StringTables;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Ixsazo.Mail.MailApi
 {
@@ -446,6 +447,28 @@ namespace Ixsazo.Mail.MailApi
         }
 
         /// <summary>
+        /// Reverses <see cref="EscapeVCard"/> in one pass, so an escaped backslash followed by
+        /// an "n" reads back as a backslash and an "n", not as a line break.
+        /// </summary>
+        private static string UnescapeVCard(string text)
+        {
+            var escapes = new[]
+            {
+                (Escaped: StringTable.EscapedBackslash(), Text: StringTable.Backslash()),
+                (Escaped: StringTable.EscapedSemicolon(), Text: StringTable.Semicolon()),
+                (Escaped: StringTable.EscapedComma(), Text: StringTable.Comma()),
+                (Escaped: StringTable.Backslash_N(), Text: StringTable.LineFeed())
+            };
+            return Regex.Replace(text, string.Join("|", escapes.Select(e => Regex.Escape(e.Escaped))), m => escapes.First(e => e.Escaped == m.Value).Text);
+        }
+
+        /// <summary>
+        /// Splits a structured vCard value at the semicolons that no backslash escapes; before a
+        /// separator, backslashes come in pairs that escape each other.
+        /// </summary>
+        private static string[] SplitVCard(string value) => Regex.Split(value, @"(?<=(?<!\\)(?:\\\\)*);");
+
+        /// <summary>
         /// Creates a MailApiContact from a vCard (.vcf) file.
         /// </summary>
         public static MailApiContact FromVCard(string filePath)
@@ -480,36 +503,35 @@ namespace Ixsazo.Mail.MailApi
                         // "FN;CHARSET=...:Name" keeps the parameters and the colon in the name.
                         // Any change to the FN prefix in the string table must keep this offset in
                         // step with it.
-                        contact.NameInfo.DisplayName = line.Substring(3).Trim();
+                        contact.NameInfo.DisplayName = UnescapeVCard(line.Substring(3).Trim());
                         contact.Subject = contact.NameInfo.DisplayName;
                     }
                     else if (line.StartsWith(StringTable.VCard_N(), StringComparison.OrdinalIgnoreCase))
                     {
-                        // The prefix is assumed to be two characters long. The split runs on raw
-                        // semicolons, so a value escaped with a backslash-semicolon by EscapeVCard
-                        // is cut at that point and keeps its backslash. The fields map in order to
-                        // surname, given, middle, prefix and generation, and any extra parts are
-                        // ignored.
-                        var parts = line.Substring(2).Split(';');
-                        if (parts.Length > 0) contact.NameInfo.Surname = parts[0].Trim();
-                        if (parts.Length > 1) contact.NameInfo.GivenName = parts[1].Trim();
-                        if (parts.Length > 2) contact.NameInfo.MiddleName = parts[2].Trim();
-                        if (parts.Length > 3) contact.NameInfo.DisplayNamePrefix = parts[3].Trim();
-                        if (parts.Length > 4) contact.NameInfo.Generation = parts[4].Trim();
+                        // The prefix is assumed to be two characters long. The split runs on the
+                        // semicolons that no backslash escapes, and each part is unescaped. The
+                        // fields map in order to surname, given, middle, prefix and generation,
+                        // and any extra parts are ignored.
+                        var parts = SplitVCard(line.Substring(2));
+                        if (parts.Length > 0) contact.NameInfo.Surname = UnescapeVCard(parts[0].Trim());
+                        if (parts.Length > 1) contact.NameInfo.GivenName = UnescapeVCard(parts[1].Trim());
+                        if (parts.Length > 2) contact.NameInfo.MiddleName = UnescapeVCard(parts[2].Trim());
+                        if (parts.Length > 3) contact.NameInfo.DisplayNamePrefix = UnescapeVCard(parts[3].Trim());
+                        if (parts.Length > 4) contact.NameInfo.Generation = UnescapeVCard(parts[4].Trim());
                     }
                     else if (line.StartsWith(StringTable.VCard_Org(), StringComparison.OrdinalIgnoreCase))
                     {
                         // The offset of four assumes an "ORG:"-style prefix. Only company and
                         // department are read, and any further ORG units are dropped.
-                        var parts = line.Substring(4).Split(';');
-                        if (parts.Length > 0) contact.ProfessionalInfo.CompanyName = parts[0].Trim();
-                        if (parts.Length > 1) contact.ProfessionalInfo.DepartmentName = parts[1].Trim();
+                        var parts = SplitVCard(line.Substring(4));
+                        if (parts.Length > 0) contact.ProfessionalInfo.CompanyName = UnescapeVCard(parts[0].Trim());
+                        if (parts.Length > 1) contact.ProfessionalInfo.DepartmentName = UnescapeVCard(parts[1].Trim());
                     }
                     else if (line.StartsWith(StringTable.VCard_Title(), StringComparison.OrdinalIgnoreCase))
                     {
                         // The offset of six assumes a "TITLE:"-style prefix, with no parameters
                         // between the name and the colon.
-                        contact.ProfessionalInfo.Title = line.Substring(6).Trim();
+                        contact.ProfessionalInfo.Title = UnescapeVCard(line.Substring(6).Trim());
                     }
                     else if (line.StartsWith(StringTable.VCard_EmailPrefix(), StringComparison.OrdinalIgnoreCase))
                     {
@@ -551,10 +573,9 @@ namespace Ixsazo.Mail.MailApi
                     }
                     else if (line.StartsWith(StringTable.VCard_Note(), StringComparison.OrdinalIgnoreCase))
                     {
-                        // The offset of five assumes "NOTE:". Only the escaped newline is turned
-                        // back into a line feed. Escaped commas, semicolons and backslashes stay
-                        // as written.
-                        contact.Body = line.Substring(5).Replace(StringTable.Backslash_N(), StringTable.LineFeed()).Trim();
+                        // The offset of five assumes "NOTE:". The escaped newline, commas,
+                        // semicolons and backslashes are turned back into what they stand for.
+                        contact.Body = UnescapeVCard(line.Substring(5)).Trim();
                     }
                 }
 
