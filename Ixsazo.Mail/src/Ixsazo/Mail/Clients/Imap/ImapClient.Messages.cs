@@ -408,6 +408,8 @@ public partial class ImapClient : EmailClient, IImapClient
 			totalMessages += folder.TotalMessageCount;
 
 		int currentMessage = 0;
+		// Messages that could not be copied, even after the retries; reported at the end.
+		var failures = new List<Exception>();
 
 		// Backup each folder
 		foreach (ImapFolder imapFolder in imapFolders)
@@ -428,7 +430,8 @@ public partial class ImapClient : EmailClient, IImapClient
 					// Fetch the full message
 					OutlookMessage? msg = FetchMessage(msgInfo.SequenceNumber);
 					pstFolder.AddMessage(msg);
-				} catch {
+				} catch (Exception error) {
+					bool stored = false;
 					if (settings.RestoreConnection)
 					{
 						// Retry restore conection
@@ -438,12 +441,15 @@ public partial class ImapClient : EmailClient, IImapClient
 							try {
 								OutlookMessage? msg = FetchMessage(msgInfo.SequenceNumber);
 								pstFolder.AddMessage(msg);
+								stored = true;
 								break;
 							} catch {
 								// retry
 							}
 						}
 					}
+					if (!stored)
+						failures.Add(error);
 				}
 
 				// A message is counted whether its copy succeeded or not.
@@ -451,6 +457,8 @@ public partial class ImapClient : EmailClient, IImapClient
 				progress?.Invoke(currentMessage, totalMessages > 0 ? totalMessages : currentMessage);
 			}
 		}
+		if (failures.Count > 0)
+			throw new AggregateException(failures);
 	}
 
 	/// <summary>
@@ -484,6 +492,8 @@ public partial class ImapClient : EmailClient, IImapClient
 			totalMessages += folder.TotalMessageCount;
 
 		int currentMessage = 0;
+		// Messages that could not be copied, even after the retries; reported at the end.
+		var failures = new List<Exception>();
 
 		// Backup each folder
 		foreach (ImapFolder imapFolder in imapFolders)
@@ -509,7 +519,8 @@ public partial class ImapClient : EmailClient, IImapClient
 					// Fetch the full message
 					OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 					pstFolder.AddMessage(msg);
-				} catch when (!token.IsCancellationRequested) {
+				} catch (Exception error) when (!token.IsCancellationRequested) {
+					bool stored = false;
 					if (settings.RestoreConnection)
 					{
 						// Retry restore conection
@@ -519,18 +530,23 @@ public partial class ImapClient : EmailClient, IImapClient
 							try {
 								OutlookMessage? msg = await FetchMessageAsync(msgInfo.SequenceNumber, token).ConfigureAwait(false);
 								pstFolder.AddMessage(msg);
+								stored = true;
 								break;
 							} catch when (!token.IsCancellationRequested) {
 								// retry
 							}
 						}
 					}
+					if (!stored)
+						failures.Add(error);
 				}
 
 				currentMessage++;
 				progress?.Invoke(currentMessage, totalMessages > 0 ? totalMessages : currentMessage);
 			}
 		}
+		if (failures.Count > 0)
+			throw new AggregateException(failures);
 	}
 
 	/// <summary>

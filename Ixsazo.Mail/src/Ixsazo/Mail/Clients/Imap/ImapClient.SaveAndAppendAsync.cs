@@ -48,6 +48,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
         // The total covers every listed folder, including unselectable ones that are skipped
         // below, so the final count can stay below the total.
         foreach (var f in folders) totalCount += f.TotalMessageCount;
+        // Messages that could not be stored, even after the retries; reported at the end.
+        var failures = new List<Exception>();
 
         foreach (var folder in folders)
         {
@@ -59,6 +61,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
             foreach (var message in messages)
             {
                 bool firstTryFailed = false;
+                Exception? failure = null;
                 // A failure of the fetch or the store only marks the message for retry;
                 // cancellation reaches the caller.
                 try
@@ -66,15 +69,16 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                     var msg = await FetchMessageAsync(message.SequenceNumber, cancellationToken).ConfigureAwait(false);
                     subfolder.AddMessage(msg);
                 }
-                catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                catch (Exception error) when (!cancellationToken.IsCancellationRequested)
                 {
                     firstTryFailed = true;
+                    failure = error;
                 }
 
                 if (firstTryFailed && backupSettings.RestoreConnection)
                 {
                     // With zero attempts or RestoreConnection off, a failed message is skipped
-                    // silently; if every retry fails it is skipped too.
+                    // and reported at the end; if every retry fails it is reported too.
                     for (int attempts = 0; attempts < backupSettings.NumberOfAttemptsToRepeat; attempts++)
                     {
                         // The delay comes before each retry, so the first retry already waits;
@@ -84,6 +88,7 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                         {
                             var msg = await FetchMessageAsync(message.SequenceNumber, cancellationToken).ConfigureAwait(false);
                             subfolder.AddMessage(msg);
+                            failure = null;
                             break;
                         }
                         catch (Exception) when (!cancellationToken.IsCancellationRequested)
@@ -91,6 +96,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                         }
                     }
                 }
+                if (failure != null)
+                    failures.Add(failure);
 
                 // Progress advances for every message, stored or not. With no counts from the
                 // folder list the total falls back to the current count, e.g. 5 of 5.
@@ -98,6 +105,8 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                 fetchProgress?.Invoke(count, totalCount > 0 ? totalCount : count);
             }
         }
+        if (failures.Count > 0)
+            throw new AggregateException(failures);
     }
 
     /// <summary>

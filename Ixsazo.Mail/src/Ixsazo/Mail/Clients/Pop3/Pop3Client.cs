@@ -556,6 +556,8 @@ public class Pop3Client : EmailClient, IPop3Client
         var list = await ListMessagesAsync(false, token).ConfigureAwait(false);
         int total = list.Count;
         int progress = 0;
+        // Messages that could not be copied are reported after the rest is saved.
+        var failures = new List<Exception>();
 
         foreach (var item in list)
         {
@@ -567,9 +569,10 @@ public class Pop3Client : EmailClient, IPop3Client
                 var mapiMsg = await FetchMapiMessageAsync(item.SequenceNumber, token).ConfigureAwait(false);
                 folder.AddMessage(mapiMsg);
             }
-            catch { }
+            catch (Exception error) { failures.Add(error); }
         }
         pst.Save();
+        if (failures.Count > 0) throw new AggregateException(failures);
     }
 
     private void EnsureConnectedAndAuthenticated()
