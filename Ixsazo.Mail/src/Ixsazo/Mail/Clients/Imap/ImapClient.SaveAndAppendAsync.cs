@@ -60,7 +60,6 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
 
             foreach (var message in messages)
             {
-                bool firstTryFailed = false;
                 Exception? failure = null;
                 // A failure of the fetch or the store only marks the message for retry;
                 // cancellation reaches the caller.
@@ -71,11 +70,10 @@ public partial class ImapClient : EmailClient, IImapClient, IDisposable
                 }
                 catch (Exception error) when (!cancellationToken.IsCancellationRequested)
                 {
-                    firstTryFailed = true;
                     failure = error;
                 }
 
-                if (firstTryFailed && backupSettings.RestoreConnection)
+                if (failure != null && backupSettings.RestoreConnection)
                 {
                     // With zero attempts or RestoreConnection off, a failed message is skipped
                     // and reported at the end; if every retry fails it is reported too.
